@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class DontDestroy : MonoBehaviour {
+	/// <summary>
+	/// Keeps this object alive across scene loads.
+	/// </summary>
+	void Awake() {
+		Utils.DontDestroyOnLoad(gameObject);
+	}
+}

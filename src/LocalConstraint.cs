@@ -1,0 +1,34 @@
+using UnityEngine;
+
+public class LocalConstraint : MonoBehaviour {
+	private GameObject go;
+	private Rigidbody body;
+	private Vector3 initPos;
+	public Vector3 minPositionLimits = new Vector3(0f, 0f, 0f);
+	public Vector3 maxPositionLimits = new Vector3(0f, 0f, 0f);
+	public Vector3 minRotationLimits = new Vector3(0f, 0f, 0f);
+	public Vector3 maxRotationLimits = new Vector3(0f, 0f, 0f);
+
+	private void Start() {
+		body = GetComponent<Rigidbody>();
+		initPos = transform.localPosition;
+	}
+
+	private void LateUpdate() {
+		Vector3 localPos = transform.localPosition;
+		// Clamps the current offset between the limits, then adds it to the start position.
+		localPos = Vector3.Max(Vector3.Min(localPos, maxPositionLimits), minPositionLimits);
+		transform.localPosition = initPos + localPos;
+
+		Vector3 localVel = transform.InverseTransformDirection(body.velocity);
+		// Only sideways motion along local x is kept.
+		localVel.y = 0f;
+		localVel.z = 0f;
+		body.velocity = transform.TransformDirection(localVel);
+
+		Vector3 localRot = transform.localEulerAngles;
+		// Euler angles read back from 0 to 360, so a negative lower limit never takes effect.
+		localRot = Vector3.Max(Vector3.Min(localRot, maxRotationLimits), minRotationLimits);
+		transform.localEulerAngles = localRot;
+	}
+}

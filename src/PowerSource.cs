@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+public class PowerSource : MonoBehaviour
+{
+    public bool powered = false;
+
+    public Light powerLight;
+
+    private List<Powerable> powerables = new List<Powerable>();
+	
+    void Start()
+    {
+        
+    }
+    
+    /// <summary>
+    /// Pushes the source's state onto every Powerable inside its trigger each frame.
+    /// </summary>
+    void Update()
+    {
+        if (powerLight)
+        {
+            powerLight.enabled = powered;
+        }
+
+        for (int a = 0; a < powerables.Count; a++)
+        {
+            powerables[a].powerSource = powered;
+        }
+    }
+
+    void OnTriggerEnter(Collider collider)
+    {
+        // Lookups go through the parent Spawnable, so any collider on a spawned object counts, and
+        // the Powerable may sit anywhere under it.
+        Spawnable spawnable = collider.GetComponentInParent<Spawnable>();
+        if (spawnable)
+        {
+            Powerable powerable = spawnable.GetComponentInChildren<Powerable>();
+
+            // The IndexOf check keeps several colliders of one object from adding it twice.
+            if (powerable && powerables.IndexOf(powerable) == -1)
+            {
+                powerables.Add(powerable);
+            }
+        }
+    }
+
+    void OnTriggerExit(Collider collider)
+    {
+        Spawnable spawnable = collider.GetComponentInParent<Spawnable>();
+        if (spawnable)
+        {
+            Powerable powerable = spawnable.GetComponentInChildren<Powerable>();
+
+            if (powerable)
+            {
+                // The state is cleared on exit, because Update no longer reaches a Powerable once
+                // it leaves the list.
+                powerable.powerSource = false;
+                powerables.Remove(powerable);
+            }
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class SignalBlockSetBell : SignalBlockSingle
+{
+    public float pullTime = 1;
+
+    public override IEnumerator Action(Locomotive loco)
+    {
+        loco.StartCoroutine(RingBell(loco));
+        yield return base.Action(loco);
+    }
+
+    /// <summary>
+    /// Rings 1 + ceil(value*steps) times, one cosine pull per pullTime. For example, value 0.5 with
+    /// 4 steps rings 3 times.
+    /// </summary>
+    private IEnumerator RingBell(Locomotive loco)
+    {
+        int ringCount = 1 + Mathf.CeilToInt((float)value * value.steps);
+
+        float t = 0;
+        while (t < ringCount)
+        {
+            t = Mathf.Clamp(t + (Time.deltaTime / pullTime), 0, ringCount);
+            float v = (1 - Mathf.Cos(t * Mathf.PI * 2)) * 0.51f;
+            loco.bellValue.Set(v); ;
+            yield return null;
+        }
+        loco.bellValue.Set(0);
+    }
+}
