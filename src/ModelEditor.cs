@@ -276,7 +276,7 @@ public class ModelEditor : MonoBehaviour {
         }
     }
 
-    public void SetSnapping(int value) {
+    public void SetSnapping(float value) {
         // The snap control is two-state; any other value is ignored.
         if(value == 0 || value == 1) {
             bool snap = value == 1;

@@ -6,4 +6,3 @@ using UnityEngine;
 /// </summary>
 public delegate byte[] SerializeDelegate(object obj);
 public delegate object DeserializeDelegate(BinaryReader br, int size);
-public delegate Transform ModelLoadingDelegate(string path, Material mat);

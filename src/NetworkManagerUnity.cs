@@ -56,9 +56,9 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
 
         isHost = true;
 
-        NetworkServer.RegisterHandler((short)MultiplayerManager.MsgTypes.SPAWN, OnSpawn);
-        NetworkServer.RegisterHandler((short)MultiplayerManager.MsgTypes.SYNC, OnSync);
-        NetworkServer.RegisterHandler((short)MultiplayerManager.MsgTypes.PLAYERSYNC, OnPlayerSync);
+        NetworkServer.RegisterHandler((short)MultiplayerManager.MsgTypes.Reliable, OnSpawn);
+        NetworkServer.RegisterHandler((short)MultiplayerManager.MsgTypes.Unreliable, OnSync);
+        NetworkServer.RegisterHandler((short)MultiplayerManager.MsgTypes.Player, OnPlayerSync);
     }
 
     // When client connects to server
@@ -66,9 +66,9 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
         base.OnClientConnect(conn);
         // Handlers are registered per client on each connect and removed on disconnect, so a later
         // reconnect starts fresh.
-        client.RegisterHandler((short)MultiplayerManager.MsgTypes.SPAWN, OnSpawn);
-        client.RegisterHandler((short)MultiplayerManager.MsgTypes.SYNC, OnSync);
-        client.RegisterHandler((short)MultiplayerManager.MsgTypes.PLAYERSYNC, OnPlayerSync);
+        client.RegisterHandler((short)MultiplayerManager.MsgTypes.Reliable, OnSpawn);
+        client.RegisterHandler((short)MultiplayerManager.MsgTypes.Unreliable, OnSync);
+        client.RegisterHandler((short)MultiplayerManager.MsgTypes.Player, OnPlayerSync);
 
         // Players are keyed by connection id; a reconnect with the same id replaces the earlier
         // entry.
@@ -84,9 +84,9 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
 
     public override void OnClientDisconnect(NetworkConnection conn) {
         if(client != null) {
-            client.UnregisterHandler((short)MultiplayerManager.MsgTypes.SPAWN);
-            client.UnregisterHandler((short)MultiplayerManager.MsgTypes.SYNC);
-            client.UnregisterHandler((short)MultiplayerManager.MsgTypes.PLAYERSYNC);
+            client.UnregisterHandler((short)MultiplayerManager.MsgTypes.Reliable);
+            client.UnregisterHandler((short)MultiplayerManager.MsgTypes.Unreliable);
+            client.UnregisterHandler((short)MultiplayerManager.MsgTypes.Player);
         }
         MultiplayerManager.instance.OnLocalDisconnectedFromServer(GetPlayer(conn.connectionId));
     }

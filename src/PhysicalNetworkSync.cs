@@ -31,9 +31,9 @@ public class PhysicalNetworkSync : PhysicalInput
         {
             // Message carries the scene name and the value's name, value and finalized flag under
             // "physicalValue", sent reliably.
-            SaveDictionary message = new SaveDictionary(networkSync: false);
+            SaveDictionary message = new SaveDictionary(flattenArrays: false);
             message.Add("sceneName", SceneManager.GetActiveScene().name);
-            SaveDictionary payload = new SaveDictionary(networkSync: false);
+            SaveDictionary payload = new SaveDictionary(flattenArrays: false);
             payload.Add("n", watchedValue.name);
             payload.Add("v", watchedValue.value);
             payload.Add("f", finalized);

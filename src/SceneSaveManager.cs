@@ -40,7 +40,7 @@ public class SceneSaveManager : MonoBehaviour
     public SaveDictionary GetSyncData()
     {
         Init();
-        SaveDictionary dict = new SaveDictionary(network: false);
+        SaveDictionary dict = new SaveDictionary(flattenArrays: false);
         foreach (PhysicalInputSync sync in syncs)
         {
             string key = sync.name;

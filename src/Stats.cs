@@ -90,7 +90,7 @@ public static class Stats
 			SteamUserStats.SetStat(statName, value);
 	}
 
-	public static void IncrementStat(string statName, int addValue)
+	public static void IncrementStat(string statName, int addValue = 1)
 	{
 		LoadStats();
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Valve.VR;
 
-public class Utils {
+public static class Utils {
     /// <summary>
     /// Builds a name from the transform up to, but not including, the root, joined by underscores;
     /// a root's own name is returned alone, and a direct child of the root gets no prefix.
@@ -109,7 +109,7 @@ public class Utils {
     /// <summary>
     /// With a bool as the second argument this overload is picked, so scales stay at 1.
     /// </summary>
-    public static Vector3[] SplitVector3List(float[] data, bool swapYZ = false) {
+    public static Vector3[] SplitVector3List(float[] data, bool swapYZ) {
         return SplitVector3List(data, 1f, 1f, 1f, swapYZ);
     }
 
@@ -138,7 +138,7 @@ public class Utils {
         return result;
     }
 
-    public static byte[] MergeByteArrays(byte[][] arrays) {
+    public static byte[] MergeByteArrays(params byte[][] arrays) {
         int offset = 0;
         int size = 0;
         for (int i = 0; i < arrays.Length; i++) {
@@ -357,7 +357,7 @@ public class Utils {
         RenderHighlight(go, material, null);
     }
 
-    public static void RenderHighlight(GameObject go, Material material, MaterialPropertyBlock props) {
+    public static void RenderHighlight(this GameObject go, Material material, MaterialPropertyBlock props) {
         HighlightRenderer.QueueHighlight(go, material, props);
     }
 
@@ -413,7 +413,7 @@ public class Utils {
         }
     }
 
-    public static void DontDestroyOnLoad (GameObject target) {
+    public static void DontDestroyOnLoad (this GameObject target) {
         DontDestroyOnLoad(target.transform);
     }
 
