@@ -62,8 +62,17 @@ public class WorldGrid : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// While the table is held its bodies stop colliding (Spawnable.Grab); the pieces ride along
+    /// as the grid's children, so the contacts lost then are not exits.
+    /// </summary>
     void OnTriggerExit (Collider collider)
     {
+        Rigidbody body = GetComponent<Rigidbody> ();
+        if (body && !body.detectCollisions)
+        {
+            return;
+        }
         Spawnable spawn;
         if (colliders.TryGetValue (collider, out spawn))
         {
@@ -90,8 +99,9 @@ public class WorldGrid : MonoBehaviour
 
     /// <summary>
     /// Drops pieces that left the grid or were grabbed, keys the rest by their current
-    /// instanceID (a loaded piece takes its saved one), and snaps each loose piece once Sleeping
-    /// says it has settled. Sleeping is called here once per physics step, as it must be.
+    /// instanceID (FromPropDict and Start change it after a loaded piece is listed), and snaps
+    /// each loose piece once Sleeping says it has settled. Sleeping is called here once per
+    /// physics step, as it must be.
     /// </summary>
     void FixedUpdate ()
     {
@@ -103,6 +113,19 @@ public class WorldGrid : MonoBehaviour
             {
                 spawns[spawn.instanceID] = spawn;
             }
+        }
+        // No exit may come for the colliders of a destroyed piece, so they are forgotten here.
+        List<Collider> dead = new List<Collider> ();
+        foreach (KeyValuePair<Collider, Spawnable> pair in colliders)
+        {
+            if (!pair.Value)
+            {
+                dead.Add (pair.Key);
+            }
+        }
+        foreach (Collider collider in dead)
+        {
+            colliders.Remove (collider);
         }
         foreach (Spawnable spawn in new List<Spawnable> (spawns.Values))
         {
