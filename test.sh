@@ -4,7 +4,10 @@ set -u
 cd "$(dirname "$0")"
 dotnet build tests/tests.csproj -c Release -nologo -v q -clp:ErrorsOnly || exit 1
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-mono "$runner" tests/bin/Release/tests.dll -noshadow -parallel none "$@" | tee /tmp/xunit-out.txt
+# The game keeps its files under the home folder: the tests get a temp one.
+home=$(mktemp -d)
+trap 'rm -rf "$home"' EXIT
+HOME="$home" mono "$runner" tests/bin/Release/tests.dll -noshadow -parallel none "$@" | tee /tmp/xunit-out.txt
 rc=${PIPESTATUS[0]}
 line=$(grep -E 'Total: [0-9]+' /tmp/xunit-out.txt | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$line")

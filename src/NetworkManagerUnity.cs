@@ -99,6 +99,7 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
             // hostId -1 marks the host's own local connection; only remote peers are reported as
             // connected clients.
             if (conn.hostId != -1) {           
+                players[conn.connectionId] = new NetworkPlayer((ulong)conn.connectionId, this);
                 MultiplayerManager.instance.OnClientConnected(GetPlayer(conn.connectionId));
             }
         }

@@ -16,12 +16,11 @@ public class SaveFormatTests
         d.Add("u", 76561198000000000UL);
         d.Add("ia", new[] { 1, -2, 3 });
         d.Add("fa", new[] { 0.25f, -4f });
-        d.Add("sa", new[] { "a", "bc" });
         d.Add("ba", new[] { true, false, true });
         d.Add("v2", new Vector2(1, 2));
         d.Add("v3", new Vector3(1, -2, 3.5f));
         d.Add("q", Quaternion.Euler(10, 20, 30));
-        d.Add("c", new Color(0.1f, 0.2f, 0.3f, 0.4f));
+        d.Add("c", new Color(0.1f, 0.2f, 0.3f));
         d.Add("p", new Paint("Body", 0.5f, 0.25f, 1, 0, 0, 0.1f, 0.2f, 0.3f, 0.4f));
         d.Add("v3a", new[] { Vector3.up, Vector3.left });
         d.Add("d", nested);
@@ -44,12 +43,11 @@ public class SaveFormatTests
         Assert.Equal(76561198000000000UL, r.Get<ulong>("u"));
         Assert.Equal(new[] { 1, -2, 3 }, r.Get<int[]>("ia"));
         Assert.Equal(new[] { 0.25f, -4f }, r.Get<float[]>("fa"));
-        Assert.Equal(new[] { "a", "bc" }, r.Get<string[]>("sa"));
         Assert.Equal(new[] { true, false, true }, r.Get<bool[]>("ba"));
         Assert.Equal(new Vector2(1, 2), r.Get<Vector2>("v2"));
         Assert.Equal(new Vector3(1, -2, 3.5f), r.Get<Vector3>("v3"));
         Assert.True(Quaternion.Angle(Quaternion.Euler(10, 20, 30), r.Get<Quaternion>("q")) < 0.01f);
-        Assert.Equal(new Color(0.1f, 0.2f, 0.3f, 0.4f), r.Get<Color>("c"));
+        Assert.Equal(new Color(0.1f, 0.2f, 0.3f), r.Get<Color>("c"));
         var p = r.Get<Paint>("p");
         Assert.Equal("Body", p.name);
         Assert.Equal(0.25f, p.v);

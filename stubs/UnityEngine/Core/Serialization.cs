@@ -314,7 +314,17 @@ namespace UnityEngine
         {
             foreach (FieldInfo f in Plan(src.GetType()))
             {
-                f.SetValue(dst, Copy(f.GetValue(src), map, depth));
+                object value = f.GetValue(src);
+                object held = f.GetValue(dst);
+                // As Unity's serializer does, a [Serializable] class instance that the field already holds (from
+                // its initializer) is kept and filled, so its unserialized private fields keep their values.
+                if (value != null && held != null && held.GetType() == value.GetType() && !ReferenceEquals(held, value)
+                    && !held.GetType().IsValueType && IsDeepType(held.GetType()) && depth < 10)
+                {
+                    CopyFields(value, held, map, depth + 1);
+                    continue;
+                }
+                f.SetValue(dst, Copy(value, map, depth));
             }
         }
     }

@@ -1,0 +1,301 @@
+// The start's prefabs: the templates that the scene and the inventory load, built in code with the components
+// and field values a prefab would hold. Missing art is blank: box meshes, one default material, silent clips.
+using UnityEngine;
+
+public static class Prefabs
+{
+    // Resources paths. The inventory's sections are the folders; the rest are loaded by path.
+    public const string TablePath = "Tables/Table";
+    public const string TrackPath = "Tracks/TrackStraight";
+    public const string LocomotivePath = "Trains/Locomotive";
+    public const string CarPath = "Trains/Boxcar";
+    public const string PolaroidPath = "Polaroid";
+    public const string SaveCameraPath = "SaveCamera";
+    public const string WheelAudioSourcePath = "WheelAudioSource";
+    public const string ExplosionPath = "Explosion";
+    // Prefabs the scene's inventory instantiates.
+    public const string DrawerPath = "Inventory/Drawer";
+    public const string FillerDrawerPath = "Inventory/FillerDrawer";
+    public const string PagePath = "Inventory/Page";
+    public const string PageGroupPath = "Inventory/PageGroup";
+
+    public static readonly string[] Sections = { "Tables", "Tracks", "Trains" };
+    public static readonly string[] Pieces = { "Table", "TrackStraight", "Locomotive", "Boxcar" };
+
+    public static Material material;
+    // MeshFonts reads a font's characters from its mesh name ("name_caps_chars"): this font has none.
+    public static Mesh blankFont;
+
+    // Empties the registry and registers every template anew.
+    public static void Register()
+    {
+        Resources.Clear();
+        material = new Material(Shader.Find("Standard"));
+        material.name = "Default";
+        blankFont = new Mesh();
+        blankFont.name = "Blank_true_";
+
+        BuildTable();
+        BuildTrack();
+        BuildRailcar<Locomotive>(LocomotivePath, true);
+        BuildRailcar<Railcar>(CarPath, false);
+        BuildPolaroid();
+        BuildSaveCamera();
+        AudioSource wheels = Resources.CreatePrefab(WheelAudioSourcePath).AddComponent<AudioSource>();
+        wheels.clip = Clip("Wheels");
+        wheels.loop = true;
+        BuildExplosion();
+        BuildDrawer(DrawerPath, true);
+        BuildDrawer(FillerDrawerPath, false);
+        Resources.CreatePrefab(PagePath).AddComponent<InventoryPage>();
+        BuildPageGroup();
+    }
+
+    static void BuildTable()
+    {
+        GameObject root = Resources.CreatePrefab(TablePath);
+        Shape(Child(root.transform, "Top", Vector3.zero), new Vector3(50, 2, 50), new Vector3(0, -1, 0));
+        GameObject grid = Child(root.transform, "Grid", Vector3.zero);
+        Body(grid, true);
+        BoxCollider area = grid.AddComponent<BoxCollider>();
+        area.isTrigger = true;
+        area.size = new Vector3(50, 15, 50);
+        area.center = new Vector3(0, 7.5f, 0);
+        grid.AddComponent<WorldGrid>();
+        Body(root, true);
+        Box(root, new Vector3(50, 2, 50), new Vector3(0, -1, 0));
+        root.AddComponent<Table>();
+    }
+
+    static void BuildTrack()
+    {
+        GameObject root = Resources.CreatePrefab(TrackPath);
+        GameObject sleepers = Child(root.transform, "Sleepers", Vector3.zero);
+        Shape(sleepers, new Vector3(5, 0.25f, 5), new Vector3(0, 0.125f, 0));
+        Box(sleepers, new Vector3(5, 0.25f, 5), new Vector3(0, 0.125f, 0));
+        GameObject rails = Child(root.transform, "Rails", Vector3.zero);
+        rails.layer = LayerMask.NameToLayer("Rails");
+        Shape(rails, new Vector3(1.5f, 0.25f, 5), new Vector3(0, 0.375f, 0));
+        Box(rails, new Vector3(1.5f, 0.25f, 5), new Vector3(0, 0.375f, 0));
+        Body(root, false);
+        root.AddComponent<Spawnable>();
+    }
+
+    // A locomotive or a car: body, ride and view anchors, a coupling at each end, four wheels; the locomotive
+    // has powered wheels, a bell and a whistle.
+    static T BuildRailcar<T>(string path, bool locomotive) where T : Railcar
+    {
+        GameObject root = Resources.CreatePrefab(path);
+        Shape(Child(root.transform, "Body", Vector3.zero), new Vector3(3, 3, 10), new Vector3(0, 2.5f, 0));
+        Transform view = Child(root.transform, "ViewAnchor", new Vector3(0, 4, 0)).transform;
+        Transform ride = Child(view, "RideAnchor", Vector3.zero).transform;
+        Coupling front = MakeCoupling(root.transform, "FrontCoupling", 5.5f);
+        Coupling back = MakeCoupling(root.transform, "BackCoupling", -5.5f);
+        foreach (Vector3 pos in new[] { new Vector3(-1.2f, 0.5f, 3.5f), new Vector3(1.2f, 0.5f, 3.5f), new Vector3(-1.2f, 0.5f, -3.5f), new Vector3(1.2f, 0.5f, -3.5f) })
+        {
+            GameObject wheel = Child(root.transform, "Wheel", pos);
+            Shape(wheel, new Vector3(0.3f, 1, 1), Vector3.zero);
+            wheel.AddComponent<SphereCollider>().radius = 0.5f;
+            if (locomotive)
+            {
+                wheel.AddComponent<WheelPowered>();
+            }
+            else
+            {
+                wheel.AddComponent<WheelPassive>();
+            }
+        }
+        AudioSource bell = null;
+        AudioSource whistle = null;
+        if (locomotive)
+        {
+            bell = Child(root.transform, "Bell", new Vector3(0, 4, 3)).AddComponent<AudioSource>();
+            bell.clip = Clip("Bell");
+            bell.playOnAwake = false;
+            whistle = Child(root.transform, "Whistle", new Vector3(0, 4, 4)).AddComponent<AudioSource>();
+            whistle.clip = Clip("Whistle");
+            whistle.playOnAwake = false;
+        }
+
+        Body(root, false);
+        Box(root, new Vector3(3, 3, 10), new Vector3(0, 2.5f, 0));
+        T car = root.AddComponent<T>();
+        car.snap = false;
+        car.useGrid = false;
+        car.rideAnchor = ride;
+        car.viewAnchor = view;
+        car.frontCoupling = front;
+        car.backCoupling = back;
+        Locomotive loco = car as Locomotive;
+        if (loco)
+        {
+            loco.bell = bell;
+            loco.whistle = whistle;
+            loco.engineAmbientSound = Clip("Engine");
+        }
+        return car;
+    }
+
+    static Coupling MakeCoupling(Transform parent, string name, float z)
+    {
+        GameObject go = Child(parent, name, new Vector3(0, 1, z));
+        go.AddComponent<SphereCollider>().isTrigger = true;
+        return go.AddComponent<Coupling>();
+    }
+
+    static void BuildPolaroid()
+    {
+        GameObject root = Resources.CreatePrefab(PolaroidPath);
+        Shape(Child(root.transform, "Photo", Vector3.zero), new Vector3(8, 10, 0.2f), Vector3.zero);
+        Body(root, true);
+        Box(root, new Vector3(8, 10, 0.2f), Vector3.zero);
+        root.AddComponent<Polaroid>();
+    }
+
+    // The handheld camera: a lens camera that renders only while held, a flash and a screen that open.
+    static void BuildSaveCamera()
+    {
+        GameObject root = Resources.CreatePrefab(SaveCameraPath);
+        Shape(Child(root.transform, "Body", Vector3.zero), new Vector3(4, 3, 2), Vector3.zero);
+        Transform flash = Child(root.transform, "Flash", new Vector3(0, 1.5f, 0)).transform;
+        GameObject screen = Child(root.transform, "Screen", new Vector3(0, -1.5f, -1));
+        Material screenMat = new Material(material);
+        screenMat.name = "SaveCameraScreen";
+        Shape(screen, new Vector3(4, 3, 0.1f), new Vector3(0, 1.5f, 0)).sharedMaterial = screenMat;
+        Camera lens = Child(root.transform, "Lens", new Vector3(0, 0, 1)).AddComponent<Camera>();
+        lens.enabled = false;
+        Body(root, true);
+        Box(root, new Vector3(4, 3, 2), Vector3.zero);
+        SaveCamera camera = root.AddComponent<SaveCamera>();
+        camera.screenMat = screenMat;
+        camera.flash = flash;
+        camera.screen = screen.transform;
+        camera.openSpeed = 0.1f;
+        camera.flashOpenAngle = -90;
+        camera.screenOpenAngle = 90;
+    }
+
+    static void BuildExplosion()
+    {
+        GameObject root = Resources.CreatePrefab(ExplosionPath);
+        root.AddComponent<ParticleSystem>();
+        root.AddComponent<AudioSource>().clip = Clip("Explosion");
+    }
+
+    // A drawer of the inventory cabinet: contents and label anchors, and (if it opens) a handle to pull.
+    static void BuildDrawer(string path, bool opens)
+    {
+        GameObject root = Resources.CreatePrefab(path);
+        Shape(Child(root.transform, "Front", Vector3.zero), new Vector3(25, 2, 0.5f), new Vector3(0, -1, 0));
+        Transform container = Child(root.transform, "Container", new Vector3(0, -1, -1)).transform;
+        Transform labelAnchor = Child(root.transform, "LabelAnchor", new Vector3(0, -1, 0.3f)).transform;
+        if (opens)
+        {
+            GameObject handle = Child(root.transform, "Handle", new Vector3(0, -1, 0.5f));
+            Shape(handle, new Vector3(5, 0.5f, 0.5f), Vector3.zero);
+            Box(handle, new Vector3(5, 0.5f, 0.5f), Vector3.zero);
+            Body(root, true);
+            root.AddComponent<Drawer>();
+        }
+        DynamicDrawer drawer = root.AddComponent<DynamicDrawer>();
+        drawer.container = container;
+        drawer.labelAnchor = labelAnchor;
+    }
+
+    static void BuildPageGroup()
+    {
+        GameObject root = Resources.CreatePrefab(PageGroupPath);
+        MeshText label = Label(root.transform, "Label", Vector3.zero);
+        PhysicalInputSlider pageControl = Slider(root.transform, "PageControl", new Vector3(0, -27, 0), 20);
+        InventoryPageGroup group = root.AddComponent<InventoryPageGroup>();
+        group.pagePrefab = Resources.Load<InventoryPage>(PagePath);
+        group.label = label;
+        group.pageInput = pageControl;
+    }
+
+    // Building blocks, shared with the scene builder. Each new object is parented at once, so that under a
+    // template nothing it gets wakes.
+
+    public static GameObject Child(Transform parent, string name, Vector3 localPosition)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        go.transform.localPosition = localPosition;
+        return go;
+    }
+
+    public static Rigidbody Body(GameObject go, bool kinematic)
+    {
+        Rigidbody body = go.AddComponent<Rigidbody>();
+        body.isKinematic = kinematic;
+        return body;
+    }
+
+    public static BoxCollider Box(GameObject go, Vector3 size, Vector3 center)
+    {
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        box.center = center;
+        return box;
+    }
+
+    public static MeshRenderer Shape(GameObject go, Vector3 size, Vector3 center)
+    {
+        go.AddComponent<MeshFilter>().sharedMesh = BoxMesh(size, center);
+        MeshRenderer renderer = go.AddComponent<MeshRenderer>();
+        renderer.sharedMaterial = material;
+        return renderer;
+    }
+
+    // A text in the blank font: it keeps its text and draws nothing.
+    public static MeshText Label(Transform parent, string name, Vector3 localPosition)
+    {
+        MeshText text = Child(parent, name, localPosition).AddComponent<MeshText>();
+        text.fontMesh = blankFont;
+        text.GetComponent<MeshRenderer>().sharedMaterial = material;
+        return text;
+    }
+
+    // A slider control: the hand grabs its handle and moves it along x, over length units centred on the control.
+    public static PhysicalInputSlider Slider(Transform parent, string name, Vector3 localPosition, float length)
+    {
+        GameObject go = Child(parent, name, localPosition);
+        Shape(go, new Vector3(length, 0.5f, 0.5f), Vector3.zero);
+        GameObject handle = Child(go.transform, "Handle", new Vector3(-length / 2, 0, 0));
+        Shape(handle, new Vector3(1, 1, 1), Vector3.zero);
+        Box(handle, new Vector3(1, 1, 1), Vector3.zero);
+        Body(handle, true);
+        PhysicalInputSlider slider = go.AddComponent<PhysicalInputSlider>();
+        slider.handle = handle.transform;
+        slider.length = length;
+        slider.hOffset = -0.5f;
+        return slider;
+    }
+
+    public static Mesh BoxMesh(Vector3 size, Vector3 center)
+    {
+        Vector3 h = size * 0.5f;
+        Vector3[] corners = new Vector3[8];
+        for (int i = 0; i < 8; i++)
+        {
+            corners[i] = center + new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z);
+        }
+        Mesh mesh = new Mesh();
+        mesh.name = "Box";
+        mesh.vertices = corners;
+        mesh.triangles = new[]
+        {
+            0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4,
+            2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5
+        };
+        mesh.RecalculateNormals();
+        mesh.RecalculateBounds();
+        return mesh;
+    }
+
+    // One second of silence.
+    public static AudioClip Clip(string name)
+    {
+        return AudioClip.Create(name, 44100, 1, 44100, false);
+    }
+}
