@@ -7,9 +7,9 @@ runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tool
 # The game keeps its files under the home folder: the tests get a temp one.
 home=$(mktemp -d)
 trap 'rm -rf "$home"' EXIT
-HOME="$home" mono "$runner" tests/bin/Release/tests.dll -noshadow -parallel none "$@" | tee /tmp/xunit-out.txt
+HOME="$home" mono "$runner" tests/bin/Release/tests.dll -noshadow -parallel none "$@" | tee "$home/xunit-out.txt"
 rc=${PIPESTATUS[0]}
-line=$(grep -E 'Total: [0-9]+' /tmp/xunit-out.txt | tail -1)
+line=$(grep -E 'Total: [0-9]+' "$home/xunit-out.txt" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$line")
 failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$line")
 errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$line")
