@@ -145,6 +145,9 @@ public class InventoryPageGroup : MonoBehaviour {
         page.transform.localScale = Vector3.one;
         // Only the first page starts visible; SetActivePage shows the others.
         page.gameObject.SetActive(pages.Count == 1);
+        if (pageInput) {
+            pageInput.gameObject.SetActive(pages.Count > 1);
+        }
 
 		pageValue.UpdateStepCount(pages.Count);
 	}
@@ -179,11 +182,10 @@ public class InventoryPageGroup : MonoBehaviour {
 			// amount is how far the first page slides left and shrinks while the second one comes
 			// in from the right.
 			float amount = prog%1f;
-			if (first > 0) {
-				pages[first-1].gameObject.SetActive(false);
-			}
-			if (second < pages.Count-1) {
-				pages[second+1].gameObject.SetActive(false);
+			for (int i = 0; i < pages.Count; i++) {
+				if (i != first && i != second) {
+					pages[i].gameObject.SetActive(false);
+				}
 			}
 			float blink = 0.001f;
 			pages[first].gameObject.SetActive(true);
