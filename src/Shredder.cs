@@ -24,8 +24,8 @@ public class Shredder : PhysicalInput
     }
 
     /// <summary>
-    /// A free spawnable is destroyed and its workshop item deleted. Otherwise a capsule model in
-    /// the parent chain is deleted.
+    /// A free spawnable is destroyed and, if custom, its workshop item deleted. Otherwise a
+    /// capsule model in the parent chain is deleted.
     /// </summary>
     private void OnTriggerEnter(Collider collider)
     {
@@ -35,7 +35,8 @@ public class Shredder : PhysicalInput
             if (spawnable && !spawnable.snapped)
             {
                 Destroy(spawnable.gameObject);
-                ModelEditor.DeleteWorkshopItem(spawnable.spawnableName);
+                if (spawnable.custom)
+                    ModelEditor.DeleteWorkshopItem(spawnable.spawnableName);
             }
             else
             {

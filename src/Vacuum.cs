@@ -73,12 +73,10 @@ public class Vacuum : MonoBehaviour {
         on = 2;
         var vacuumStrength = strength;
 
-        RaycastHit[] hits = Physics.SphereCastAll(nozzle.position, radius, nozzle.forward);
+        RaycastHit[] hits = Physics.SphereCastAll(nozzle.position, radius, nozzle.forward, range);
         for  (int i = 0; i < hits.Length; i++) {
             var hit = hits[i];
             var s = hit.collider.GetComponentInParent<Spawnable>();
-            // Bodies are never added to spawns, so the same body can start new coroutines on every
-            // call.
             if (s && !(s is WorldSpawnable) && !spawns.Contains(s)) {
                 if (s.body) {
                     if ((s.snap && !s.snapped) || modeValue.value == 1) {
@@ -92,6 +90,7 @@ public class Vacuum : MonoBehaviour {
                     }
                 }
                 if (s.body && !s.snapped) {
+                    spawns.Add(s);
                     StartCoroutine(VacuumUp(s.body));
                 }
             }
