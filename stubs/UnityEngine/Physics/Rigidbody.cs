@@ -13,7 +13,7 @@ namespace UnityEngine
         float angularDamping = 0.05f;
         bool gravity = true;
         bool kinematic;
-        bool detect = true;
+        [System.NonSerialized] bool detect = true;
         RigidbodyConstraints freeze;
         RigidbodyInterpolation interp;
         CollisionDetectionMode detection;
