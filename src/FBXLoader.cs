@@ -9,10 +9,8 @@ public class FBXLoader {
 	// reads fbx file and returns gameobject with mesh, normal, and vertex colors
 	public static Transform Load(string path, Material mat = null) {
 		if (File.Exists(path)) {
-			string modelFolder = SaveManager.GetUserDirPath(ModelEditor.modelDir);
-			int l = path.IndexOf(modelFolder) + modelFolder.Length + 1;//start trim
 			int i = path.LastIndexOf("/") + 1; i = (i == 0) ? path.LastIndexOf("\\") + 1 : i;
-			string fileName = path.Substring(l , path.IndexOf(".", l) - l);
+			string fileName = path.Substring(i, path.IndexOf(".", i) - i);
 			using (FileStream fs = new FileStream(path, FileMode.Open)) {
 				using (BinaryReader br = new BinaryReader(fs)) {
 					// if binary type you can read the first 21 bytes
