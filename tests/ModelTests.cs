@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using Xunit;
@@ -84,5 +85,92 @@ public class ModelTests
         Assert.Equal(36, cube.content.GetComponentInChildren<MeshFilter>().sharedMesh.triangles.Length);
         Assert.Equal(3, tri.content.GetComponentInChildren<MeshFilter>().sharedMesh.triangles.Length);
         Assert.Equal(LayerMask.NameToLayer("Toolbox"), cube.content.GetComponentInChildren<MeshFilter>().gameObject.layer);
+    }
+
+    // Logs errors and exceptions into a list while the test runs.
+    static List<string> CatchErrors()
+    {
+        var errors = new List<string>();
+        Application.logMessageReceived += (message, stack, type) =>
+        {
+            if (type == LogType.Error || type == LogType.Exception) { errors.Add(message); }
+        };
+        return errors;
+    }
+
+    // Waits for the one file that a background worker writes into dir, until it carries its appended data (read
+    // with sharing, so that the worker can still append).
+    static SaveDictionary WaitForData(string dir, string marker, out string path)
+    {
+        path = null;
+        for (int i = 0; i < 200; i++, System.Threading.Thread.Sleep(20))
+        {
+            string[] files = Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0];
+            try
+            {
+                using (FileStream fs = new FileStream(path = files[0], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    MemoryStream bytes = new MemoryStream();
+                    fs.CopyTo(bytes);
+                    SaveDictionary data = files.Length == 1 ? SaveDictionary.ReadFromBytes(bytes.ToArray(), marker) : null;
+                    if (data && data.ContainsKey("name")) { return data; }
+                }
+            }
+            catch (System.Exception) { }
+        }
+        return null;
+    }
+
+    [Fact]
+    public void J30_CapsuleDroppedOnTheEditorIsFittedExportedAndBackInTheInventoryNextStart()
+    {
+        FreshScene();
+        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), CubeObj);
+        ModelEditor editor = BuildEditor();
+        PhysicalInputValue exportButton = new PhysicalInputValue();
+        PhysicalFuncTrigger export = editor.gameObject.AddComponent<PhysicalFuncTrigger>();
+        export.funcName = "Export";
+        export.Watch(exportButton);
+        editor.importSnapInput = Prefabs.Slider(editor.transform, "ImportSnap", new Vector3(8, 1, 0), 4);
+        PlayerLoop.RunFrames(2);
+
+        // The capsule dropped into the editor: the model is set up on the platform at its imported size.
+        ShelfCapsules(editor)[0].transform.position = editor.transform.position + Vector3.up * 5;
+        PlayerLoop.RunFrames(2);
+        Transform origin = editor.buildPlatform.GetChild(0);
+        Assert.Equal("Cube", origin.name);
+        Assert.Equal(0.5f, editor.modelScale.value, 3);
+        StaticGrabbable part = origin.GetComponentInChildren<StaticGrabbable>();
+        Assert.True(part.enableSnapping);
+
+        // The controls: scale to a largest side of 1, bottom on the origin, no snapping.
+        editor.modelScale.Set(0.25f);
+        editor.originPos.Set(0f);
+        editor.importSnap.Set(0f);
+        Bounds bounds = Utils.GetTransformWorldBounds(origin, origin.parent);
+        Assert.Equal(1f, bounds.size.y, 3);
+        Assert.Equal(0f, bounds.min.y, 3);
+        Assert.False(part.enableSnapping);
+
+        List<string> errors = CatchErrors();
+        exportButton.Set(1f);
+        Assert.Empty(errors);
+        string file;
+        SaveDictionary data = WaitForData(SaveManager.GetUserDirPath(ModelEditor.workshopDir), ModelEditor.workshopMarker, out file);
+        string name = data.Get<string>("name");
+        Assert.Equal(name + ModelEditor.workshopExtension, Path.GetFileName(file));
+        Assert.True(Inventory.instance.GetSpawnable(name).custom);
+        errors.Clear(); // reading the file while it was written logged failures
+
+        // The next start: the inventory reads the custom piece back from the workshop folder.
+        PlayerLoop.Reset();
+        MainScene.Load();
+        PlayerLoop.RunFrames(2);
+        Spawnable piece = Inventory.instance.GetSpawnable(name);
+        Assert.True(piece && piece.custom);
+        MeshFilter mesh = piece.GetComponentInChildren<MeshFilter>(true);
+        Assert.Equal(36, mesh.sharedMesh.triangles.Length);
+        Assert.Equal(1f, mesh.sharedMesh.bounds.size.y * mesh.transform.lossyScale.y, 3);
+        Assert.Empty(errors);
     }
 }
