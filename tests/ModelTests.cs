@@ -3,22 +3,34 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-public class ModelTests
+public class ModelTests : System.IDisposable
 {
-    // A fresh main scene with empty models and workshop folders under the temp user folder (test.sh sets HOME).
-    static void FreshScene()
+    // Folders under the temp user folder (test.sh sets HOME) that the tests fill; the Workshop store is one of them.
+    static readonly string[] Folders = { ModelEditor.modelDir, ModelEditor.workshopDir, "saves/", "steam-workshop/", "steam-empty/" };
+    static readonly string Store = SaveManager.GetUserDirPath("steam-workshop/");
+
+    // Each test starts on a fresh main scene with these folders empty, and leaves them empty.
+    public ModelTests()
     {
         PlayerLoop.Reset();
         Assert.StartsWith(Path.GetTempPath().TrimEnd('/') + "/", SaveManager.GetUserDirPath());
-        foreach (string dir in new[] { ModelEditor.modelDir, ModelEditor.workshopDir })
+        Dispose();
+        Steamworks.SteamUGC.WorkshopDir = Store;
+        Directory.CreateDirectory(SaveManager.GetUserDirPath(ModelEditor.modelDir));
+        MainScene.Load();
+    }
+
+    public void Dispose()
+    {
+        PlayerLoop.Reset();
+        Steamworks.SteamUGC.WorkshopDir = null;
+        foreach (string dir in Folders)
         {
             if (Directory.Exists(SaveManager.GetUserDirPath(dir)))
             {
                 Directory.Delete(SaveManager.GetUserDirPath(dir), true);
             }
         }
-        Directory.CreateDirectory(SaveManager.GetUserDirPath(ModelEditor.modelDir));
-        MainScene.Load();
     }
 
     // The model editor as its prefab holds it: a capsule template (a volume to fit content into, an anchor), a
@@ -46,6 +58,18 @@ public class ModelTests
         editor.thumbTarget = new RenderTexture(64, 64, 24);
         editor.thumbWidth = editor.thumbHeight = 64;
         editor.hideable = editor.buildPlatform;
+        editor.importSnapInput = Prefabs.Slider(go.transform, "ImportSnap", new Vector3(8, 1, 0), 4);
+        return editor;
+    }
+
+    // The editor with the cube from the models folder set up on it, as when its capsule is dropped into it.
+    static ModelEditor EditorWithCube()
+    {
+        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), CubeObj);
+        ModelEditor editor = BuildEditor();
+        PlayerLoop.RunFrames(2);
+        editor.capsuleShelf.GetComponentInChildren<Capsule>().transform.position = editor.transform.position + Vector3.up * 5;
+        PlayerLoop.RunFrames(2);
         return editor;
     }
 
@@ -60,15 +84,9 @@ public class ModelTests
         "\t\tVertices: 0,0,0,1,0,0,0,1,0\n\t\tPolygonVertexIndex: 0,1,-3\n" +
         "\t\tLayerElementNormal: 0 {\n\t\t\tNormals: 0,0,1,0,0,1,0,0,1\n\t\t}\n\t}\n}\n";
 
-    static Capsule[] ShelfCapsules(ModelEditor editor)
-    {
-        return editor.capsuleShelf.GetComponentsInChildren<Capsule>();
-    }
-
     [Fact]
     public void J29_ObjAndFbxFilesLoadOntoTheModelShelf()
     {
-        FreshScene();
         File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), CubeObj);
         File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Tri.fbx"), TriFbx);
         File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Broken.obj"), "v 1 2\n");
@@ -76,7 +94,7 @@ public class ModelTests
         ModelEditor editor = BuildEditor();
         PlayerLoop.RunFrames(2);
 
-        Capsule[] capsules = ShelfCapsules(editor);
+        Capsule[] capsules = editor.capsuleShelf.GetComponentsInChildren<Capsule>();
         Assert.Equal(2, capsules.Length);
         Capsule cube = System.Array.Find(capsules, c => c.content.name == "Cube");
         Capsule tri = System.Array.Find(capsules, c => c.content.name == "Tri");
@@ -100,7 +118,7 @@ public class ModelTests
 
     // Waits for the one file that a background worker writes into dir, until it carries its appended data (read
     // with sharing, so that the worker can still append).
-    static SaveDictionary WaitForData(string dir, string marker, out string path)
+    static SaveDictionary WaitForData(string dir, string marker, string key, out string path)
     {
         path = null;
         for (int i = 0; i < 200; i++, System.Threading.Thread.Sleep(20))
@@ -113,7 +131,7 @@ public class ModelTests
                     MemoryStream bytes = new MemoryStream();
                     fs.CopyTo(bytes);
                     SaveDictionary data = files.Length == 1 ? SaveDictionary.ReadFromBytes(bytes.ToArray(), marker) : null;
-                    if (data && data.ContainsKey("name")) { return data; }
+                    if (data && data.ContainsKey(key)) { return data; }
                 }
             }
             catch (System.Exception) { }
@@ -124,19 +142,8 @@ public class ModelTests
     [Fact]
     public void J30_CapsuleDroppedOnTheEditorIsFittedExportedAndBackInTheInventoryNextStart()
     {
-        FreshScene();
-        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), CubeObj);
-        ModelEditor editor = BuildEditor();
-        PhysicalInputValue exportButton = new PhysicalInputValue();
-        PhysicalFuncTrigger export = editor.gameObject.AddComponent<PhysicalFuncTrigger>();
-        export.funcName = "Export";
-        export.Watch(exportButton);
-        editor.importSnapInput = Prefabs.Slider(editor.transform, "ImportSnap", new Vector3(8, 1, 0), 4);
-        PlayerLoop.RunFrames(2);
-
         // The capsule dropped into the editor: the model is set up on the platform at its imported size.
-        ShelfCapsules(editor)[0].transform.position = editor.transform.position + Vector3.up * 5;
-        PlayerLoop.RunFrames(2);
+        ModelEditor editor = EditorWithCube();
         Transform origin = editor.buildPlatform.GetChild(0);
         Assert.Equal("Cube", origin.name);
         Assert.Equal(0.5f, editor.modelScale.value, 3);
@@ -153,10 +160,14 @@ public class ModelTests
         Assert.False(part.enableSnapping);
 
         List<string> errors = CatchErrors();
+        PhysicalInputValue exportButton = new PhysicalInputValue();
+        PhysicalFuncTrigger export = editor.gameObject.AddComponent<PhysicalFuncTrigger>();
+        export.funcName = "Export";
+        export.Watch(exportButton);
         exportButton.Set(1f);
         Assert.Empty(errors);
         string file;
-        SaveDictionary data = WaitForData(SaveManager.GetUserDirPath(ModelEditor.workshopDir), ModelEditor.workshopMarker, out file);
+        SaveDictionary data = WaitForData(SaveManager.GetUserDirPath(ModelEditor.workshopDir), ModelEditor.workshopMarker, "name", out file);
         string name = data.Get<string>("name");
         Assert.Equal(name + ModelEditor.workshopExtension, Path.GetFileName(file));
         Assert.True(Inventory.instance.GetSpawnable(name).custom);
@@ -171,6 +182,87 @@ public class ModelTests
         MeshFilter mesh = piece.GetComponentInChildren<MeshFilter>(true);
         Assert.Equal(36, mesh.sharedMesh.triangles.Length);
         Assert.Equal(1f, mesh.sharedMesh.bounds.size.y * mesh.transform.lossyScale.y, 3);
+        Assert.Empty(errors);
+    }
+
+    // The Workshop station: a kinematic body with a trigger to place things in, an anchor they spin on, an upload
+    // button (a value that a pressed button sets to 1).
+    static Workshop BuildWorkshop(out PhysicalInputValue uploadButton)
+    {
+        GameObject go = new GameObject("Workshop");
+        go.transform.position = new Vector3(40, 0, -40);
+        Prefabs.Body(go, true);
+        Prefabs.Box(go, Vector3.one * 10, Vector3.up * 5).isTrigger = true;
+        go.AddComponent<AudioSource>();
+        Workshop workshop = go.AddComponent<Workshop>();
+        workshop.anchor = Prefabs.Child(go.transform, "Anchor", Vector3.up * 5).transform;
+        uploadButton = new PhysicalInputValue();
+        PhysicalFuncTrigger upload = go.AddComponent<PhysicalFuncTrigger>();
+        upload.funcName = "Upload";
+        upload.Watch(uploadButton);
+        return workshop;
+    }
+
+    // Places a thing in the station, presses upload and lets the Steam results come in; returns the item's folder.
+    static string Upload(Workshop workshop, PhysicalInputValue button, Transform thing)
+    {
+        thing.position = workshop.anchor.position;
+        PlayerLoop.RunFrames(2);
+        Assert.True(thing.GetComponent<FixedJoint>());
+        button.Set(1f);
+        button.Set(0f);
+        PlayerLoop.RunFrames(5);
+        Assert.False(thing.GetComponent<FixedJoint>());
+        Assert.False(Directory.Exists(SaveManager.GetUserDirPath(ModelEditor.workshopDir + "upload/")));
+        ulong size;
+        string folder;
+        uint stamp;
+        Assert.True(Steamworks.SteamUGC.GetItemInstallInfo(new Steamworks.PublishedFileId_t(Steamworks.SteamUGC.GetNumSubscribedItems()), out size, out folder, 1024, out stamp));
+        return Path.GetDirectoryName(folder);
+    }
+
+    [Fact]
+    public void J31_ALayoutAndACustomPieceAreUploadedToTheWorkshopAndComeBackWhenInstalled()
+    {
+        string file;
+        EditorWithCube().Export();
+        string piece = WaitForData(SaveManager.GetUserDirPath(ModelEditor.workshopDir), ModelEditor.workshopMarker, "name", out file).Get<string>("name");
+        PhysicalInputValue button;
+        Workshop workshop = BuildWorkshop(out button);
+        SaveManager.instance.SaveLayoutToPNG(new byte[64 * 64 * 3], 64, 64);
+        WaitForData(SaveManager.GetUserDirPath("saves/"), SaveManager.saveMarker, "v", out file);
+        List<string> errors = CatchErrors();
+
+        // The layout's polaroid, then a piece spawned from the inventory, placed in the station and uploaded.
+        string layoutItem = Upload(workshop, button, SaveManager.instance.saveAnchor.GetChild(0));
+        Assert.Equal(new[] { "title: Untitled Layout", "tags: Layout", "metadata: " + Path.GetFileName(file) },
+            System.Array.FindAll(File.ReadAllLines(Path.Combine(layoutItem, "item.txt")), l => l.StartsWith("t") || l.StartsWith("m")));
+        Assert.True(File.Exists(Path.Combine(layoutItem, "content/Layout_" + Path.GetFileName(file))));
+        Assert.True(File.Exists(Path.Combine(layoutItem, "preview.jpg")));
+        Spawner spawner = System.Array.Find(Object.FindObjectsOfType<Spawner>(), s => s.spawnable.spawnableName == piece);
+        string modelItem = Upload(workshop, button, spawner.Spawn().transform);
+        Assert.Contains("tags: Model", File.ReadAllLines(Path.Combine(modelItem, "item.txt")));
+        Assert.True(File.Exists(Path.Combine(modelItem, "content/Model_" + piece + ModelEditor.workshopExtension)));
+        Assert.Empty(errors);
+
+        // A next start without the local files and with nothing subscribed yet; then both items get installed.
+        PlayerLoop.Reset();
+        Directory.Delete(SaveManager.GetUserDirPath("saves/"), true);
+        Directory.Delete(SaveManager.GetUserDirPath(ModelEditor.workshopDir), true);
+        Steamworks.SteamUGC.WorkshopDir = SaveManager.GetUserDirPath("steam-empty/");
+        MainScene.Load();
+        BuildWorkshop(out button);
+        PlayerLoop.RunFrames(2);
+        Assert.Equal(0, SaveManager.instance.saveAnchor.childCount);
+        Assert.Null(Inventory.instance.GetSpawnable(piece));
+        Steamworks.SteamUGC.WorkshopDir = Store;
+        foreach (string item in new[] { layoutItem, modelItem })
+        {
+            Steamworks.SteamAPI.PostCallback(new Steamworks.ItemInstalled_t { m_unAppID = new Steamworks.AppId_t(0), m_nPublishedFileId = new Steamworks.PublishedFileId_t(ulong.Parse(Path.GetFileName(item))) });
+        }
+        PlayerLoop.RunFrames(2);
+        Assert.Equal(1, SaveManager.instance.saveAnchor.childCount);
+        Assert.True(Inventory.instance.GetSpawnable(piece).custom);
         Assert.Empty(errors);
     }
 }
