@@ -265,4 +265,59 @@ public class ModelTests : System.IDisposable
         Assert.True(Inventory.instance.GetSpawnable(piece).custom);
         Assert.Empty(errors);
     }
+
+    // A font mesh named "name_caps_chars": glyph i is a unit-wide quad centred on x = 0 in row i (rows 2 deep).
+    static Mesh Font(string name, string chars)
+    {
+        List<Vector3> verts = new List<Vector3>();
+        List<int> tris = new List<int>();
+        for (int i = 0; i < chars.Length; i++)
+        {
+            float y = -2 * i - 0.5f;
+            verts.AddRange(new[] { new Vector3(-0.5f, y, 0), new Vector3(0.5f, y, 0), new Vector3(0.5f, y - 1, 0), new Vector3(-0.5f, y - 1, 0) });
+            tris.AddRange(new[] { 4 * i, 4 * i + 1, 4 * i + 2, 4 * i, 4 * i + 2, 4 * i + 3 });
+        }
+        Mesh mesh = new Mesh();
+        mesh.name = name + "_true_" + chars;
+        mesh.vertices = verts.ToArray();
+        mesh.triangles = tris.ToArray();
+        mesh.RecalculateNormals();
+        return mesh;
+    }
+
+    static void Near(Vector3 expected, Vector3 actual)
+    {
+        Assert.True(Vector3.Distance(expected, actual) < 1e-4f, expected + " expected, got " + actual);
+    }
+
+    [Fact]
+    public void J32_MeshTextLaysOutItsTextFromTheFontMeshAndAgainWhenItChanges()
+    {
+        // A controller tooltip whose text is in a two-glyph font.
+        UnityEngine.XR.XRDevice.SetDevice("Vive MV", true, 90f);
+        GameObject tip = new GameObject("Tooltip");
+        MeshText text = Prefabs.Child(tip.transform, "Text", Vector3.zero).AddComponent<MeshText>();
+        text.fontMesh = Font("Test", "AB");
+        ControllerTooltip tooltip = tip.AddComponent<ControllerTooltip>();
+        tooltip.text = text;
+        tooltip.textVive = "AB A\nB";
+        PlayerLoop.RunFrames(2);
+        UnityEngine.XR.XRDevice.SetDevice("", false, 0f);
+
+        Mesh mesh = text.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal("AB A\nB", text.text);
+        Assert.Equal(4 * 6, mesh.triangles.Length);
+        Assert.Equal(-2f, text.bottom);
+        // "AB A" from x = 0 to 4 (a space is one wide), glyphs 1 high; the second line one lower.
+        Near(new Vector3(0, -2.5f, 0), mesh.bounds.min);
+        Near(new Vector3(4, -0.5f, 0), mesh.bounds.max);
+        text.SetText("B");
+        mesh = text.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(6, mesh.triangles.Length);
+        Near(new Vector3(0, -1.5f, 0), mesh.bounds.min);
+        Near(new Vector3(1, -0.5f, 0), mesh.bounds.max);
+
+        // The inventory's page labels show their section's name.
+        Assert.Equal("Tables", Inventory.instance.GetPageGroup("Tables").label.text);
+    }
 }
