@@ -1,0 +1,323 @@
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+public class ModelTests : System.IDisposable
+{
+    // Folders under the temp user folder (test.sh sets HOME) that the tests fill; the Workshop store is one of them.
+    static readonly string[] Folders = { ModelEditor.modelDir, ModelEditor.workshopDir, "saves/", "steam-workshop/", "steam-empty/" };
+    static readonly string Store = SaveManager.GetUserDirPath("steam-workshop/");
+
+    // Each test starts on a fresh main scene with these folders empty, and leaves them empty.
+    public ModelTests()
+    {
+        PlayerLoop.Reset();
+        Assert.StartsWith(Path.GetTempPath().TrimEnd('/') + "/", SaveManager.GetUserDirPath());
+        Dispose();
+        Steamworks.SteamUGC.WorkshopDir = Store;
+        Directory.CreateDirectory(SaveManager.GetUserDirPath(ModelEditor.modelDir));
+        MainScene.Load();
+    }
+
+    public void Dispose()
+    {
+        PlayerLoop.Reset();
+        Steamworks.SteamUGC.WorkshopDir = null;
+        foreach (string dir in Folders)
+        {
+            if (Directory.Exists(SaveManager.GetUserDirPath(dir)))
+            {
+                Directory.Delete(SaveManager.GetUserDirPath(dir), true);
+            }
+        }
+    }
+
+    // The model editor as its prefab holds it: a capsule template (a volume to fit content into, an anchor), a
+    // shelf, a build platform, a thumbnail camera and target.
+    static ModelEditor BuildEditor()
+    {
+        GameObject template = Resources.CreatePrefab("ModelCapsule");
+        Prefabs.Shape(Prefabs.Child(template.transform, "Volume", Vector3.zero), Vector3.one * 2, Vector3.up);
+        Capsule capsule = template.AddComponent<Capsule>();
+        capsule.contentVolume = template.transform.GetChild(0);
+        capsule.contentAnchor = Prefabs.Child(template.transform, "Anchor", Vector3.zero).transform;
+        Prefabs.Body(template, false);
+        template.AddComponent<BoxCollider>().size = Vector3.one * 2;
+
+        GameObject go = new GameObject("ModelEditor");
+        go.transform.position = new Vector3(0, 0, -40);
+        ModelEditor editor = go.AddComponent<ModelEditor>();
+        editor.material = Prefabs.material;
+        editor.modelCapsulePrefab = capsule;
+        editor.capsuleShelf = Prefabs.Child(go.transform, "Shelf", new Vector3(0, 20, 10)).transform;
+        editor.buildPlatform = Prefabs.Child(go.transform, "Platform", Vector3.zero).transform;
+        BoxCollider drop = Prefabs.Box(go, new Vector3(10, 10, 10), new Vector3(0, 5, 0));
+        drop.isTrigger = true;
+        editor.thumbCamera = Prefabs.Child(go.transform, "ThumbCamera", new Vector3(0, 5, -10)).AddComponent<Camera>();
+        editor.thumbTarget = new RenderTexture(64, 64, 24);
+        editor.thumbWidth = editor.thumbHeight = 64;
+        editor.hideable = editor.buildPlatform;
+        editor.importSnapInput = Prefabs.Slider(go.transform, "ImportSnap", new Vector3(8, 1, 0), 4);
+        return editor;
+    }
+
+    // The editor with the cube from the models folder set up on it, as when its capsule is dropped into it.
+    static ModelEditor EditorWithCube()
+    {
+        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), CubeObj);
+        ModelEditor editor = BuildEditor();
+        PlayerLoop.RunFrames(2);
+        editor.capsuleShelf.GetComponentInChildren<Capsule>().transform.position = editor.transform.position + Vector3.up * 5;
+        PlayerLoop.RunFrames(2);
+        return editor;
+    }
+
+    const string CubeObj = "o Cube\nv -1 -1 -1\nv 1 -1 -1\nv 1 1 -1\nv -1 1 -1\nv -1 -1 1\nv 1 -1 1\nv 1 1 1\nv -1 1 1\n" +
+        "f 1 4 3 2\nf 5 6 7 8\nf 1 2 6 5\nf 2 3 7 6\nf 3 4 8 7\nf 4 1 5 8\n";
+
+    // An ASCII FBX holding one triangle.
+    const string TriFbx = "; FBX 6.1.0 project file\nObjects:  {\n\tModel: \"Model::Tri\", \"Mesh\" {\n\t\tProperties60:  {\n" +
+        "\t\t\tProperty: \"Lcl Translation\", \"Lcl Translation\", \"A+\",0,0,0\n" +
+        "\t\t\tProperty: \"Lcl Rotation\", \"Lcl Rotation\", \"A+\",0,0,0\n" +
+        "\t\t\tProperty: \"Lcl Scaling\", \"Lcl Scaling\", \"A+\",1,1,1\n\t\t}\n" +
+        "\t\tVertices: 0,0,0,1,0,0,0,1,0\n\t\tPolygonVertexIndex: 0,1,-3\n" +
+        "\t\tLayerElementNormal: 0 {\n\t\t\tNormals: 0,0,1,0,0,1,0,0,1\n\t\t}\n\t}\n}\n";
+
+    [Fact]
+    public void J29_ObjAndFbxFilesLoadOntoTheModelShelf()
+    {
+        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), CubeObj);
+        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Tri.fbx"), TriFbx);
+        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Broken.obj"), "v 1 2\n");
+        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "notes.txt"), "not a model");
+        ModelEditor editor = BuildEditor();
+        PlayerLoop.RunFrames(2);
+
+        Capsule[] capsules = editor.capsuleShelf.GetComponentsInChildren<Capsule>();
+        Assert.Equal(2, capsules.Length);
+        Capsule cube = System.Array.Find(capsules, c => c.content.name == "Cube");
+        Capsule tri = System.Array.Find(capsules, c => c.content.name == "Tri");
+        Assert.True(cube && tri);
+        Assert.EndsWith("Cube.obj", cube.path);
+        Assert.Equal(36, cube.content.GetComponentInChildren<MeshFilter>().sharedMesh.triangles.Length);
+        Assert.Equal(3, tri.content.GetComponentInChildren<MeshFilter>().sharedMesh.triangles.Length);
+        Assert.Equal(LayerMask.NameToLayer("Toolbox"), cube.content.GetComponentInChildren<MeshFilter>().gameObject.layer);
+    }
+
+    // Logs errors and exceptions into a list while the test runs.
+    static List<string> CatchErrors()
+    {
+        var errors = new List<string>();
+        Application.logMessageReceived += (message, stack, type) =>
+        {
+            if (type == LogType.Error || type == LogType.Exception) { errors.Add(message); }
+        };
+        return errors;
+    }
+
+    // Waits for the one file that a background worker writes into dir, until it carries its appended data (read
+    // with sharing, so that the worker can still append).
+    static SaveDictionary WaitForData(string dir, string marker, string key, out string path)
+    {
+        path = null;
+        for (int i = 0; i < 200; i++, System.Threading.Thread.Sleep(20))
+        {
+            string[] files = Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0];
+            try
+            {
+                using (FileStream fs = new FileStream(path = files[0], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    MemoryStream bytes = new MemoryStream();
+                    fs.CopyTo(bytes);
+                    SaveDictionary data = files.Length == 1 ? SaveDictionary.ReadFromBytes(bytes.ToArray(), marker) : null;
+                    if (data && data.ContainsKey(key)) { return data; }
+                }
+            }
+            catch (System.Exception) { }
+        }
+        return null;
+    }
+
+    [Fact]
+    public void J30_CapsuleDroppedOnTheEditorIsFittedExportedAndBackInTheInventoryNextStart()
+    {
+        // The capsule dropped into the editor: the model is set up on the platform at its imported size.
+        ModelEditor editor = EditorWithCube();
+        Transform origin = editor.buildPlatform.GetChild(0);
+        Assert.Equal("Cube", origin.name);
+        Assert.Equal(0.5f, editor.modelScale.value, 3);
+        StaticGrabbable part = origin.GetComponentInChildren<StaticGrabbable>();
+        Assert.True(part.enableSnapping);
+
+        // The controls: scale to a largest side of 1, bottom on the origin, no snapping.
+        editor.modelScale.Set(0.25f);
+        editor.originPos.Set(0f);
+        editor.importSnap.Set(0f);
+        Bounds bounds = Utils.GetTransformWorldBounds(origin, origin.parent);
+        Assert.Equal(1f, bounds.size.y, 3);
+        Assert.Equal(0f, bounds.min.y, 3);
+        Assert.False(part.enableSnapping);
+
+        List<string> errors = CatchErrors();
+        PhysicalInputValue exportButton = new PhysicalInputValue();
+        PhysicalFuncTrigger export = editor.gameObject.AddComponent<PhysicalFuncTrigger>();
+        export.funcName = "Export";
+        export.Watch(exportButton);
+        exportButton.Set(1f);
+        Assert.Empty(errors);
+        string file;
+        SaveDictionary data = WaitForData(SaveManager.GetUserDirPath(ModelEditor.workshopDir), ModelEditor.workshopMarker, "name", out file);
+        string name = data.Get<string>("name");
+        Assert.Equal(name + ModelEditor.workshopExtension, Path.GetFileName(file));
+        Assert.True(Inventory.instance.GetSpawnable(name).custom);
+        errors.Clear(); // reading the file while it was written logged failures
+
+        // The next start: the inventory reads the custom piece back from the workshop folder.
+        PlayerLoop.Reset();
+        MainScene.Load();
+        PlayerLoop.RunFrames(2);
+        Spawnable piece = Inventory.instance.GetSpawnable(name);
+        Assert.True(piece && piece.custom);
+        MeshFilter mesh = piece.GetComponentInChildren<MeshFilter>(true);
+        Assert.Equal(36, mesh.sharedMesh.triangles.Length);
+        Assert.Equal(1f, mesh.sharedMesh.bounds.size.y * mesh.transform.lossyScale.y, 3);
+        Assert.Empty(errors);
+    }
+
+    // The Workshop station: a kinematic body with a trigger to place things in, an anchor they spin on, an upload
+    // button (a value that a pressed button sets to 1).
+    static Workshop BuildWorkshop(out PhysicalInputValue uploadButton)
+    {
+        GameObject go = new GameObject("Workshop");
+        go.transform.position = new Vector3(40, 0, -40);
+        Prefabs.Body(go, true);
+        Prefabs.Box(go, Vector3.one * 10, Vector3.up * 5).isTrigger = true;
+        go.AddComponent<AudioSource>();
+        Workshop workshop = go.AddComponent<Workshop>();
+        workshop.anchor = Prefabs.Child(go.transform, "Anchor", Vector3.up * 5).transform;
+        uploadButton = new PhysicalInputValue();
+        PhysicalFuncTrigger upload = go.AddComponent<PhysicalFuncTrigger>();
+        upload.funcName = "Upload";
+        upload.Watch(uploadButton);
+        return workshop;
+    }
+
+    // Places a thing in the station, presses upload and lets the Steam results come in; returns the item's folder.
+    static string Upload(Workshop workshop, PhysicalInputValue button, Transform thing)
+    {
+        thing.position = workshop.anchor.position;
+        PlayerLoop.RunFrames(2);
+        Assert.True(thing.GetComponent<FixedJoint>());
+        button.Set(1f);
+        button.Set(0f);
+        PlayerLoop.RunFrames(5);
+        Assert.False(thing.GetComponent<FixedJoint>());
+        Assert.False(Directory.Exists(SaveManager.GetUserDirPath(ModelEditor.workshopDir + "upload/")));
+        ulong size;
+        string folder;
+        uint stamp;
+        Assert.True(Steamworks.SteamUGC.GetItemInstallInfo(new Steamworks.PublishedFileId_t(Steamworks.SteamUGC.GetNumSubscribedItems()), out size, out folder, 1024, out stamp));
+        return Path.GetDirectoryName(folder);
+    }
+
+    [Fact]
+    public void J31_ALayoutAndACustomPieceAreUploadedToTheWorkshopAndComeBackWhenInstalled()
+    {
+        string file;
+        EditorWithCube().Export();
+        string piece = WaitForData(SaveManager.GetUserDirPath(ModelEditor.workshopDir), ModelEditor.workshopMarker, "name", out file).Get<string>("name");
+        PhysicalInputValue button;
+        Workshop workshop = BuildWorkshop(out button);
+        SaveManager.instance.SaveLayoutToPNG(new byte[64 * 64 * 3], 64, 64);
+        WaitForData(SaveManager.GetUserDirPath("saves/"), SaveManager.saveMarker, "v", out file);
+        List<string> errors = CatchErrors();
+
+        // The layout's polaroid, then a piece spawned from the inventory, placed in the station and uploaded.
+        string layoutItem = Upload(workshop, button, SaveManager.instance.saveAnchor.GetChild(0));
+        Assert.Equal(new[] { "title: Untitled Layout", "tags: Layout", "metadata: " + Path.GetFileName(file) },
+            System.Array.FindAll(File.ReadAllLines(Path.Combine(layoutItem, "item.txt")), l => l.StartsWith("t") || l.StartsWith("m")));
+        Assert.True(File.Exists(Path.Combine(layoutItem, "content/Layout_" + Path.GetFileName(file))));
+        Assert.True(File.Exists(Path.Combine(layoutItem, "preview.jpg")));
+        Spawner spawner = System.Array.Find(Object.FindObjectsOfType<Spawner>(), s => s.spawnable.spawnableName == piece);
+        string modelItem = Upload(workshop, button, spawner.Spawn().transform);
+        Assert.Contains("tags: Model", File.ReadAllLines(Path.Combine(modelItem, "item.txt")));
+        Assert.True(File.Exists(Path.Combine(modelItem, "content/Model_" + piece + ModelEditor.workshopExtension)));
+        Assert.Empty(errors);
+
+        // A next start without the local files and with nothing subscribed yet; then both items get installed.
+        PlayerLoop.Reset();
+        Directory.Delete(SaveManager.GetUserDirPath("saves/"), true);
+        Directory.Delete(SaveManager.GetUserDirPath(ModelEditor.workshopDir), true);
+        Steamworks.SteamUGC.WorkshopDir = SaveManager.GetUserDirPath("steam-empty/");
+        MainScene.Load();
+        BuildWorkshop(out button);
+        PlayerLoop.RunFrames(2);
+        Assert.Equal(0, SaveManager.instance.saveAnchor.childCount);
+        Assert.Null(Inventory.instance.GetSpawnable(piece));
+        Steamworks.SteamUGC.WorkshopDir = Store;
+        foreach (string item in new[] { layoutItem, modelItem })
+        {
+            Steamworks.SteamAPI.PostCallback(new Steamworks.ItemInstalled_t { m_unAppID = new Steamworks.AppId_t(0), m_nPublishedFileId = new Steamworks.PublishedFileId_t(ulong.Parse(Path.GetFileName(item))) });
+        }
+        PlayerLoop.RunFrames(2);
+        Assert.Equal(1, SaveManager.instance.saveAnchor.childCount);
+        Assert.True(Inventory.instance.GetSpawnable(piece).custom);
+        Assert.Empty(errors);
+    }
+
+    // A font mesh named "name_caps_chars": glyph i is a unit-wide quad centred on x = 0 in row i (rows 2 deep).
+    static Mesh Font(string name, string chars)
+    {
+        List<Vector3> verts = new List<Vector3>();
+        List<int> tris = new List<int>();
+        for (int i = 0; i < chars.Length; i++)
+        {
+            float y = -2 * i - 0.5f;
+            verts.AddRange(new[] { new Vector3(-0.5f, y, 0), new Vector3(0.5f, y, 0), new Vector3(0.5f, y - 1, 0), new Vector3(-0.5f, y - 1, 0) });
+            tris.AddRange(new[] { 4 * i, 4 * i + 1, 4 * i + 2, 4 * i, 4 * i + 2, 4 * i + 3 });
+        }
+        Mesh mesh = new Mesh();
+        mesh.name = name + "_true_" + chars;
+        mesh.vertices = verts.ToArray();
+        mesh.triangles = tris.ToArray();
+        mesh.RecalculateNormals();
+        return mesh;
+    }
+
+    static void Near(Vector3 expected, Vector3 actual)
+    {
+        Assert.True(Vector3.Distance(expected, actual) < 1e-4f, expected + " expected, got " + actual);
+    }
+
+    [Fact]
+    public void J32_MeshTextLaysOutItsTextFromTheFontMeshAndAgainWhenItChanges()
+    {
+        // A controller tooltip whose text is in a two-glyph font.
+        UnityEngine.XR.XRDevice.SetDevice("Vive MV", true, 90f);
+        GameObject tip = new GameObject("Tooltip");
+        MeshText text = Prefabs.Child(tip.transform, "Text", Vector3.zero).AddComponent<MeshText>();
+        text.fontMesh = Font("Test", "AB");
+        ControllerTooltip tooltip = tip.AddComponent<ControllerTooltip>();
+        tooltip.text = text;
+        tooltip.textVive = "AB A\nB";
+        PlayerLoop.RunFrames(2);
+        UnityEngine.XR.XRDevice.SetDevice("", false, 0f);
+
+        Mesh mesh = text.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal("AB A\nB", text.text);
+        Assert.Equal(4 * 6, mesh.triangles.Length);
+        Assert.Equal(-2f, text.bottom);
+        // "AB A" from x = 0 to 4 (a space is one wide), glyphs 1 high; the second line one lower.
+        Near(new Vector3(0, -2.5f, 0), mesh.bounds.min);
+        Near(new Vector3(4, -0.5f, 0), mesh.bounds.max);
+        text.SetText("B");
+        mesh = text.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(6, mesh.triangles.Length);
+        Near(new Vector3(0, -1.5f, 0), mesh.bounds.min);
+        Near(new Vector3(1, -0.5f, 0), mesh.bounds.max);
+
+        // The inventory's page labels show their section's name.
+        Assert.Equal("Tables", Inventory.instance.GetPageGroup("Tables").label.text);
+    }
+}
