@@ -17,6 +17,7 @@ public class OBJLoader {
 		List<Vector2> uv = new List<Vector2>();
 		List<int> tris = new List<int>();
 
+		try {
 		foreach (string line in lines) {
 			string[] parts = line.Trim().Split(new char[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
 			if (parts.Length == 0) continue;
@@ -47,10 +48,13 @@ public class OBJLoader {
 			}
 		}
 		AddPart(root, partName, verts, norms, uv, tris, mat);
-
 		if (root.childCount == 0) {
-			Object.Destroy(root.gameObject);
 			throw new InvalidDataException("No faces in " + path);
+		}
+		} catch {
+			// a file it can't read leaves nothing behind
+			Object.Destroy(root.gameObject);
+			throw;
 		}
 		return root;
 	}
