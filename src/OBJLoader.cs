@@ -18,39 +18,39 @@ public class OBJLoader {
 		List<int> tris = new List<int>();
 
 		try {
-		foreach (string line in lines) {
-			string[] parts = line.Trim().Split(new char[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
-			if (parts.Length == 0) continue;
-			switch (parts[0]) {
-				case "v": positions.Add(new Vector3(Num(parts[1]), Num(parts[2]), Num(parts[3]))); break;
-				case "vn": normals.Add(new Vector3(Num(parts[1]), Num(parts[2]), Num(parts[3]))); break;
-				case "vt": uvs.Add(new Vector2(Num(parts[1]), parts.Length > 2 ? Num(parts[2]) : 0f)); break;
-				case "o":
-				case "g":
-					AddPart(root, partName, verts, norms, uv, tris, mat);
-					partName = parts.Length > 1 ? parts[1] : partName;
-					break;
-				case "f":
-					int first = verts.Count;
-					for (int i = 1; i < parts.Length; i++) {
-						string[] ids = parts[i].Split('/');
-						verts.Add(positions[Index(ids[0], positions.Count)]);
-						if (ids.Length > 1 && ids[1].Length > 0) uv.Add(uvs[Index(ids[1], uvs.Count)]);
-						if (ids.Length > 2 && ids[2].Length > 0) norms.Add(normals[Index(ids[2], normals.Count)]);
-					}
-					// polygons are fanned into triangles around their first corner
-					for (int i = first + 1; i + 1 < verts.Count; i++) {
-						tris.Add(first);
-						tris.Add(i);
-						tris.Add(i + 1);
-					}
-					break;
+			foreach (string line in lines) {
+				string[] parts = line.Trim().Split(new char[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
+				if (parts.Length == 0) continue;
+				switch (parts[0]) {
+					case "v": positions.Add(new Vector3(Num(parts[1]), Num(parts[2]), Num(parts[3]))); break;
+					case "vn": normals.Add(new Vector3(Num(parts[1]), Num(parts[2]), Num(parts[3]))); break;
+					case "vt": uvs.Add(new Vector2(Num(parts[1]), parts.Length > 2 ? Num(parts[2]) : 0f)); break;
+					case "o":
+					case "g":
+						AddPart(root, partName, verts, norms, uv, tris, mat);
+						partName = parts.Length > 1 ? parts[1] : partName;
+						break;
+					case "f":
+						int first = verts.Count;
+						for (int i = 1; i < parts.Length; i++) {
+							string[] ids = parts[i].Split('/');
+							verts.Add(positions[Index(ids[0], positions.Count)]);
+							if (ids.Length > 1 && ids[1].Length > 0) uv.Add(uvs[Index(ids[1], uvs.Count)]);
+							if (ids.Length > 2 && ids[2].Length > 0) norms.Add(normals[Index(ids[2], normals.Count)]);
+						}
+						// polygons are fanned into triangles around their first corner
+						for (int i = first + 1; i + 1 < verts.Count; i++) {
+							tris.Add(first);
+							tris.Add(i);
+							tris.Add(i + 1);
+						}
+						break;
+				}
 			}
-		}
-		AddPart(root, partName, verts, norms, uv, tris, mat);
-		if (root.childCount == 0) {
-			throw new InvalidDataException("No faces in " + path);
-		}
+			AddPart(root, partName, verts, norms, uv, tris, mat);
+			if (root.childCount == 0) {
+				throw new InvalidDataException("No faces in " + path);
+			}
 		} catch {
 			// a file it can't read leaves nothing behind
 			Object.Destroy(root.gameObject);
