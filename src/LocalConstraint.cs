@@ -15,7 +15,7 @@ public class LocalConstraint : MonoBehaviour {
 	}
 
 	private void LateUpdate() {
-		Vector3 localPos = transform.localPosition;
+		Vector3 localPos = transform.localPosition - initPos;
 		// Clamps the current offset between the limits, then adds it to the start position.
 		localPos = Vector3.Max(Vector3.Min(localPos, maxPositionLimits), minPositionLimits);
 		transform.localPosition = initPos + localPos;

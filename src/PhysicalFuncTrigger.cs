@@ -53,10 +53,10 @@ public class PhysicalFuncTrigger : PhysicalInput {
 			gameObject.SendMessage(changeFunc, value, SendMessageOptions.DontRequireReceiver);
 		}
 		if (value >= 1f && previous < 1f && !string.IsNullOrEmpty(funcName)) {
-			gameObject.SendMessage(funcName, SendMessageOptions.DontRequireReceiver);
+			gameObject.SendMessage(funcName, value, SendMessageOptions.DontRequireReceiver);
 		}
 		if (value < 1f && previous >= 1f && !string.IsNullOrEmpty(lowFuncName)) {
-			gameObject.SendMessage(lowFuncName, SendMessageOptions.DontRequireReceiver);
+			gameObject.SendMessage(lowFuncName, value, SendMessageOptions.DontRequireReceiver);
 		}
 	}
 }

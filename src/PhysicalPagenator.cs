@@ -35,7 +35,7 @@ public class PhysicalPagenator : PhysicalInput {
 	{
 		pages.Remove(page);
 		page.transform.parent = null;
-		Destroy(page);
+		Destroy(page.gameObject);
 
 		watchedValue.UpdateStepCount(pages.Count);
 	}

@@ -80,8 +80,10 @@ public static class MainScene
         saveCamera.name = "SaveCamera";
         Prefabs.Box(toolbox, new Vector3(8, 1, 5), Vector3.zero);
         Prefabs.Body(toolbox, true);
+        // Summoned a hand's length from the controller; popping in grows it to its own scale.
         Toolbox box = toolbox.AddComponent<Toolbox>();
-        box.popCurve = AnimationCurve.EaseInOut(0, 0, 1, 1);
+        box.popCurve = AnimationCurve.EaseInOut(0, 0, 1, 0.05f);
+        box.handOfffset = 0.3f;
         box.hideWhenMinimized = new[] { tools };
 
         GameObject panel = Prefabs.Child(rig.transform, "TrainControlPanel", new Vector3(0.6f, 0.9f, 0.5f));
@@ -98,14 +100,29 @@ public static class MainScene
         Prefabs.Box(panel, new Vector3(10, 1, 6), Vector3.zero);
         Prefabs.Body(panel, true);
         TrainControlPanel controls = panel.AddComponent<TrainControlPanel>();
-        controls.popCurve = AnimationCurve.EaseInOut(0, 0, 1, 1);
+        controls.popCurve = AnimationCurve.EaseInOut(0, 0, 1, 0.05f);
+        controls.handOfffset = 0.3f;
         controls.throttle = throttle;
         controls.brake = brake;
         controls.steering = steering;
         controls.speedometer = gauge;
         controls.highlightMaterial = Prefabs.material;
 
-        rig.AddComponent<CameraRig>().buildScale = rig.transform.localScale;
+        // The rig's scale and rotation values, which two-hand drags set: each one's trigger applies it to the rig.
+        CameraRig cameraRig = rig.AddComponent<CameraRig>();
+        cameraRig.buildScale = rig.transform.localScale;
+        cameraRig.buildScaleInput = RigValue(rig, "SetBuildScale", Mathf.Sqrt((cameraRig.buildScale.x - 1) / (cameraRig.maxBuildScale - 1)));
+        cameraRig.rideScaleInput = RigValue(rig, "SetRideScale", 0);
+        cameraRig.roomRotationInput = RigValue(rig, "SetRotation", 0);
+        cameraRig.rideRotationInput = RigValue(rig, "SetRideRotation", 0);
+    }
+
+    static PhysicalInput RigValue(GameObject rig, string changeFunc, float value)
+    {
+        PhysicalFuncTrigger trigger = rig.AddComponent<PhysicalFuncTrigger>();
+        trigger.changeFunc = changeFunc;
+        trigger.Watch(new PhysicalInputValue(value));
+        return trigger;
     }
 
     // A Vive wand tracked as device index, with its hand under the first of three pose anchors.

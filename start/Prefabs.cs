@@ -56,6 +56,8 @@ public static class Prefabs
         GameObject root = Resources.CreatePrefab(TablePath);
         Shape(Child(root.transform, "Top", Vector3.zero), new Vector3(50, 2, 50), new Vector3(0, -1, 0));
         GameObject grid = Child(root.transform, "Grid", Vector3.zero);
+        // The grid's volume lets rays through to the table top.
+        grid.layer = LayerMask.NameToLayer("Ignore Raycast");
         Body(grid, true);
         BoxCollider area = grid.AddComponent<BoxCollider>();
         area.isTrigger = true;
