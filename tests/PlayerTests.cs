@@ -167,7 +167,7 @@ public class PlayerTests
     }
 
     // J24: a hand turns a lever; its shared value ticks per step, a lock key holds it, and letting go snaps it to a
-    // step; the value's watchers follow (a func trigger, a light).
+    // step; the value's watcher (a light control) follows.
     [Fact]
     public void LeverTurnsASteppedSharedValue()
     {
