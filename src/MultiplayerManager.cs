@@ -393,6 +393,7 @@ public class MultiplayerManager : MonoBehaviour
         
         if (SceneSaveManager.instance)
         {
+            saveData.Add("sceneSyncData", SceneSaveManager.instance.GetSyncData());
         }
 
         // Prepare a placeholder for our new spawns
@@ -583,10 +584,13 @@ public class MultiplayerManager : MonoBehaviour
         {
             updateWrapper = new SaveDictionary(false);
 
+            int outerCount = 0;
             int count = 0;
 
             foreach (int instanceId in updateSpawns)
             {
+                outerCount++;
+
                 if (instanceToNetwork.ContainsKey(instanceId))
                 {
                     int netId = instanceToNetwork[instanceId];
@@ -606,7 +610,7 @@ public class MultiplayerManager : MonoBehaviour
                     }
                 }
 
-                if ( (count > 0 && count % maxPiecesPerUpdate == 0) || count == updateSpawns.Count)
+                if ( (count > 0 && count % maxPiecesPerUpdate == 0) || outerCount == updateSpawns.Count)
                 {
                     // ACHTUNG: For some reason the object returned by savedata.ToBinary does not work returning through the call stack..? So I have to do this hack instead of just "return saveData.Tobinary() somewhere"
                     SendNetworkMessage(updateWrapper.ToBinary(), MsgTypes.Unreliable, 1, EP2PSend.k_EP2PSendUnreliable);

@@ -22,6 +22,8 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
     }
 
     public void Disconnect() {
+        StopHost();
+        isHost = false;
     }
 
     public bool SendMessage(byte[] msg, MultiplayerManager.MsgTypes msgType, int channelId, ulong sourceId = 0) {
@@ -89,6 +91,7 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
             client.UnregisterHandler((short)MultiplayerManager.MsgTypes.Player);
         }
         MultiplayerManager.instance.OnLocalDisconnectedFromServer(GetPlayer(conn.connectionId));
+        base.OnClientDisconnect(conn);
     }
 
     public override void OnServerConnect(NetworkConnection conn) {
