@@ -1,6 +1,6 @@
 // The start's main scene, registered as code and built the way the game's scene holds it: the camera rig with
-// two Vive wands and their hands, the head camera, a table, the inventory, the save wall, the preferences, the
-// multiplayer manager, the toolbox and the train control panel.
+// two Vive wands and their hands, the head camera (the local player as others see it), a table, the inventory,
+// the save wall, the preferences, the multiplayer manager, the toolbox and the train control panel.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -34,7 +34,8 @@ public static class MainScene
         // MultiplayerManager finds its network managers on its own object in Awake.
         GameObject multiplayer = new GameObject("MultiplayerManager");
         multiplayer.AddComponent<NetworkManagerUnity>();
-        multiplayer.AddComponent<MultiplayerManager>();
+        MultiplayerManager multiplayerManager = multiplayer.AddComponent<MultiplayerManager>();
+        multiplayerManager.remotePlayerPrefab = Resources.Load<RemotePlayer>(Prefabs.RemotePlayerPath);
 
         GameObject preferences = new GameObject("PreferenceManager");
         foreach (string name in PreferenceSyncs)
@@ -45,7 +46,7 @@ public static class MainScene
         }
         preferences.AddComponent<PreferenceManager>();
 
-        BuildCameraRig();
+        multiplayerManager.localPlayer = BuildCameraRig();
 
         GameObject table = (GameObject)Object.Instantiate(Resources.Load<GameObject>(Prefabs.TablePath), new Vector3(0, 0, 35), Quaternion.identity);
         table.name = "Table";
@@ -56,7 +57,8 @@ public static class MainScene
         new GameObject("SceneLoadDetector").AddComponent<SceneLoadDetector>();
     }
 
-    static void BuildCameraRig()
+    // Returns what MultiplayerManager sends as the local player: the head, its hands and the rig's scale.
+    static RemotePlayer BuildCameraRig()
     {
         GameObject rig = new GameObject("CameraRig");
         rig.transform.localScale = Vector3.one * 20;
@@ -106,6 +108,12 @@ public static class MainScene
         controls.highlightMaterial = Prefabs.material;
 
         rig.AddComponent<CameraRig>().buildScale = rig.transform.localScale;
+
+        RemotePlayer player = head.AddComponent<RemotePlayer>();
+        player.root = rig.transform;
+        player.handLeft = left.transform;
+        player.handRight = right.transform;
+        return player;
     }
 
     // A Vive wand tracked as device index, with its hand under the first of three pose anchors.
@@ -136,6 +144,7 @@ public static class MainScene
         pokeCollider.radius = 0.01f;
         GameObject model = Prefabs.Child(hand.transform, "HandModel", Vector3.zero);
         Prefabs.Shape(model, new Vector3(0.08f, 0.04f, 0.15f), new Vector3(0, 0, 0.05f));
+        Animator animator = model.AddComponent<Animator>();
 
         Prefabs.Body(hand, true);
         Hand h = hand.AddComponent<Hand>();
@@ -143,6 +152,7 @@ public static class MainScene
         h.attachPoint = attach.GetComponent<Rigidbody>();
         h.pokeCollider = pokeCollider;
         h.handRenderer = model.GetComponent<MeshRenderer>();
+        h.handAnimator = animator;
         h.posAnchors = anchors;
         h.highlightMaterial = Prefabs.material;
         h.destroyMaterial = Prefabs.material;

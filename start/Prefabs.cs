@@ -13,6 +13,7 @@ public static class Prefabs
     public const string SaveCameraPath = "SaveCamera";
     public const string WheelAudioSourcePath = "WheelAudioSource";
     public const string ExplosionPath = "Explosion";
+    public const string RemotePlayerPath = "RemotePlayer";
     // Prefabs the scene's inventory instantiates.
     public const string DrawerPath = "Inventory/Drawer";
     public const string FillerDrawerPath = "Inventory/FillerDrawer";
@@ -45,6 +46,7 @@ public static class Prefabs
         wheels.clip = Clip("Wheels");
         wheels.loop = true;
         BuildExplosion();
+        BuildRemotePlayer();
         BuildDrawer(DrawerPath, true);
         BuildDrawer(FillerDrawerPath, false);
         Resources.CreatePrefab(PagePath).AddComponent<InventoryPage>();
@@ -180,6 +182,28 @@ public static class Prefabs
         GameObject root = Resources.CreatePrefab(ExplosionPath);
         root.AddComponent<ParticleSystem>();
         root.AddComponent<AudioSource>().clip = Clip("Explosion");
+    }
+
+    // Another player's avatar, in the player's own units (MultiplayerManager scales it by the player's scale): a
+    // head, two hands with the animators that take their poses, and a name tag above the head.
+    static void BuildRemotePlayer()
+    {
+        GameObject root = Resources.CreatePrefab(RemotePlayerPath);
+        GameObject head = Child(root.transform, "Head", Vector3.zero);
+        Shape(head, new Vector3(0.2f, 0.25f, 0.25f), Vector3.zero);
+        Transform[] hands = new Transform[2];
+        for (int i = 0; i < 2; i++)
+        {
+            hands[i] = Child(root.transform, i == 0 ? "HandLeft" : "HandRight", Vector3.zero).transform;
+            GameObject model = Child(hands[i], "HandModel", Vector3.zero);
+            Shape(model, new Vector3(0.08f, 0.04f, 0.15f), new Vector3(0, 0, 0.05f));
+            model.AddComponent<Animator>();
+        }
+        Label(root.transform, "NameTag", new Vector3(0, 0.25f, 0));
+        RemotePlayer player = root.AddComponent<RemotePlayer>();
+        player.root = head.transform;
+        player.handLeft = hands[0];
+        player.handRight = hands[1];
     }
 
     // A drawer of the inventory cabinet: contents and label anchors, and (if it opens) a handle to pull.

@@ -79,6 +79,7 @@ public static class Program
         bool paced = frames < 0 || host || join != null;
         Stopwatch clock = Stopwatch.StartNew();
         int players = 0;
+        int avatars = 0;
         for (int frame = 0; (frames < 0 || frame < frames) && !stopped && !Application.quitRequested; frame++)
         {
             PlayerLoop.RunFrame();
@@ -90,6 +91,11 @@ public static class Program
             {
                 players = Players();
                 Debug.Log("start: players on this host: " + players);
+            }
+            if ((host || join != null) && Avatars() != avatars)
+            {
+                avatars = Avatars();
+                Debug.Log("start: other players shown: " + avatars);
             }
             if (paced)
             {
@@ -118,6 +124,12 @@ public static class Program
             }
         }
         return count;
+    }
+
+    // The other players' avatars in the scene (the local player's own data is not one).
+    static int Avatars()
+    {
+        return Object.FindObjectsOfType<RemotePlayer>().Length - (MultiplayerManager.GetLocalPlayer() ? 1 : 0);
     }
 
     static bool connected;
