@@ -40,7 +40,7 @@ public class PhysicalNetworkSync : PhysicalInput
             message.Add("physicalValue", payload);
             MultiplayerManager.SendReliableDict(message);
         }
-        // Sending is re-armed on finalized syncs; nothing shown clears sendSync.
+        // Sending is re-armed on finalized syncs; a value applied from the network clears it.
         if (finalized)
         {
             sendSync = true;
@@ -49,5 +49,17 @@ public class PhysicalNetworkSync : PhysicalInput
 
     public static void ApplySync(SaveDictionary syncDict)
     {
+        foreach (PhysicalNetworkSync sync in syncs)
+        {
+            if (sync.watchedValue != null && sync.watchedValue.name == syncDict.Get<string>("n"))
+            {
+                sync.sendSync = false;
+                sync.watchedValue.Set(syncDict.Get<float>("v"));
+                if (syncDict.Get<bool>("f"))
+                {
+                    sync.watchedValue.FinalizeValue();
+                }
+            }
+        }
     }
 }
