@@ -1,0 +1,258 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using Valve.VR;
+using Xunit;
+
+// The toys (J36-J42): each set up as the game's scene holds it, run through the player loop.
+public class ToyTests : IDisposable
+{
+    readonly List<string> errors = new List<string>();
+
+    public ToyTests()
+    {
+        PlayerLoop.Reset();
+        SteamVR_Controller.ResetAll();
+        Input.ResetAxes();
+        Prefabs.Register();
+        Application.logMessageReceived += OnLog;
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        PlayerLoop.Reset();
+    }
+
+    void OnLog(string message, string stack, LogType type)
+    {
+        if (type == LogType.Error || type == LogType.Exception)
+        {
+            errors.Add(message);
+        }
+    }
+
+    static GameObject Body(string name, Vector3 pos, Vector3 size, bool kinematic = false)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = pos;
+        Prefabs.Body(go, kinematic);
+        Prefabs.Box(go, size, Vector3.zero);
+        return go;
+    }
+
+    static Collision Hit(Collider other, Vector3 relativeVelocity, Vector3 point, Vector3 normal)
+    {
+        return new Collision(other, relativeVelocity, new ContactPoint(point, normal, null, other));
+    }
+
+    // The fire template Flammable loads: a crackling trigger that burns for life seconds.
+    static Fire FirePrefab(float life)
+    {
+        GameObject go = Resources.CreatePrefab("Fire");
+        go.AddComponent<SphereCollider>().isTrigger = true;
+        go.AddComponent<AudioSource>();
+        Fire fire = go.AddComponent<Fire>();
+        fire.life = life;
+        return fire;
+    }
+
+    // Loads the main scene (before the toys are built: a scene load clears the objects) and gives its right hand.
+    static Hand RightHand()
+    {
+        MainScene.Register();
+        UnityEngine.SceneManagement.SceneManager.LoadSceneNow(MainScene.Name);
+        PlayerLoop.RunFrame();
+        return GameObject.Find("Controller (right)").GetComponentInChildren<Hand>();
+    }
+
+    // Lays go in the hand's palm and grips it with the trigger.
+    static void Hold(Hand hand, GameObject go)
+    {
+        go.transform.position = hand.palm.position;
+        PlayerLoop.RunFrame();
+        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Trigger, true);
+        PlayerLoop.RunFrame();
+        Assert.Same(go, hand.grabTarget);
+    }
+
+    [Fact]
+    public void J38_StruckMatchLightsFireSpreadsAndBurnsOut()
+    {
+        FirePrefab(1f);
+        GameObject match = Body("Match", Vector3.zero, new Vector3(0.2f, 0.2f, 0.2f));
+        MatchHead head = match.AddComponent<MatchHead>();
+        GameObject log = Body("Log", new Vector3(0, 0, 0.6f), new Vector3(1, 1, 0.5f));
+        Flammable wood = log.AddComponent<Flammable>();
+        wood.ignitionHeat = 5;
+        GameObject box = Body("Box", new Vector3(0, -1, 0), new Vector3(1, 0.5f, 1), true);
+        PlayerLoop.RunFrame();
+
+        // A straight-on tap does nothing; a strike sliding along the box lights the match where it touched.
+        match.SendMessage("OnCollisionEnter", Hit(box.GetComponent<Collider>(), new Vector3(0, 3, 0), new Vector3(0, -0.1f, 0), Vector3.up));
+        Assert.False(head.fire);
+        match.SendMessage("OnCollisionEnter", Hit(box.GetComponent<Collider>(), new Vector3(4, 0.5f, 0), new Vector3(0, -0.1f, 0), Vector3.up));
+        Assert.True(head.fire);
+        Assert.Same(match.transform, head.fire.transform.parent);
+        Assert.Equal(new Vector3(0, -0.1f, 0), head.fire.transform.position);
+
+        // The match's fire overlaps the log and heats it one step at a time until it catches.
+        PlayerLoop.RunFrames(4);
+        Assert.False(wood.fire);
+        PlayerLoop.RunFrames(2);
+        Assert.True(wood.fire);
+        Assert.Same(log.transform, wood.fire.transform.parent);
+
+        // Taken away, the match burns out after the fire's life; so does the log.
+        match.transform.position = new Vector3(0, 0, -50);
+        PlayerLoop.RunSeconds(1.1f);
+        Assert.False(head.fire);
+        Assert.False(wood.fire);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<Fire>());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void J38_ExplosiveExplodesOnlyOnHardHeadOnHit()
+    {
+        Fire fire = FirePrefab(0);
+        GameObject barrel = Body("Barrel", Vector3.zero, Vector3.one);
+        Explosive explosive = barrel.AddComponent<Explosive>();
+        explosive.firePrefab = fire;
+        explosive.explosionPrefab = Resources.Load<Transform>(Prefabs.ExplosionPath);
+        GameObject wall = Body("Wall", new Vector3(0, 0, 1), Vector3.one, true);
+        PlayerLoop.RunFrame();
+
+        barrel.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 5), new Vector3(0, 0, 0.5f), Vector3.forward));
+        barrel.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(12, 0, 2), new Vector3(0, 0, 0.5f), Vector3.forward));
+        PlayerLoop.RunFrame();
+        Assert.True(barrel);
+        Assert.Null(GameObject.Find("Explosion(Clone)"));
+
+        barrel.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 12), new Vector3(0, 0, 0.5f), Vector3.forward));
+        PlayerLoop.RunFrame();
+        Assert.False(barrel);
+        Assert.NotNull(GameObject.Find("Explosion(Clone)"));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void J38_ExtinguisherFoamAndWaterPutFiresOut()
+    {
+        Fire firePrefab = FirePrefab(0);
+        GameObject foamTemplate = Resources.CreatePrefab("Foam");
+        SphereCollider foamBall = foamTemplate.AddComponent<SphereCollider>();
+        foamBall.isTrigger = true;
+        foamBall.radius = 0.25f;
+        Prefabs.Body(foamTemplate, false);
+        foamTemplate.AddComponent<ExtinguisherFoam>().scaleOverTime = AnimationCurve.Linear(0, 1, 1, 1);
+
+        Hand hand = RightHand();
+        GameObject extinguisher = Body("Extinguisher", Vector3.zero, Vector3.one);
+        Extinguisher spray = extinguisher.AddComponent<Extinguisher>();
+        spray.foamPrefab = foamTemplate.GetComponent<Rigidbody>();
+        spray.nozzle = Prefabs.Child(extinguisher.transform, "Nozzle", new Vector3(0, 0, 1)).transform;
+        Hold(hand, extinguisher);
+
+        // A burning crate ahead of the nozzle, a burning raft falling into water.
+        GameObject crate = Body("Crate", spray.nozzle.position + new Vector3(1.5f, 0, 3), new Vector3(6, 2, 2));
+        Flammable crateFire = crate.AddComponent<Flammable>();
+        crateFire.firePrefab = firePrefab;
+        crateFire.Ignite();
+        GameObject water = new GameObject("Water");
+        water.transform.position = new Vector3(100, 0, 0);
+        water.AddComponent<MeshFilter>().sharedMesh = Prefabs.BoxMesh(new Vector3(20, 1, 20), Vector3.zero);
+        Prefabs.Box(water, new Vector3(20, 4, 20), Vector3.zero).isTrigger = true;
+        water.AddComponent<Water>().buoyantForce = 20;
+        GameObject raft = Body("Raft", new Vector3(100, 0, 0), Vector3.one);
+        raft.GetComponent<Rigidbody>().velocity = new Vector3(0, -5, 0);
+        Flammable raftFire = raft.AddComponent<Flammable>();
+        raftFire.firePrefab = firePrefab;
+        raftFire.Ignite();
+
+        // The touchpad sprays foam from the nozzle, two blobs a second; swept across the crate, each blob
+        // sticks to it and dampens its fire, and the fifth puts it out.
+        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Touchpad, true);
+        for (int i = 0; i < 5; i++)
+        {
+            PlayerLoop.RunSeconds(0.5f);
+            extinguisher.transform.position += new Vector3(0.6f, 0, 0);
+        }
+        Assert.True(crateFire.fire);
+        PlayerLoop.RunSeconds(0.5f);
+        Assert.False(crateFire.fire);
+        ExtinguisherFoam blob = UnityEngine.Object.FindObjectOfType<ExtinguisherFoam>();
+        Vector3 offset = blob.transform.position - crate.transform.position;
+        crate.transform.position += new Vector3(0, 0, 5);
+        PlayerLoop.RunFrame();
+        Assert.Equal(offset, blob.transform.position - crate.transform.position);
+
+        // The water slowed the raft's fall, lifts it and put its fire out.
+        Assert.True(raft.GetComponent<Rigidbody>().velocity.y > 0);
+        Assert.True(raft.transform.position.y > -2);
+        Assert.False(raftFire.fire);
+        Assert.Empty(errors);
+    }
+
+    // A cartridge: its casing fires (by the shared value its PhysicalFuncTrigger watches) a shell that sits in it.
+    static Munition Cartridge(string name, Vector3 pos, float fuse, PhysicalInputSync trigger)
+    {
+        GameObject casing = Body(name, pos, new Vector3(0.5f, 0.5f, 1));
+        GameObject shell = Prefabs.Child(casing.transform, "Shell", new Vector3(0, 0, 0.5f));
+        Prefabs.Box(shell, new Vector3(0.4f, 0.4f, 0.5f), Vector3.zero);
+        Prefabs.Body(shell, true);
+        Shell head = shell.AddComponent<Shell>();
+        head.fuseLength = fuse;
+        head.detSpawn = Resources.Load<GameObject>(Prefabs.ExplosionPath);
+        Munition munition = casing.AddComponent<Munition>();
+        munition.shell = head;
+        casing.AddComponent<PhysicalFuncTrigger>().funcName = "Fire";
+        trigger.inputs = new PhysicalInput[] { casing.GetComponent<PhysicalFuncTrigger>() };
+        return munition;
+    }
+
+    [Fact]
+    public void J37_FiredShellsDetonateOnFuseOrHardImpactAndCasingsGo()
+    {
+        PhysicalInputSync triggerA = new GameObject("TriggerA").AddComponent<PhysicalInputSync>();
+        PhysicalInputSync triggerB = new GameObject("TriggerB").AddComponent<PhysicalInputSync>();
+        Munition fused = Cartridge("Fused", Vector3.zero, 1, triggerA);
+        Munition impact = Cartridge("Impact", new Vector3(10, 0, 0), 0, triggerB);
+        Shell fusedShell = fused.shell;
+        Shell impactShell = impact.shell;
+        GameObject wall = Body("Wall", new Vector3(10, 0, 20), Vector3.one, true);
+        PlayerLoop.RunFrame();
+        Assert.True(fusedShell.GetComponent<Collider>().isTrigger);
+
+        // Unfired, a shell ignores hits; fired, it flies out of its casing.
+        impactShell.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 20), Vector3.zero, Vector3.back));
+        triggerA.value.Set(1);
+        triggerB.value.Set(1);
+        PlayerLoop.RunSeconds(0.5f);
+        Assert.Null(fused.shell);
+        Assert.Null(fusedShell.transform.parent);
+        Assert.False(fusedShell.GetComponent<Collider>().isTrigger);
+        Assert.True(fusedShell.transform.position.z > 2);
+        Assert.True(impactShell.transform.position.z > 2);
+        Assert.Null(GameObject.Find("Explosion(Clone)"));
+
+        // The fused one goes off after its fuse; the other only on a hit faster than detVel.
+        PlayerLoop.RunSeconds(0.55f);
+        Assert.False(fusedShell);
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<ParticleSystem>());
+        impactShell.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 0.5f), Vector3.zero, Vector3.back));
+        PlayerLoop.RunFrame();
+        Assert.True(impactShell);
+        impactShell.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 20), Vector3.zero, Vector3.back));
+        PlayerLoop.RunFrame();
+        Assert.False(impactShell);
+        Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Length);
+
+        // The spent casings are cleared away after destroyAfter.
+        Assert.True(fused && impact);
+        PlayerLoop.RunSeconds(9);
+        Assert.False(fused);
+        Assert.False(impact);
+        Assert.Empty(errors);
+    }
+}
