@@ -255,4 +255,140 @@ public class ToyTests : IDisposable
         Assert.False(impact);
         Assert.Empty(errors);
     }
+
+    // A box of side size with its own vertices and uv per face (as the art's meshes have).
+    static Mesh UvBox(float size)
+    {
+        List<Vector3> verts = new List<Vector3>();
+        List<Vector2> uvs = new List<Vector2>();
+        List<int> tris = new List<int>();
+        foreach (Vector3 n in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back })
+        {
+            Vector3 u = new Vector3(n.y, n.z, n.x);
+            Vector3 v = Vector3.Cross(n, u);
+            int b = verts.Count;
+            for (int i = 0; i < 4; i++)
+            {
+                verts.Add((n + u * (i % 2 * 2 - 1) + v * (i / 2 * 2 - 1)) * size / 2);
+                uvs.Add(new Vector2(i % 2, i / 2));
+            }
+            tris.AddRange(new[] { b, b + 2, b + 1, b + 1, b + 2, b + 3 });
+        }
+        Mesh mesh = new Mesh();
+        mesh.vertices = verts.ToArray();
+        mesh.uv = uvs.ToArray();
+        mesh.triangles = tris.ToArray();
+        mesh.RecalculateNormals();
+        return mesh;
+    }
+
+    // Moves the right controller by delta (world units) over the given frames.
+    static void Swing(Hand hand, Vector3 delta, int frames)
+    {
+        Transform controller = hand.transform.parent.parent;
+        Vector3 step = controller.parent.InverseTransformVector(delta) / frames;
+        for (int i = 0; i < frames; i++)
+        {
+            SteamVR_Controller.Input(2).SetPose(controller.localPosition + step, controller.localRotation);
+            PlayerLoop.RunFrame();
+        }
+    }
+
+    [Fact]
+    public void J36_BatDentsAndSlicesPinataResetButtonHangsANewOne()
+    {
+        GameObject text = Resources.CreatePrefab("DamageText");
+        text.AddComponent<TextMesh>();
+        Prefabs.Body(text, false);
+        text.AddComponent<DamageText>();
+        GameObject puff = Resources.CreatePrefab("ConfettiPuff");
+        puff.AddComponent<ParticleSystem>();
+        puff.AddComponent<ConfettiPuff>();
+        GameObject candy = Resources.CreatePrefab("Candy");
+        Prefabs.Box(candy, new Vector3(0.2f, 0.2f, 0.2f), Vector3.zero);
+        Prefabs.Body(candy, false);
+        candy.AddComponent<Candy>();
+        GameObject template = Resources.CreatePrefab("Pinata");
+        template.AddComponent<MeshFilter>().sharedMesh = UvBox(4);
+        template.AddComponent<MeshRenderer>().sharedMaterial = Prefabs.material;
+        template.AddComponent<MeshCollider>().convex = true;
+        Prefabs.Body(template, false);
+        template.AddComponent<ConfigurableJoint>().anchor = new Vector3(0, 2, 0);
+        Pinata pinataTemplate = template.AddComponent<Pinata>();
+        pinataTemplate.damageText = text.GetComponent<DamageText>();
+        pinataTemplate.confettiPuff = puff.transform;
+        pinataTemplate.candies = new[] { candy.transform };
+        pinataTemplate.hitSounds = new[] { Prefabs.Clip("Hit") };
+        pinataTemplate.sliceSounds = new[] { Prefabs.Clip("Slice") };
+
+        // The bat in the right hand, the piñata hanging from its anchor beside it, the reset button under the
+        // left hand's finger.
+        Hand hand = RightHand();
+        Hand left = GameObject.Find("Controller (left)").GetComponentInChildren<Hand>();
+        GameObject bat = Body("Bat", Vector3.zero, new Vector3(0.5f, 8, 0.5f));
+        MeleeWeapon weapon = bat.AddComponent<MeleeWeapon>();
+        weapon.length = 4;
+        Hold(hand, bat);
+        Vector3 batStart = bat.transform.position;
+        Rigidbody anchor = Body("PinataAnchor", hand.palm.position + new Vector3(8, 10, 0), Vector3.one, true).GetComponent<Rigidbody>();
+        GameObject hung = UnityEngine.Object.Instantiate(template, anchor.position + new Vector3(0, -4, 0), Quaternion.identity);
+        hung.GetComponent<ConfigurableJoint>().connectedBody = anchor;
+        Pinata pinata = hung.GetComponent<Pinata>();
+        GameObject resetButton = new GameObject("ResetButton");
+        resetButton.transform.position = left.pokeCollider.transform.position + new Vector3(0, 0.5f, 0);
+        Transform cap = Prefabs.Child(resetButton.transform, "Cap", Vector3.zero).transform;
+        Prefabs.Box(cap.gameObject, new Vector3(1, 0.6f, 1), new Vector3(0, -0.3f, 0)).isTrigger = true;
+        PhysicalInputButton press = cap.gameObject.AddComponent<PhysicalInputButton>();
+        press.button = cap;
+        press.travelDistance = 0.5f;
+        PinataResetButton reset = resetButton.AddComponent<PinataResetButton>();
+        reset.reset = press;
+        reset.pinata = template;
+        reset.pinataAnchor = anchor;
+        reset.stick = bat.transform;
+        PlayerLoop.RunSeconds(0.5f);
+
+        // A swing at about 100 units a second dents it and shows the damage.
+        Vector3[] before = pinata.mesh.vertices;
+        Swing(hand, new Vector3(2, 0, 0), 1);
+        Assert.InRange(weapon.speed, 90, 110);
+        hung.SendMessage("OnCollisionEnter", Hit(bat.GetComponent<Collider>(), weapon.velocity, hung.transform.position, Vector3.left));
+        DamageText shown = UnityEngine.Object.FindObjectOfType<DamageText>();
+        Assert.Equal("-" + Mathf.RoundToInt(weapon.speed * weapon.damage), shown.GetComponent<TextMesh>().text);
+        Assert.True(pinata.health < 100);
+        Assert.NotEqual(before, pinata.mesh.vertices);
+        PlayerLoop.RunSeconds(1.1f);
+        Assert.False(shown);
+
+        // A fast swing slices it in two, through the contact point; candy and confetti fall out.
+        Swing(hand, new Vector3(8, 0, 0), 1);
+        Assert.True(weapon.speed > 380);
+        hung.SendMessage("OnCollisionEnter", Hit(bat.GetComponent<Collider>(), weapon.velocity, hung.transform.position + new Vector3(0, 0.5f, 0), Vector3.left));
+        PlayerLoop.RunFrame();
+        Pinata[] pieces = UnityEngine.Object.FindObjectsOfType<Pinata>();
+        Assert.Equal(2, pieces.Length);
+        Assert.Equal(20, UnityEngine.Object.FindObjectsOfType<Candy>().Length);
+        Assert.NotNull(UnityEngine.Object.FindObjectOfType<ConfettiPuff>());
+        foreach (Pinata piece in pieces)
+        {
+            Assert.Same(piece.mesh, piece.GetComponent<MeshCollider>().sharedMesh);
+            Assert.InRange(piece.mesh.bounds.size.z, 1.9f, 2.1f);
+        }
+        Assert.Equal(0, pieces[0].mesh.bounds.center.z + pieces[1].mesh.bounds.center.z, 1);
+
+        // The left hand's finger presses the reset button: the pieces and candy go, the bat is put back and a
+        // new piñata hangs from the anchor.
+        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Trigger, false);
+        SteamVR_Controller.Input(1).SetPress(SteamVR_Controller.ButtonMask.Trigger, true);
+        PlayerLoop.RunFrames(3);
+        Assert.Equal(1f, press.value);
+        PlayerLoop.RunFrame();
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<Candy>());
+        pieces = UnityEngine.Object.FindObjectsOfType<Pinata>();
+        Assert.Single(pieces);
+        Assert.Equal(100, pieces[0].health);
+        Assert.Same(anchor, pieces[0].GetComponent<ConfigurableJoint>().connectedBody);
+        Assert.Equal(batStart, bat.transform.position);
+        Assert.Empty(errors);
+    }
 }
