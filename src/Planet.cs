@@ -97,4 +97,16 @@ public class Planet : MonoBehaviour
             body.AddForce(delta);
         }
     }
+
+    void OnTriggerEnter(Collider collider)
+    {
+        if (collider.attachedRigidbody)
+            bodies.Add(collider.attachedRigidbody);
+    }
+
+    void OnTriggerExit(Collider collider)
+    {
+        if (collider.attachedRigidbody)
+            bodies.Remove(collider.attachedRigidbody);
+    }
 }

@@ -66,10 +66,10 @@ public class ToyTests : IDisposable
         return GameObject.Find("Controller (right)").GetComponentInChildren<Hand>();
     }
 
-    // Lays go in the hand's palm and grips it with the trigger.
-    static void Hold(Hand hand, GameObject go)
+    // Lays go in the hand's palm (offset from it) and grips it with the trigger.
+    static void Hold(Hand hand, GameObject go, Vector3 offset = default(Vector3))
     {
-        go.transform.position = hand.palm.position;
+        go.transform.position = hand.palm.position + offset;
         PlayerLoop.RunFrame();
         SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Trigger, true);
         PlayerLoop.RunFrame();
@@ -389,6 +389,90 @@ public class ToyTests : IDisposable
         Assert.Equal(100, pieces[0].health);
         Assert.Same(anchor, pieces[0].GetComponent<ConfigurableJoint>().connectedBody);
         Assert.Equal(batStart, bat.transform.position);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void J39_MouseAndKeysFlyMothItStopsAtWallsRidesBodiesRestsOnGrid()
+    {
+        GameObject table = UnityEngine.Object.Instantiate(Resources.Load<GameObject>(Prefabs.TablePath));
+        Transform grid = table.GetComponentInChildren<WorldGrid>().transform;
+        GameObject moth = new GameObject("Moth");
+        moth.transform.position = new Vector3(0, 3, 0);
+        moth.AddComponent<SphereCollider>().isTrigger = true;
+        Prefabs.Body(moth, true);
+        Moth fly = moth.AddComponent<Moth>();
+        fly.cameraAnchor = Prefabs.Child(moth.transform, "CameraAnchor", Vector3.zero).transform;
+        fly.model = Prefabs.Child(moth.transform, "Model", Vector3.zero).transform;
+        fly.speed = 0.02f;
+        GameObject wall = Body("Wall", new Vector3(0, 3, 12), new Vector3(2, 6, 2), true);
+        Prefabs.Shape(wall, new Vector3(2, 6, 2), Vector3.zero);
+        GameObject cart = Body("Cart", new Vector3(10, 3, 10.5f), new Vector3(2, 2, 2));
+        Prefabs.Shape(cart, new Vector3(2, 2, 2), Vector3.zero);
+        PlayerLoop.RunFrame();
+        Assert.Same(grid, moth.transform.parent);
+
+        // Forward flies along the view, into the wall ahead: it stops at its face.
+        Input.SetAxis("Vertical", 1);
+        PlayerLoop.RunFrames(100);
+        Vector3 pos = moth.transform.position;
+        Assert.True(pos.z > 10 && pos.z < 11 && Mathf.Abs(pos.x) < 0.01f && Mathf.Abs(pos.y - 3) < 0.01f, pos.ToString());
+
+        // The mouse turns the view right, toward the cart: the moth lands on it and rides along.
+        Input.SetAxis("Mouse X", 90);
+        PlayerLoop.RunFrame();
+        Input.SetAxis("Mouse X", 0);
+        PlayerLoop.RunFrames(100);
+        Assert.Same(cart.transform, moth.transform.parent);
+        Input.SetAxis("Vertical", 0);
+        PlayerLoop.RunFrames(50);
+        cart.GetComponent<Rigidbody>().velocity = new Vector3(0, 0, -1);
+        Vector3 onCart = cart.transform.InverseTransformPoint(moth.transform.position);
+        PlayerLoop.RunFrames(50);
+        Assert.True(cart.transform.position.z < 10);
+        Assert.True(Vector3.Distance(onCart, cart.transform.InverseTransformPoint(moth.transform.position)) < 0.01f);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void J40_HeldPlanetSpinsWithHandCoastsAndPullsBodiesInItsField()
+    {
+        Hand hand = RightHand();
+        GameObject planet = new GameObject("Planet");
+        planet.AddComponent<SphereCollider>().radius = 2;
+        Prefabs.Body(planet, true).angularDrag = 0.5f;
+        SphereCollider field = Prefabs.Child(planet.transform, "Field", Vector3.zero).AddComponent<SphereCollider>();
+        field.isTrigger = true;
+        field.radius = 15;
+        Planet globe = planet.AddComponent<Planet>();
+        Hold(hand, planet, new Vector3(0, 0, 1.5f));
+        Rigidbody near = Body("Near", planet.transform.position + new Vector3(10, 0, 0), Vector3.one).GetComponent<Rigidbody>();
+        Rigidbody far = Body("Far", planet.transform.position + new Vector3(30, 0, 0), Vector3.one).GetComponent<Rigidbody>();
+
+        // With the touchpad down, the planet turns as the hand moves round it, then stays put while the hand does.
+        Vector3 from = hand.attachPoint.position - planet.transform.position;
+        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Touchpad, true);
+        PlayerLoop.RunFrame();
+        Swing(hand, new Vector3(1, 0, 0), 5);
+        Vector3 to = hand.attachPoint.position - planet.transform.position;
+        Assert.True(Quaternion.Angle(Quaternion.FromToRotation(from, to), planet.transform.rotation) < 0.5f);
+        Quaternion held = planet.transform.rotation;
+        PlayerLoop.RunFrames(2);
+        Assert.True(Quaternion.Angle(held, planet.transform.rotation) < 0.01f);
+
+        // Let go of the touchpad after a last turn, it coasts on, slowing.
+        Swing(hand, new Vector3(0.2f, 0, 0), 1);
+        float last = Quaternion.Angle(held, planet.transform.rotation);
+        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Touchpad, false);
+        PlayerLoop.RunFrame();
+        Quaternion a = planet.transform.rotation;
+        PlayerLoop.RunFrame();
+        float step = Quaternion.Angle(a, planet.transform.rotation);
+        Assert.InRange(step, last * 0.9f, last);
+
+        // Its pull draws bodies inside its field toward it, and only those.
+        Assert.True(Vector3.Dot(near.velocity, planet.transform.position - near.position) > 0);
+        Assert.Equal(Vector3.zero, far.velocity);
         Assert.Empty(errors);
     }
 }
