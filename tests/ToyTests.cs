@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Valve.VR;
+using WindowsInput;
 using Xunit;
 
 // The toys (J36-J42): each set up as the game's scene holds it, run through the player loop.
@@ -473,6 +474,95 @@ public class ToyTests : IDisposable
         // Its pull draws bodies inside its field toward it, and only those.
         Assert.True(Vector3.Dot(near.velocity, planet.transform.position - near.position) > 0);
         Assert.Equal(Vector3.zero, far.velocity);
+        Assert.Empty(errors);
+    }
+
+    // A control of the boombox: a shared value that a PhysicalFuncTrigger on it watches (as the train's own controls
+    // are watched), calling func when it turns on or change with each new value.
+    static PhysicalInputValue Control(GameObject target, string func, string change)
+    {
+        PhysicalFuncTrigger trigger = target.AddComponent<PhysicalFuncTrigger>();
+        trigger.funcName = func;
+        trigger.changeFunc = change;
+        PhysicalInputValue value = new PhysicalInputValue();
+        trigger.Watch(value);
+        return value;
+    }
+
+    static void Press(PhysicalInputValue button)
+    {
+        button.Set(1);
+        button.Set(0);
+        PlayerLoop.RunFrame();
+    }
+
+    [Fact]
+    public void J41_BoomboxPlaysTapeInTurnControlsActOtherChannelsPressMediaKeys()
+    {
+        GameObject boombox = Body("BoomBox", Vector3.zero, new Vector3(4, 2, 1), true);
+        AudioSource speaker = boombox.AddComponent<AudioSource>();
+        Socket slot = Prefabs.Child(boombox.transform, "TapeSlot", new Vector3(0, 1.5f, 0)).AddComponent<Socket>();
+        slot.type = "Tape";
+        slot.setParent = true;
+        Prefabs.Box(slot.gameObject, new Vector3(1, 1, 1), Vector3.zero).isTrigger = true;
+        BoomBox player = boombox.AddComponent<BoomBox>();
+        PhysicalInputValue playPause = Control(boombox, "PlayPause", null);
+        PhysicalInputValue next = Control(boombox, "Next", null);
+        PhysicalInputValue prev = Control(boombox, "Prev", null);
+        PhysicalInputValue volume = Control(boombox, null, "SetVolume");
+        PhysicalInputValue channel = Control(boombox, null, "SetChannel");
+
+        GameObject tape = Body("Tape", new Vector3(5, 0, 0), new Vector3(0.8f, 0.2f, 0.5f));
+        tape.AddComponent<Socketable>().type = "Tape";
+        MusicTape music = tape.AddComponent<MusicTape>();
+        music.songs = new[] { AudioClip.Create("A", 44100, 1, 44100, false), AudioClip.Create("B", 22050, 1, 44100, false), AudioClip.Create("C", 88200, 1, 44100, false) };
+        PlayerLoop.RunFrames(5);
+        Assert.False(speaker.isPlaying);
+
+        // The tape put in the slot plays its first song, then the next when it ends.
+        tape.transform.position = slot.transform.position;
+        PlayerLoop.RunFrames(2);
+        Assert.Same(slot.transform, tape.transform.parent);
+        Assert.Same(music.songs[0], speaker.clip);
+        Assert.True(speaker.isPlaying);
+        PlayerLoop.RunSeconds(1.05f);
+        Assert.Same(music.songs[1], speaker.clip);
+        Assert.True(speaker.isPlaying);
+
+        // Play/pause pauses and resumes; next and previous skip; the volume control sets the volume.
+        Press(playPause);
+        Assert.False(speaker.isPlaying);
+        PlayerLoop.RunSeconds(1);
+        Assert.Same(music.songs[1], speaker.clip);
+        Press(playPause);
+        Assert.True(speaker.isPlaying);
+        Press(next);
+        Assert.Same(music.songs[2], speaker.clip);
+        Press(next);
+        Assert.Same(music.songs[0], speaker.clip);
+        Press(prev);
+        Assert.Same(music.songs[2], speaker.clip);
+        volume.Set(0.3f);
+        Assert.Equal(0.3f, speaker.volume);
+
+        // On the other channel, the tape stops and the buttons press the media keys.
+        InputSimulator.KeyPresses.Clear();
+        channel.Set(1);
+        Press(playPause);
+        Assert.False(speaker.isPlaying);
+        Press(next);
+        Press(prev);
+        Assert.Equal(new[] { VirtualKeyCode.MEDIA_PLAY_PAUSE, VirtualKeyCode.MEDIA_NEXT_TRACK, VirtualKeyCode.MEDIA_PREV_TRACK }, InputSimulator.KeyPresses.ToArray());
+        Assert.Same(music.songs[2], speaker.clip);
+
+        // Back on the tape's channel, playing on, the tape taken out stops it.
+        channel.Set(0);
+        Press(playPause);
+        Assert.True(speaker.isPlaying);
+        slot.Eject();
+        PlayerLoop.RunFrame();
+        Assert.False(speaker.isPlaying);
+        Assert.Null(speaker.clip);
         Assert.Empty(errors);
     }
 }
