@@ -565,4 +565,140 @@ public class ToyTests : IDisposable
         Assert.Null(speaker.clip);
         Assert.Empty(errors);
     }
+
+    [Fact]
+    public void J42_SetUpToysJoinSpringSagEaseTurnAimAndDim()
+    {
+        // The toys as a prefab holds them, set up when the copy wakes.
+        Transform set = Resources.CreatePrefab("ToySet").transform;
+        PhysicsChain chain = Prefabs.Child(set, "Chain", Vector3.zero).AddComponent<PhysicsChain>();
+        for (int i = 0; i < 3; i++)
+        {
+            chain.links.Add(Prefabs.Body(Prefabs.Child(chain.transform, "Link", new Vector3(0, -i, 0)), false));
+        }
+        chain.links[0].gameObject.AddComponent<CenterOfMass>().centerOfMass = new Vector3(0, -0.5f, 0);
+        GameObject jelly = Prefabs.Child(set, "Jelly", new Vector3(5, 0, 0));
+        Prefabs.Body(jelly, false);
+        for (int i = 0; i < 3; i++)
+        {
+            Prefabs.Body(Prefabs.Child(jelly.transform, "Blob", new Vector3(i, 1, 0)), false);
+        }
+        SoftBody soft = jelly.AddComponent<SoftBody>();
+        soft.strength = 30;
+        GameObject ropeGo = Prefabs.Child(set, "Rope", Vector3.zero);
+        ropeGo.AddComponent<LineRenderer>();
+        Rope rope = ropeGo.AddComponent<Rope>();
+        rope.anchors = new[] { Prefabs.Child(set, "PostA", new Vector3(-10, 5, 0)).transform, Prefabs.Child(set, "PostB", new Vector3(10, 5, 0)).transform };
+        Transform mount = Prefabs.Child(set, "Mount", new Vector3(0, 10, 0)).transform;
+        Prefabs.Child(mount, "Lamp", new Vector3(0, -1, 0)).AddComponent<Stabilizer>();
+        Rotator fan = Prefabs.Child(set, "Fan", new Vector3(0, 0, 5)).AddComponent<Rotator>();
+        fan.speed = AnimationCurve.Linear(0, 2, 1, 2);
+        LookAt eye = Prefabs.Child(set, "Eye", new Vector3(0, 0, -5)).AddComponent<LookAt>();
+        eye.target = fan.transform;
+        GameObject lamp = Prefabs.Child(set, "Spot", new Vector3(0, 3, 0));
+        Light light = lamp.AddComponent<Light>();
+        light.intensity = 2;
+        PhysicalInputDial dial = Prefabs.Child(lamp.transform, "Dial", Vector3.zero).AddComponent<PhysicalInputDial>();
+        dial.handle = dial.transform;
+        LightDimmer dimmer = lamp.AddComponent<LightDimmer>();
+        dimmer.light = light;
+        dimmer.dial = dial;
+
+        Transform toys = UnityEngine.Object.Instantiate(set);
+        PlayerLoop.RunFrame();
+
+        // The chain's links hang free, each jointed to the one before; every pair of the soft body's bodies is
+        // sprung; the first link's centre of mass is set.
+        PhysicsChain c = toys.GetComponentInChildren<PhysicsChain>();
+        Assert.Null(c.links[0].GetComponent<Joint>());
+        for (int i = 1; i < 3; i++)
+        {
+            Assert.Null(c.links[i].transform.parent);
+            ConfigurableJoint joint = c.links[i].GetComponent<ConfigurableJoint>();
+            Assert.Same(c.links[i - 1], joint.connectedBody);
+            Assert.Equal(ConfigurableJointMotion.Locked, joint.xMotion);
+            Assert.Equal(ConfigurableJointMotion.Limited, joint.angularYMotion);
+            Assert.Equal(-15, joint.lowAngularXLimit.limit);
+        }
+        Assert.Equal(new Vector3(0, -0.5f, 0), c.links[0].centerOfMass);
+        SpringJoint[] springs = toys.Find("Jelly").GetComponentsInChildren<SpringJoint>();
+        Assert.Equal(6, springs.Length);
+        Assert.All(springs, s => Assert.Equal(30, s.spring));
+
+        // The rope sags between its posts.
+        LineRenderer line = toys.Find("Rope").GetComponent<LineRenderer>();
+        Assert.Equal(5, line.positionCount);
+        Assert.Equal(new Vector3(-10, 5, 0), line.GetPosition(0));
+        Assert.Equal(new Vector3(10, 5, 0), line.GetPosition(4));
+        Assert.InRange(line.GetPosition(2).y, 3, 4.9f);
+
+        // The fan turns two degrees a frame, the eye follows it, the dial dims the light and at zero puts it out.
+        Transform f = toys.Find("Fan");
+        f.position += new Vector3(3, 0, 0);
+        PlayerLoop.RunFrames(10);
+        Assert.Equal(22, f.localEulerAngles.z, 2);
+        Assert.True(Vector3.Angle(toys.Find("Eye").forward, f.position - toys.Find("Eye").position) < 0.01f);
+        Light l = toys.GetComponentInChildren<Light>();
+        toys.GetComponentInChildren<PhysicalInputDial>().GetWatched().Set(0.25f);
+        PlayerLoop.RunFrame();
+        Assert.Equal(0.5f, l.intensity);
+        toys.GetComponentInChildren<PhysicalInputDial>().GetWatched().Set(0);
+        PlayerLoop.RunFrame();
+        Assert.False(l.enabled);
+
+        // Turned with its mount, the lamp swings off and eases back.
+        Transform m = toys.Find("Mount");
+        m.Rotate(0, 0, 30);
+        PlayerLoop.RunFrame();
+        Transform stabilized = m.Find("Lamp");
+        Assert.True(Quaternion.Angle(Quaternion.identity, stabilized.localRotation) > 5);
+        PlayerLoop.RunFrames(40);
+        Assert.True(Quaternion.Angle(Quaternion.identity, stabilized.localRotation) < 0.1f);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void J42_ResetterReturnsStraysAndResetsOnLoadSpotlightBrightnessSaved()
+    {
+        GameObject spotTemplate = Resources.CreatePrefab("Toys/Spotlight");
+        Prefabs.Body(spotTemplate, true);
+        Prefabs.Box(spotTemplate, Vector3.one, Vector3.zero);
+        PhysicalInputSync brightness = Prefabs.Child(spotTemplate.transform, "Brightness", Vector3.zero).AddComponent<PhysicalInputSync>();
+        spotTemplate.AddComponent<Spotlight>().brightness = brightness;
+        RightHand();
+
+        GameObject toyBox = new GameObject("ToyBox");
+        toyBox.AddComponent<DontDestroy>();
+        Transform ball = Body("Ball", new Vector3(0, 1, 0), Vector3.one).transform;
+        ball.parent = toyBox.transform;
+        RadiusResetter resetter = toyBox.AddComponent<RadiusResetter>();
+        resetter.transforms = new[] { ball };
+        resetter.radius = 10;
+        Spotlight spot = UnityEngine.Object.Instantiate(spotTemplate, new Vector3(0, 5, 35), Quaternion.identity).GetComponent<Spotlight>();
+        PlayerLoop.RunFrame();
+
+        // A ball knocked out of range comes back at rest; one nudged within range stays, until a scene load.
+        ball.position = new Vector3(20, 1, 0);
+        ball.GetComponent<Rigidbody>().velocity = new Vector3(5, 0, 0);
+        PlayerLoop.RunFrame();
+        Assert.Equal(new Vector3(0, 1, 0), ball.position);
+        Assert.Equal(Vector3.zero, ball.GetComponent<Rigidbody>().velocity);
+        ball.position = new Vector3(3, 1, 0);
+        PlayerLoop.RunFrame();
+        Assert.Equal(new Vector3(3, 1, 0), ball.position);
+
+        // The spotlight's brightness goes into the layout and comes back with it, after the scene is loaded anew.
+        spot.brightness.value.Set(0.4f);
+        SaveDictionary layout = SaveManager.instance.SerializeLayout();
+        UnityEngine.SceneManagement.SceneManager.LoadScene(MainScene.Name);
+        PlayerLoop.RunFrames(2);
+        Assert.Equal(new Vector3(0, 1, 0), ball.position);
+        Assert.False(spot);
+        SaveManager.InitLoadLayout(layout, false);
+        PlayerLoop.RunFrames(2);
+        spot = UnityEngine.Object.FindObjectOfType<Spotlight>();
+        Assert.Equal(new Vector3(0, 5, 35), spot.transform.position);
+        Assert.Equal(0.4f, spot.brightness.value.value);
+        Assert.Empty(errors);
+    }
 }
