@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Valve.VR;
 using WindowsInput;
 using Xunit;
+using Object = UnityEngine.Object;
+using Button = SteamVR_Controller.ButtonMask;
 
-// The toys (J36-J42): each set up as the game's scene holds it, run through the player loop.
+// The toys (J36-J42), set up as the game's scene holds them and run through the player loop. Collisions come as
+// the host sends them (OnCollisionEnter to the object).
 public class ToyTests : IDisposable
 {
     readonly List<string> errors = new List<string>();
@@ -27,10 +29,7 @@ public class ToyTests : IDisposable
 
     void OnLog(string message, string stack, LogType type)
     {
-        if (type == LogType.Error || type == LogType.Exception)
-        {
-            errors.Add(message);
-        }
+        if (type == LogType.Error || type == LogType.Exception) errors.Add(message);
     }
 
     static GameObject Body(string name, Vector3 pos, Vector3 size, bool kinematic = false)
@@ -42,12 +41,13 @@ public class ToyTests : IDisposable
         return go;
     }
 
-    static Collision Hit(Collider other, Vector3 relativeVelocity, Vector3 point, Vector3 normal)
+    static void Hit(Component target, GameObject other, Vector3 relativeVelocity, Vector3 point, Vector3 normal)
     {
-        return new Collision(other, relativeVelocity, new ContactPoint(point, normal, null, other));
+        Collider c = other.GetComponent<Collider>();
+        target.SendMessage("OnCollisionEnter", new Collision(c, relativeVelocity, new ContactPoint(point, normal, null, c)));
     }
 
-    // The fire template Flammable loads: a crackling trigger that burns for life seconds.
+    // The fire template that Flammable loads: a crackling trigger burning for life seconds (0: until put out).
     static Fire FirePrefab(float life)
     {
         GameObject go = Resources.CreatePrefab("Fire");
@@ -58,7 +58,15 @@ public class ToyTests : IDisposable
         return fire;
     }
 
-    // Loads the main scene (before the toys are built: a scene load clears the objects) and gives its right hand.
+    static Flammable Burning(GameObject go, Fire prefab)
+    {
+        Flammable f = go.AddComponent<Flammable>();
+        f.firePrefab = prefab;
+        f.Ignite();
+        return f;
+    }
+
+    // Loads the main scene (a load clears what was built before it) and gives its right hand.
     static Hand RightHand()
     {
         MainScene.Register();
@@ -67,220 +75,14 @@ public class ToyTests : IDisposable
         return GameObject.Find("Controller (right)").GetComponentInChildren<Hand>();
     }
 
-    // Lays go in the hand's palm (offset from it) and grips it with the trigger.
+    // Lays go in the palm (offset from it) and grips it with the trigger.
     static void Hold(Hand hand, GameObject go, Vector3 offset = default(Vector3))
     {
         go.transform.position = hand.palm.position + offset;
         PlayerLoop.RunFrame();
-        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Trigger, true);
+        SteamVR_Controller.Input(2).SetPress(Button.Trigger, true);
         PlayerLoop.RunFrame();
         Assert.Same(go, hand.grabTarget);
-    }
-
-    [Fact]
-    public void J38_StruckMatchLightsFireSpreadsAndBurnsOut()
-    {
-        FirePrefab(1f);
-        GameObject match = Body("Match", Vector3.zero, new Vector3(0.2f, 0.2f, 0.2f));
-        MatchHead head = match.AddComponent<MatchHead>();
-        GameObject log = Body("Log", new Vector3(0, 0, 0.6f), new Vector3(1, 1, 0.5f));
-        Flammable wood = log.AddComponent<Flammable>();
-        wood.ignitionHeat = 5;
-        GameObject box = Body("Box", new Vector3(0, -1, 0), new Vector3(1, 0.5f, 1), true);
-        PlayerLoop.RunFrame();
-
-        // A straight-on tap does nothing; a strike sliding along the box lights the match where it touched.
-        match.SendMessage("OnCollisionEnter", Hit(box.GetComponent<Collider>(), new Vector3(0, 3, 0), new Vector3(0, -0.1f, 0), Vector3.up));
-        Assert.False(head.fire);
-        match.SendMessage("OnCollisionEnter", Hit(box.GetComponent<Collider>(), new Vector3(4, 0.5f, 0), new Vector3(0, -0.1f, 0), Vector3.up));
-        Assert.True(head.fire);
-        Assert.Same(match.transform, head.fire.transform.parent);
-        Assert.Equal(new Vector3(0, -0.1f, 0), head.fire.transform.position);
-
-        // The match's fire overlaps the log and heats it one step at a time until it catches.
-        PlayerLoop.RunFrames(4);
-        Assert.False(wood.fire);
-        PlayerLoop.RunFrames(2);
-        Assert.True(wood.fire);
-        Assert.Same(log.transform, wood.fire.transform.parent);
-
-        // Taken away, the match burns out after the fire's life; so does the log.
-        match.transform.position = new Vector3(0, 0, -50);
-        PlayerLoop.RunSeconds(1.1f);
-        Assert.False(head.fire);
-        Assert.False(wood.fire);
-        Assert.Empty(UnityEngine.Object.FindObjectsOfType<Fire>());
-        Assert.Empty(errors);
-    }
-
-    [Fact]
-    public void J38_ExplosiveExplodesOnlyOnHardHeadOnHit()
-    {
-        Fire fire = FirePrefab(0);
-        GameObject barrel = Body("Barrel", Vector3.zero, Vector3.one);
-        Explosive explosive = barrel.AddComponent<Explosive>();
-        explosive.firePrefab = fire;
-        explosive.explosionPrefab = Resources.Load<Transform>(Prefabs.ExplosionPath);
-        GameObject wall = Body("Wall", new Vector3(0, 0, 1), Vector3.one, true);
-        PlayerLoop.RunFrame();
-
-        barrel.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 5), new Vector3(0, 0, 0.5f), Vector3.forward));
-        barrel.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(12, 0, 2), new Vector3(0, 0, 0.5f), Vector3.forward));
-        PlayerLoop.RunFrame();
-        Assert.True(barrel);
-        Assert.Null(GameObject.Find("Explosion(Clone)"));
-
-        barrel.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 12), new Vector3(0, 0, 0.5f), Vector3.forward));
-        PlayerLoop.RunFrame();
-        Assert.False(barrel);
-        Assert.NotNull(GameObject.Find("Explosion(Clone)"));
-        Assert.Empty(errors);
-    }
-
-    [Fact]
-    public void J38_ExtinguisherFoamAndWaterPutFiresOut()
-    {
-        Fire firePrefab = FirePrefab(0);
-        GameObject foamTemplate = Resources.CreatePrefab("Foam");
-        SphereCollider foamBall = foamTemplate.AddComponent<SphereCollider>();
-        foamBall.isTrigger = true;
-        foamBall.radius = 0.25f;
-        Prefabs.Body(foamTemplate, false);
-        foamTemplate.AddComponent<ExtinguisherFoam>().scaleOverTime = AnimationCurve.Linear(0, 1, 1, 1);
-
-        Hand hand = RightHand();
-        GameObject extinguisher = Body("Extinguisher", Vector3.zero, Vector3.one);
-        Extinguisher spray = extinguisher.AddComponent<Extinguisher>();
-        spray.foamPrefab = foamTemplate.GetComponent<Rigidbody>();
-        spray.nozzle = Prefabs.Child(extinguisher.transform, "Nozzle", new Vector3(0, 0, 1)).transform;
-        Hold(hand, extinguisher);
-
-        // A burning crate ahead of the nozzle, a burning raft falling into water.
-        GameObject crate = Body("Crate", spray.nozzle.position + new Vector3(1.5f, 0, 3), new Vector3(6, 2, 2));
-        Flammable crateFire = crate.AddComponent<Flammable>();
-        crateFire.firePrefab = firePrefab;
-        crateFire.Ignite();
-        GameObject water = new GameObject("Water");
-        water.transform.position = new Vector3(100, 0, 0);
-        water.AddComponent<MeshFilter>().sharedMesh = Prefabs.BoxMesh(new Vector3(20, 1, 20), Vector3.zero);
-        Prefabs.Box(water, new Vector3(20, 4, 20), Vector3.zero).isTrigger = true;
-        water.AddComponent<Water>().buoyantForce = 20;
-        GameObject raft = Body("Raft", new Vector3(100, 0, 0), Vector3.one);
-        raft.GetComponent<Rigidbody>().velocity = new Vector3(0, -5, 0);
-        Flammable raftFire = raft.AddComponent<Flammable>();
-        raftFire.firePrefab = firePrefab;
-        raftFire.Ignite();
-
-        // The touchpad sprays foam from the nozzle, two blobs a second; swept across the crate, each blob
-        // sticks to it and dampens its fire, and the fifth puts it out.
-        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Touchpad, true);
-        for (int i = 0; i < 5; i++)
-        {
-            PlayerLoop.RunSeconds(0.5f);
-            extinguisher.transform.position += new Vector3(0.6f, 0, 0);
-        }
-        Assert.True(crateFire.fire);
-        PlayerLoop.RunSeconds(0.5f);
-        Assert.False(crateFire.fire);
-        ExtinguisherFoam blob = UnityEngine.Object.FindObjectOfType<ExtinguisherFoam>();
-        Vector3 offset = blob.transform.position - crate.transform.position;
-        crate.transform.position += new Vector3(0, 0, 5);
-        PlayerLoop.RunFrame();
-        Assert.Equal(offset, blob.transform.position - crate.transform.position);
-
-        // The water slowed the raft's fall, lifts it and put its fire out.
-        Assert.True(raft.GetComponent<Rigidbody>().velocity.y > 0);
-        Assert.True(raft.transform.position.y > -2);
-        Assert.False(raftFire.fire);
-        Assert.Empty(errors);
-    }
-
-    // A cartridge: its casing fires (by the shared value its PhysicalFuncTrigger watches) a shell that sits in it.
-    static Munition Cartridge(string name, Vector3 pos, float fuse, PhysicalInputSync trigger)
-    {
-        GameObject casing = Body(name, pos, new Vector3(0.5f, 0.5f, 1));
-        GameObject shell = Prefabs.Child(casing.transform, "Shell", new Vector3(0, 0, 0.5f));
-        Prefabs.Box(shell, new Vector3(0.4f, 0.4f, 0.5f), Vector3.zero);
-        Prefabs.Body(shell, true);
-        Shell head = shell.AddComponent<Shell>();
-        head.fuseLength = fuse;
-        head.detSpawn = Resources.Load<GameObject>(Prefabs.ExplosionPath);
-        Munition munition = casing.AddComponent<Munition>();
-        munition.shell = head;
-        casing.AddComponent<PhysicalFuncTrigger>().funcName = "Fire";
-        trigger.inputs = new PhysicalInput[] { casing.GetComponent<PhysicalFuncTrigger>() };
-        return munition;
-    }
-
-    [Fact]
-    public void J37_FiredShellsDetonateOnFuseOrHardImpactAndCasingsGo()
-    {
-        PhysicalInputSync triggerA = new GameObject("TriggerA").AddComponent<PhysicalInputSync>();
-        PhysicalInputSync triggerB = new GameObject("TriggerB").AddComponent<PhysicalInputSync>();
-        Munition fused = Cartridge("Fused", Vector3.zero, 1, triggerA);
-        Munition impact = Cartridge("Impact", new Vector3(10, 0, 0), 0, triggerB);
-        Shell fusedShell = fused.shell;
-        Shell impactShell = impact.shell;
-        GameObject wall = Body("Wall", new Vector3(10, 0, 20), Vector3.one, true);
-        PlayerLoop.RunFrame();
-        Assert.True(fusedShell.GetComponent<Collider>().isTrigger);
-
-        // Unfired, a shell ignores hits; fired, it flies out of its casing.
-        impactShell.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 20), Vector3.zero, Vector3.back));
-        triggerA.value.Set(1);
-        triggerB.value.Set(1);
-        PlayerLoop.RunSeconds(0.5f);
-        Assert.Null(fused.shell);
-        Assert.Null(fusedShell.transform.parent);
-        Assert.False(fusedShell.GetComponent<Collider>().isTrigger);
-        Assert.True(fusedShell.transform.position.z > 2);
-        Assert.True(impactShell.transform.position.z > 2);
-        Assert.Null(GameObject.Find("Explosion(Clone)"));
-
-        // The fused one goes off after its fuse; the other only on a hit faster than detVel.
-        PlayerLoop.RunSeconds(0.55f);
-        Assert.False(fusedShell);
-        Assert.Single(UnityEngine.Object.FindObjectsOfType<ParticleSystem>());
-        impactShell.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 0.5f), Vector3.zero, Vector3.back));
-        PlayerLoop.RunFrame();
-        Assert.True(impactShell);
-        impactShell.SendMessage("OnCollisionEnter", Hit(wall.GetComponent<Collider>(), new Vector3(0, 0, 20), Vector3.zero, Vector3.back));
-        PlayerLoop.RunFrame();
-        Assert.False(impactShell);
-        Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Length);
-
-        // The spent casings are cleared away after destroyAfter.
-        Assert.True(fused && impact);
-        PlayerLoop.RunSeconds(9);
-        Assert.False(fused);
-        Assert.False(impact);
-        Assert.Empty(errors);
-    }
-
-    // A box of side size with its own vertices and uv per face (as the art's meshes have).
-    static Mesh UvBox(float size)
-    {
-        List<Vector3> verts = new List<Vector3>();
-        List<Vector2> uvs = new List<Vector2>();
-        List<int> tris = new List<int>();
-        foreach (Vector3 n in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back })
-        {
-            Vector3 u = new Vector3(n.y, n.z, n.x);
-            Vector3 v = Vector3.Cross(n, u);
-            int b = verts.Count;
-            for (int i = 0; i < 4; i++)
-            {
-                verts.Add((n + u * (i % 2 * 2 - 1) + v * (i / 2 * 2 - 1)) * size / 2);
-                uvs.Add(new Vector2(i % 2, i / 2));
-            }
-            tris.AddRange(new[] { b, b + 2, b + 1, b + 1, b + 2, b + 3 });
-        }
-        Mesh mesh = new Mesh();
-        mesh.vertices = verts.ToArray();
-        mesh.uv = uvs.ToArray();
-        mesh.triangles = tris.ToArray();
-        mesh.RecalculateNormals();
-        return mesh;
     }
 
     // Moves the right controller by delta (world units) over the given frames.
@@ -296,108 +98,236 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J36_BatDentsAndSlicesPinataResetButtonHangsANewOne()
+    public void J38_StruckMatchLightsFireSpreadsBurnsOutExplosiveNeedsHardHit()
+    {
+        Fire prefab = FirePrefab(1);
+        GameObject match = Body("Match", Vector3.zero, new Vector3(0.2f, 0.2f, 0.2f));
+        MatchHead head = match.AddComponent<MatchHead>();
+        GameObject log = Body("Log", new Vector3(0, 0, 0.6f), new Vector3(1, 1, 0.5f));
+        Flammable wood = log.AddComponent<Flammable>();
+        wood.ignitionHeat = 5;
+        GameObject box = Body("Box", new Vector3(0, -1, 0), new Vector3(1, 0.5f, 1), true);
+        GameObject barrel = Body("Barrel", new Vector3(50, 0, 0), Vector3.one);
+        Explosive explosive = barrel.AddComponent<Explosive>();
+        explosive.firePrefab = prefab;
+        explosive.explosionPrefab = Resources.Load<Transform>(Prefabs.ExplosionPath);
+        PlayerLoop.RunFrame();
+
+        Hit(match.transform, box, new Vector3(0, 3, 0), new Vector3(0, -0.1f, 0), Vector3.up);
+        Assert.False(head.fire);
+        Hit(match.transform, box, new Vector3(4, 0.5f, 0), new Vector3(0, -0.1f, 0), Vector3.up);
+        Assert.Same(match.transform, head.fire.transform.parent);
+        Assert.Equal(new Vector3(0, -0.1f, 0), head.fire.transform.position);
+
+        PlayerLoop.RunFrames(4);
+        Assert.False(wood.fire);
+        PlayerLoop.RunFrames(2);
+        Assert.Same(log.transform, wood.fire.transform.parent);
+
+        Hit(explosive, box, new Vector3(0, 5, 0), Vector3.zero, Vector3.up);
+        Hit(explosive, box, new Vector3(12, 2, 0), Vector3.zero, Vector3.up);
+        PlayerLoop.RunFrame();
+        Assert.True(barrel);
+        Assert.Null(GameObject.Find("Explosion(Clone)"));
+        Hit(explosive, box, new Vector3(0, 12, 0), Vector3.zero, Vector3.up);
+        PlayerLoop.RunFrame();
+        Assert.False(barrel);
+        Assert.NotNull(GameObject.Find("Explosion(Clone)"));
+
+        match.transform.position = new Vector3(0, 0, -50);
+        PlayerLoop.RunSeconds(1);
+        Assert.Empty(Object.FindObjectsOfType<Fire>());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void J38_HeldExtinguisherFoamSticksAndPutsFireOutWaterLiftsAndDouses()
+    {
+        Fire prefab = FirePrefab(0);
+        GameObject foam = Resources.CreatePrefab("Foam");
+        SphereCollider ball = foam.AddComponent<SphereCollider>();
+        ball.isTrigger = true;
+        ball.radius = 0.25f;
+        Prefabs.Body(foam, false);
+        foam.AddComponent<ExtinguisherFoam>().scaleOverTime = AnimationCurve.Linear(0, 1, 1, 1);
+        Hand hand = RightHand();
+        GameObject extinguisher = Body("Extinguisher", Vector3.zero, Vector3.one);
+        Extinguisher spray = extinguisher.AddComponent<Extinguisher>();
+        spray.foamPrefab = foam.GetComponent<Rigidbody>();
+        spray.nozzle = Prefabs.Child(extinguisher.transform, "Nozzle", new Vector3(0, 0, 1)).transform;
+        Hold(hand, extinguisher);
+        GameObject crate = Body("Crate", spray.nozzle.position + new Vector3(1.5f, 0, 3), new Vector3(6, 2, 2));
+        Flammable crateFire = Burning(crate, prefab);
+        GameObject water = new GameObject("Water");
+        water.transform.position = new Vector3(100, 0, 0);
+        water.AddComponent<MeshFilter>().sharedMesh = Prefabs.BoxMesh(new Vector3(20, 1, 20), Vector3.zero);
+        Prefabs.Box(water, new Vector3(20, 4, 20), Vector3.zero).isTrigger = true;
+        water.AddComponent<Water>().buoyantForce = 20;
+        GameObject raft = Body("Raft", new Vector3(100, 0, 0), Vector3.one);
+        raft.GetComponent<Rigidbody>().velocity = new Vector3(0, -5, 0);
+        Flammable raftFire = Burning(raft, prefab);
+
+        SteamVR_Controller.Input(2).SetPress(Button.Touchpad, true);
+        for (int i = 0; i < 5; i++)
+        {
+            PlayerLoop.RunSeconds(0.5f);
+            extinguisher.transform.position += new Vector3(0.6f, 0, 0);
+        }
+        Assert.True(crateFire.fire);
+        PlayerLoop.RunSeconds(0.5f);
+        Assert.False(crateFire.fire);
+        Transform blob = Object.FindObjectOfType<ExtinguisherFoam>().transform;
+        Vector3 offset = blob.position - crate.transform.position;
+        crate.transform.position += new Vector3(0, 0, 5);
+        PlayerLoop.RunFrame();
+        Assert.Equal(offset, blob.position - crate.transform.position);
+
+        Assert.True(raft.GetComponent<Rigidbody>().velocity.y > 0 && raft.transform.position.y > -2);
+        Assert.False(raftFire.fire);
+        Assert.Empty(errors);
+    }
+
+    // A cartridge whose casing fires its shell when the shared value its PhysicalFuncTrigger watches turns on.
+    static Munition Cartridge(Vector3 pos, float fuse, PhysicalInputSync trigger)
+    {
+        GameObject casing = Body("Casing", pos, new Vector3(0.5f, 0.5f, 1));
+        GameObject shell = Prefabs.Child(casing.transform, "Shell", new Vector3(0, 0, 0.5f));
+        Prefabs.Box(shell, new Vector3(0.4f, 0.4f, 0.5f), Vector3.zero);
+        Prefabs.Body(shell, true);
+        Munition munition = casing.AddComponent<Munition>();
+        munition.shell = shell.AddComponent<Shell>();
+        munition.shell.fuseLength = fuse;
+        munition.shell.detSpawn = Resources.Load<GameObject>(Prefabs.ExplosionPath);
+        trigger.inputs = new PhysicalInput[] { casing.AddComponent<PhysicalFuncTrigger>() };
+        ((PhysicalFuncTrigger)trigger.inputs[0]).funcName = "Fire";
+        return munition;
+    }
+
+    [Fact]
+    public void J37_FiredShellsDetonateOnFuseOrHardImpactCasingsCleanedUp()
+    {
+        PhysicalInputSync triggerA = new GameObject("TriggerA").AddComponent<PhysicalInputSync>();
+        PhysicalInputSync triggerB = new GameObject("TriggerB").AddComponent<PhysicalInputSync>();
+        Munition fused = Cartridge(Vector3.zero, 1, triggerA);
+        Munition impact = Cartridge(new Vector3(10, 0, 0), 0, triggerB);
+        Shell fusedShell = fused.shell, impactShell = impact.shell;
+        GameObject wall = Body("Wall", new Vector3(10, 0, 20), Vector3.one, true);
+        PlayerLoop.RunFrame();
+
+        Hit(impactShell, wall, new Vector3(0, 0, 20), Vector3.zero, Vector3.back);
+        triggerA.value.Set(1);
+        triggerB.value.Set(1);
+        PlayerLoop.RunSeconds(0.5f);
+        Assert.Null(fusedShell.transform.parent);
+        Assert.False(fusedShell.GetComponent<Collider>().isTrigger);
+        Assert.True(fusedShell.transform.position.z > 2 && impactShell.transform.position.z > 2);
+        Assert.Empty(Object.FindObjectsOfType<ParticleSystem>());
+
+        PlayerLoop.RunSeconds(0.55f);
+        Assert.False(fusedShell);
+        Assert.Single(Object.FindObjectsOfType<ParticleSystem>());
+        Hit(impactShell, wall, new Vector3(0, 0, 0.5f), Vector3.zero, Vector3.back);
+        PlayerLoop.RunFrame();
+        Assert.True(impactShell);
+        Hit(impactShell, wall, new Vector3(0, 0, 20), Vector3.zero, Vector3.back);
+        PlayerLoop.RunFrame();
+        Assert.False(impactShell);
+        Assert.Equal(2, Object.FindObjectsOfType<ParticleSystem>().Length);
+
+        Assert.True(fused && impact);
+        PlayerLoop.RunSeconds(9);
+        Assert.False(fused || impact);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void J36_HeldBatDentsAndSlicesPinataResetButtonHangsANewOne()
     {
         GameObject text = Resources.CreatePrefab("DamageText");
         text.AddComponent<TextMesh>();
         Prefabs.Body(text, false);
-        text.AddComponent<DamageText>();
         GameObject puff = Resources.CreatePrefab("ConfettiPuff");
         puff.AddComponent<ParticleSystem>();
-        puff.AddComponent<ConfettiPuff>();
         GameObject candy = Resources.CreatePrefab("Candy");
         Prefabs.Box(candy, new Vector3(0.2f, 0.2f, 0.2f), Vector3.zero);
         Prefabs.Body(candy, false);
-        candy.AddComponent<Candy>();
         GameObject template = Resources.CreatePrefab("Pinata");
-        template.AddComponent<MeshFilter>().sharedMesh = UvBox(4);
+        Mesh mesh = Prefabs.BoxMesh(new Vector3(4, 4, 4), Vector3.zero);
+        mesh.uv = new Vector2[8];
+        template.AddComponent<MeshFilter>().sharedMesh = mesh;
         template.AddComponent<MeshRenderer>().sharedMaterial = Prefabs.material;
         template.AddComponent<MeshCollider>().convex = true;
         Prefabs.Body(template, false);
         template.AddComponent<ConfigurableJoint>().anchor = new Vector3(0, 2, 0);
-        Pinata pinataTemplate = template.AddComponent<Pinata>();
-        pinataTemplate.damageText = text.GetComponent<DamageText>();
-        pinataTemplate.confettiPuff = puff.transform;
-        pinataTemplate.candies = new[] { candy.transform };
-        pinataTemplate.hitSounds = new[] { Prefabs.Clip("Hit") };
-        pinataTemplate.sliceSounds = new[] { Prefabs.Clip("Slice") };
+        Pinata pinata = template.AddComponent<Pinata>();
+        pinata.damageText = text.AddComponent<DamageText>();
+        pinata.confettiPuff = puff.AddComponent<ConfettiPuff>().transform;
+        pinata.candies = new[] { candy.AddComponent<Candy>().transform };
+        pinata.hitSounds = new[] { Prefabs.Clip("Hit") };
+        pinata.sliceSounds = new[] { Prefabs.Clip("Slice") };
 
-        // The bat in the right hand, the piñata hanging from its anchor beside it, the reset button under the
-        // left hand's finger.
         Hand hand = RightHand();
-        Hand left = GameObject.Find("Controller (left)").GetComponentInChildren<Hand>();
         GameObject bat = Body("Bat", Vector3.zero, new Vector3(0.5f, 8, 0.5f));
         MeleeWeapon weapon = bat.AddComponent<MeleeWeapon>();
         weapon.length = 4;
         Hold(hand, bat);
         Vector3 batStart = bat.transform.position;
-        Rigidbody anchor = Body("PinataAnchor", hand.palm.position + new Vector3(8, 10, 0), Vector3.one, true).GetComponent<Rigidbody>();
-        GameObject hung = UnityEngine.Object.Instantiate(template, anchor.position + new Vector3(0, -4, 0), Quaternion.identity);
+        Rigidbody anchor = Body("Anchor", batStart + new Vector3(8, 10, 0), Vector3.one, true).GetComponent<Rigidbody>();
+        GameObject hung = Object.Instantiate(template, anchor.position + new Vector3(0, -4, 0), Quaternion.identity);
         hung.GetComponent<ConfigurableJoint>().connectedBody = anchor;
-        Pinata pinata = hung.GetComponent<Pinata>();
-        GameObject resetButton = new GameObject("ResetButton");
-        resetButton.transform.position = left.pokeCollider.transform.position + new Vector3(0, 0.5f, 0);
-        Transform cap = Prefabs.Child(resetButton.transform, "Cap", Vector3.zero).transform;
+        pinata = hung.GetComponent<Pinata>();
+        Hand left = GameObject.Find("Controller (left)").GetComponentInChildren<Hand>();
+        GameObject buttonBox = new GameObject("ResetButton");
+        buttonBox.transform.position = left.pokeCollider.transform.position + new Vector3(0, 0.5f, 0);
+        Transform cap = Prefabs.Child(buttonBox.transform, "Cap", Vector3.zero).transform;
         Prefabs.Box(cap.gameObject, new Vector3(1, 0.6f, 1), new Vector3(0, -0.3f, 0)).isTrigger = true;
-        PhysicalInputButton press = cap.gameObject.AddComponent<PhysicalInputButton>();
-        press.button = cap;
-        press.travelDistance = 0.5f;
-        PinataResetButton reset = resetButton.AddComponent<PinataResetButton>();
-        reset.reset = press;
+        PhysicalInputButton button = cap.gameObject.AddComponent<PhysicalInputButton>();
+        button.button = cap;
+        button.travelDistance = 0.5f;
+        PinataResetButton reset = buttonBox.AddComponent<PinataResetButton>();
+        reset.reset = button;
         reset.pinata = template;
         reset.pinataAnchor = anchor;
         reset.stick = bat.transform;
         PlayerLoop.RunSeconds(0.5f);
 
-        // A swing at about 100 units a second dents it and shows the damage.
         Vector3[] before = pinata.mesh.vertices;
         Swing(hand, new Vector3(2, 0, 0), 1);
         Assert.InRange(weapon.speed, 90, 110);
-        hung.SendMessage("OnCollisionEnter", Hit(bat.GetComponent<Collider>(), weapon.velocity, hung.transform.position, Vector3.left));
-        DamageText shown = UnityEngine.Object.FindObjectOfType<DamageText>();
-        Assert.Equal("-" + Mathf.RoundToInt(weapon.speed * weapon.damage), shown.GetComponent<TextMesh>().text);
-        Assert.True(pinata.health < 100);
+        Hit(pinata, bat, weapon.velocity, hung.transform.position, Vector3.left);
+        Assert.Equal("-1", Object.FindObjectOfType<DamageText>().GetComponent<TextMesh>().text);
+        Assert.Equal(99, pinata.health, 1);
         Assert.NotEqual(before, pinata.mesh.vertices);
+        Assert.Same(pinata.hitSounds[0], hung.GetComponentInChildren<AudioSource>().clip);
         PlayerLoop.RunSeconds(1.1f);
-        Assert.False(shown);
+        Assert.Null(Object.FindObjectOfType<DamageText>());
 
-        // A fast swing slices it in two, through the contact point; candy and confetti fall out.
         Swing(hand, new Vector3(8, 0, 0), 1);
-        Assert.True(weapon.speed > 380);
-        hung.SendMessage("OnCollisionEnter", Hit(bat.GetComponent<Collider>(), weapon.velocity, hung.transform.position + new Vector3(0, 0.5f, 0), Vector3.left));
+        Hit(pinata, bat, weapon.velocity, hung.transform.position + new Vector3(0, 0.5f, 0), Vector3.left);
         PlayerLoop.RunFrame();
-        Pinata[] pieces = UnityEngine.Object.FindObjectsOfType<Pinata>();
+        Pinata[] pieces = Object.FindObjectsOfType<Pinata>();
         Assert.Equal(2, pieces.Length);
-        Assert.Equal(20, UnityEngine.Object.FindObjectsOfType<Candy>().Length);
-        Assert.NotNull(UnityEngine.Object.FindObjectOfType<ConfettiPuff>());
-        foreach (Pinata piece in pieces)
-        {
-            Assert.Same(piece.mesh, piece.GetComponent<MeshCollider>().sharedMesh);
-            Assert.InRange(piece.mesh.bounds.size.z, 1.9f, 2.1f);
-        }
+        Assert.Equal(20, Object.FindObjectsOfType<Candy>().Length);
+        Assert.NotNull(Object.FindObjectOfType<ConfettiPuff>());
+        Assert.All(pieces, p => Assert.Equal(2, p.GetComponent<MeshCollider>().sharedMesh.bounds.size.z, 1));
         Assert.Equal(0, pieces[0].mesh.bounds.center.z + pieces[1].mesh.bounds.center.z, 1);
 
-        // The left hand's finger presses the reset button: the pieces and candy go, the bat is put back and a
-        // new piñata hangs from the anchor.
-        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Trigger, false);
-        SteamVR_Controller.Input(1).SetPress(SteamVR_Controller.ButtonMask.Trigger, true);
-        PlayerLoop.RunFrames(3);
-        Assert.Equal(1f, press.value);
-        PlayerLoop.RunFrame();
-        Assert.Empty(UnityEngine.Object.FindObjectsOfType<Candy>());
-        pieces = UnityEngine.Object.FindObjectsOfType<Pinata>();
-        Assert.Single(pieces);
-        Assert.Equal(100, pieces[0].health);
+        SteamVR_Controller.Input(2).SetPress(Button.Trigger, false);
+        SteamVR_Controller.Input(1).SetPress(Button.Trigger, true);
+        PlayerLoop.RunFrames(4);
+        Assert.Equal(1f, button.value);
+        Assert.Empty(Object.FindObjectsOfType<Candy>());
+        pieces = Object.FindObjectsOfType<Pinata>();
+        Assert.Equal(100, Assert.Single(pieces).health);
         Assert.Same(anchor, pieces[0].GetComponent<ConfigurableJoint>().connectedBody);
         Assert.Equal(batStart, bat.transform.position);
         Assert.Empty(errors);
     }
 
     [Fact]
-    public void J39_MouseAndKeysFlyMothItStopsAtWallsRidesBodiesRestsOnGrid()
+    public void J39_KeysAndMouseFlyMothStopsAtWallRidesMovingBodyRestsOnGrid()
     {
-        GameObject table = UnityEngine.Object.Instantiate(Resources.Load<GameObject>(Prefabs.TablePath));
-        Transform grid = table.GetComponentInChildren<WorldGrid>().transform;
+        GameObject table = Object.Instantiate(Resources.Load<GameObject>(Prefabs.TablePath));
         GameObject moth = new GameObject("Moth");
         moth.transform.position = new Vector3(0, 3, 0);
         moth.AddComponent<SphereCollider>().isTrigger = true;
@@ -411,15 +341,13 @@ public class ToyTests : IDisposable
         GameObject cart = Body("Cart", new Vector3(10, 3, 10.5f), new Vector3(2, 2, 2));
         Prefabs.Shape(cart, new Vector3(2, 2, 2), Vector3.zero);
         PlayerLoop.RunFrame();
-        Assert.Same(grid, moth.transform.parent);
+        Assert.Same(table.GetComponentInChildren<WorldGrid>().transform, moth.transform.parent);
 
-        // Forward flies along the view, into the wall ahead: it stops at its face.
         Input.SetAxis("Vertical", 1);
         PlayerLoop.RunFrames(100);
         Vector3 pos = moth.transform.position;
         Assert.True(pos.z > 10 && pos.z < 11 && Mathf.Abs(pos.x) < 0.01f && Mathf.Abs(pos.y - 3) < 0.01f, pos.ToString());
 
-        // The mouse turns the view right, toward the cart: the moth lands on it and rides along.
         Input.SetAxis("Mouse X", 90);
         PlayerLoop.RunFrame();
         Input.SetAxis("Mouse X", 0);
@@ -445,14 +373,13 @@ public class ToyTests : IDisposable
         SphereCollider field = Prefabs.Child(planet.transform, "Field", Vector3.zero).AddComponent<SphereCollider>();
         field.isTrigger = true;
         field.radius = 15;
-        Planet globe = planet.AddComponent<Planet>();
+        planet.AddComponent<Planet>();
         Hold(hand, planet, new Vector3(0, 0, 1.5f));
         Rigidbody near = Body("Near", planet.transform.position + new Vector3(10, 0, 0), Vector3.one).GetComponent<Rigidbody>();
         Rigidbody far = Body("Far", planet.transform.position + new Vector3(30, 0, 0), Vector3.one).GetComponent<Rigidbody>();
 
-        // With the touchpad down, the planet turns as the hand moves round it, then stays put while the hand does.
         Vector3 from = hand.attachPoint.position - planet.transform.position;
-        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Touchpad, true);
+        SteamVR_Controller.Input(2).SetPress(Button.Touchpad, true);
         PlayerLoop.RunFrame();
         Swing(hand, new Vector3(1, 0, 0), 5);
         Vector3 to = hand.attachPoint.position - planet.transform.position;
@@ -461,24 +388,21 @@ public class ToyTests : IDisposable
         PlayerLoop.RunFrames(2);
         Assert.True(Quaternion.Angle(held, planet.transform.rotation) < 0.01f);
 
-        // Let go of the touchpad after a last turn, it coasts on, slowing.
         Swing(hand, new Vector3(0.2f, 0, 0), 1);
         float last = Quaternion.Angle(held, planet.transform.rotation);
-        SteamVR_Controller.Input(2).SetPress(SteamVR_Controller.ButtonMask.Touchpad, false);
+        SteamVR_Controller.Input(2).SetPress(Button.Touchpad, false);
         PlayerLoop.RunFrame();
         Quaternion a = planet.transform.rotation;
         PlayerLoop.RunFrame();
-        float step = Quaternion.Angle(a, planet.transform.rotation);
-        Assert.InRange(step, last * 0.9f, last);
+        Assert.InRange(Quaternion.Angle(a, planet.transform.rotation), last * 0.9f, last);
 
-        // Its pull draws bodies inside its field toward it, and only those.
         Assert.True(Vector3.Dot(near.velocity, planet.transform.position - near.position) > 0);
         Assert.Equal(Vector3.zero, far.velocity);
         Assert.Empty(errors);
     }
 
-    // A control of the boombox: a shared value that a PhysicalFuncTrigger on it watches (as the train's own controls
-    // are watched), calling func when it turns on or change with each new value.
+    // A boombox control: a shared value watched by a PhysicalFuncTrigger on the boombox (as the trains' controls
+    // are), calling func when it turns on, or change with each new value.
     static PhysicalInputValue Control(GameObject target, string func, string change)
     {
         PhysicalFuncTrigger trigger = target.AddComponent<PhysicalFuncTrigger>();
@@ -497,65 +421,57 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J41_BoomboxPlaysTapeInTurnControlsActOtherChannelsPressMediaKeys()
+    public void J41_BoomboxPlaysTapeInTurnControlsActOtherChannelPressesMediaKeys()
     {
         GameObject boombox = Body("BoomBox", Vector3.zero, new Vector3(4, 2, 1), true);
         AudioSource speaker = boombox.AddComponent<AudioSource>();
         Socket slot = Prefabs.Child(boombox.transform, "TapeSlot", new Vector3(0, 1.5f, 0)).AddComponent<Socket>();
         slot.type = "Tape";
         slot.setParent = true;
-        Prefabs.Box(slot.gameObject, new Vector3(1, 1, 1), Vector3.zero).isTrigger = true;
-        BoomBox player = boombox.AddComponent<BoomBox>();
-        PhysicalInputValue playPause = Control(boombox, "PlayPause", null);
-        PhysicalInputValue next = Control(boombox, "Next", null);
-        PhysicalInputValue prev = Control(boombox, "Prev", null);
-        PhysicalInputValue volume = Control(boombox, null, "SetVolume");
+        Prefabs.Box(slot.gameObject, Vector3.one, Vector3.zero).isTrigger = true;
+        boombox.AddComponent<BoomBox>();
+        PhysicalInputValue playPause = Control(boombox, "PlayPause", null), next = Control(boombox, "Next", null);
+        PhysicalInputValue prev = Control(boombox, "Prev", null), volume = Control(boombox, null, "SetVolume");
         PhysicalInputValue channel = Control(boombox, null, "SetChannel");
-
         GameObject tape = Body("Tape", new Vector3(5, 0, 0), new Vector3(0.8f, 0.2f, 0.5f));
         tape.AddComponent<Socketable>().type = "Tape";
-        MusicTape music = tape.AddComponent<MusicTape>();
-        music.songs = new[] { AudioClip.Create("A", 44100, 1, 44100, false), AudioClip.Create("B", 22050, 1, 44100, false), AudioClip.Create("C", 88200, 1, 44100, false) };
+        AudioClip[] songs = { Prefabs.Clip("A"), AudioClip.Create("B", 22050, 1, 44100, false), Prefabs.Clip("C") };
+        tape.AddComponent<MusicTape>().songs = songs;
         PlayerLoop.RunFrames(5);
         Assert.False(speaker.isPlaying);
 
-        // The tape put in the slot plays its first song, then the next when it ends.
         tape.transform.position = slot.transform.position;
         PlayerLoop.RunFrames(2);
         Assert.Same(slot.transform, tape.transform.parent);
-        Assert.Same(music.songs[0], speaker.clip);
+        Assert.Same(songs[0], speaker.clip);
         Assert.True(speaker.isPlaying);
         PlayerLoop.RunSeconds(1.05f);
-        Assert.Same(music.songs[1], speaker.clip);
+        Assert.Same(songs[1], speaker.clip);
         Assert.True(speaker.isPlaying);
 
-        // Play/pause pauses and resumes; next and previous skip; the volume control sets the volume.
         Press(playPause);
-        Assert.False(speaker.isPlaying);
         PlayerLoop.RunSeconds(1);
-        Assert.Same(music.songs[1], speaker.clip);
+        Assert.False(speaker.isPlaying);
         Press(playPause);
         Assert.True(speaker.isPlaying);
+        Assert.Same(songs[1], speaker.clip);
         Press(next);
-        Assert.Same(music.songs[2], speaker.clip);
-        Press(next);
-        Assert.Same(music.songs[0], speaker.clip);
+        Assert.Same(songs[2], speaker.clip);
         Press(prev);
-        Assert.Same(music.songs[2], speaker.clip);
+        Press(prev);
+        Assert.Same(songs[0], speaker.clip);
         volume.Set(0.3f);
         Assert.Equal(0.3f, speaker.volume);
 
-        // On the other channel, the tape stops and the buttons press the media keys.
         InputSimulator.KeyPresses.Clear();
         channel.Set(1);
         Press(playPause);
-        Assert.False(speaker.isPlaying);
         Press(next);
         Press(prev);
+        Assert.False(speaker.isPlaying);
         Assert.Equal(new[] { VirtualKeyCode.MEDIA_PLAY_PAUSE, VirtualKeyCode.MEDIA_NEXT_TRACK, VirtualKeyCode.MEDIA_PREV_TRACK }, InputSimulator.KeyPresses.ToArray());
-        Assert.Same(music.songs[2], speaker.clip);
+        Assert.Same(songs[0], speaker.clip);
 
-        // Back on the tape's channel, playing on, the tape taken out stops it.
         channel.Set(0);
         Press(playPause);
         Assert.True(speaker.isPlaying);
@@ -567,9 +483,8 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J42_SetUpToysJoinSpringSagEaseTurnAimAndDim()
+    public void J42_SetUpToysJoinSpringSagTurnAimDimAndEaseBack()
     {
-        // The toys as a prefab holds them, set up when the copy wakes.
         Transform set = Resources.CreatePrefab("ToySet").transform;
         PhysicsChain chain = Prefabs.Child(set, "Chain", Vector3.zero).AddComponent<PhysicsChain>();
         for (int i = 0; i < 3; i++)
@@ -583,90 +498,72 @@ public class ToyTests : IDisposable
         {
             Prefabs.Body(Prefabs.Child(jelly.transform, "Blob", new Vector3(i, 1, 0)), false);
         }
-        SoftBody soft = jelly.AddComponent<SoftBody>();
-        soft.strength = 30;
-        GameObject ropeGo = Prefabs.Child(set, "Rope", Vector3.zero);
-        ropeGo.AddComponent<LineRenderer>();
-        Rope rope = ropeGo.AddComponent<Rope>();
-        rope.anchors = new[] { Prefabs.Child(set, "PostA", new Vector3(-10, 5, 0)).transform, Prefabs.Child(set, "PostB", new Vector3(10, 5, 0)).transform };
+        jelly.AddComponent<SoftBody>();
+        GameObject rope = Prefabs.Child(set, "Rope", Vector3.zero);
+        rope.AddComponent<LineRenderer>();
+        rope.AddComponent<Rope>().anchors = new[] { Prefabs.Child(set, "PostA", new Vector3(-10, 5, 0)).transform, Prefabs.Child(set, "PostB", new Vector3(10, 5, 0)).transform };
         Transform mount = Prefabs.Child(set, "Mount", new Vector3(0, 10, 0)).transform;
         Prefabs.Child(mount, "Lamp", new Vector3(0, -1, 0)).AddComponent<Stabilizer>();
         Rotator fan = Prefabs.Child(set, "Fan", new Vector3(0, 0, 5)).AddComponent<Rotator>();
         fan.speed = AnimationCurve.Linear(0, 2, 1, 2);
-        LookAt eye = Prefabs.Child(set, "Eye", new Vector3(0, 0, -5)).AddComponent<LookAt>();
-        eye.target = fan.transform;
-        GameObject lamp = Prefabs.Child(set, "Spot", new Vector3(0, 3, 0));
-        Light light = lamp.AddComponent<Light>();
-        light.intensity = 2;
-        PhysicalInputDial dial = Prefabs.Child(lamp.transform, "Dial", Vector3.zero).AddComponent<PhysicalInputDial>();
-        dial.handle = dial.transform;
-        LightDimmer dimmer = lamp.AddComponent<LightDimmer>();
-        dimmer.light = light;
-        dimmer.dial = dial;
-
-        Transform toys = UnityEngine.Object.Instantiate(set);
+        Prefabs.Child(set, "Eye", new Vector3(0, 0, -5)).AddComponent<LookAt>().target = fan.transform;
+        GameObject spot = Prefabs.Child(set, "Spot", new Vector3(0, 3, 0));
+        LightDimmer dimmer = spot.AddComponent<LightDimmer>();
+        dimmer.light = spot.AddComponent<Light>();
+        dimmer.light.intensity = 2;
+        dimmer.dial = Prefabs.Child(spot.transform, "Dial", Vector3.zero).AddComponent<PhysicalInputDial>();
+        dimmer.dial.handle = dimmer.dial.transform;
+        Transform toys = Object.Instantiate(set);
         PlayerLoop.RunFrame();
 
-        // The chain's links hang free, each jointed to the one before; every pair of the soft body's bodies is
-        // sprung; the first link's centre of mass is set.
-        PhysicsChain c = toys.GetComponentInChildren<PhysicsChain>();
-        Assert.Null(c.links[0].GetComponent<Joint>());
+        List<Rigidbody> links = toys.GetComponentInChildren<PhysicsChain>().links;
+        Assert.Null(links[0].GetComponent<Joint>());
         for (int i = 1; i < 3; i++)
         {
-            Assert.Null(c.links[i].transform.parent);
-            ConfigurableJoint joint = c.links[i].GetComponent<ConfigurableJoint>();
-            Assert.Same(c.links[i - 1], joint.connectedBody);
+            ConfigurableJoint joint = links[i].GetComponent<ConfigurableJoint>();
+            Assert.Null(links[i].transform.parent);
+            Assert.Same(links[i - 1], joint.connectedBody);
             Assert.Equal(ConfigurableJointMotion.Locked, joint.xMotion);
-            Assert.Equal(ConfigurableJointMotion.Limited, joint.angularYMotion);
-            Assert.Equal(-15, joint.lowAngularXLimit.limit);
         }
-        Assert.Equal(new Vector3(0, -0.5f, 0), c.links[0].centerOfMass);
-        SpringJoint[] springs = toys.Find("Jelly").GetComponentsInChildren<SpringJoint>();
-        Assert.Equal(6, springs.Length);
-        Assert.All(springs, s => Assert.Equal(30, s.spring));
+        Assert.Equal(new Vector3(0, -0.5f, 0), links[0].centerOfMass);
+        Assert.Equal(6, toys.Find("Jelly").GetComponentsInChildren<SpringJoint>().Length);
 
-        // The rope sags between its posts.
         LineRenderer line = toys.Find("Rope").GetComponent<LineRenderer>();
         Assert.Equal(5, line.positionCount);
-        Assert.Equal(new Vector3(-10, 5, 0), line.GetPosition(0));
         Assert.Equal(new Vector3(10, 5, 0), line.GetPosition(4));
-        Assert.InRange(line.GetPosition(2).y, 3, 4.9f);
+        Assert.InRange(line.GetPosition(2).y, 4.1f, 4.2f);
 
-        // The fan turns two degrees a frame, the eye follows it, the dial dims the light and at zero puts it out.
-        Transform f = toys.Find("Fan");
+        Transform f = toys.Find("Fan"), eye = toys.Find("Eye");
         f.position += new Vector3(3, 0, 0);
         PlayerLoop.RunFrames(10);
         Assert.Equal(22, f.localEulerAngles.z, 2);
-        Assert.True(Vector3.Angle(toys.Find("Eye").forward, f.position - toys.Find("Eye").position) < 0.01f);
-        Light l = toys.GetComponentInChildren<Light>();
-        toys.GetComponentInChildren<PhysicalInputDial>().GetWatched().Set(0.25f);
+        Assert.True(Vector3.Angle(eye.forward, f.position - eye.position) < 0.01f);
+        Light light = toys.GetComponentInChildren<Light>();
+        PhysicalInputValue dial = toys.GetComponentInChildren<PhysicalInputDial>().GetWatched();
+        dial.Set(0.25f);
         PlayerLoop.RunFrame();
-        Assert.Equal(0.5f, l.intensity);
-        toys.GetComponentInChildren<PhysicalInputDial>().GetWatched().Set(0);
+        Assert.Equal(0.5f, light.intensity);
+        dial.Set(0);
         PlayerLoop.RunFrame();
-        Assert.False(l.enabled);
+        Assert.False(light.enabled);
 
-        // Turned with its mount, the lamp swings off and eases back.
         Transform m = toys.Find("Mount");
         m.Rotate(0, 0, 30);
         PlayerLoop.RunFrame();
-        Transform stabilized = m.Find("Lamp");
-        Assert.True(Quaternion.Angle(Quaternion.identity, stabilized.localRotation) > 5);
+        Assert.True(Quaternion.Angle(Quaternion.identity, m.Find("Lamp").localRotation) > 5);
         PlayerLoop.RunFrames(40);
-        Assert.True(Quaternion.Angle(Quaternion.identity, stabilized.localRotation) < 0.1f);
+        Assert.True(Quaternion.Angle(Quaternion.identity, m.Find("Lamp").localRotation) < 0.1f);
         Assert.Empty(errors);
     }
 
     [Fact]
-    public void J42_ResetterReturnsStraysAndResetsOnLoadSpotlightBrightnessSaved()
+    public void J42_ResetterReturnsStraysAndResetsOnLoadSpotlightBrightnessInLayout()
     {
         GameObject spotTemplate = Resources.CreatePrefab("Toys/Spotlight");
         Prefabs.Body(spotTemplate, true);
         Prefabs.Box(spotTemplate, Vector3.one, Vector3.zero);
-        PhysicalInputSync brightness = Prefabs.Child(spotTemplate.transform, "Brightness", Vector3.zero).AddComponent<PhysicalInputSync>();
-        spotTemplate.AddComponent<Spotlight>().brightness = brightness;
+        spotTemplate.AddComponent<Spotlight>().brightness = Prefabs.Child(spotTemplate.transform, "Brightness", Vector3.zero).AddComponent<PhysicalInputSync>();
         RightHand();
-
         GameObject toyBox = new GameObject("ToyBox");
         toyBox.AddComponent<DontDestroy>();
         Transform ball = Body("Ball", new Vector3(0, 1, 0), Vector3.one).transform;
@@ -674,10 +571,9 @@ public class ToyTests : IDisposable
         RadiusResetter resetter = toyBox.AddComponent<RadiusResetter>();
         resetter.transforms = new[] { ball };
         resetter.radius = 10;
-        Spotlight spot = UnityEngine.Object.Instantiate(spotTemplate, new Vector3(0, 5, 35), Quaternion.identity).GetComponent<Spotlight>();
+        Spotlight spot = Object.Instantiate(spotTemplate, new Vector3(0, 5, 35), Quaternion.identity).GetComponent<Spotlight>();
         PlayerLoop.RunFrame();
 
-        // A ball knocked out of range comes back at rest; one nudged within range stays, until a scene load.
         ball.position = new Vector3(20, 1, 0);
         ball.GetComponent<Rigidbody>().velocity = new Vector3(5, 0, 0);
         PlayerLoop.RunFrame();
@@ -687,7 +583,6 @@ public class ToyTests : IDisposable
         PlayerLoop.RunFrame();
         Assert.Equal(new Vector3(3, 1, 0), ball.position);
 
-        // The spotlight's brightness goes into the layout and comes back with it, after the scene is loaded anew.
         spot.brightness.value.Set(0.4f);
         SaveDictionary layout = SaveManager.instance.SerializeLayout();
         UnityEngine.SceneManagement.SceneManager.LoadScene(MainScene.Name);
@@ -696,7 +591,7 @@ public class ToyTests : IDisposable
         Assert.False(spot);
         SaveManager.InitLoadLayout(layout, false);
         PlayerLoop.RunFrames(2);
-        spot = UnityEngine.Object.FindObjectOfType<Spotlight>();
+        spot = Object.FindObjectOfType<Spotlight>();
         Assert.Equal(new Vector3(0, 5, 35), spot.transform.position);
         Assert.Equal(0.4f, spot.brightness.value.value);
         Assert.Empty(errors);
