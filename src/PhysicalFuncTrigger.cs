@@ -3,9 +3,9 @@ using Valve.VR.InteractionSystem;
 
 /// <summary>
 /// Watches a shared value and calls methods on its own GameObject when the value changes:
-/// changeFunc with the new value, funcName when it turns on (reaches 1), lowFuncName when it
-/// turns off. With oncePerFrame the calls go out at most once a frame, with the latest value.
-/// It never writes the watched value itself.
+/// changeFunc, funcName when it turns on (reaches 1) and lowFuncName when it turns off, each with
+/// the new value (a receiver may take no parameter). With oncePerFrame the calls go out at most
+/// once a frame, with the latest value. It never writes the watched value itself.
 /// </summary>
 public class PhysicalFuncTrigger : PhysicalInput {
 	public string changeFunc, funcName, lowFuncName;
@@ -53,10 +53,10 @@ public class PhysicalFuncTrigger : PhysicalInput {
 			gameObject.SendMessage(changeFunc, value, SendMessageOptions.DontRequireReceiver);
 		}
 		if (value >= 1f && previous < 1f && !string.IsNullOrEmpty(funcName)) {
-			gameObject.SendMessage(funcName, SendMessageOptions.DontRequireReceiver);
+			gameObject.SendMessage(funcName, value, SendMessageOptions.DontRequireReceiver);
 		}
 		if (value < 1f && previous >= 1f && !string.IsNullOrEmpty(lowFuncName)) {
-			gameObject.SendMessage(lowFuncName, SendMessageOptions.DontRequireReceiver);
+			gameObject.SendMessage(lowFuncName, value, SendMessageOptions.DontRequireReceiver);
 		}
 	}
 }

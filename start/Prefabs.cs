@@ -82,7 +82,7 @@ public static class Prefabs
     }
 
     // A locomotive or a car: body, ride and view anchors, a coupling at each end, four wheels; the locomotive
-    // has powered wheels, a bell and a whistle.
+    // has powered wheels, a bell and a whistle, the car sliding doors.
     static T BuildRailcar<T>(string path, bool locomotive) where T : Railcar
     {
         GameObject root = Resources.CreatePrefab(path);
@@ -117,11 +117,22 @@ public static class Prefabs
             whistle.playOnAwake = false;
         }
 
+        // The car's sliding doors, one a side, sliding along the car; they open together.
+        PhysicalInput[] doors = new PhysicalInput[locomotive ? 0 : 2];
+        for (int i = 0; i < doors.Length; i++)
+        {
+            doors[i] = Slider(root.transform, i == 0 ? "DoorLeft" : "DoorRight", new Vector3(i == 0 ? -1.6f : 1.6f, 2.5f, 0), 4);
+            doors[i].transform.localRotation = Quaternion.Euler(0, 90, 0);
+        }
+
         Body(root, false);
         Box(root, new Vector3(3, 3, 10), new Vector3(0, 2.5f, 0));
         T car = root.AddComponent<T>();
+        car.doors = doors;
         car.snap = false;
         car.useGrid = false;
+        // The centre of mass at axle height, so the wheels' pull does not pitch the car.
+        car.centerOfMass = new Vector3(0, 0.5f, 0);
         car.rideAnchor = ride;
         car.viewAnchor = view;
         car.frontCoupling = front;
