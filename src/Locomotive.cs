@@ -341,7 +341,7 @@ public class Locomotive : Railcar
     {
         var props = base.ToNetPropDict(netId);
         props.Add("v", speed.value);
-        props.Add("bv", bellValue.value);
+        props.Add("bl", bellValue.value);
         props.Add("wv", whistleValue.value);
         return props;
     }
@@ -350,7 +350,7 @@ public class Locomotive : Railcar
     {
         base.FromNetPropDict(props);
         speed.Set(props.Get<float>("v"));
-        bellValue.Set(props.Get<float>("bv"));
+        bellValue.Set(props.Get<float>("bl"));
         whistleValue.Set(props.Get<float>("wv"));
     }
 }

@@ -13,6 +13,8 @@ public static class Prefabs
     public const string SaveCameraPath = "SaveCamera";
     public const string WheelAudioSourcePath = "WheelAudioSource";
     public const string ExplosionPath = "Explosion";
+    public const string FirePath = "Fire";
+    public const string RemotePath = "Remote";
     // Prefabs the scene's inventory instantiates.
     public const string DrawerPath = "Inventory/Drawer";
     public const string FillerDrawerPath = "Inventory/FillerDrawer";
@@ -45,6 +47,8 @@ public static class Prefabs
         wheels.clip = Clip("Wheels");
         wheels.loop = true;
         BuildExplosion();
+        BuildFire();
+        BuildRemote();
         BuildDrawer(DrawerPath, true);
         BuildDrawer(FillerDrawerPath, false);
         Resources.CreatePrefab(PagePath).AddComponent<InventoryPage>();
@@ -56,6 +60,8 @@ public static class Prefabs
         GameObject root = Resources.CreatePrefab(TablePath);
         Shape(Child(root.transform, "Top", Vector3.zero), new Vector3(50, 2, 50), new Vector3(0, -1, 0));
         GameObject grid = Child(root.transform, "Grid", Vector3.zero);
+        // The grid's volume holds the pieces on the table: rays (the hand's laser) pass through it to them.
+        grid.layer = LayerMask.NameToLayer("Ignore Raycast");
         Body(grid, true);
         BoxCollider area = grid.AddComponent<BoxCollider>();
         area.isTrigger = true;
@@ -87,8 +93,9 @@ public static class Prefabs
     {
         GameObject root = Resources.CreatePrefab(path);
         Shape(Child(root.transform, "Body", Vector3.zero), new Vector3(3, 3, 10), new Vector3(0, 2.5f, 0));
-        Transform view = Child(root.transform, "ViewAnchor", new Vector3(0, 4, 0)).transform;
-        Transform ride = Child(view, "RideAnchor", Vector3.zero).transform;
+        // The view anchor rests at the car's origin (Railcar eases it back there); the ride anchor on it is the seat.
+        Transform view = Child(root.transform, "ViewAnchor", Vector3.zero).transform;
+        Transform ride = Child(view, "RideAnchor", new Vector3(0, 4, 0)).transform;
         Coupling front = MakeCoupling(root.transform, "FrontCoupling", 5.5f);
         Coupling back = MakeCoupling(root.transform, "BackCoupling", -5.5f);
         foreach (Vector3 pos in new[] { new Vector3(-1.2f, 0.5f, 3.5f), new Vector3(1.2f, 0.5f, 3.5f), new Vector3(-1.2f, 0.5f, -3.5f), new Vector3(1.2f, 0.5f, -3.5f) })
@@ -147,6 +154,28 @@ public static class Prefabs
         return car;
     }
 
+    // A locomotive's on-board controls: throttle and brake, a speedometer, and an eject button whose value a
+    // trigger on the cab shares, to call TrainControls.Eject. Not on the registered locomotive: the inventory's
+    // display copy of it (a Spawnable that never starts, so without a body) would run TrainControls.Update.
+    public static TrainControls BuildCab(Transform parent)
+    {
+        GameObject cab = Child(parent, "Cab", new Vector3(0, 3, 2.5f));
+        cab.transform.localScale = Vector3.one * 0.25f;
+        TrainControls controls = cab.AddComponent<TrainControls>();
+        controls.throttle = Slider(cab.transform, "Throttle", new Vector3(0, 0, 1.5f), 4);
+        controls.brake = Slider(cab.transform, "Brake", new Vector3(0, 0, -1.5f), 4);
+        GameObject speedometer = Child(cab.transform, "Speedometer", new Vector3(4, 0, 0));
+        Transform needle = Child(speedometer.transform, "Needle", Vector3.zero).transform;
+        Shape(needle.gameObject, new Vector3(0.1f, 1, 0.1f), new Vector3(0, 0.5f, 0));
+        controls.speedometer = speedometer.AddComponent<PhysicalGauge>();
+        controls.speedometer.needle = needle;
+        PhysicalFuncTrigger eject = cab.AddComponent<PhysicalFuncTrigger>();
+        eject.funcName = "Eject";
+        PhysicalInputSync sync = cab.AddComponent<PhysicalInputSync>();
+        sync.inputs = new PhysicalInput[] { Button(cab.transform, "Eject", new Vector3(-4, 0, 0)), eject };
+        return controls;
+    }
+
     static Coupling MakeCoupling(Transform parent, string name, float z)
     {
         GameObject go = Child(parent, name, new Vector3(0, 1, z));
@@ -191,6 +220,40 @@ public static class Prefabs
         GameObject root = Resources.CreatePrefab(ExplosionPath);
         root.AddComponent<ParticleSystem>();
         root.AddComponent<AudioSource>().clip = Clip("Explosion");
+    }
+
+    // The hand-held train remote: it binds its throttle, brake, steering, bell and whistle to the locomotive it
+    // points at (forward, from the grip at its origin) and rides it. Its controls sit past the grip, out of the
+    // holding palm's reach.
+    static void BuildRemote()
+    {
+        GameObject root = Resources.CreatePrefab(RemotePath);
+        Shape(root, new Vector3(1.5f, 0.5f, 6), new Vector3(0, 0, 1.5f));
+        Transform panel = Child(root.transform, "Controls", new Vector3(0, 0.5f, 3.3f)).transform;
+        panel.localScale = Vector3.one * 0.2f;
+        Body(root, false);
+        Box(root, new Vector3(1.5f, 0.5f, 6), new Vector3(0, 0, 1.5f));
+        Remote remote = root.AddComponent<Remote>();
+        remote.throttle = Slider(panel, "Throttle", new Vector3(0, 0, 4), 4);
+        remote.brake = Slider(panel, "Brake", new Vector3(0, 0, 2), 4);
+        remote.steering = Slider(panel, "Steering", new Vector3(0, 0, 0), 4);
+        remote.bell = Button(panel, "Bell", new Vector3(-2, 0, -3));
+        remote.whistle = Button(panel, "Whistle", new Vector3(0, 0, -3));
+        remote.ride = Button(panel, "Ride", new Vector3(2, 0, -3));
+    }
+
+    // The fire a Flammable lights: flames, a crackle, and a trigger that heats what it touches; it burns out.
+    static void BuildFire()
+    {
+        GameObject root = Resources.CreatePrefab(FirePath);
+        root.AddComponent<ParticleSystem>();
+        AudioSource crackle = root.AddComponent<AudioSource>();
+        crackle.clip = Clip("Fire");
+        crackle.loop = true;
+        SphereCollider heat = root.AddComponent<SphereCollider>();
+        heat.isTrigger = true;
+        heat.radius = 1;
+        root.AddComponent<Fire>().life = 20;
     }
 
     // A drawer of the inventory cabinet: contents and label anchors, and (if it opens) a handle to pull.
@@ -281,6 +344,19 @@ public static class Prefabs
         slider.length = length;
         slider.hOffset = -0.5f;
         return slider;
+    }
+
+    // A push button: a poke (a collider tagged PressButtons) pushed half a unit down into it presses it.
+    public static PhysicalInputButton Button(Transform parent, string name, Vector3 localPosition)
+    {
+        GameObject go = Child(parent, name, localPosition);
+        GameObject cap = Child(go.transform, "Cap", Vector3.zero);
+        Shape(cap, new Vector3(1, 0.5f, 1), Vector3.zero);
+        Box(go, new Vector3(1, 2, 1), new Vector3(0, -0.5f, 0)).isTrigger = true;
+        PhysicalInputButton button = go.AddComponent<PhysicalInputButton>();
+        button.button = cap.transform;
+        button.travelDistance = 0.5f;
+        return button;
     }
 
     public static Mesh BoxMesh(Vector3 size, Vector3 center)
