@@ -27,12 +27,12 @@ public class SignalBlockDecouple : SignalBlock
         if ((float)direction == 0)
         {
             if (loco.backCoupling)
-                loco.backCoupling.SyncValue(new SyncPacket("decoupleCar", 0, loco));
+                loco.backCoupling.SyncValue(new SyncPacket(name, 0, loco));
         }
         else
         {
             if (loco.frontCoupling)
-                loco.frontCoupling.SyncValue(new SyncPacket("decoupleCar", 0, loco));
+                loco.frontCoupling.SyncValue(new SyncPacket(name, 0, loco));
         }
 
         yield return base.Action(loco);

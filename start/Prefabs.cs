@@ -15,6 +15,15 @@ public static class Prefabs
     public const string ExplosionPath = "Explosion";
     public const string FirePath = "Fire";
     public const string RemotePath = "Remote";
+    // The signal box and its blocks: outside the inventory's sections, so its drawers stay as they are; the
+    // inventory still finds them by name, as a loaded layout needs.
+    public const string SignalsFolder = "Signals";
+    public static readonly System.Type[] SignalBlocks =
+    {
+        typeof(SignalBlockSetThrottle), typeof(SignalBlockSetBrake), typeof(SignalBlockSetLights),
+        typeof(SignalBlockSetSwitchDir), typeof(SignalBlockWait), typeof(SignalBlockSetBell),
+        typeof(SignalBlockSetWhistle), typeof(SignalBlockSetDoors), typeof(SignalBlockDecouple)
+    };
     // Prefabs the scene's inventory instantiates.
     public const string DrawerPath = "Inventory/Drawer";
     public const string FillerDrawerPath = "Inventory/FillerDrawer";
@@ -49,6 +58,11 @@ public static class Prefabs
         BuildExplosion();
         BuildFire();
         BuildRemote();
+        BuildSignalBox();
+        foreach (System.Type block in SignalBlocks)
+        {
+            BuildSignalBlock(block);
+        }
         BuildDrawer(DrawerPath, true);
         BuildDrawer(FillerDrawerPath, false);
         Resources.CreatePrefab(PagePath).AddComponent<InventoryPage>();
@@ -240,6 +254,43 @@ public static class Prefabs
         remote.bell = Button(panel, "Bell", new Vector3(-2, 0, -3));
         remote.whistle = Button(panel, "Whistle", new Vector3(0, 0, -3));
         remote.ride = Button(panel, "Ride", new Vector3(2, 0, -3));
+    }
+
+    // A signal box beside the track: a sensor across the track for the trains' origin colliders, and a socket on
+    // top that takes the first block of its chain.
+    static void BuildSignalBox()
+    {
+        GameObject root = Resources.CreatePrefab(SignalsFolder + "/SignalBox");
+        Shape(root, new Vector3(2, 1, 2), new Vector3(0, 0.5f, 0));
+        Box(Child(root.transform, "Sensor", new Vector3(-4, 1, 0)), new Vector3(4, 2, 1), Vector3.zero).isTrigger = true;
+        Socket socket = SignalSocket(root.transform, new Vector3(0, 1.5f, 0));
+        Body(root, false);
+        Box(root, new Vector3(2, 1, 2), new Vector3(0, 0.5f, 0));
+        root.AddComponent<SignalBox>().socket = socket;
+    }
+
+    // A block of a signal box's chain: it sockets onto a box or the block below, and holds a socket for the next.
+    static void BuildSignalBlock(System.Type type)
+    {
+        GameObject root = Resources.CreatePrefab(SignalsFolder + "/" + type.Name);
+        Shape(root, new Vector3(1.5f, 1, 1.5f), Vector3.zero);
+        SignalSocket(root.transform, new Vector3(0, 1, 0));
+        Body(root, false);
+        Box(root, new Vector3(1.5f, 1, 1.5f), Vector3.zero);
+        root.AddComponent<Socketable>().type = "SignalBlock";
+        root.AddComponent(type);
+    }
+
+    static Socket SignalSocket(Transform parent, Vector3 localPosition)
+    {
+        GameObject go = Child(parent, "Socket", localPosition);
+        SphereCollider trigger = go.AddComponent<SphereCollider>();
+        trigger.isTrigger = true;
+        trigger.radius = 0.25f;
+        Socket socket = go.AddComponent<Socket>();
+        socket.type = "SignalBlock";
+        socket.setParent = true;
+        return socket;
     }
 
     // The fire a Flammable lights: flames, a crackle, and a trigger that heats what it touches; it burns out.

@@ -1,27 +1,64 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
+// The train jobs (J16-J22) in the main scene, with track laid on its table.
 public class TrainTests
 {
     // The main scene, with a straight line of track pieces laid along z on its table (z 12.5 to 12.5 + 5 * pieces).
-    static GameObject[] Line(int pieces)
+    static void Line(int pieces)
     {
         Assert.True(SaveManager.GetUserDirPath().StartsWith(Path.GetTempPath().TrimEnd('/') + "/"));
         PlayerLoop.Reset();
         SteamVR_Controller.ResetAll();
         MainScene.Load();
-        GameObject[] track = new GameObject[pieces];
         for (int i = 0; i < pieces; i++)
         {
-            track[i] = (GameObject)Object.Instantiate(Resources.Load<GameObject>(Prefabs.TrackPath), new Vector3(0, 0, 15 + i * 5), Quaternion.identity);
+            Object.Instantiate(Resources.Load<GameObject>(Prefabs.TrackPath), new Vector3(0, 0, 15 + i * 5), Quaternion.identity);
         }
-        return track;
     }
 
+    // A locomotive or car on the line's rails.
     static T Car<T>(string path, float z, float yaw = 0) where T : Railcar
     {
         return Object.Instantiate(Resources.Load<T>(path), new Vector3(0, 0.5f, z), Quaternion.Euler(0, yaw, 0));
+    }
+
+    static Hand GetHand(string side)
+    {
+        return GameObject.Find("Controller (" + side + ")").GetComponentInChildren<Hand>();
+    }
+
+    static SteamVR_Controller.Device Device(Hand hand)
+    {
+        return SteamVR_Controller.Input((int)hand.GetComponentInParent<SteamVR_TrackedObject>().index);
+    }
+
+    // Poses the hand's controller (turned by rot in the rig) so that a part of the hand is at a spot.
+    static SteamVR_Controller.Device Place(Hand hand, Transform part, Vector3 target, Quaternion rot)
+    {
+        SteamVR_Controller.Device device = Device(hand);
+        Transform controller = hand.transform.parent.parent;
+        device.SetPose(controller.localPosition, rot);
+        device.SetPose(controller.parent.InverseTransformPoint(target - (part.position - controller.position)), rot);
+        return device;
+    }
+
+    // Points the right hand's laser (its attach point's up) at a spot.
+    static SteamVR_Controller.Device Aim(Vector3 target)
+    {
+        Hand hand = GetHand("right");
+        Vector3 from = hand.attachPoint.position;
+        Transform rig = hand.transform.parent.parent.parent;
+        return Place(hand, hand.attachPoint.transform, from, Quaternion.FromToRotation(Vector3.up, rig.InverseTransformDirection(target - from)));
+    }
+
+    static void Press(SteamVR_Controller.Device device, ulong buttons, bool down, int frames)
+    {
+        device.SetPress(buttons, down);
+        PlayerLoop.RunFrames(frames);
     }
 
     [Fact]
@@ -33,21 +70,20 @@ public class TrainTests
         loco.speed.Set(0.75f);
         loco.brakeForce.Set(1);
         PlayerLoop.RunSeconds(0.5f);
-        System.Console.WriteLine($"pos {loco.transform.position} rot {loco.transform.eulerAngles} speed {loco.currentSpeed} wa {loco.wheelAcceleration} powered {loco.powered} derailed {loco.derailed} {loco.transform.parent}");
         Assert.Equal(0, loco.currentSpeed);
 
+        // Throttle 0.75 is 0.5^3 * 50 = 6.25 a second; the wheels' pull overshoots it by less than one step's gain.
         loco.brakeForce.Set(0);
         PlayerLoop.RunSeconds(1);
         float speed = loco.currentSpeed;
-        System.Console.WriteLine($"pos {loco.transform.position} rot {loco.transform.eulerAngles} speed {loco.currentSpeed} wa {loco.wheelAcceleration} powered {loco.powered} derailed {loco.derailed}");
         PlayerLoop.RunSeconds(0.5f);
-        System.Console.WriteLine($"pos {loco.transform.position} rot {loco.transform.eulerAngles} speed {loco.currentSpeed} wa {loco.wheelAcceleration} powered {loco.powered} derailed {loco.derailed}");
         Assert.InRange(speed, 6.25f, 7.5f);
         Assert.Equal(speed, loco.currentSpeed, 3);
-        Assert.Equal(derails, Stats.GetStat<int>("derailCount"));
+        Assert.Equal(Vector3.zero, loco.body.angularVelocity);
+        Assert.False(loco.derailed);
 
+        // Off the end of the line.
         PlayerLoop.RunSeconds(3);
-        System.Console.WriteLine($"pos {loco.transform.position} rot {loco.transform.eulerAngles} speed {loco.currentSpeed} wa {loco.wheelAcceleration} powered {loco.powered} derailed {loco.derailed}");
         Assert.True(loco.derailed);
         Assert.Equal(derails + 1, Stats.GetStat<int>("derailCount"));
     }
@@ -82,6 +118,8 @@ public class TrainTests
         a.lightsEnabled.Set(1);
         a.doorsOpen.Set(1);
         a.doorsOpenLeft.Set(0.5f);
+        a.bellValue.Set(1);
+        a.whistleValue.Set(1);
         PlayerLoop.RunFrames(2);
         // The reversed locomotive takes the mirrored throttle and steering, and A's left is its right.
         Assert.Equal(0.25f, b.speed.value);
@@ -90,6 +128,12 @@ public class TrainTests
         Assert.Equal(new[] { 1f, 1f }, new[] { car.lightsEnabled.value, b.lightsEnabled.value });
         Assert.Equal(new[] { 1f, 1f }, new[] { car.doors[1].value, b.doorsOpen.value });
         Assert.Equal(new[] { 0.5f, 0.5f, 0f }, new[] { car.doorsOpenLeft.value, b.doorsOpenRight.value, b.doorsOpenLeft.value });
+        // The bell rings once (a one-shot under it) and the whistle blows, on the locomotive they were set on.
+        Assert.Equal(1, a.bell.transform.childCount);
+        Assert.True(a.whistle.isPlaying);
+        a.whistleValue.Set(0.5f);
+        PlayerLoop.RunFrames(2);
+        Assert.False(a.whistle.isPlaying);
 
         // Decoupling toward the front drops the far end of the train first, then the next car.
         a.decoupleFront.Set(1);
@@ -130,43 +174,12 @@ public class TrainTests
             Vector3 point = new Vector3(0, 2.5f, car.transform.position.z - 5);
             loco.SendMessage("OnCollisionEnter", new Collision(b, car.body.velocity - loco.body.velocity, new ContactPoint(point, Vector3.back, a, b)));
             PlayerLoop.RunFrame();
-            System.Console.WriteLine($"{loco.body.velocity} fires {Stats.GetStat<int>("fireCount") - fires} explosions {Stats.GetStat<int>("explosionCount") - explosions} {loco.flammable.fire} {loco.GetComponentInChildren<Fire>()} {Object.FindObjectsOfType<ParticleSystem>().Length} {loco.powered}");
+
+            Assert.Same(loco.transform, loco.flammable.fire.transform.parent);
+            Assert.Equal(fires + 1, Stats.GetStat<int>("fireCount"));
+            Assert.Equal(explosions + (throttle > 0.9f ? 1 : 0), Stats.GetStat<int>("explosionCount"));
+            Assert.Equal(throttle > 0.9f ? 1 : 0, Object.FindObjectsOfType<ParticleSystem>().Length - 1);
         }
-    }
-
-    static Hand GetHand(string side)
-    {
-        return GameObject.Find("Controller (" + side + ")").GetComponentInChildren<Hand>();
-    }
-
-    static SteamVR_Controller.Device Device(Hand hand)
-    {
-        return SteamVR_Controller.Input((int)hand.GetComponentInParent<SteamVR_TrackedObject>().index);
-    }
-
-    // Poses the hand's controller (turned by rot in the rig) so that a part of the hand is at a spot.
-    static SteamVR_Controller.Device Place(Hand hand, Transform part, Vector3 target, Quaternion rot)
-    {
-        SteamVR_Controller.Device device = Device(hand);
-        Transform controller = hand.transform.parent.parent;
-        device.SetPose(controller.localPosition, rot);
-        device.SetPose(controller.parent.InverseTransformPoint(target - (part.position - controller.position)), rot);
-        return device;
-    }
-
-    // Points the right hand's laser (its attach point's up) at a spot.
-    static SteamVR_Controller.Device Aim(Vector3 target)
-    {
-        Hand hand = GetHand("right");
-        Transform rig = hand.transform.parent.parent.parent;
-        Vector3 from = hand.attachPoint.position;
-        return Place(hand, hand.attachPoint.transform, from, Quaternion.FromToRotation(Vector3.up, rig.InverseTransformDirection(target - from)));
-    }
-
-    static void Press(SteamVR_Controller.Device device, ulong buttons, bool down, int frames)
-    {
-        device.SetPress(buttons, down);
-        PlayerLoop.RunFrames(frames);
     }
 
     [Fact]
@@ -178,35 +191,36 @@ public class TrainTests
         PlayerLoop.RunFrames(5);
         // Point at the train and press the touchpad.
         SteamVR_Controller.Device device = Aim(loco.transform.TransformPoint(0, 2.5f, 0));
-        device.SetPress(SteamVR_Controller.ButtonMask.Trigger, true);
-        PlayerLoop.RunFrames(2);
-        device.SetPress(SteamVR_Controller.ButtonMask.Touchpad, true);
-        PlayerLoop.RunFrames(2);
-        device.SetPress(SteamVR_Controller.ButtonMask.Trigger | SteamVR_Controller.ButtonMask.Touchpad, false);
-        PlayerLoop.RunFrames(30);
+        Press(device, SteamVR_Controller.ButtonMask.Trigger, true, 2);
+        Press(device, SteamVR_Controller.ButtonMask.Touchpad, true, 2);
+        Press(device, SteamVR_Controller.ButtonMask.Trigger | SteamVR_Controller.ButtonMask.Touchpad, false, 30);
         CameraRig rig = CameraRig.instance;
-        System.Console.WriteLine($"anchor {rig.anchor} parent {rig.transform.parent} riding {loco.riding} rig {rig.transform.position} {rig.transform.localScale} head {Camera.main.transform.position}");
+        Assert.Same(loco.rideAnchor, rig.anchor);
+        Assert.Same(loco.rideAnchor, rig.transform.parent);
+        Assert.True(loco.riding);
+        Assert.InRange(Vector3.Distance(loco.rideAnchor.position, rig.transform.position), 0, 0.01f);
+        // The seat stays at its height above the car while the view eases.
+        Assert.Equal(4.5f, loco.rideAnchor.position.y, 3);
+
+        // A jolt of 2 ahead is taken up by the view, which then eases back.
         loco.transform.position += new Vector3(0, 0, 2);
-        for (int i = 0; i < 12; i++)
-        {
-            PlayerLoop.RunFrame();
-            System.Console.WriteLine($"{i} view {loco.viewAnchor.localPosition} head {Camera.main.transform.position}");
-        }
+        PlayerLoop.RunFrame();
+        Assert.InRange(loco.rideAnchor.position.z, 26, 26.5f);
+        PlayerLoop.RunFrames(30);
+        Assert.Equal(27, loco.rideAnchor.position.z, 2);
+
         // Press the cab's eject button with a pointing finger.
-        device.SetPress(SteamVR_Controller.ButtonMask.Trigger, true);
         Hand hand = GetHand("right");
+        Press(device, SteamVR_Controller.ButtonMask.Trigger, true, 0);
         Place(hand, hand.pokeCollider.transform, eject.TransformPoint(0, 0.3f, 0), Quaternion.identity);
-        for (int i = 0; i < 2; i++)
-        {
-            PlayerLoop.RunFrame();
-            System.Console.WriteLine($"f{i} anchor {rig.anchor} riding {loco.riding} poke {GetHand("right").pokeCollider.transform.position} eject {eject.position} grab {GetHand("right").grabTarget} pointing {GetHand("right").pointing}");
-        }
+        PlayerLoop.RunFrames(2);
         Place(hand, hand.pokeCollider.transform, eject.TransformPoint(0, -0.75f, 0), Quaternion.identity);
         PlayerLoop.RunFrames(2);
-        System.Console.WriteLine($"poke {GetHand("right").pokeCollider.transform.position} {GetHand("right").pokeCollider.enabled} eject {eject.position} {eject.GetComponent<PhysicalInput>().value}");
-        device.SetPress(SteamVR_Controller.ButtonMask.Trigger, false);
-        PlayerLoop.RunFrames(30);
-        System.Console.WriteLine($"anchor {rig.anchor} parent {rig.transform.parent} riding {loco.riding} rig {rig.transform.position} {rig.transform.localScale} head {Camera.main.transform.position}");
+        Press(device, SteamVR_Controller.ButtonMask.Trigger, false, 30);
+        Assert.Null(rig.anchor);
+        Assert.Null(rig.transform.parent);
+        Assert.False(loco.riding);
+        Assert.Equal(20, rig.transform.localScale.x, 1);
     }
 
     [Fact]
@@ -222,18 +236,23 @@ public class TrainTests
         Press(right, SteamVR_Controller.ButtonMask.Trigger, true, 2);
         Press(right, SteamVR_Controller.ButtonMask.ApplicationMenu, true, 2);
         Press(right, SteamVR_Controller.ButtonMask.Trigger | SteamVR_Controller.ButtonMask.ApplicationMenu, false, 10);
-        System.Console.WriteLine($"panel train {panel.train} at {panel.transform.position} {panel.transform.localScale}");
+        Assert.Same(loco, panel.train);
+
         // Take the throttle's handle and slide it to three quarters.
         Hand hand = GetHand("right");
         PhysicalInputSlider throttle = (PhysicalInputSlider)panel.throttle;
         Place(hand, hand.attachPoint.transform, throttle.handle.position, Quaternion.identity);
         PlayerLoop.RunFrames(2);
         Press(right, SteamVR_Controller.ButtonMask.Trigger, true, 2);
-        System.Console.WriteLine($"grab {hand.grabTarget}");
         Place(hand, hand.attachPoint.transform, throttle.transform.TransformPoint(throttle.length * (throttle.hOffset + 0.75f), 0, 0), Quaternion.identity);
         PlayerLoop.RunFrames(2);
         Press(right, SteamVR_Controller.ButtonMask.Trigger, false, 50);
-        System.Console.WriteLine($"speed {loco.speed.value} {loco.currentSpeed} cab {cab.throttle.value} needles {panel.speedometer.needle.localEulerAngles} {cab.speedometer.needle.localEulerAngles}");
+        Assert.Equal(0.75f, loco.speed.value, 3);
+        // The cab's throttle shows it; both speedometers read the speed over 50 on their 270 degrees.
+        Assert.Equal(0.75f, cab.throttle.value, 3);
+        Assert.InRange(loco.currentSpeed, 6.25f, 7.5f);
+        Assert.Equal(270 * loco.currentSpeed / 50, panel.speedometer.needle.localEulerAngles.z, 2);
+        Assert.Equal(270 * loco.currentSpeed / 50, cab.speedometer.needle.localEulerAngles.z, 2);
 
         // The remote, held in the left hand and pointing at the train: the touchpad binds it, the menu button rides.
         Hand left = GetHand("left");
@@ -242,11 +261,198 @@ public class TrainTests
         PlayerLoop.RunFrames(2);
         SteamVR_Controller.Device leftDevice = Device(left);
         Press(leftDevice, SteamVR_Controller.ButtonMask.Trigger, true, 2);
-        System.Console.WriteLine($"left grab {left.grabTarget}");
+        Assert.Same(remote.gameObject, left.grabTarget);
         Press(leftDevice, SteamVR_Controller.ButtonMask.Touchpad, true, 2);
         Press(leftDevice, SteamVR_Controller.ButtonMask.Touchpad, false, 2);
-        System.Console.WriteLine($"remote train {remote.train} {remote.throttle.value}");
+        Assert.Same(loco, remote.train);
+        Assert.Same(loco.speed, remote.throttle.GetWatched());
+        Assert.Equal(0.75f, remote.throttle.value, 3);
         Press(leftDevice, SteamVR_Controller.ButtonMask.ApplicationMenu, true, 2);
-        System.Console.WriteLine($"brake {loco.brakeForce.value} anchor {CameraRig.instance.anchor} {loco.riding}");
+        Assert.Same(loco.rideAnchor, CameraRig.instance.anchor);
+    }
+
+    [Fact]
+    public void LocomotiveNetFormKeepsBodyVelocityAndBell()
+    {
+        Line(6);
+        Locomotive a = Car<Locomotive>(Prefabs.LocomotivePath, 20);
+        Locomotive b = Car<Locomotive>(Prefabs.LocomotivePath, 30);
+        PlayerLoop.RunFrames(2);
+        a.body.velocity = new Vector3(0, 0, 3);
+        a.speed.Set(0.75f);
+        a.bellValue.Set(1);
+        a.whistleValue.Set(1);
+        b.FromNetPropDict(new SaveDictionary(a.ToNetPropDict(7).Flatten()));
+        Assert.Equal(a.transform.position, b.transform.position);
+        Assert.Equal(new Vector3(0, 0, 3), b.body.velocity);
+        Assert.Equal(new[] { 0.75f, 1, 1 }, new[] { b.speed.value, b.bellValue.value, b.whistleValue.value });
+    }
+
+    [Fact]
+    public void SignalBoxRunsItsChainAndKeepsItInTheLayout()
+    {
+        Line(9);
+        // Two locomotives coupled, and a signal box beside the line at 35.
+        Locomotive loco = Car<Locomotive>(Prefabs.LocomotivePath, 27);
+        Locomotive second = Car<Locomotive>(Prefabs.LocomotivePath, 16);
+        SignalBox box = Object.Instantiate(Resources.Load<SignalBox>(Prefabs.SignalsFolder + "/SignalBox"), new Vector3(4, 0, 35), Quaternion.identity);
+        PlayerLoop.RunFrames(5);
+        // Each block dropped onto the socket on top of the chain: throttle to stop, full brake, lights on, switch
+        // right, wait 0.6 s, bell, whistle, open the doors, decouple all behind.
+        float[] values = { 0.5f, 1, 1, 1, 0.02f, 0.5f, 0.1f };
+        Socket top = box.socket;
+        for (int i = 0; i < Prefabs.SignalBlocks.Length; i++)
+        {
+            System.Type type = Prefabs.SignalBlocks[i];
+            SignalBlock block = (SignalBlock)Object.Instantiate(Resources.Load(Prefabs.SignalsFolder + "/" + type.Name, type), top.transform.position, Quaternion.identity);
+            PlayerLoop.RunFrames(2);
+            Assert.Same(top, block.GetComponent<Socketable>().socket);
+            top = block.socket;
+            if (block is SignalBlockSingle)
+            {
+                ((SignalBlockSingle)block).value.Set(values[i]);
+            }
+        }
+        box.GetComponentInChildren<SignalBlockSetDoors>().middle.Set(1);
+        box.GetComponentInChildren<SignalBlockDecouple>().decoupleTrains.Set(1);
+        Assert.Same(second.frontCoupling, loco.backCoupling.connectedCoupling);
+
+        loco.speed.Set(0.75f);
+        bool whistled = false;
+        bool rang = false;
+        for (int i = 0; i < 200; i++)
+        {
+            PlayerLoop.RunFrame();
+            whistled |= loco.whistle.isPlaying;
+            rang |= loco.bell.transform.childCount > 0;
+        }
+        Assert.Equal(new[] { 0.5f, 1, 1, 1, 1 }, new[] { loco.speed.value, loco.brakeForce.value, loco.lightsEnabled.value, loco.switchDir.value, loco.doorsOpen.value });
+        Assert.Equal(new[] { 0.5f, 1, 1 }, new[] { second.speed.value, second.brakeForce.value, second.doorsOpen.value });
+        Assert.True(whistled && rang);
+        Assert.Null(loco.backCoupling.connectedCoupling);
+
+        // The blocks are kept with the layout and socket back in order on loading.
+        SaveDictionary layout = SaveManager.instance.SerializeLayout();
+        PlayerLoop.Reset();
+        MainScene.Load();
+        PlayerLoop.RunFrames(2);
+        SaveManager.InitLoadLayout(layout, false);
+        PlayerLoop.RunFrames(20);
+        box = Object.FindObjectOfType<SignalBox>();
+        List<SignalBlock> chain = new List<SignalBlock>();
+        box.socket.socketable.GetComponent<SignalBlock>().GetSequence(chain);
+        Assert.Equal(Prefabs.SignalBlocks, chain.ConvertAll(b => b.GetType()).ToArray());
+        Assert.Equal(0.02f, ((SignalBlockSingle)chain[4]).value.value);
+        Assert.Equal(1, chain[8].GetComponent<SignalBlockDecouple>().decoupleTrains.value);
+    }
+
+    static GameObject Piece(string name, Vector3 pos, Vector3 size, bool kinematic)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = pos;
+        Prefabs.Shape(go, size, Vector3.zero);
+        Prefabs.Box(go, size, Vector3.zero);
+        Prefabs.Body(go, kinematic);
+        return go;
+    }
+
+    static GameObject Zone(string name, Vector3 pos, Vector3 size)
+    {
+        BoxCollider zone = Prefabs.Box(new GameObject(name), size, Vector3.zero);
+        zone.transform.position = pos;
+        zone.isTrigger = true;
+        return zone.gameObject;
+    }
+
+    [Fact]
+    public void TrackSidePieces()
+    {
+        Line(9);
+        // A locomotive whose rod (a piston) follows a crank pin on its first wheel, running through a tunnel.
+        Locomotive loco = Car<Locomotive>(Prefabs.LocomotivePath, 20);
+        Transform pin = Prefabs.Child(loco.GetComponentInChildren<Wheel>().transform, "CrankPin", new Vector3(0, 0.3f, 0)).transform;
+        Piston piston = Prefabs.Child(loco.transform, "Cylinder", new Vector3(-1.2f, 0.5f, 1.5f)).AddComponent<Piston>();
+        piston.target = pin;
+        piston.piston = Prefabs.Child(piston.transform, "Piston", Vector3.zero).transform;
+        piston.shaft = Prefabs.Child(piston.piston, "Shaft", Vector3.zero).transform;
+        Zone("Tunnel", new Vector3(0, 2, 30), new Vector3(4, 4, 5)).AddComponent<Tunnel>();
+        // A turntable on the table, in a power source's reach.
+        GameObject table = Piece("Turntable", new Vector3(-15, 0.25f, 25), new Vector3(5, 0.5f, 5), false);
+        Powerable powerable = table.AddComponent<Powerable>();
+        GameObject axle = Prefabs.Child(table.transform, "Axle", new Vector3(0, 0.5f, 0));
+        Prefabs.Box(axle, new Vector3(5, 0.25f, 1), Vector3.zero);
+        Prefabs.Body(axle, true);
+        Turntable turntable = table.AddComponent<Turntable>();
+        turntable.axle = axle.transform;
+        turntable.turnSpeed = 1;
+        PowerSource power = Zone("PowerSource", new Vector3(-15, 1, 25), new Vector3(8, 2, 8)).AddComponent<PowerSource>();
+        power.powerLight = power.gameObject.AddComponent<Light>();
+        power.powered = true;
+        // A walker in a magnetic rail's pull.
+        GameObject walkerBody = Piece("Walker", new Vector3(15, 1, 25), new Vector3(2, 2, 3), false);
+        walkerBody.SetActive(false);
+        WalkerLeg[] legs = new WalkerLeg[2];
+        for (int i = 0; i < 2; i++)
+        {
+            legs[i] = Prefabs.Child(walkerBody.transform, "Leg", new Vector3(i == 0 ? -0.8f : 0.8f, -1, 0)).AddComponent<WalkerLeg>();
+            legs[i].leftLeg = i == 0;
+            legs[i].wheel = Prefabs.Body(Prefabs.Child(legs[i].transform, "Foot", Vector3.zero), true);
+        }
+        Walker walker = walkerBody.AddComponent<Walker>();
+        walker.snap = false;
+        walkerBody.SetActive(true);
+        Zone("MagneticRail", new Vector3(15, 1, 25), new Vector3(4, 4, 4)).AddComponent<MagneticRail>();
+        // A road car on a road with a turn at 35.
+        Piece("Road", new Vector3(20, -0.25f, 35), new Vector3(6, 0.5f, 40), true).layer = LayerMask.NameToLayer("Road");
+        Zone("RoadTurn", new Vector3(20, 1, 35), new Vector3(6, 2, 4)).tag = "RoadTurn";
+        GameObject carBody = Piece("RoadCar", new Vector3(20, 0, 20), new Vector3(3, 2, 6), false);
+        carBody.SetActive(false);
+        foreach (Vector3 pos in new[] { new Vector3(-1.2f, 0.5f, 2), new Vector3(1.2f, 0.5f, 2), new Vector3(-1.2f, 0.5f, -2), new Vector3(1.2f, 0.5f, -2) })
+        {
+            GameObject wheel = Prefabs.Child(carBody.transform, "Wheel", pos);
+            wheel.AddComponent<SphereCollider>().radius = 0.5f;
+            wheel.AddComponent<WheelPoweredCar>();
+        }
+        Locomotive roadCar = carBody.AddComponent<Locomotive>();
+        roadCar.snap = false;
+        roadCar.useGrid = false;
+        roadCar.centerOfMass = new Vector3(0, 0.5f, 0);
+        carBody.SetActive(true);
+        PlayerLoop.RunFrames(30);
+        Assert.True(turntable.snapped);
+        Assert.True(axle.GetComponent<Rigidbody>().detectCollisions);
+        Assert.True(powerable.powerSource && power.powerLight.enabled);
+        Assert.True(walker.body.velocity.y < -1);
+
+        // Dial step 5 of 9 is 90 degrees, reached at one degree a step.
+        turntable.rot.Set(0.625f);
+        loco.speed.Set(0.75f);
+        walker.speed.Set(0.75f);
+        roadCar.speed.Set(0.75f);
+        roadCar.switchDir.Set(1);
+        List<float> strokes = new List<float>();
+        for (int i = 0; i < 150; i++)
+        {
+            PlayerLoop.RunFrame();
+            // The rod keeps its length as the piston follows the pin.
+            Assert.Equal(1, (piston.transform.InverseTransformPoint(pin.position) - piston.piston.localPosition).magnitude, 3);
+            strokes.Add(piston.piston.localPosition.z);
+            if (i == 50)
+            {
+                Assert.Equal("TunnelDefault", LayerMask.LayerToName(loco.GetComponent<BoxCollider>().gameObject.layer));
+            }
+        }
+        Assert.InRange(strokes.Max() - strokes.Min(), 0.5f, 0.65f);
+        Assert.Equal("Default", LayerMask.LayerToName(loco.GetComponent<BoxCollider>().gameObject.layer));
+        Assert.Equal(90, axle.transform.localEulerAngles.y, 3);
+        // The walker's legs turned with its speed, in step; steering puts the left one in mirror phase.
+        Assert.InRange(Quaternion.Angle(Quaternion.AngleAxis(walker.cycleRight * 360, Vector3.right), legs[1].wheel.transform.localRotation), 0, 0.01f);
+        Assert.Equal(walker.cycleLeft, walker.cycleRight);
+        walker.switchDir.Set(1);
+        PlayerLoop.RunFrames(3);
+        Assert.Equal(1 - walker.cycleRight, walker.cycleLeft);
+        // The road car ran on the road and turned right at the turn.
+        Assert.InRange(roadCar.transform.eulerAngles.y, 45, 135);
+        Assert.True(roadCar.body.velocity.x > 5);
     }
 }
