@@ -5,8 +5,15 @@ using UnityEngine;
 using Xunit;
 
 // The train jobs (J16-J22) in the main scene, with track laid on its table.
-public class TrainTests
+public class TrainTests : System.IDisposable
 {
+    // Leaves no scene and no pressed buttons behind for the tests that follow.
+    public void Dispose()
+    {
+        PlayerLoop.Reset();
+        SteamVR_Controller.ResetAll();
+    }
+
     // The main scene, with a straight line of track pieces laid along z on its table (z 12.5 to 12.5 + 5 * pieces).
     static void Line(int pieces)
     {
