@@ -25,6 +25,8 @@ namespace UnityEngine
             Entry e;
             e.path = Normalize(path);
             e.asset = asset;
+            // A later asset of the same kind at the same path replaces the earlier one.
+            entries.RemoveAll(x => x.path == e.path && x.asset != null && asset != null && x.asset.GetType() == asset.GetType());
             entries.Add(e);
         }
 
