@@ -35,7 +35,7 @@ public class PreferenceManager : PhysicalInput
     void LoadPrefs()
     {
         // Keys match sync object names, so renaming a sync in the scene loses its saved value.
-        preferences = SaveDictionary.ReadFromFile(SaveManager.GetUserDirPath(prefsFileName));
+        preferences = SaveDictionary.ReadFromFile(SaveManager.GetUserDirPath(prefsFileName), null, false);
 
         // The Hints entry is created on first run, so later code can count on it existing.
         if (!preferences.ContainsKey("Hints"))
@@ -47,6 +47,11 @@ public class PreferenceManager : PhysicalInput
         {
             if (sync.enabled)
             {
+                // Each sync is named after the function below that acts on its value.
+                PhysicalFuncTrigger trigger = gameObject.AddComponent<PhysicalFuncTrigger>();
+                trigger.changeFunc = sync.name;
+                trigger.Watch(sync.value);
+
                 string syncName = sync.name;
                 if (preferences.ContainsKey(syncName))
                 {
