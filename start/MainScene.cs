@@ -9,9 +9,9 @@ public static class MainScene
 {
     public const string Name = "Main";
 
-    // Names of the PreferenceManager's syncs; the saved preferences are keyed by them. (Nothing in src/ says how a
-    // sync reaches PreferenceManager's ToggleBatching, SetHandPos, SetVolume and ToggleFog; they are not wired.)
-    public static readonly string[] PreferenceSyncs = { "Batching", "HandPosition", "Volume", "Fog" };
+    // Names of the PreferenceManager's syncs; the saved preferences are keyed by them. Each is named after the
+    // PreferenceManager function that acts on its value.
+    public static readonly string[] PreferenceSyncs = { "ToggleBatching", "ToggleHints", "SetHandPos", "SetVolume", "ToggleFog" };
 
     public static void Register()
     {
@@ -26,37 +26,54 @@ public static class MainScene
         SceneManager.LoadSceneNow(Name);
     }
 
-    // The scene's contents; run by the scene manager while it loads the scene.
+    // The scene's contents; run by the scene manager while it loads the scene. The multiplayer manager, the camera
+    // rig, the save wall and the scene load detector are kept across scenes, as the game keeps them, so that they
+    // see each later scene load (SaveManager restores the scene's autosave then); a later load finds them.
     public static void Build()
     {
+        bool kept = Object.FindObjectOfType<SaveManager>();
         new GameObject("SteamManager").AddComponent<SteamManager>();
 
         // MultiplayerManager finds its network managers on its own object in Awake.
-        GameObject multiplayer = new GameObject("MultiplayerManager");
-        multiplayer.AddComponent<NetworkManagerUnity>();
-        multiplayer.AddComponent<MultiplayerManager>();
+        if (!kept)
+        {
+            GameObject multiplayer = new GameObject("MultiplayerManager");
+            multiplayer.AddComponent<NetworkManagerUnity>();
+            multiplayer.AddComponent<MultiplayerManager>();
+        }
 
         GameObject preferences = new GameObject("PreferenceManager");
         foreach (string name in PreferenceSyncs)
         {
             PhysicalInputSync sync = Prefabs.Child(preferences.transform, name, Vector3.zero).AddComponent<PhysicalInputSync>();
-            sync.steps = name == "Volume" ? 0 : name == "HandPosition" ? 3 : 2;
-            sync.value.value = name == "Volume" ? 1 : 0;
+            sync.steps = name == "SetVolume" ? 0 : name == "SetHandPos" ? 3 : 2;
+            sync.value.value = name == "SetVolume" ? 1 : 0;
         }
         preferences.AddComponent<PreferenceManager>();
 
-        BuildCameraRig();
+        PhysicalInputButton undoButton = kept ? null : BuildCameraRig();
 
-        GameObject table = (GameObject)Object.Instantiate(Resources.Load<GameObject>(Prefabs.TablePath), new Vector3(0, 0, 35), Quaternion.identity);
-        table.name = "Table";
+        // The table stands for the first layout; a later load of the scene restores the scene's autosaved layout,
+        // tables and all.
+        if (!kept)
+        {
+            GameObject table = (GameObject)Object.Instantiate(Resources.Load<GameObject>(Prefabs.TablePath), new Vector3(0, 0, 35), Quaternion.identity);
+            table.name = "Table";
+        }
 
         BuildInventory();
-        BuildSaveWall();
-
-        new GameObject("SceneLoadDetector").AddComponent<SceneLoadDetector>();
+        SceneSaveManager sceneSave = new GameObject("SceneSaveManager").AddComponent<SceneSaveManager>();
+        if (!kept)
+        {
+            BuildSaveWall(sceneSave, undoButton);
+            GameObject detector = new GameObject("SceneLoadDetector");
+            detector.AddComponent<SceneLoadDetector>();
+            detector.AddComponent<DontDestroy>();
+        }
     }
 
-    static void BuildCameraRig()
+    // The camera rig; returns the toolbox's undo button.
+    static PhysicalInputButton BuildCameraRig()
     {
         GameObject rig = new GameObject("CameraRig");
         rig.transform.localScale = Vector3.one * 20;
@@ -78,6 +95,15 @@ public static class MainScene
         GameObject tools = Prefabs.Child(toolbox.transform, "Tools", new Vector3(0, 2, 0));
         GameObject saveCamera = (GameObject)Object.Instantiate(Resources.Load<GameObject>(Prefabs.SaveCameraPath), tools.transform);
         saveCamera.name = "SaveCamera";
+        // The undo button: the hand's poke presses its cap down.
+        GameObject undoButton = Prefabs.Child(toolbox.transform, "UndoButton", new Vector3(3, 0.5f, 1.5f));
+        Transform cap = Prefabs.Child(undoButton.transform, "Cap", Vector3.zero).transform;
+        Prefabs.Shape(cap.gameObject, new Vector3(1, 0.4f, 1), new Vector3(0, 0.2f, 0));
+        BoxCollider press = Prefabs.Box(undoButton, new Vector3(1, 1.5f, 1), new Vector3(0, -0.25f, 0));
+        press.isTrigger = true;
+        PhysicalInputButton undo = undoButton.AddComponent<PhysicalInputButton>();
+        undo.button = cap;
+        undo.travelDistance = 0.4f;
         Prefabs.Box(toolbox, new Vector3(8, 1, 5), Vector3.zero);
         Prefabs.Body(toolbox, true);
         Toolbox box = toolbox.AddComponent<Toolbox>();
@@ -106,6 +132,7 @@ public static class MainScene
         controls.highlightMaterial = Prefabs.material;
 
         rig.AddComponent<CameraRig>().buildScale = rig.transform.localScale;
+        return undo;
     }
 
     // A Vive wand tracked as device index, with its hand under the first of three pose anchors.
@@ -184,7 +211,8 @@ public static class MainScene
 
     // The save wall: SaveManager lays the polaroids out under its anchor and loads the layout of a polaroid
     // dropped into its trigger; the page control turns its pages. The scene's SceneSaveManager saves and loads.
-    static void BuildSaveWall()
+    // The toolbox's undo button reaches SaveManager.ApplyUndoState through a shared value.
+    static void BuildSaveWall(SceneSaveManager sceneSave, PhysicalInputButton undoButton)
     {
         GameObject wall = new GameObject("SaveWall");
         wall.transform.position = new Vector3(60, 30, 30);
@@ -195,13 +223,16 @@ public static class MainScene
         BoxCollider drop = Prefabs.Box(wall, new Vector3(60, 50, 10), new Vector3(0, 0, -5));
         drop.isTrigger = true;
 
-        SceneSaveManager sceneSave = new GameObject("SceneSaveManager").AddComponent<SceneSaveManager>();
-
         SaveManager save = wall.AddComponent<SaveManager>();
         save.saveAnchor = anchor;
         save.polaroidTemplate = Resources.Load<Transform>(Prefabs.PolaroidPath);
         save.savePageInput = pageControl;
         save.sceneSaveManager = sceneSave;
         save.workshopMaterial = Prefabs.material;
+        wall.AddComponent<DontDestroy>();
+
+        PhysicalFuncTrigger undo = wall.AddComponent<PhysicalFuncTrigger>();
+        undo.funcName = "ApplyUndoState";
+        undoButton.gameObject.AddComponent<PhysicalInputSync>().inputs = new PhysicalInput[] { undoButton, undo };
     }
 }
