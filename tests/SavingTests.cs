@@ -268,7 +268,7 @@ public class SavingTests : IDisposable
     {
         MainScene.Load();
         PlayerLoop.RunFrames(5);
-        Hint.GetHintPrefs().Set("CameraRig/GrabHint", false);
+        Hint.GetHintPrefs().Set("CameraRig/Controller (left)/Grab Hint", false);
         Fog fog = new GameObject("Fog").AddComponent<Fog>();
         fog.renderer = Prefabs.Shape(fog.gameObject, Vector3.one, Vector3.zero);
         fog.renderer.enabled = false;
@@ -290,7 +290,7 @@ public class SavingTests : IDisposable
             Assert.False(Hint.hintsEnabled);
             Assert.Equal("PoseAnchor2", RightHand.transform.parent.name);
             Assert.Equal(0.5f, AudioListener.volume);
-            Assert.False(Hint.GetHintPrefs().Get<bool>("CameraRig/GrabHint", true));
+            Assert.False(Hint.GetHintPrefs().Get<bool>("CameraRig/Controller (left)/Grab Hint", true));
 
             // A restart: the scene built anew, what the preferences switch back to its defaults.
             PlayerLoop.Reset();
