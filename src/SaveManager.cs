@@ -428,9 +428,9 @@ public class SaveManager : MonoBehaviour
 
 	public static string ExtractLayoutData(string file)
     {
-		// If the marker is missing, IndexOf returns -1 and the text from position marker-length −
-		// 1 onward is returned.
-		return file.Substring(file.IndexOf(saveMarker) + saveMarker.Length);
+		// A file without the marker holds no layout.
+		int index = file.IndexOf(saveMarker);
+		return index < 0 ? string.Empty : file.Substring(index + saveMarker.Length);
     }
 
 	public static Save LoadData(string path)

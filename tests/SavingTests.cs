@@ -426,6 +426,20 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
+    // A plain photo beside a snapshot gets no polaroid.
+    [Fact]
+    public void PolaroidWallSkipsPhotoWithoutLayout()
+    {
+        MainScene.Load();
+        PlayerLoop.RunFrames(5);
+        WriteSnapshot(saves + "20260101000000.png", SceneSaveManager.instance.SaveScene());
+        Utils.SaveImageThreadSafe(saves + "beach.jpg", new byte[4 * 4 * 3], 4, 4);
+        PlayerLoop.Reset();
+        MainScene.Load();
+        PlayerLoop.RunFrames(30);
+        Assert.Equal(1, Object.FindObjectOfType<SaveManager>().saveAnchor.childCount);
+    }
+
     // J11: a StartLayoutLoader loads a layout from an image in its folder and rides along on a snapped rideable of it.
     [Fact]
     public void StartLayoutLoadsAndRidesOnItsRideable()
