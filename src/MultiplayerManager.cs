@@ -132,6 +132,8 @@ public class MultiplayerManager : MonoBehaviour
 
     public void OnLocalConnectedToServer(NetworkPlayer player)
     {
+        if (!isHost)
+            RemoveSpawnsOnNoSync();
     }
 
     public void OnClientConnected(NetworkPlayer player)
@@ -273,6 +275,7 @@ public class MultiplayerManager : MonoBehaviour
 
         SaveManager.RemoveSpawnablesImediateStatic();
         
+        newSpawns.Clear();
         oldSpawns.Clear();
         updateSpawns.Clear();
     }

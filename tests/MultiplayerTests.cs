@@ -122,6 +122,12 @@ public class MultiplayerTests : IDisposable
         return hand.grabTarget ? hand.grabTarget.name : null;
     }
 
+    // Each live piece as "name network-id position", sorted.
+    static object Pieces(object unused)
+    {
+        return string.Join("; ", Object.FindObjectsOfType<Spawnable>().Where(p => p.enabled).Select(p => p.spawnableName + " " + MultiplayerManager.GetNetworkId(p.GetInstanceID()) + " " + p.transform.position).OrderBy(p => p));
+    }
+
     static float Lights(object unused)
     {
         return GameObject.Find("Lights").GetComponent<PhysicalInputSync>().value.value;
@@ -160,6 +166,24 @@ public class MultiplayerTests : IDisposable
         MultiplayerManager.instance.Disconnect();
         Assert.False(MultiplayerManager.connected || MultiplayerManager.isHost || NetworkServer.active);
         Assert.True(Until(() => !(bool)client.Do(a => MultiplayerManager.connected)), "the client stayed in the session");
+        Assert.Empty(errors);
+        Assert.Empty((List<string>)client.Do(a => errors));
+    }
+
+    // Issue 20: a client that placed a piece of its own before the join drops it and takes the host's layout with
+    // its ids, so that a removal on the client removes the same piece on the host.
+    [Fact]
+    public void JoiningTakesTheHostsLayoutForTheClientsOwn()
+    {
+        client.Do(a => { Object.Instantiate(Resources.Load<GameObject>(Prefabs.CarPath), new Vector3(-5, 0, 35), Quaternion.identity); PlayerLoop.RunFrame(); return null; });
+        Assert.True(Until(() => (bool)client.Do(a => layoutLoaded)), "the layout never arrived");
+        Assert.Equal("Locomotive 1 (5.0, 0.0, 35.0); Table 0 (0.0, 0.0, 35.0)", Pieces(null));
+        Assert.Equal(Pieces(null), client.Do(Pieces));
+
+        client.Do(a => { Object.Destroy(Object.FindObjectOfType<Locomotive>().gameObject); return null; });
+        Assert.True(Until(() => Find("Locomotive") == null), "the removal never arrived");
+        Assert.Equal("Table 0 (0.0, 0.0, 35.0)", client.Do(Pieces));
+        Assert.Equal(Pieces(null), client.Do(Pieces));
         Assert.Empty(errors);
         Assert.Empty((List<string>)client.Do(a => errors));
     }
