@@ -557,6 +557,9 @@ public class Hand : MonoBehaviour
                     if (!spawnable || !spawnable.enabled)
                     {
                         joint.SendMessage("UseSecondary", this, SendMessageOptions.DontRequireReceiver);
+                        // A use that empties the hand, as riding the remote's train does, ejects
+                        // this press, so it summons no toolbox while it is held.
+                        ejected = !joint;
                     }
                 }
             }
@@ -594,13 +597,13 @@ public class Hand : MonoBehaviour
                 destroyTimer = 0;
             }
 
-            var inputs = joint.GetComponentsInParent<PhysicalInput>();
+            var inputs = joint ? joint.GetComponentsInParent<PhysicalInput>() : new PhysicalInput[0];
             foreach (var i in inputs)
             {
                 i.StartSimulate(this);
             }
 
-            var headJoint = joint.GetComponentInParent<ConfigurableJoint>();
+            var headJoint = joint ? joint.GetComponentInParent<ConfigurableJoint>() : null;
             if (headJoint && headJoint.connectedBody)
             {
                 inputs = headJoint.connectedBody.GetComponentsInParent<PhysicalInput>();

@@ -278,6 +278,36 @@ public class TrainTests : System.IDisposable
         Assert.Same(loco.rideAnchor, CameraRig.instance.anchor);
     }
 
+    // The held remote's menu button rides the bound train with no error, and that held press summons no toolbox
+    // once the trigger lets go; a later press does.
+    [Fact]
+    public void RemoteRideKeepsTheHeldMenuPressFromTheToolbox()
+    {
+        Line(6);
+        Locomotive loco = Car<Locomotive>(Prefabs.LocomotivePath, 25);
+        PlayerLoop.RunFrames(5);
+        Hand left = GetHand("left");
+        Vector3 palm = left.palm.position;
+        Object.Instantiate(Resources.Load<Remote>(Prefabs.RemotePath), palm, Quaternion.LookRotation(loco.transform.TransformPoint(0, 2.5f, 0) - palm));
+        PlayerLoop.RunFrames(2);
+        SteamVR_Controller.Device device = Device(left);
+        Press(device, SteamVR_Controller.ButtonMask.Trigger, true, 2);
+        Press(device, SteamVR_Controller.ButtonMask.Touchpad, true, 2);
+        Press(device, SteamVR_Controller.ButtonMask.Touchpad, false, 2);
+        var errors = new List<string>();
+        Application.LogCallback log = (message, stack, type) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(message); };
+        Application.logMessageReceived += log;
+        Press(device, SteamVR_Controller.ButtonMask.ApplicationMenu, true, 2);
+        Press(device, SteamVR_Controller.ButtonMask.Trigger, false, 60);
+        Application.logMessageReceived -= log;
+        Assert.Same(loco.rideAnchor, CameraRig.instance.anchor);
+        Assert.Empty(errors);
+        Assert.False(Toolbox.instance.gameObject.activeSelf);
+        Press(device, SteamVR_Controller.ButtonMask.ApplicationMenu, false, 2);
+        Press(device, SteamVR_Controller.ButtonMask.ApplicationMenu, true, 2);
+        Assert.True(Toolbox.instance.gameObject.activeSelf);
+    }
+
     [Fact]
     public void LocomotiveNetFormKeepsBodyVelocityAndBell()
     {
