@@ -438,6 +438,7 @@ public class SavingTests : IDisposable
         MainScene.Load();
         PlayerLoop.RunFrames(30);
         Assert.Equal(1, Object.FindObjectOfType<SaveManager>().saveAnchor.childCount);
+        File.Delete(saves + "beach.jpg");
     }
 
     // J11: a StartLayoutLoader loads a layout from an image in its folder and rides along on a snapped rideable of it.
