@@ -33,9 +33,9 @@ public class PowerSource : MonoBehaviour
     void OnTriggerEnter(Collider collider)
     {
         // Lookups go through the parent Spawnable, so any collider on a spawned object counts, and
-        // the Powerable may sit anywhere under it.
+        // the Powerable may sit anywhere under it; a WorldSpawnable such as a table is no piece.
         Spawnable spawnable = collider.GetComponentInParent<Spawnable>();
-        if (spawnable)
+        if (spawnable && !(spawnable is WorldSpawnable))
         {
             Powerable powerable = spawnable.GetComponentInChildren<Powerable>();
 
@@ -50,7 +50,7 @@ public class PowerSource : MonoBehaviour
     void OnTriggerExit(Collider collider)
     {
         Spawnable spawnable = collider.GetComponentInParent<Spawnable>();
-        if (spawnable)
+        if (spawnable && !(spawnable is WorldSpawnable))
         {
             Powerable powerable = spawnable.GetComponentInChildren<Powerable>();
 

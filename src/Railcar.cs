@@ -246,8 +246,8 @@ public class Railcar : Rideable
                 }
             }
             // Only the change from powered to unpowered derails, so a car that never had power is
-            // not derailed again each frame.
-            if (!_powered && (lastPoweredState != _powered))
+            // not derailed again each frame, nor a car held by a hand.
+            if (!_powered && (lastPoweredState != _powered) && !grabbed)
             {
                 Derail();
             }

@@ -6,6 +6,15 @@ public class SignalBlockSetBell : SignalBlockSingle
 {
     public float pullTime = 1;
 
+    /// <summary>
+    /// The bell counts in 4 steps (5 positions), set before the input watches the value.
+    /// </summary>
+    public override void Start()
+    {
+        value.UpdateStepCount(5);
+        base.Start();
+    }
+
     public override IEnumerator Action(Locomotive loco)
     {
         loco.StartCoroutine(RingBell(loco));

@@ -47,8 +47,9 @@ public class Turntable : Rideable {
 
         // Rotate the axle to match the new rotation
         float angle = CalculateAngle();
-        // Turns at most turnSpeed degrees per physics step toward the target.
-        axle.localEulerAngles = new Vector3(0, Mathf.MoveTowards(axle.localEulerAngles.y, angle, turnSpeed), 0);
+        // Turns at most turnSpeed degrees per physics step toward the target, while its Powerable's
+        // source is on if it has one.
+        if (!powerable || powerable.powerSource) axle.localEulerAngles = new Vector3(0, Mathf.MoveTowards(axle.localEulerAngles.y, angle, turnSpeed), 0);
     }
 
     private float CalculateAngle() {

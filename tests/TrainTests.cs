@@ -96,6 +96,26 @@ public class TrainTests : System.IDisposable
     }
 
     [Fact]
+    public void CarLiftedOffPoweredRailsByAHandDoesNotDerail()
+    {
+        Line(6);
+        Railcar car = Car<Railcar>(Prefabs.CarPath, 25);
+        int derails = Stats.GetStat<int>("derailCount");
+        Hand left = GetHand("left");
+        Place(left, left.palm, car.transform.TransformPoint(0, 2.5f, 0), Quaternion.identity);
+        PlayerLoop.RunFrames(5);
+        Assert.True(car.powered);
+        Press(Device(left), SteamVR_Controller.ButtonMask.Trigger, true, 2);
+        Assert.Same(car.gameObject, left.grabTarget);
+        // Lifted 5 above the rails (the joint would carry it with the hand).
+        car.transform.position += new Vector3(0, 5, 0);
+        PlayerLoop.RunFrames(10);
+        Assert.False(car.powered);
+        Assert.False(car.derailed);
+        Assert.Equal(derails, Stats.GetStat<int>("derailCount"));
+    }
+
+    [Fact]
     public void CoupledTrainSharesControlsAndDecouplesFromTheEnd()
     {
         Line(9);
@@ -353,6 +373,31 @@ public class TrainTests : System.IDisposable
         Assert.Equal(1, chain[8].GetComponent<SignalBlockDecouple>().decoupleTrains.value);
     }
 
+    [Fact]
+    public void BellBlockRingsInFourSteps()
+    {
+        // Value 0.5 rings 1 + 2 times, a full value 1 + 4 times.
+        foreach (float value in new[] { 0.5f, 1 })
+        {
+            Line(9);
+            Locomotive loco = Car<Locomotive>(Prefabs.LocomotivePath, 27);
+            SignalBox box = Object.Instantiate(Resources.Load<SignalBox>(Prefabs.SignalsFolder + "/SignalBox"), new Vector3(4, 0, 35), Quaternion.identity);
+            SignalBlockSetBell bell = Object.Instantiate(Resources.Load<SignalBlockSetBell>(Prefabs.SignalsFolder + "/SignalBlockSetBell"), box.socket.transform.position, Quaternion.identity);
+            PlayerLoop.RunFrames(5);
+            Assert.Same(box.socket, bell.GetComponent<Socketable>().socket);
+            bell.value.Set(value);
+            loco.speed.Set(0.75f);
+            int rings = 0;
+            for (int i = 0; i < 400; i++)
+            {
+                bool ready = loco.bellReady;
+                PlayerLoop.RunFrame();
+                rings += ready && !loco.bellReady ? 1 : 0;
+            }
+            Assert.Equal(value == 1 ? 5 : 3, rings);
+        }
+    }
+
     static GameObject Piece(string name, Vector3 pos, Vector3 size, bool kinematic)
     {
         GameObject go = new GameObject(name);
@@ -371,6 +416,29 @@ public class TrainTests : System.IDisposable
         return zone.gameObject;
     }
 
+    // A turntable with a Powerable, turning one degree a step.
+    static Turntable PoweredTurntable(Vector3 pos)
+    {
+        GameObject table = Piece("Turntable", pos, new Vector3(5, 0.5f, 5), false);
+        table.AddComponent<Powerable>();
+        GameObject axle = Prefabs.Child(table.transform, "Axle", new Vector3(0, 0.5f, 0));
+        Prefabs.Box(axle, new Vector3(5, 0.25f, 1), Vector3.zero);
+        Prefabs.Body(axle, true);
+        Turntable turntable = table.AddComponent<Turntable>();
+        turntable.axle = axle.transform;
+        turntable.turnSpeed = 1;
+        return turntable;
+    }
+
+    // A power source whose reach is 8 wide around pos.
+    static PowerSource Source(Vector3 pos, bool powered)
+    {
+        PowerSource power = Zone("PowerSource", pos, new Vector3(8, 2, 8)).AddComponent<PowerSource>();
+        power.powerLight = power.gameObject.AddComponent<Light>();
+        power.powered = powered;
+        return power;
+    }
+
     [Fact]
     public void TrackSidePieces()
     {
@@ -384,17 +452,10 @@ public class TrainTests : System.IDisposable
         piston.shaft = Prefabs.Child(piston.piston, "Shaft", Vector3.zero).transform;
         Zone("Tunnel", new Vector3(0, 2, 30), new Vector3(4, 4, 5)).AddComponent<Tunnel>();
         // A turntable on the table, in a power source's reach.
-        GameObject table = Piece("Turntable", new Vector3(-15, 0.25f, 25), new Vector3(5, 0.5f, 5), false);
-        Powerable powerable = table.AddComponent<Powerable>();
-        GameObject axle = Prefabs.Child(table.transform, "Axle", new Vector3(0, 0.5f, 0));
-        Prefabs.Box(axle, new Vector3(5, 0.25f, 1), Vector3.zero);
-        Prefabs.Body(axle, true);
-        Turntable turntable = table.AddComponent<Turntable>();
-        turntable.axle = axle.transform;
-        turntable.turnSpeed = 1;
-        PowerSource power = Zone("PowerSource", new Vector3(-15, 1, 25), new Vector3(8, 2, 8)).AddComponent<PowerSource>();
-        power.powerLight = power.gameObject.AddComponent<Light>();
-        power.powered = true;
+        Turntable turntable = PoweredTurntable(new Vector3(-15, 0.25f, 25));
+        Powerable powerable = turntable.GetComponent<Powerable>();
+        GameObject axle = turntable.axle.gameObject;
+        PowerSource power = Source(new Vector3(-15, 1, 25), true);
         // A walker in a magnetic rail's pull.
         GameObject walkerBody = Piece("Walker", new Vector3(15, 1, 25), new Vector3(2, 2, 3), false);
         walkerBody.SetActive(false);
@@ -461,5 +522,33 @@ public class TrainTests : System.IDisposable
         // The road car ran on the road and turned right at the turn.
         Assert.InRange(roadCar.transform.eulerAngles.y, 45, 135);
         Assert.True(roadCar.body.velocity.x > 5);
+    }
+
+    [Fact]
+    public void PowerSourceTakesNoTableAsAPiece()
+    {
+        Line(0);
+        // A turntable out of reach of a source switched on elsewhere on the table.
+        Turntable turntable = PoweredTurntable(new Vector3(-15, 0.25f, 25));
+        PowerSource power = Source(new Vector3(15, 1, 25), true);
+        PlayerLoop.RunFrames(30);
+        Assert.True(turntable.snapped && power.powerLight.enabled);
+        Assert.False(turntable.GetComponent<Powerable>().powerSource);
+    }
+
+    [Fact]
+    public void TurntableTurnsOnlyWhileItsSourceIsOn()
+    {
+        Line(0);
+        Turntable turntable = PoweredTurntable(new Vector3(-15, 0.25f, 25));
+        PowerSource power = Source(new Vector3(-15, 1, 25), false);
+        PlayerLoop.RunFrames(30);
+        // Dial step 5 of 9 is 90 degrees: no turn while the source is off, then one degree a step.
+        turntable.rot.Set(0.625f);
+        PlayerLoop.RunFrames(20);
+        Assert.Equal(0, turntable.axle.localEulerAngles.y);
+        power.powered = true;
+        PlayerLoop.RunFrames(100);
+        Assert.Equal(90, turntable.axle.localEulerAngles.y, 3);
     }
 }
