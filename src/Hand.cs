@@ -321,7 +321,7 @@ public class Hand : MonoBehaviour
                         if (hitSpawnable && hitSpawnable != rideable && touchpadReady)
                         {
                             teleportReady = false;
-                            hitSpawnable.Activate(this);
+                            hitSpawnable.SendMessage("Activate", this, SendMessageOptions.DontRequireReceiver);
                         }
                     }
 
@@ -494,7 +494,7 @@ public class Hand : MonoBehaviour
                 teleporting = false;
                 if (teleportTarget)
                 {
-                    teleportTarget.Activate(this);
+                    teleportTarget.SendMessage("Activate", this, SendMessageOptions.DontRequireReceiver);
                     teleportTarget = null;
                 }
                 cameraRig.Teleport(teleportPos);

@@ -199,7 +199,7 @@ public class InventoryPageGroup : MonoBehaviour {
 				pages[second].transform.localScale = Vector3.Lerp(minScale, Vector3.one, amount);
 			}
 			activePage = Mathf.RoundToInt(prog);
-			if (activePage != oldActivePage) {
+			if (activePage != oldActivePage && pages[activePage].name.Length > 0) {
 				label.SetText(pages[activePage].name);
 			}
 			oldActivePage = activePage;

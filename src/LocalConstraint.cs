@@ -27,7 +27,8 @@ public class LocalConstraint : MonoBehaviour {
 		body.velocity = transform.TransformDirection(localVel);
 
 		Vector3 localRot = transform.localEulerAngles;
-		// Euler angles read back from 0 to 360, so a negative lower limit never takes effect.
+		// Euler angles read back from 0 to 360, so each is taken from -180 to 180 to meet the signed limits.
+		localRot = new Vector3(Mathf.DeltaAngle(0f, localRot.x), Mathf.DeltaAngle(0f, localRot.y), Mathf.DeltaAngle(0f, localRot.z));
 		localRot = Vector3.Max(Vector3.Min(localRot, maxRotationLimits), minRotationLimits);
 		transform.localEulerAngles = localRot;
 	}

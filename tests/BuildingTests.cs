@@ -197,6 +197,29 @@ public class BuildingTests
         }
     }
 
+    // J2 (issue 19): the workshop drawer's pages have no name, so turning them by its page control leaves its label.
+    [Fact]
+    public void WorkshopDrawerKeepsItsLabelWhenItsPagesTurn()
+    {
+        string[] files = { WriteWorkshopModel("PlateA", new Vector3(24, 2, 24)), WriteWorkshopModel("PlateB", new Vector3(24, 2, 24)) };
+        try
+        {
+            LoadMain();
+            InventoryPageGroup workshop = Inventory.instance.GetComponentsInChildren<InventoryPageGroup>().Last();
+            Assert.Equal(ModelEditor.workshopDir, workshop.label.text);
+            workshop.pageInput.GetWatched().Set(1);
+            Assert.Equal(ModelEditor.workshopDir, workshop.label.text);
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            foreach (string file in files)
+            {
+                File.Delete(file);
+            }
+        }
+    }
+
     [Fact]
     public void HandTakesALivePieceFromTheSpawner()
     {

@@ -166,6 +166,25 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
+    // J23 (issue 19): a LocalConstraint with signed rotation limits keeps a turn inside them and stops one past them.
+    [Fact]
+    public void LocalConstraintKeepsTurnsWithinSignedLimits()
+    {
+        LoadMain();
+        Rigidbody lid = Block("Lid", new Vector3(0, 0, -30), true);
+        LocalConstraint hinge = lid.gameObject.AddComponent<LocalConstraint>();
+        hinge.minRotationLimits = new Vector3(-30, 0, 0);
+        hinge.maxRotationLimits = new Vector3(30, 0, 0);
+        PlayerLoop.RunFrames(1);
+        foreach (float turn in new[] { -10f, 20f, -50f, 50f })
+        {
+            lid.transform.localEulerAngles = new Vector3(turn, 0, 0);
+            PlayerLoop.RunFrames(1);
+            Assert.Equal(Mathf.Clamp(turn, -30, 30), Mathf.DeltaAngle(0, lid.transform.localEulerAngles.x), 3);
+        }
+        Assert.Empty(errors);
+    }
+
     // J24: a hand turns a lever; its shared value ticks per step, a lock key holds it, and letting go snaps it to a
     // step; the value's watcher (a light control) follows.
     [Fact]
@@ -450,6 +469,30 @@ public class PlayerTests
         UnityEngine.XR.XRDevice.SetDevice("", false, 0);
     }
 
+    // J27 (issue 19): a hint with activateTriggers on a piece completes when the hand activates the piece (touchpad
+    // while pointing at it); the piece's own Activate runs once, so the rig rides it.
+    [Fact]
+    public void HintCompletesWhenItsPieceIsActivated()
+    {
+        LoadMain();
+        Hand hand = GetHand();
+        Pose(hand, Vector3.zero, Quaternion.Euler(90, 0, 0));
+        PlayerLoop.RunFrames(1);
+        GameObject loco = Object.Instantiate(Resources.Load<GameObject>(Prefabs.LocomotivePath), hand.attachPoint.position + new Vector3(0, -2.5f, 20), Quaternion.identity);
+        Hint hint = loco.AddComponent<Hint>();
+        hint.active = true;
+        hint.activateTriggers = true;
+        hint.highlightMaterial = Prefabs.material;
+        PlayerLoop.RunFrames(1);
+        Press(hand, Trigger, true, 1);
+        Press(hand, Touchpad, true, 2);
+        Press(hand, Touchpad, false, 1);
+        Press(hand, Trigger, false, 60);
+        Assert.False(hint.active);
+        Assert.Same(loco.GetComponent<Locomotive>().rideAnchor, CameraRig.instance.transform.parent);
+        Assert.Empty(errors);
+    }
+
     // J28: the Vive wand input is the hands' source: it reads its tracked device's buttons and pose and sends the
     // hand's haptic pulses to it.
     [Fact]
@@ -468,5 +511,21 @@ public class PlayerTests
         Assert.Equal(EVRButtonId.k_EButton_SteamVR_Touchpad, device.hapticPulses.Last().buttonId);
         Assert.Equal(700, device.hapticPulses.Last().durationMicroSec);
         Assert.False(GetHand(false).gripDown);
+    }
+
+    // J28 (issue 19): a controller instantiated from another is wholly active before its hand wakes: the hand's
+    // Awake finds its palm's trigger, and the copy highlights the body in its palm like the original.
+    [Fact]
+    public void InstantiatedControllerWakesItsHandWithItsChildrenActive()
+    {
+        LoadMain();
+        Hand hand = GetHand();
+        Transform controller = hand.GetComponentInParent<SteamVR_TrackedObject>().transform;
+        Rigidbody block = Block("Block", hand.palm.position);
+        block.gameObject.AddComponent<Grabbable>();
+        Hand copy = Object.Instantiate(controller.gameObject, controller.parent).GetComponentInChildren<Hand>();
+        PlayerLoop.RunFrames(2);
+        Assert.Same(block.gameObject, typeof(Hand).GetField("highlightedGameObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(copy));
+        Assert.Empty(errors);
     }
 }

@@ -291,6 +291,23 @@ namespace UnityEngine
             {
                 return;
             }
+            if (now)
+            {
+                // As in the engine, the whole subtree is active before any of it wakes, object by object from the top.
+                List<GameObject> tree = new List<GameObject>();
+                MarkActive(go, tree);
+                foreach (GameObject g in tree)
+                {
+                    foreach (Component c in g.components.ToArray())
+                    {
+                        if (!c.destroyed && g.activeCached)
+                        {
+                            ActivateComponent(c);
+                        }
+                    }
+                }
+                return;
+            }
             go.activeCached = now;
             foreach (Component c in go.components.ToArray())
             {
@@ -298,20 +315,26 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (now)
-                {
-                    ActivateComponent(c);
-                }
-                else
-                {
-                    DeactivateComponent(c);
-                }
+                DeactivateComponent(c);
             }
             foreach (Transform child in go.tr.children.ToArray())
             {
                 if ((object)child.parentTransform == (object)go.tr)
                 {
                     RefreshActive(child.owner);
+                }
+            }
+        }
+
+        static void MarkActive(GameObject go, List<GameObject> tree)
+        {
+            go.activeCached = true;
+            tree.Add(go);
+            foreach (Transform child in go.tr.children)
+            {
+                if (!child.owner.activeCached && ComputeActive(child.owner))
+                {
+                    MarkActive(child.owner, tree);
                 }
             }
         }
