@@ -34,6 +34,7 @@ public class SavingTests : IDisposable
         Application.logMessageReceived -= OnLog;
         PlayerLoop.Reset();
         File.Delete(prefs);
+        Directory.Delete(saves, true);
         ResetPreferred();
     }
 
@@ -438,7 +439,6 @@ public class SavingTests : IDisposable
         MainScene.Load();
         PlayerLoop.RunFrames(30);
         Assert.Equal(1, Object.FindObjectOfType<SaveManager>().saveAnchor.childCount);
-        File.Delete(saves + "beach.jpg");
     }
 
     // J11: a StartLayoutLoader loads a layout from an image in its folder and rides along on a snapped rideable of it.
