@@ -94,7 +94,18 @@ public class SavingTests : IDisposable
     // Waits for the background writer to append the layout to the file, and reads it.
     static SaveDictionary WaitForLayout(string file)
     {
-        RunUntil(() => File.Exists(file) && File.ReadAllText(file).Contains(SaveManager.saveMarker));
+        RunUntil(() =>
+        {
+            try
+            {
+                // Shared read, so the game's own append of the layout can open the file meanwhile.
+                using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return reader.ReadToEnd().Contains(SaveManager.saveMarker);
+                }
+            }
+            catch (IOException) { return false; } // not there yet, or not open to reading
+        });
         System.Threading.Thread.Sleep(200);
         return SaveManager.LoadData(file).dict.Get<SaveDictionary>("l");
     }
