@@ -102,6 +102,8 @@ public class Socketable : MonoBehaviour
             }
             else
             {
+                // A socket without a body ties the part to the world (a joint with no connected body).
+                if (!parentBody) dummyJoint = gameObject.AddComponent<ConfigurableJoint>();
                 dummyJoint.xMotion = ConfigurableJointMotion.Locked;
                 dummyJoint.yMotion = ConfigurableJointMotion.Locked;
                 dummyJoint.zMotion = ConfigurableJointMotion.Locked;

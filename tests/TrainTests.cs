@@ -428,6 +428,23 @@ public class TrainTests : System.IDisposable
         }
     }
 
+    // A socket on a stand with no body, that neither parents nor ejects its part, holds the part by a joint.
+    [Fact]
+    public void SocketWithoutABodyHoldsItsPartByAJoint()
+    {
+        Line(0);
+        Socket socket = Zone("Stand", new Vector3(10, 1, 30), Vector3.one).AddComponent<Socket>();
+        socket.type = "Part";
+        socket.jointBreakForce = 500;
+        GameObject part = Piece("Part", new Vector3(15, 1, 30), Vector3.one, false);
+        part.AddComponent<Socketable>().type = "Part";
+        PlayerLoop.RunFrames(2);
+        part.transform.position = socket.transform.position;
+        PlayerLoop.RunFrames(2);
+        Assert.Same(socket, part.GetComponent<Socketable>().socket);
+        Assert.Equal(500, part.GetComponent<ConfigurableJoint>().breakForce);
+    }
+
     static GameObject Piece(string name, Vector3 pos, Vector3 size, bool kinematic)
     {
         GameObject go = new GameObject(name);
