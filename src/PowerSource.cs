@@ -39,8 +39,9 @@ public class PowerSource : MonoBehaviour
         {
             Powerable powerable = spawnable.GetComponentInChildren<Powerable>();
 
-            // The IndexOf check keeps several colliders of one object from adding it twice.
-            if (powerable && powerables.IndexOf(powerable) == -1)
+            // Each collider inside lists the object once more, so it stays listed until its last
+            // collider leaves.
+            if (powerable)
             {
                 powerables.Add(powerable);
             }
@@ -56,10 +57,10 @@ public class PowerSource : MonoBehaviour
 
             if (powerable)
             {
-                // The state is cleared on exit, because Update no longer reaches a Powerable once
-                // it leaves the list.
-                powerable.powerSource = false;
+                // The state is cleared when the last collider leaves, because Update no longer
+                // reaches a Powerable once it leaves the list.
                 powerables.Remove(powerable);
+                if (powerables.IndexOf(powerable) == -1) powerable.powerSource = false;
             }
         }
     }

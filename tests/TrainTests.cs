@@ -597,5 +597,13 @@ public class TrainTests : System.IDisposable
         power.powered = true;
         PlayerLoop.RunFrames(100);
         Assert.Equal(90, turntable.axle.localEulerAngles.y, 3);
+        // Raised so that only the axle stays in reach, the turntable keeps its power; raised clear, it loses it.
+        Powerable powerable = turntable.GetComponent<Powerable>();
+        power.transform.position += new Vector3(0, 0.75f, 0);
+        PlayerLoop.RunFrames(2);
+        Assert.True(powerable.powerSource);
+        power.transform.position += new Vector3(0, 5, 0);
+        PlayerLoop.RunFrames(2);
+        Assert.False(powerable.powerSource);
     }
 }
