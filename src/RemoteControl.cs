@@ -86,7 +86,8 @@ public class RemoteControl : MonoBehaviour {
 				highlightBox.localScale = bounds.size;
 			}
 			
-			if (device.GetTouchDown(SteamVR_Controller.ButtonMask.Grip)) {
+			// Held rather than its first frame, which a frame with no physics step would hide.
+			if (device.GetTouch(SteamVR_Controller.ButtonMask.Grip)) {
 				var t = hitInfo.transform.GetComponent<Locomotive>();
 				if (t) {
 					activeTrain = t;
