@@ -26,7 +26,7 @@ public class RemotePlayer : MonoBehaviour {
 	public void SetName(string name) {
 		// Re-fetched on each call because the tag may appear in children after spawn.
 		nameTag = GetComponentInChildren<MeshText>();
-		if (playerName != name) {
+		if (playerName != name || (nameTag && nameTag.text != name)) {
 			playerName = name;
 			if (nameTag) {
 				nameTag.SetText(name);

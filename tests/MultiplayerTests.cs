@@ -206,6 +206,14 @@ public class MultiplayerTests : IDisposable
         Assert.Equal("Guest", avatar().GetComponentInChildren<MeshText>().text);
         Assert.Equal("Host", client.Do(a => Object.FindObjectsOfType<RemotePlayer>().First(p => p != MultiplayerManager.GetLocalPlayer()).GetComponentInChildren<MeshText>().text));
 
+        // Issue 31: a tag that is hidden while its player's name changes shows the new name once it is back.
+        MeshText tag = avatar().GetComponentInChildren<MeshText>();
+        tag.gameObject.SetActive(false);
+        client.Do(a => MultiplayerManager.GetLocalPlayer().playerName = "Guest 2");
+        Assert.True(Until(() => avatar().playerName == "Guest 2"), "the new name never came");
+        tag.gameObject.SetActive(true);
+        Assert.True(Until(() => tag.text == "Guest 2"), "the tag kept the old name");
+
         // The client rides the locomotive (as its hand's use of it does).
         client.Do(a => { Object.FindObjectOfType<Locomotive>().Activate(GameObject.Find("Controller (right)").GetComponentInChildren<Hand>()); return null; });
         Assert.True(Until(() => avatar().transform.parent == loco.rideAnchor), "the avatar never rode along");
