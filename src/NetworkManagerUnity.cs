@@ -45,11 +45,11 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
     public bool SendMessageToClient(byte[] msg, MultiplayerManager.MsgTypes msgType, NetworkPlayer player) {
         if (IsConnected()) {
             UpdateMessage msgCopy = new UpdateMessage(isHost, msg);
-            // The result of the send is not checked, so this always returns true, even when not
-            // connected.
+            // The send reports no result, so only a send while connected counts as delivered.
             NetworkServer.SendToClient((int)player.clientId, (short)msgType, msgCopy);
+            return true;
         }
-        return true;
+        return false;
     }
 
     // Called on server when starting host
