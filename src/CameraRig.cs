@@ -181,7 +181,13 @@ public class CameraRig : MonoBehaviour {
 					if (!scaleDiffSet) {
 						scaleDiffSet = true;
 						initDiff = currentDist;
-						initscale = anchor ? rideScaleInput.value : buildScaleInput.value;
+						// Without an input, the value is read back from the scale as SetRideScale and
+						// SetBuildScale map it.
+						if (anchor) {
+							initscale = rideScaleInput ? rideScaleInput.value : Mathf.Sqrt((rideScale.x - 1f) / (maxRideScale - 1f));
+						} else {
+							initscale = buildScaleInput ? buildScaleInput.value : Mathf.Sqrt((buildScale.x - 1f) / (maxBuildScale - 1f));
+						}
 					}
 
 					float change = currentDist - initDiff;

@@ -16,7 +16,9 @@ public class DirectionSensor : MonoBehaviour {
 		if (target) {
 			Rigidbody body = collider.attachedRigidbody;
 
-			if (body) {
+			// With oncePerFrame only the first exit in a frame is told, however many colliders leave.
+			if (body && !(oncePerFrame && lastTriggerFrame == Time.frameCount)) {
+				lastTriggerFrame = Time.frameCount;
 				Vector3 dir = target.position - transform.position;
 
 				// A zero dot product counts as away.

@@ -42,6 +42,8 @@ public class Drawer : MonoBehaviour {
 		}
 		else {
 			jointSet = false;
+			// Let go, the drawer stays where the hand left it.
+			zVel = 0;
 		}
 
 		newPos.z += zVel;

@@ -134,9 +134,10 @@ public class Hint : MonoBehaviour {
 
 	void Update() {
 		float dt = Time.unscaledTime - activateTime;
-		// Shutting down here also hides any hand animators this hint switched on.
+		// Shutting down here also hides any hand animators and the tooltip this hint switched on.
 		if (!hintsEnabled || !active || (!alwaysOn && dt >= dismissAfter)) {
 			DisableHandAnimators();
+			SetToolTipActive(false);
 			enabled = false;
 			return;
 		}

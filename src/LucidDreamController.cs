@@ -55,7 +55,7 @@ class LucidDreamController : MonoBehaviour {
 		time = ((state[0] & 0xff) << 1) | ((state[1] & 0x88) >> 7);
 		sequence = (state[1] & 0x7c) >> 2;
 		int u;
-		u = (((state[1] & 3) << 11) | ((state[2] & 0xff) << 3) | ((state[3] & 0x80) >> 5));
+		u = (((state[1] & 3) << 11) | ((state[2] & 0xff) << 3) | ((state[3] & 0xe0) >> 5));
 		// Fields are 13 bits; shifting left 19 then arithmetic right 19 sign-extends them. 0x1FFF
 		// becomes -1.
 		oriX = ((int)(u << 19) >> 19) * ORI_MULT;

@@ -84,9 +84,13 @@ public class Summonable : StaticGrabbable
 
 	public void Show()
 	{
-		if(!gameObject.activeInHierarchy && !manual)
+		// A pop-out still running is turned back into a pop-in.
+		if((!gameObject.activeInHierarchy || poppingOut) && !manual)
 		{
 			gameObject.SetActive(true);
+			// poppingOut is cleared so a pop-out cut short still lets the object be hidden again
+			// later.
+			poppingOut = false;
 			StopAllCoroutines();
 			StartCoroutine(Pop(1));
 		}
@@ -102,9 +106,6 @@ public class Summonable : StaticGrabbable
 	public void ManualShow()
 	{
 		manual = false;
-		// poppingOut is cleared so a pop-out cut short still lets the object be hidden again
-		// later.
-		poppingOut = false;
 		Show();
 	}
 }

@@ -81,6 +81,7 @@ public class PlayerTests
         void Changed(float value) { calls.Add("Changed " + value); }
         void On(float value) { calls.Add("On"); }
         void Off(float value) { calls.Add("Off"); }
+        void Towards(Collider collider) { calls.Add("Towards " + collider.name); }
     }
 
     // J23: the trigger grabs the nearest grabbable body in the palm, touchpad and menu use it, letting go throws it.
@@ -164,6 +165,53 @@ public class PlayerTests
         PlayerLoop.RunFrames(30);
         Assert.Equal(3, lid.transform.localPosition.x, 3);
         Assert.Empty(errors);
+    }
+
+    // J23 (issue 33): a drawer let go while the hand pulls it stays where the hand left it.
+    [Fact]
+    public void DrawerStaysWhereItIsLetGo()
+    {
+        PlayerLoop.Reset();
+        GameObject cabinet = new GameObject("Cabinet");
+        Rigidbody drawer = Block("Drawer", Vector3.zero, true);
+        drawer.transform.SetParent(cabinet.transform, false);
+        drawer.gameObject.AddComponent<Drawer>();
+        Rigidbody grip = new GameObject("Grip").AddComponent<Rigidbody>();
+        grip.isKinematic = true;
+        PlayerLoop.RunFrames(1);
+        FixedJoint held = drawer.gameObject.AddComponent<FixedJoint>();
+        held.connectedBody = grip;
+        PlayerLoop.RunFrames(1);
+        grip.transform.position = new Vector3(0, 0, 2);
+        Object.Destroy(held);
+        PlayerLoop.RunFrames(5);
+        Assert.Equal(2, drawer.transform.localPosition.z, 3);
+    }
+
+    // J23 (issue 33): with oncePerFrame, a direction sensor tells its target once when a body's two colliders
+    // leave it in one frame.
+    [Fact]
+    public void DirectionSensorTellsItsTargetOncePerFrame()
+    {
+        PlayerLoop.Reset();
+        GameObject gate = new GameObject("Gate");
+        BoxCollider area = gate.AddComponent<BoxCollider>();
+        area.isTrigger = true;
+        DirectionSensor sensor = gate.AddComponent<DirectionSensor>();
+        sensor.oncePerFrame = true;
+        sensor.target = new GameObject("Target").transform;
+        sensor.target.position = new Vector3(0, 0, 10);
+        sensor.funcTowards = "Towards";
+        Receiver receiver = sensor.target.gameObject.AddComponent<Receiver>();
+        Rigidbody car = Block("Car", Vector3.zero, true);
+        GameObject rear = new GameObject("Rear");
+        rear.transform.SetParent(car.transform, false);
+        rear.AddComponent<BoxCollider>();
+        PlayerLoop.RunFrames(1);
+        car.velocity = new Vector3(0, 0, 1);
+        car.transform.position = new Vector3(0, 0, 5);
+        PlayerLoop.RunFrames(1);
+        Assert.Single(receiver.calls);
     }
 
     // J23 (issue 19): a LocalConstraint with signed rotation limits keeps a turn inside them and stops one past them.
@@ -382,6 +430,28 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
+    // J25 (issue 33): without a build scale input, two grips still scale the world through the rig's own scale.
+    [Fact]
+    public void TwoGripsScaleTheViewWithoutAScaleInput()
+    {
+        LoadMain();
+        Hand hand = GetHand();
+        Hand left = GetHand(false);
+        CameraRig rig = CameraRig.instance;
+        rig.buildScaleInput = null;
+        Press(hand, Grip, true, 2);
+        Press(left, Grip, true, 2);
+        for (int i = 0; i < 6; i++)
+        {
+            Pose(hand, new Vector3(0.05f, 0, 0), Quaternion.identity);
+            PlayerLoop.RunFrames(1);
+        }
+        Press(hand, Grip, false, 1);
+        Press(left, Grip, false, 1);
+        Assert.Empty(errors);
+        Assert.True(rig.buildScale.x < 10, "scale " + rig.buildScale);
+    }
+
     // J26: menu with an empty hand summons the toolbox a hand's length away (kept hidden when behind the view); menu
     // while pointing at a locomotive summons the train panel for it; riding minimizes and hides them.
     [Fact]
@@ -421,6 +491,25 @@ public class PlayerTests
         Assert.True(toolbox.minimized);
         Assert.False(toolbox.gameObject.activeSelf);
         Assert.False(panel.gameObject.activeSelf);
+        Assert.Empty(errors);
+    }
+
+    // J26 (issue 33): menu pressed behind the view starts the toolbox popping out; held on while the hand turns into
+    // view, it turns the toolbox back, which stays shown at full size.
+    [Fact]
+    public void ToolboxSummonedWhilePoppingOutStaysShown()
+    {
+        LoadMain();
+        Hand hand = GetHand();
+        Toolbox toolbox = Toolbox.instance;
+        Assert.True(toolbox.gameObject.activeSelf);
+        Pose(hand, new Vector3(0, 0, -0.6f), Quaternion.Euler(0, 180, 0));
+        Press(hand, Menu, true, 5);
+        Pose(hand, new Vector3(0, 0, 1.2f), Quaternion.identity);
+        PlayerLoop.RunFrames(60);
+        Press(hand, Menu, false, 1);
+        Assert.True(toolbox.gameObject.activeSelf);
+        Assert.Equal(0.05f, toolbox.transform.localScale.x, 3);
         Assert.Empty(errors);
     }
 
@@ -490,6 +579,26 @@ public class PlayerTests
         Press(hand, Trigger, false, 60);
         Assert.False(hint.active);
         Assert.Same(loco.GetComponent<Locomotive>().rideAnchor, CameraRig.instance.transform.parent);
+        Assert.Empty(errors);
+    }
+
+    // J27 (issue 33): hints turned off in the preferences take a showing tooltip away with them.
+    [Fact]
+    public void HintsTurnedOffHideTheirTooltip()
+    {
+        LoadMain();
+        ControllerTooltip tip = new GameObject("Tooltip").AddComponent<ControllerTooltip>();
+        tip.text = Prefabs.Label(tip.transform, "Text", Vector3.zero);
+        Hint hint = new GameObject("TooltipHint").AddComponent<Hint>();
+        hint.active = true;
+        hint.highlightMaterial = Prefabs.material;
+        hint.tooltip = tip;
+        PlayerLoop.RunFrames(2);
+        Assert.True(tip.gameObject.activeSelf);
+        PreferenceManager.instance.ToggleHints(1);
+        PlayerLoop.RunFrames(1);
+        Hint.hintsEnabled = true;
+        Assert.False(tip.gameObject.activeSelf);
         Assert.Empty(errors);
     }
 
