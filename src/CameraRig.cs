@@ -78,6 +78,7 @@ public class CameraRig : MonoBehaviour {
 		} else {
 			// A second rig removes only this component, not its GameObject.
 			DestroyImmediate(this);
+			return;
 		}
 		valveCamera = GetComponentInChildren<ValveCamera>();
 		controlPanel = GameObject.FindObjectOfType<TrainControlPanel>();
@@ -335,6 +336,7 @@ public class CameraRig : MonoBehaviour {
 					controlPanel.Show();
 				}
 			} else {
+				anchorPos = overviewAnchor.position;
 				if(toolbox) {
 					toolbox.SetMinimized(true);
 					toolbox.Hide();

@@ -842,6 +842,8 @@ public class Hand : MonoBehaviour
             if (!spawnable.Grab(collider))
             {
                 Destroy(joint);
+                joint = null;
+                grabTarget = null;
                 return;
             }
         }

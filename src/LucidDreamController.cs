@@ -111,7 +111,7 @@ class LucidDreamController : MonoBehaviour {
 			float num = Mathf.Sqrt(sqrMagnitude);
 			rot = Quaternion.AngleAxis(num * Mathf.Rad2Deg, angVel);
 		}
-		rot.eulerAngles += new Vector3(0, 180, 0);
+		rot.eulerAngles += rotationOffset;
 		if (worldSpace)
 			rot = worldSpace.rotation * rot;
 		transform.rotation = rot;

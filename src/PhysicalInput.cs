@@ -92,8 +92,8 @@ public class PhysicalInput : MonoBehaviour {
 		duration = (duration == 0 ? tickDuration : duration);
 
 		// With steps set on the watched value, one tick per step: a 0..90 range with 3 steps ticks
-		// every 30 units. A negative steps falls back to tickDelta.
-		float val = (!overrideStepTicks && watchedValue != null && watchedValue.steps >= 0)
+		// every 30 units. Zero or negative steps fall back to tickDelta.
+		float val = (!overrideStepTicks && watchedValue != null && watchedValue.steps > 0)
 			? length / watchedValue.steps
 			: tickDelta;
 
