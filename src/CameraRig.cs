@@ -78,6 +78,7 @@ public class CameraRig : MonoBehaviour {
 		} else {
 			// A second rig removes only this component, not its GameObject.
 			DestroyImmediate(this);
+			return;
 		}
 		valveCamera = GetComponentInChildren<ValveCamera>();
 		controlPanel = GameObject.FindObjectOfType<TrainControlPanel>();
@@ -181,7 +182,13 @@ public class CameraRig : MonoBehaviour {
 					if (!scaleDiffSet) {
 						scaleDiffSet = true;
 						initDiff = currentDist;
-						initscale = anchor ? rideScaleInput.value : buildScaleInput.value;
+						// Without an input, the value is read back from the scale as SetRideScale and
+						// SetBuildScale map it.
+						if (anchor) {
+							initscale = rideScaleInput ? rideScaleInput.value : Mathf.Sqrt((rideScale.x - 1f) / (maxRideScale - 1f));
+						} else {
+							initscale = buildScaleInput ? buildScaleInput.value : Mathf.Sqrt((buildScale.x - 1f) / (maxBuildScale - 1f));
+						}
 					}
 
 					float change = currentDist - initDiff;
@@ -329,6 +336,7 @@ public class CameraRig : MonoBehaviour {
 					controlPanel.Show();
 				}
 			} else {
+				anchorPos = overviewAnchor.position;
 				if(toolbox) {
 					toolbox.SetMinimized(true);
 					toolbox.Hide();
