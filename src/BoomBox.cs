@@ -23,7 +23,7 @@ public class BoomBox : MonoBehaviour {
 
     void Update() {
         // While playing on channel 0, the end of a clip moves on to the next song, and removing
-        // the tape stops playback and clears the clip.
+        // the tape stops playback and clears the clip. While paused, an empty slot clears it too.
         if(playing) {
             if(channel == 0) {
                 if(!audioSource.isPlaying)
@@ -32,6 +32,8 @@ public class BoomBox : MonoBehaviour {
                     Stop();
             }
         } else {
+            if(!GetTape())
+                Stop();
             if(autoPlay) {
                 // autoPlayed makes autoplay fire once per tape insertion. It resets only when the
                 // slot is empty.

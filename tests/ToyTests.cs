@@ -479,6 +479,24 @@ public class ToyTests : IDisposable
         PlayerLoop.RunFrame();
         Assert.False(speaker.isPlaying);
         Assert.Null(speaker.clip);
+
+        tape.transform.position = new Vector3(5, 0, 0);
+        PlayerLoop.RunFrames(6);
+        tape.transform.position = slot.transform.position;
+        PlayerLoop.RunFrames(2);
+        Assert.True(speaker.isPlaying);
+        Press(playPause);
+        Assert.False(speaker.isPlaying);
+        slot.Eject();
+        tape.transform.position = new Vector3(5, 0, 0);
+        PlayerLoop.RunFrame();
+        GameObject other = Body("Tape2", slot.transform.position, new Vector3(0.8f, 0.2f, 0.5f));
+        other.AddComponent<Socketable>().type = "Tape";
+        AudioClip song = Prefabs.Clip("D");
+        other.AddComponent<MusicTape>().songs = new[] { song };
+        PlayerLoop.RunFrames(2);
+        Assert.Same(song, speaker.clip);
+        Assert.True(speaker.isPlaying);
         Assert.Empty(errors);
     }
 
