@@ -22,7 +22,7 @@ public class ExtinguisherFoam : MonoBehaviour {
 
 	void Update() {
 		float age = Time.time - spawnTime;
-		transform.localScale = Vector3.one * scaleOverTime.Evaluate(age / lifetime);
+		scaleTransform.localScale = Vector3.one * scaleOverTime.Evaluate(age / lifetime);
 
 		// While stuck, physics is off and the blob is moved to its recorded offset each frame.
 		body.isKinematic = parent != null;

@@ -149,7 +149,9 @@ public class ToyTests : IDisposable
         ball.isTrigger = true;
         ball.radius = 0.25f;
         Prefabs.Body(foam, false);
-        foam.AddComponent<ExtinguisherFoam>().scaleOverTime = AnimationCurve.Linear(0, 1, 1, 1);
+        ExtinguisherFoam grows = foam.AddComponent<ExtinguisherFoam>();
+        grows.scaleOverTime = AnimationCurve.Linear(0, 1, 1, 2);
+        grows.scaleTransform = Prefabs.Child(foam.transform, "Model", Vector3.zero).transform;
         Hand hand = RightHand();
         GameObject extinguisher = Body("Extinguisher", Vector3.zero, Vector3.one);
         Extinguisher spray = extinguisher.AddComponent<Extinguisher>();
@@ -181,6 +183,8 @@ public class ToyTests : IDisposable
         crate.transform.position += new Vector3(0, 0, 5);
         PlayerLoop.RunFrame();
         Assert.Equal(offset, blob.position - crate.transform.position);
+        Assert.Equal(Vector3.one, blob.localScale);
+        Assert.True(blob.GetComponent<ExtinguisherFoam>().scaleTransform.localScale.x > 1);
 
         Assert.True(raft.GetComponent<Rigidbody>().velocity.y > 0 && raft.transform.position.y > -2);
         Assert.False(raftFire.fire);
