@@ -73,9 +73,9 @@ public class Moth : MonoBehaviour
                 normal = hitNormal;
             }
         }
-        // grid is set only in OnTriggerEnter, so it must be assigned before a frame passes with no
-        // ridden body.
-        if (!riddenBody)
+        // grid is set only in OnTriggerEnter; until one is entered, a moth riding nothing keeps its
+        // parent.
+        if (!riddenBody && grid)
         {
             transform.parent = grid.transform;
         }

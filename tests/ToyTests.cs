@@ -368,6 +368,22 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
+    public void J39_MothFliesBeforeItHasEnteredAGrid()
+    {
+        GameObject moth = new GameObject("Moth");
+        moth.AddComponent<SphereCollider>().isTrigger = true;
+        Prefabs.Body(moth, true);
+        Moth fly = moth.AddComponent<Moth>();
+        fly.cameraAnchor = Prefabs.Child(moth.transform, "CameraAnchor", Vector3.zero).transform;
+        fly.model = Prefabs.Child(moth.transform, "Model", Vector3.zero).transform;
+        fly.speed = 0.02f;
+        Input.SetAxis("Vertical", 1);
+        PlayerLoop.RunFrames(10);
+        Assert.True(moth.transform.position.z > 0);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void J40_HeldPlanetSpinsWithHandCoastsAndPullsBodiesInItsField()
     {
         Hand hand = RightHand();
