@@ -58,9 +58,9 @@ public class Planet : MonoBehaviour
                 Quaternion dirDiff = Quaternion.FromToRotation(startDir, newDir);
 
                 rotation = dirDiff * startRot;
-                // Dot can round a hair past 1 when directions match, and Acos then gives NaN;
+                // Dot can round a hair past 1 when directions match, so it is clamped for Acos;
                 // oldDir starts at zero, so the first value is 90 degrees.
-                rotSpeed = Mathf.Acos(Vector3.Dot(oldDir, newDir)) * Mathf.Rad2Deg;
+                rotSpeed = Mathf.Acos(Mathf.Clamp(Vector3.Dot(oldDir, newDir), -1f, 1f)) * Mathf.Rad2Deg;
                 rotAxis = Vector3.Cross(oldDir, newDir);
 
                 oldDir = newDir;

@@ -421,6 +421,24 @@ public class ToyTests : IDisposable
         Assert.Empty(errors);
     }
 
+    [Fact]
+    public void J40_PlanetHeldNearlyStillCoastsOnARealRotation()
+    {
+        Hand hand = RightHand();
+        GameObject planet = new GameObject("Planet");
+        planet.AddComponent<SphereCollider>().radius = 2;
+        Prefabs.Body(planet, true);
+        planet.AddComponent<Planet>();
+        Hold(hand, planet, new Vector3(0, 0.3f, 1.5f));
+        SteamVR_Controller.Input(2).SetPress(Button.Touchpad, true);
+        PlayerLoop.RunFrame();
+        Swing(hand, new Vector3(0.00002f, 0.00002f, 0), 1);
+        SteamVR_Controller.Input(2).SetPress(Button.Touchpad, false);
+        PlayerLoop.RunFrame();
+        Assert.False(float.IsNaN(planet.transform.rotation.w));
+        Assert.Empty(errors);
+    }
+
     // A boombox control: a shared value watched by a PhysicalFuncTrigger on the boombox (as the trains' controls
     // are), calling func when it turns on, or change with each new value.
     static PhysicalInputValue Control(GameObject target, string func, string change)
