@@ -79,7 +79,8 @@ public class Planet : MonoBehaviour
         if (!grabbed)
         {
             // The last drag step keeps spinning and fades by angularDrag each step, on top of the
-            // steady rotationSpeed spin.
+            // steady rotationSpeed spin; the next press starts over from where it coasted.
+            jointSet = false;
             Quaternion spinRot = Quaternion.AngleAxis(rotSpeed, rotAxis);
             Quaternion rotSpeedRot = Quaternion.AngleAxis(rotationSpeed, rotationAxis);
 

@@ -415,6 +415,10 @@ public class ToyTests : IDisposable
         Quaternion a = planet.transform.rotation;
         PlayerLoop.RunFrame();
         Assert.InRange(Quaternion.Angle(a, planet.transform.rotation), last * 0.9f, last);
+        Quaternion coasted = planet.transform.rotation;
+        SteamVR_Controller.Input(2).SetPress(Button.Touchpad, true);
+        PlayerLoop.RunFrame();
+        Assert.True(Quaternion.Angle(coasted, planet.transform.rotation) < 0.01f);
 
         Assert.True(Vector3.Dot(near.velocity, planet.transform.position - near.position) > 0);
         Assert.Equal(Vector3.zero, far.velocity);
