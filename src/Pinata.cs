@@ -156,7 +156,7 @@ public class Pinata : MonoBehaviour
 			// Fan-triangulates each clipped polygon from its first vertex; vertices are duplicated
 			// per triangle, never shared.
 			int upperIndex = 1;
-			while (upperIndex < polyUpperVerts.Count)
+			while (upperIndex < polyUpperVerts.Count - 1)
 			{
 				upperTris.Add(upperVerts.Count);
 				upperTris.Add(upperVerts.Count + 1);
@@ -169,7 +169,7 @@ public class Pinata : MonoBehaviour
 				upperVerts.Add(polyUpperVerts[upperIndex % polyUpperVerts.Count]);
 			}
 			int lowerIndex = 1;
-			while (lowerIndex < polyLowerVerts.Count)
+			while (lowerIndex < polyLowerVerts.Count - 1)
 			{
 				lowerTris.Add(lowerVerts.Count);
 				lowerTris.Add(lowerVerts.Count + 1);

@@ -315,6 +315,13 @@ public class ToyTests : IDisposable
         Assert.NotNull(Object.FindObjectOfType<ConfettiPuff>());
         Assert.All(pieces, p => Assert.Equal(2, p.GetComponent<MeshCollider>().sharedMesh.bounds.size.z, 1));
         Assert.Equal(0, pieces[0].mesh.bounds.center.z + pieces[1].mesh.bounds.center.z, 1);
+        foreach (Pinata piece in pieces)
+        {
+            Vector3[] v = piece.mesh.vertices;
+            int[] t = piece.mesh.triangles;
+            for (int i = 0; i < t.Length; i += 3)
+                Assert.NotEqual(Vector3.zero, Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]));
+        }
 
         SteamVR_Controller.Input(2).SetPress(Button.Trigger, false);
         SteamVR_Controller.Input(1).SetPress(Button.Trigger, true);
