@@ -149,7 +149,9 @@ public class ToyTests : IDisposable
         ball.isTrigger = true;
         ball.radius = 0.25f;
         Prefabs.Body(foam, false);
-        foam.AddComponent<ExtinguisherFoam>().scaleOverTime = AnimationCurve.Linear(0, 1, 1, 1);
+        ExtinguisherFoam grows = foam.AddComponent<ExtinguisherFoam>();
+        grows.scaleOverTime = AnimationCurve.Linear(0, 1, 1, 2);
+        grows.scaleTransform = Prefabs.Child(foam.transform, "Model", Vector3.zero).transform;
         Hand hand = RightHand();
         GameObject extinguisher = Body("Extinguisher", Vector3.zero, Vector3.one);
         Extinguisher spray = extinguisher.AddComponent<Extinguisher>();
@@ -181,6 +183,8 @@ public class ToyTests : IDisposable
         crate.transform.position += new Vector3(0, 0, 5);
         PlayerLoop.RunFrame();
         Assert.Equal(offset, blob.position - crate.transform.position);
+        Assert.Equal(Vector3.one, blob.localScale);
+        Assert.True(blob.GetComponent<ExtinguisherFoam>().scaleTransform.localScale.x > 1);
 
         Assert.True(raft.GetComponent<Rigidbody>().velocity.y > 0 && raft.transform.position.y > -2);
         Assert.False(raftFire.fire);
@@ -311,6 +315,13 @@ public class ToyTests : IDisposable
         Assert.NotNull(Object.FindObjectOfType<ConfettiPuff>());
         Assert.All(pieces, p => Assert.Equal(2, p.GetComponent<MeshCollider>().sharedMesh.bounds.size.z, 1));
         Assert.Equal(0, pieces[0].mesh.bounds.center.z + pieces[1].mesh.bounds.center.z, 1);
+        foreach (Pinata piece in pieces)
+        {
+            Vector3[] v = piece.mesh.vertices;
+            int[] t = piece.mesh.triangles;
+            for (int i = 0; i < t.Length; i += 3)
+                Assert.NotEqual(Vector3.zero, Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]));
+        }
 
         SteamVR_Controller.Input(2).SetPress(Button.Trigger, false);
         SteamVR_Controller.Input(1).SetPress(Button.Trigger, true);
@@ -364,6 +375,22 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
+    public void J39_MothFliesBeforeItHasEnteredAGrid()
+    {
+        GameObject moth = new GameObject("Moth");
+        moth.AddComponent<SphereCollider>().isTrigger = true;
+        Prefabs.Body(moth, true);
+        Moth fly = moth.AddComponent<Moth>();
+        fly.cameraAnchor = Prefabs.Child(moth.transform, "CameraAnchor", Vector3.zero).transform;
+        fly.model = Prefabs.Child(moth.transform, "Model", Vector3.zero).transform;
+        fly.speed = 0.02f;
+        Input.SetAxis("Vertical", 1);
+        PlayerLoop.RunFrames(10);
+        Assert.True(moth.transform.position.z > 0);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void J40_HeldPlanetSpinsWithHandCoastsAndPullsBodiesInItsField()
     {
         Hand hand = RightHand();
@@ -395,9 +422,31 @@ public class ToyTests : IDisposable
         Quaternion a = planet.transform.rotation;
         PlayerLoop.RunFrame();
         Assert.InRange(Quaternion.Angle(a, planet.transform.rotation), last * 0.9f, last);
+        Quaternion coasted = planet.transform.rotation;
+        SteamVR_Controller.Input(2).SetPress(Button.Touchpad, true);
+        PlayerLoop.RunFrame();
+        Assert.True(Quaternion.Angle(coasted, planet.transform.rotation) < 0.01f);
 
         Assert.True(Vector3.Dot(near.velocity, planet.transform.position - near.position) > 0);
         Assert.Equal(Vector3.zero, far.velocity);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void J40_PlanetHeldNearlyStillCoastsOnARealRotation()
+    {
+        Hand hand = RightHand();
+        GameObject planet = new GameObject("Planet");
+        planet.AddComponent<SphereCollider>().radius = 2;
+        Prefabs.Body(planet, true);
+        planet.AddComponent<Planet>();
+        Hold(hand, planet, new Vector3(0, 0.3f, 1.5f));
+        SteamVR_Controller.Input(2).SetPress(Button.Touchpad, true);
+        PlayerLoop.RunFrame();
+        Swing(hand, new Vector3(0.00002f, 0.00002f, 0), 1);
+        SteamVR_Controller.Input(2).SetPress(Button.Touchpad, false);
+        PlayerLoop.RunFrame();
+        Assert.False(float.IsNaN(planet.transform.rotation.w));
         Assert.Empty(errors);
     }
 
@@ -479,6 +528,24 @@ public class ToyTests : IDisposable
         PlayerLoop.RunFrame();
         Assert.False(speaker.isPlaying);
         Assert.Null(speaker.clip);
+
+        tape.transform.position = new Vector3(5, 0, 0);
+        PlayerLoop.RunFrames(6);
+        tape.transform.position = slot.transform.position;
+        PlayerLoop.RunFrames(2);
+        Assert.True(speaker.isPlaying);
+        Press(playPause);
+        Assert.False(speaker.isPlaying);
+        slot.Eject();
+        tape.transform.position = new Vector3(5, 0, 0);
+        PlayerLoop.RunFrame();
+        GameObject other = Body("Tape2", slot.transform.position, new Vector3(0.8f, 0.2f, 0.5f));
+        other.AddComponent<Socketable>().type = "Tape";
+        AudioClip song = Prefabs.Clip("D");
+        other.AddComponent<MusicTape>().songs = new[] { song };
+        PlayerLoop.RunFrames(2);
+        Assert.Same(song, speaker.clip);
+        Assert.True(speaker.isPlaying);
         Assert.Empty(errors);
     }
 
