@@ -651,6 +651,7 @@ public class SaveManager : MonoBehaviour
 			{
 				index = UnityEngine.Random.Range(0, spawns.Count);
 				spawn = spawns[index];
+				spawns.RemoveAt(index);
 				if (spawn)
 				{
 					ParticleSystem[] particles = spawn.GetComponentsInChildren<ParticleSystem>();
@@ -659,7 +660,6 @@ public class SaveManager : MonoBehaviour
 						Destroy(particles[j]);
 					}
 
-					spawns.RemoveAt(index);
 					spawn.StartPopOut(0.25f);
 				}
 			}
@@ -670,9 +670,9 @@ public class SaveManager : MonoBehaviour
         {
             index = UnityEngine.Random.Range(0, worldSpawns.Count);
             spawn = worldSpawns[index];
+            worldSpawns.RemoveAt(index);
             if (spawn)
             {
-                worldSpawns.RemoveAt(index);
                 spawn.StartPopOut(0.25f);
             }
 

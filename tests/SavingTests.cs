@@ -165,6 +165,8 @@ public class SavingTests : IDisposable
 
         SaveDictionary scene = SceneSaveManager.instance.SaveScene();
         SaveManager.RemoveSpawnablesStatic();
+        // The table goes, pieces and all, before the removal comes to it; the load below must not wait for it forever.
+        Object.DestroyImmediate(Object.FindObjectOfType<Table>().gameObject);
         RunUntil(() => Object.FindObjectsOfType<Spawnable>().Length == 0);
         SaveManager.InitLoadLayout(scene);
         PlayerLoop.RunFrame();
