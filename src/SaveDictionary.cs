@@ -618,7 +618,8 @@ public class SaveDictionary : IEnumerable<KeyValuePair<string, object>> {
 										break;
 									}
 								} else {
-									markerMatch = 0; // start over
+									fs.Position -= markerMatch; // start over one byte after the partial match began
+									markerMatch = 0;
 								}
 							}
 							if (!hasMarker) {
@@ -673,7 +674,8 @@ public class SaveDictionary : IEnumerable<KeyValuePair<string, object>> {
 								break;
 							}
 						} else {
-							markerMatch = 0; // start over
+							mstream.Position -= markerMatch; // start over one byte after the partial match began
+							markerMatch = 0;
 						}
 					}
 					if (!hasMarker) {

@@ -56,6 +56,21 @@ public class SaveFormatTests
         Assert.Equal("inner", r.Get<SaveDictionary>("d").Get<string>("n"));
     }
 
+    // An image whose last byte is the marker's first: the marker right after it is still found.
+    [Fact]
+    public void MarkerAfterItsOwnFirstByteIsFound()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "saveformat-" + System.Guid.NewGuid() + ".png");
+        File.WriteAllBytes(path, new byte[] { 0x89, 0x50, 0x4E, 0x47, (byte)'l' });
+        SaveDictionary.SaveToFile(Sample(), path, binary: true, append: true, marker: "layout=");
+        var fromBytes = SaveDictionary.ReadFromBytes(File.ReadAllBytes(path), "layout=");
+        var fromFile = SaveDictionary.ReadFromFile(path, "layout=");
+        File.Delete(path);
+
+        Assert.Equal(42, fromBytes.Get<int>("i"));
+        Assert.Equal(42, fromFile.Get<int>("i"));
+    }
+
     [Fact]
     public void TextFormKeepsKeysAndValues()
     {
