@@ -642,7 +642,7 @@ public class SaveDictionary : IEnumerable<KeyValuePair<string, object>> {
 				} else {
 					StreamReader sr = new StreamReader (fs);
 					string data = sr.ReadToEnd();
-					if (marker != null) {
+					if (marker != null && data.Contains(marker)) {
 						data = data.Substring(data.IndexOf(marker)+marker.Length);
 					}
 					dictionary = new SaveDictionary (data);
