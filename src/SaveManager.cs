@@ -158,10 +158,11 @@ public class SaveManager : MonoBehaviour
 				return b.CreationTime.CompareTo (a.CreationTime);
 			});
 			UnityEngine.Debug.Log ("Found " + files.Count + " save files.");
-			// Walks the list from its oldest entry, because the sort above puts the newest file
-			// first. Only image files count against savesDisplayed, so with 20 slots at most 20
-			// snapshots are loaded however many other files sit in the folder.
-			for (int i = files.Count - 1, loaded = savesDisplayed - 1; i >= 0 && loaded >= 0; i--) {
+			// Walks the newest savesDisplayed images from the oldest of them, because the sort above
+			// puts the newest file first. Only image files count against savesDisplayed, so with 20
+			// slots the 20 newest snapshots are loaded however many other files sit in the folder.
+			files.RemoveAll (f => !f.FullName.Contains (".png") && !f.FullName.Contains (".jpg"));
+			for (int i = Mathf.Min (files.Count, savesDisplayed) - 1, loaded = savesDisplayed - 1; i >= 0 && loaded >= 0; i--) {
 				string file = files [i].FullName;
 
 				// expensive!

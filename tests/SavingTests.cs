@@ -440,6 +440,26 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
+    // More snapshots than the wall shows: the newest get the polaroids, newest first.
+    [Fact]
+    public void PolaroidWallShowsNewestSaves()
+    {
+        MainScene.Load();
+        PlayerLoop.RunFrames(5);
+        for (int i = 0; i < 3; i++)
+        {
+            WriteSnapshot(saves + "2026010100000" + i + ".png", SceneSaveManager.instance.SaveScene());
+            System.Threading.Thread.Sleep(50);
+        }
+        PlayerLoop.Reset();
+        MainScene.Load();
+        SaveManager wall = Object.FindObjectOfType<SaveManager>();
+        wall.savesDisplayed = 2;
+        PlayerLoop.RunFrames(2);
+        Assert.Equal(new[] { "20260101000002.png", "20260101000001.png" },
+            new[] { "Polaroid0", "Polaroid1" }.Select(n => wall.GetSaveFromPolaroid(wall.saveAnchor.Find(n).GetComponent<Polaroid>()).filename));
+    }
+
     // A plain photo beside a snapshot gets no polaroid.
     [Fact]
     public void PolaroidWallSkipsPhotoWithoutLayout()
