@@ -26,6 +26,8 @@ public static class Stats
 	private static bool saveAsBinary = true;
 	private static SaveDictionary stats;
 	private static System.Threading.Timer saveTimer;
+	// Held while the stats change on the main thread and while the timer's thread writes them.
+	private static readonly object statsLock = new object();
 
 	public static new string ToString()
 	{
@@ -51,9 +53,12 @@ public static class Stats
 			// thread.
 			saveTimer = new System.Threading.Timer( (obj) => 
 				{
-					SaveDictionary.SaveToFile(stats, SaveManager.GetUserDirPath(statsFileName), saveAsBinary, false, null);
-					saveTimer.Dispose();
-					saveTimer = null;
+					lock(statsLock)
+					{
+						SaveDictionary.SaveToFile(stats, SaveManager.GetUserDirPath(statsFileName), saveAsBinary, false, null);
+						saveTimer.Dispose();
+						saveTimer = null;
+					}
 				}, null, 1000, System.Threading.Timeout.Infinite);
 		}
 	}
@@ -69,7 +74,8 @@ public static class Stats
 	{
 		LoadStats();
 
-		stats.Set(statName, value);
+		lock(statsLock)
+			stats.Set(statName, value);
 
 		SaveStats();
 
@@ -82,7 +88,8 @@ public static class Stats
 	{
 		LoadStats();
 
-		stats.Set(statName, value);
+		lock(statsLock)
+			stats.Set(statName, value);
 
 		SaveStats();
 
@@ -97,7 +104,8 @@ public static class Stats
 		// A stat not yet stored is taken as whatever Get returns for a missing key before the add.
 		int value = stats.Get<int>(statName) + addValue;
 
-		stats.Set(statName, value);
+		lock(statsLock)
+			stats.Set(statName, value);
 
 		SaveStats();
 
@@ -111,7 +119,8 @@ public static class Stats
 
 		float value = stats.Get<float>(statName) + addValue;
 
-		stats.Set(statName, value);
+		lock(statsLock)
+			stats.Set(statName, value);
 
 		SaveStats();
 

@@ -345,6 +345,20 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
+    // Stats changed all the while the timer writes them: each write is whole, and the last value lands.
+    [Fact]
+    public void StatsChangedWhileWrittenAreWrittenWhole()
+    {
+        int count = Stats.GetStat<int>(Stats.StatNames.RIDE_COUNT);
+        for (DateTime end = DateTime.Now.AddSeconds(2); DateTime.Now < end; count++)
+        {
+            Stats.IncrementStat(Stats.StatNames.RIDE_COUNT);
+        }
+        System.Threading.Thread.Sleep(1500);
+        Assert.Equal(count, SaveDictionary.ReadFromFile(SaveManager.GetUserDirPath(Stats.statsFileName)).Get<int>(Stats.StatNames.RIDE_COUNT));
+        Assert.Empty(errors);
+    }
+
     // J15: the hand enters a scene loader's trigger: the layout is autosaved, the screen fades out, the other scene
     // loads and the loading flag clears; the kept objects survive, the scene's pieces do not.
     [Fact]
