@@ -33,9 +33,11 @@ public static class Utils {
             System.Drawing.Imaging.ImageLockMode.ReadWrite,
             System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         System.IntPtr p = imageData.Scan0;
-        // Copies bytes.Length straight into the locked bits, so the buffer must hold
+        // Copies row by row, as the locked rows are padded to the stride; the buffer must hold
         // width*height*3 bytes with no row padding, e.g. 4x2 gives 24 bytes.
-        System.Runtime.InteropServices.Marshal.Copy(bytes, 0, p, bytes.Length);
+        for (int y = 0; y < height; y++) {
+            System.Runtime.InteropServices.Marshal.Copy(bytes, y * width * 3, System.IntPtr.Add(p, y * imageData.Stride), width * 3);
+        }
         image.UnlockBits(imageData);
         // Reversing the whole buffer turns the image upside down and flips it sideways; this flip
         // undoes the sideways part and leaves it upside down.

@@ -154,6 +154,22 @@ public class SavingTests : IDisposable
         SaveDictionary.SaveToFile(layout, path, true, true, SaveManager.saveMarker);
     }
 
+    // An image five pixels wide (rows of 15 bytes, padded to 16 in the bitmap) keeps its rows: red at the bottom.
+    [Fact]
+    public void SavedImageOfOddWidthKeepsItsRows()
+    {
+        byte[] bytes = new byte[5 * 2 * 3];
+        for (int i = 0; i < 5; i++)
+        {
+            bytes[i * 3] = 255;
+            bytes[15 + i * 3 + 2] = 255;
+        }
+        Utils.SaveImageThreadSafe(saves + "odd.png", bytes, 5, 2);
+        Texture2D image = new Texture2D(2, 2);
+        Assert.True(image.LoadImage(File.ReadAllBytes(saves + "odd.png")));
+        Assert.Equal(Enumerable.Repeat(Color.red, 5).Concat(Enumerable.Repeat(Color.blue, 5)), image.GetPixels().Select(c => new Color(c.r, c.g, c.b)));
+    }
+
     [Fact]
     public void LayoutSavedThenLoadedBackIntoEmptySceneKeepsPieces()
     {
