@@ -43,16 +43,16 @@ public static class Utils {
         // undoes the sideways part and leaves it upside down.
         image.RotateFlip(System.Drawing.RotateFlipType.RotateNoneFlipX);
         image.Save(path, format);
+        image.Dispose();
     }
     
     public static void CopyImageThreadSafe(string src, string target) {
         FileInfo file = new FileInfo(target);
         file.Directory.Create();
         System.Drawing.Imaging.ImageFormat format = target.Contains(".png") ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg;
-        // The source image is never disposed, so its file handle stays open until the object is
-        // collected.
         System.Drawing.Image image = System.Drawing.Image.FromFile(src);
         image.Save(target, format);
+        image.Dispose();
     }
 
     public static float[] FlattenVectorArray(Vector2[] vecs) {
