@@ -53,16 +53,16 @@ public class PhysicalPagenator : PhysicalInput {
 			int pageRight = Mathf.Clamp(Mathf.FloorToInt(indexVal) + 1, 1, pages.Count - 1);
 			float lerpVal = indexVal % 1;
 
-			// Only pages directly beside the visible pair are hidden, so a jump of several pages
-			// can leave stale pages active.
-			if (pageLeft > 0)
+			// Every page outside the visible pair is hidden, so a jump of several pages leaves
+			// none of the old ones active.
+			for (int i = 0; i < pageLeft; i++)
 			{
-				pages[pageLeft - 1].gameObject.SetActive(false);
+				pages[i].gameObject.SetActive(false);
 			}
 
-			if (pageRight < pages.Count - 1)
+			for (int i = pageRight + 1; i < pages.Count; i++)
 			{
-				pages[pageRight + 1].gameObject.SetActive(false);
+				pages[i].gameObject.SetActive(false);
 			}
 
 			float offThresh = 0.001f;

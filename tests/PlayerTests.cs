@@ -327,6 +327,24 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
+    // Turned from between the second and third of four pages straight to the last, a pagenator shows the last alone.
+    [Fact]
+    public void PagenatorJumpHidesPagesLeftBehind()
+    {
+        LoadMain();
+        PhysicalPagenator pagenator = new GameObject("Book").AddComponent<PhysicalPagenator>();
+        pagenator.Watch(new PhysicalInputValue(0));
+        Transform[] pages = Enumerable.Range(0, 4).Select(i => new GameObject("Page" + i).transform).ToArray();
+        foreach (Transform page in pages)
+        {
+            pagenator.AddPage(page);
+        }
+        pagenator.SetActivePage(0.5f);
+        Assert.Equal(new[] { false, true, true, false }, pages.Select(p => p.gameObject.activeSelf));
+        pagenator.SetActivePage(1);
+        Assert.Equal(new[] { false, false, false, true }, pages.Select(p => p.gameObject.activeSelf));
+    }
+
     // J25: touchpad held aims the teleport arc at the table, its release moves the rig there; grip drags the world,
     // two grips scale and then turn it through the rig's values; the overview anchor takes the rig.
     [Fact]
