@@ -12,8 +12,8 @@ public class PreferenceManager : PhysicalInput
     public static PreferenceManager instance;
     
     /// <summary>
-    /// A second instance destroys only this component and still loads the prefs below, so the
-    /// static preferences are read again.
+    /// A second instance destroys only this component and goes no further; the first one has
+    /// loaded the prefs.
     /// </summary>
     void Awake()
     {
@@ -24,6 +24,7 @@ public class PreferenceManager : PhysicalInput
         else
         {
             DestroyImmediate(this);
+            return;
         }
 
         syncs = GetComponentsInChildren<PhysicalInputSync>();

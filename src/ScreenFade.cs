@@ -15,14 +15,17 @@ public class ScreenFade : MonoBehaviour
     private static ScreenFade instance;
 
     /// <summary>
-    /// Keeps one instance. Later copies are destroyed, but they still subscribe to sceneLoaded.
+    /// Keeps one instance. Later copies are destroyed before they subscribe to sceneLoaded.
     /// </summary>
     private void Start()
     {
         if (!instance)
             instance = this;
         else
+        {
             Object.DestroyImmediate(this);
+            return;
+        }
 
         SceneManager.sceneLoaded += OnSceneLoaded;
 

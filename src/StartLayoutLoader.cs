@@ -66,6 +66,7 @@ public class StartLayoutLoader : MonoBehaviour
 		GameObject gO = new GameObject();
 
 		gO.transform.position = targetPos;
+		Destroy(gO);
 
 		List<Rideable> rideables = new List<Rideable>(FindObjectsOfType<Rideable>());
 
