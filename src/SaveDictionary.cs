@@ -618,7 +618,8 @@ public class SaveDictionary : IEnumerable<KeyValuePair<string, object>> {
 										break;
 									}
 								} else {
-									markerMatch = 0; // start over
+									fs.Position -= markerMatch; // start over one byte after the partial match began
+									markerMatch = 0;
 								}
 							}
 							if (!hasMarker) {
@@ -641,7 +642,7 @@ public class SaveDictionary : IEnumerable<KeyValuePair<string, object>> {
 				} else {
 					StreamReader sr = new StreamReader (fs);
 					string data = sr.ReadToEnd();
-					if (marker != null) {
+					if (marker != null && data.Contains(marker)) {
 						data = data.Substring(data.IndexOf(marker)+marker.Length);
 					}
 					dictionary = new SaveDictionary (data);
@@ -673,7 +674,8 @@ public class SaveDictionary : IEnumerable<KeyValuePair<string, object>> {
 								break;
 							}
 						} else {
-							markerMatch = 0; // start over
+							mstream.Position -= markerMatch; // start over one byte after the partial match began
+							markerMatch = 0;
 						}
 					}
 					if (!hasMarker) {

@@ -33,24 +33,26 @@ public static class Utils {
             System.Drawing.Imaging.ImageLockMode.ReadWrite,
             System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         System.IntPtr p = imageData.Scan0;
-        // Copies bytes.Length straight into the locked bits, so the buffer must hold
+        // Copies row by row, as the locked rows are padded to the stride; the buffer must hold
         // width*height*3 bytes with no row padding, e.g. 4x2 gives 24 bytes.
-        System.Runtime.InteropServices.Marshal.Copy(bytes, 0, p, bytes.Length);
+        for (int y = 0; y < height; y++) {
+            System.Runtime.InteropServices.Marshal.Copy(bytes, y * width * 3, System.IntPtr.Add(p, y * imageData.Stride), width * 3);
+        }
         image.UnlockBits(imageData);
         // Reversing the whole buffer turns the image upside down and flips it sideways; this flip
         // undoes the sideways part and leaves it upside down.
         image.RotateFlip(System.Drawing.RotateFlipType.RotateNoneFlipX);
         image.Save(path, format);
+        image.Dispose();
     }
     
     public static void CopyImageThreadSafe(string src, string target) {
         FileInfo file = new FileInfo(target);
         file.Directory.Create();
         System.Drawing.Imaging.ImageFormat format = target.Contains(".png") ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg;
-        // The source image is never disposed, so its file handle stays open until the object is
-        // collected.
         System.Drawing.Image image = System.Drawing.Image.FromFile(src);
         image.Save(target, format);
+        image.Dispose();
     }
 
     public static float[] FlattenVectorArray(Vector2[] vecs) {

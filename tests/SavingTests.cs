@@ -154,6 +154,22 @@ public class SavingTests : IDisposable
         SaveDictionary.SaveToFile(layout, path, true, true, SaveManager.saveMarker);
     }
 
+    // An image five pixels wide (rows of 15 bytes, padded to 16 in the bitmap) keeps its rows: red at the bottom.
+    [Fact]
+    public void SavedImageOfOddWidthKeepsItsRows()
+    {
+        byte[] bytes = new byte[5 * 2 * 3];
+        for (int i = 0; i < 5; i++)
+        {
+            bytes[i * 3] = 255;
+            bytes[15 + i * 3 + 2] = 255;
+        }
+        Utils.SaveImageThreadSafe(saves + "odd.png", bytes, 5, 2);
+        Texture2D image = new Texture2D(2, 2);
+        Assert.True(image.LoadImage(File.ReadAllBytes(saves + "odd.png")));
+        Assert.Equal(Enumerable.Repeat(Color.red, 5).Concat(Enumerable.Repeat(Color.blue, 5)), image.GetPixels().Select(c => new Color(c.r, c.g, c.b)));
+    }
+
     [Fact]
     public void LayoutSavedThenLoadedBackIntoEmptySceneKeepsPieces()
     {
@@ -165,6 +181,8 @@ public class SavingTests : IDisposable
 
         SaveDictionary scene = SceneSaveManager.instance.SaveScene();
         SaveManager.RemoveSpawnablesStatic();
+        // The table goes, pieces and all, before the removal comes to it; the load below must not wait for it forever.
+        Object.DestroyImmediate(Object.FindObjectOfType<Table>().gameObject);
         RunUntil(() => Object.FindObjectsOfType<Spawnable>().Length == 0);
         SaveManager.InitLoadLayout(scene);
         PlayerLoop.RunFrame();
@@ -343,6 +361,20 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
+    // Stats changed all the while the timer writes them: each write is whole, and the last value lands.
+    [Fact]
+    public void StatsChangedWhileWrittenAreWrittenWhole()
+    {
+        int count = Stats.GetStat<int>(Stats.StatNames.RIDE_COUNT);
+        for (DateTime end = DateTime.Now.AddSeconds(2); DateTime.Now < end; count++)
+        {
+            Stats.IncrementStat(Stats.StatNames.RIDE_COUNT);
+        }
+        System.Threading.Thread.Sleep(1500);
+        Assert.Equal(count, SaveDictionary.ReadFromFile(SaveManager.GetUserDirPath(Stats.statsFileName)).Get<int>(Stats.StatNames.RIDE_COUNT));
+        Assert.Empty(errors);
+    }
+
     // J15: the hand enters a scene loader's trigger: the layout is autosaved, the screen fades out, the other scene
     // loads and the loading flag clears; the kept objects survive, the scene's pieces do not.
     [Fact]
@@ -436,6 +468,26 @@ public class SavingTests : IDisposable
         Assert.Equal(5, wall.saveAnchor.childCount);
         Assert.Equal(5, Directory.GetFiles(saves).Length);
         Assert.Empty(errors);
+    }
+
+    // More snapshots than the wall shows: the newest get the polaroids, newest first.
+    [Fact]
+    public void PolaroidWallShowsNewestSaves()
+    {
+        MainScene.Load();
+        PlayerLoop.RunFrames(5);
+        for (int i = 0; i < 3; i++)
+        {
+            WriteSnapshot(saves + "2026010100000" + i + ".png", SceneSaveManager.instance.SaveScene());
+            System.Threading.Thread.Sleep(50);
+        }
+        PlayerLoop.Reset();
+        MainScene.Load();
+        SaveManager wall = Object.FindObjectOfType<SaveManager>();
+        wall.savesDisplayed = 2;
+        PlayerLoop.RunFrames(2);
+        Assert.Equal(new[] { "20260101000002.png", "20260101000001.png" },
+            new[] { "Polaroid0", "Polaroid1" }.Select(n => wall.GetSaveFromPolaroid(wall.saveAnchor.Find(n).GetComponent<Polaroid>()).filename));
     }
 
     // A plain photo beside a snapshot gets no polaroid.
