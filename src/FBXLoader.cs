@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 using Ionic.Zlib;// used for decompressing zlib, because FBX uses it
@@ -76,9 +77,9 @@ public class FBXLoader {
 				string[] transT = transforms[0].Value.Split(',');
 				string[] transR = transforms[1].Value.Split(',');
 				string[] transS = transforms[2].Value.Split(',');
-				go.transform.localPosition = new Vector3(float.Parse(transT[3]), float.Parse(transT[5]), float.Parse(transT[4]));
-				go.transform.localEulerAngles = new Vector3(float.Parse(transR[3]) + 90, float.Parse(transR[4]), float.Parse(transR[5]));
-				go.transform.localScale = new Vector3(float.Parse(transS[3]), float.Parse(transS[5]), float.Parse(transS[4]));
+				go.transform.localPosition = new Vector3(float.Parse(transT[3], CultureInfo.InvariantCulture), float.Parse(transT[5], CultureInfo.InvariantCulture), float.Parse(transT[4], CultureInfo.InvariantCulture));
+				go.transform.localEulerAngles = new Vector3(float.Parse(transR[3], CultureInfo.InvariantCulture) + 90, float.Parse(transR[4], CultureInfo.InvariantCulture), float.Parse(transR[5], CultureInfo.InvariantCulture));
+				go.transform.localScale = new Vector3(float.Parse(transS[3], CultureInfo.InvariantCulture), float.Parse(transS[5], CultureInfo.InvariantCulture), float.Parse(transS[4], CultureInfo.InvariantCulture));
 
 				// mesh component
 				MeshRenderer meshRenderer = go.AddComponent<MeshRenderer>();
@@ -92,7 +93,7 @@ public class FBXLoader {
 				List<Vector3> vertices = new List<Vector3>();
 				List<Vector3> normals = new List<Vector3>();
 				for (int j = 0; j < verts.Length; j += 3) {
-					vertices.Add(new Vector3(float.Parse(verts[j]), float.Parse(verts[j + 2]), float.Parse(verts[j + 1])));
+					vertices.Add(new Vector3(float.Parse(verts[j], CultureInfo.InvariantCulture), float.Parse(verts[j + 2], CultureInfo.InvariantCulture), float.Parse(verts[j + 1], CultureInfo.InvariantCulture)));
 				}
 
 				// triangles
@@ -126,7 +127,7 @@ public class FBXLoader {
 				string[] norms = reNorms.Match(m).Groups[1].Value.Split(',');
 				List<Vector3> normalsList = new List<Vector3>();
 				for (int j = 0; j < norms.Length; j += 3) {
-					normalsList.Add(new Vector3(float.Parse(norms[j]), float.Parse(norms[j + 2]), float.Parse(norms[j + 1])));
+					normalsList.Add(new Vector3(float.Parse(norms[j], CultureInfo.InvariantCulture), float.Parse(norms[j + 2], CultureInfo.InvariantCulture), float.Parse(norms[j + 1], CultureInfo.InvariantCulture)));
 				}
 
 				// vertex colors
@@ -137,7 +138,7 @@ public class FBXLoader {
 					string[] indx = col[1].Groups[2].Value.Split(',');
 					List<Color> clrsList = new List<Color>();
 					for (int j = 0; j < clrs.Length; j += 4) {
-						clrsList.Add(new Color(float.Parse(clrs[j]), float.Parse(clrs[j + 1]), float.Parse(clrs[j + 2])));
+						clrsList.Add(new Color(float.Parse(clrs[j], CultureInfo.InvariantCulture), float.Parse(clrs[j + 1], CultureInfo.InvariantCulture), float.Parse(clrs[j + 2], CultureInfo.InvariantCulture)));
 					}
 					for (int j = 0; j < indx.Length; j++) {
 						int idx = int.Parse(indx[j]);
@@ -155,7 +156,7 @@ public class FBXLoader {
 					sets.Add(uv2d);
 					List<Vector2> uvCordList = new List<Vector2>();
 					for (int p = 0; p < uvCords.Length; p += 2) {
-						uvCordList.Add(new Vector2(float.Parse(uvCords[p]), float.Parse(uvCords[p + 1])));
+						uvCordList.Add(new Vector2(float.Parse(uvCords[p], CultureInfo.InvariantCulture), float.Parse(uvCords[p + 1], CultureInfo.InvariantCulture)));
 					}
 					for (int p = 0; p < uvIndex.Length; p++) {
 						int idx = int.Parse(uvIndex[p]);
@@ -226,8 +227,10 @@ public class FBXLoader {
 
 		SaveDictionary main = new SaveDictionary(false);
 		byte[] magicBytes = br.ReadBytes(27);
+		// from version 7500 on, node headers hold 64 bit offsets and counts
+		bool wide = System.BitConverter.ToUInt32(magicBytes, 23) >= 7500;
 		while (br.BaseStream.Position != br.BaseStream.Length) {
-			SaveDictionary node = ReadNode(br);
+			SaveDictionary node = ReadNode(br, wide);
 			if (!node) {
 				break;
 			}
@@ -273,9 +276,14 @@ public class FBXLoader {
 						SaveDictionary trans = obj.Get<SaveDictionary>("children").Get<SaveDictionary>(1).Get<SaveDictionary>("children");
 						if (trans) {
 							try {
-								transform = trans.Get<SaveDictionary>(0).Get<SaveDictionary>("props");
-								rot = trans.Get<SaveDictionary>(1).Get<SaveDictionary>("props");
-								scl = trans.Get<SaveDictionary>(2).Get<SaveDictionary>("props");
+								// found by name, as other properties may come first and defaults are left out
+								for (int j = 0; j < trans.Count; j++) {
+									SaveDictionary prop = trans.Get<SaveDictionary>(j).Get<SaveDictionary>("props");
+									string pName = prop.Get<string>(0);
+									transform = (pName == "Lcl Translation") ? prop : transform;
+									rot = (pName == "Lcl Rotation") ? prop : rot;
+									scl = (pName == "Lcl Scaling") ? prop : scl;
+								}
 							} catch (System.Exception e) {
 								Debug.Log("Error in FBXLoader on line 307 " + e);
 							}
@@ -351,7 +359,7 @@ public class FBXLoader {
 								meshFilter.sharedMesh = mesh;
 								// triangles
 								int[] basePolys = basePolygon[0].Get<SaveDictionary>("props").Get<int[]>(0);
-								Vector3[] baseNorms = Utils.SplitVector3List(baseNormals[0].Get<SaveDictionary>("children").Get<SaveDictionary>("4").Get<SaveDictionary>("props").Get<float[]>(0), 1, 1, (yizup) ? 1 : -1, yizup);
+								Vector3[] baseNorms = (baseNormals.Count == 0) ? null : Utils.SplitVector3List(baseNormals[0].Get<SaveDictionary>("children").Get<SaveDictionary>("4").Get<SaveDictionary>("props").Get<float[]>(0), 1, 1, (yizup) ? 1 : -1, yizup);
 								List<Vector3> vertices = new List<Vector3>();
 								List<Vector3> normals = new List<Vector3>();
 								// vertex colors
@@ -399,7 +407,7 @@ public class FBXLoader {
 									p = (endingPoly) ? -p - 1 : p;
 									vertices.Add(baseVerts[p]);
 									polysByIndex.Add(vertices.Count - 1);
-									normals.Add(baseNorms[count]);
+									if (baseNorms != null) { normals.Add(baseNorms[count]); }
 									// uvs
 									for (int k = 0; k < baseUVs.Count; k++) {
 										uv2d = sets[k];
@@ -453,6 +461,7 @@ public class FBXLoader {
 												mesh.uv4 = sets[3].ToArray();
 											}
 											mesh.triangles = polys.ToArray();
+											if (baseNorms == null) { mesh.RecalculateNormals(); }
 
 											// spawn a child gameobject to store submesh if there are too many vertices to store in single mesh
 											GameObject submesh = new GameObject();
@@ -506,6 +515,7 @@ public class FBXLoader {
 										mesh.uv4 = sets[3].ToArray();
 									}
 									mesh.triangles = polys.ToArray();
+									if (baseNorms == null) { mesh.RecalculateNormals(); }
 								} // end if finalizing mesh data
 							}
 						}
@@ -543,12 +553,12 @@ public class FBXLoader {
 		return parent;
 	}
 	// main method to get nodes from hierarchical structure
-	private static SaveDictionary ReadNode(BinaryReader br, string padding = "") {
+	private static SaveDictionary ReadNode(BinaryReader br, bool wide, string padding = "") {
 		SaveDictionary node = new SaveDictionary(false);
 
-		uint endPointer = br.ReadUInt32();
-		uint propertiesNum = br.ReadUInt32();
-		uint propertiesLen = br.ReadUInt32();
+		long endPointer = wide ? br.ReadInt64() : br.ReadUInt32();
+		long propertiesNum = wide ? br.ReadInt64() : br.ReadUInt32();
+		long propertiesLen = wide ? br.ReadInt64() : br.ReadUInt32();
 		byte nameLen = br.ReadByte();
 		string name = TrimInvisibleChars(new string(br.ReadChars(nameLen)));
 		node.Add("name", name);
@@ -585,7 +595,7 @@ public class FBXLoader {
 						break;
 					case 'S':
 						int lstr = br.ReadInt32();
-						string str = new string(br.ReadChars(lstr));
+						string str = System.Text.Encoding.UTF8.GetString(br.ReadBytes(lstr));
 						str = TrimInvisibleChars(str);
 						props.Add(str);
 						break;
@@ -647,18 +657,19 @@ public class FBXLoader {
 		SaveDictionary childs = new SaveDictionary(false);
 		node.Add("children", childs);
 		int currPos;
+		int nullLen = wide ? 25 : 13; // size of the empty node record that ends a child list
 		while ((currPos = (int)(endPointer - br.BaseStream.Position)) > 0) {
-			if (currPos == 13) {
-				string eofBlock = System.BitConverter.ToString(br.ReadBytes(13));
-				string emptyNodeBlock = System.BitConverter.ToString(new byte[13]);// 00 00 00...
+			if (currPos == nullLen) {
+				string eofBlock = System.BitConverter.ToString(br.ReadBytes(nullLen));
+				string emptyNodeBlock = System.BitConverter.ToString(new byte[nullLen]);// 00 00 00...
 				if (eofBlock == emptyNodeBlock) {
 					break;
 				} else {
-					br.BaseStream.Position -= 13;
+					br.BaseStream.Position -= nullLen;
 				}
 			}
 
-			SaveDictionary child = ReadNode(br, padding + "----");
+			SaveDictionary child = ReadNode(br, wide, padding + "----");
 			if (child) {
 				childs.Add(child);
 			}

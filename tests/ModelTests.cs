@@ -105,6 +105,96 @@ public class ModelTests : System.IDisposable
         Assert.Equal(LayerMask.NameToLayer("Toolbox"), cube.content.GetComponentInChildren<MeshFilter>().gameObject.layer);
     }
 
+    // A binary FBX node { name, properties, child nodes... }, properties int, long, double, string, double[] or int[];
+    // from version 7500 on the header fields are 64 bit and the empty record ending a child list is 25 bytes.
+    static void WriteNode(BinaryWriter w, bool wide, object[] node)
+    {
+        long start = w.BaseStream.Position;
+        w.Write(new byte[wide ? 24 : 12]);
+        w.Write((byte)((string)node[0]).Length);
+        w.Write(System.Text.Encoding.ASCII.GetBytes((string)node[0]));
+        object[] props = (object[])node[1];
+        long propStart = w.BaseStream.Position;
+        foreach (object p in props)
+        {
+            if (p is int) { w.Write((byte)'I'); w.Write((int)p); }
+            else if (p is long) { w.Write((byte)'L'); w.Write((long)p); }
+            else if (p is double) { w.Write((byte)'D'); w.Write((double)p); }
+            else if (p is string) { byte[] b = System.Text.Encoding.UTF8.GetBytes((string)p); w.Write((byte)'S'); w.Write(b.Length); w.Write(b); }
+            else if (p is double[]) { double[] a = (double[])p; w.Write((byte)'d'); w.Write(a.Length); w.Write(0); w.Write(a.Length * 8); foreach (double d in a) w.Write(d); }
+            else { int[] a = (int[])p; w.Write((byte)'i'); w.Write(a.Length); w.Write(0); w.Write(a.Length * 4); foreach (int i in a) w.Write(i); }
+        }
+        long propEnd = w.BaseStream.Position;
+        for (int i = 2; i < node.Length; i++) WriteNode(w, wide, (object[])node[i]);
+        if (node.Length > 2) w.Write(new byte[wide ? 25 : 13]);
+        long end = w.BaseStream.Position;
+        w.BaseStream.Position = start;
+        if (wide) { w.Write(end); w.Write((long)props.Length); w.Write(propEnd - propStart); }
+        else { w.Write((uint)end); w.Write((uint)props.Length); w.Write((uint)(propEnd - propStart)); }
+        w.BaseStream.Position = end;
+    }
+
+    static object[] N(string name, object[] props, params object[] children)
+    {
+        List<object> node = new List<object> { name, props };
+        node.AddRange(children);
+        return node.ToArray();
+    }
+
+    // A binary FBX of the given version holding one triangle named name, its model moved to (1, 2, 3) by a
+    // property list that starts with another property.
+    static byte[] BinFbx(int version, string name)
+    {
+        MemoryStream ms = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(ms);
+        w.Write(System.Text.Encoding.ASCII.GetBytes("Kaydara FBX Binary  \0\x1a\0"));
+        w.Write(version);
+        object[] none = new object[0];
+        WriteNode(w, version >= 7500, N("Creator", new object[] { "test" }));
+        WriteNode(w, version >= 7500, N("Objects", none,
+            N("Geometry", new object[] { 10L, name + "\0\x01Geometry", "Mesh" },
+                N("Vertices", new object[] { new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 } }),
+                N("PolygonVertexIndex", new object[] { new[] { 0, 1, -3 } }),
+                N("LayerElementNormal", new object[] { 0 }, N("Version", new object[] { 101 }), N("Name", new object[] { "" }),
+                    N("MappingInformationType", new object[] { "ByPolygonVertex" }), N("ReferenceInformationType", new object[] { "Direct" }),
+                    N("Normals", new object[] { new double[] { 0, 0, 1, 0, 0, 1, 0, 0, 1 } }))),
+            N("Model", new object[] { 20L, name + "\0\x01Model", "Mesh" }, N("Version", new object[] { 232 }),
+                N("Properties70", none,
+                    N("P", new object[] { "RotationActive", "bool", "", "", 1 }),
+                    N("P", new object[] { "Lcl Translation", "Lcl Translation", "", "A", 1.0, 2.0, 3.0 })))));
+        WriteNode(w, version >= 7500, N("Connections", none,
+            N("C", new object[] { "OO", 10L, 20L }), N("C", new object[] { "OO", 20L, 0L })));
+        w.Write(new byte[version >= 7500 ? 25 : 13]);
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public void J29_FbxFilesLoadInEitherBinaryHeaderWidthWithUnicodeNamesAndInAnyLocale()
+    {
+        string path = SaveManager.GetUserDirPath(ModelEditor.modelDir + "Tri.fbx");
+        foreach (int version in new[] { 7400, 7500 })
+        {
+            File.WriteAllBytes(path, BinFbx(version, "Zug\u00e9"));
+            Transform tri = FBXLoader.Load(path).GetChild(0);
+            Assert.Equal("Zug\u00e9", tri.name);
+            Assert.Equal(new Vector3(1, 2, 3), tri.localPosition);
+            Assert.Equal(3, tri.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+        }
+
+        // An ASCII file read where the decimal separator is a comma.
+        System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            File.WriteAllText(path, TriFbx.Replace("A+\",1,1,1", "A+\",1.5,1.5,1.5"));
+            Assert.Equal(Vector3.one * 1.5f, FBXLoader.Load(path).GetChild(0).localScale);
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+        }
+    }
+
     // Logs errors and exceptions into a list while the test runs.
     static List<string> CatchErrors()
     {
