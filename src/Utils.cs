@@ -231,10 +231,12 @@ public static class Utils {
                 MeshRenderer renderer = filter.GetComponent<MeshRenderer>();
                 if (renderer) {
                     Bounds bounds = renderer.bounds;
-                    // Only the world min and max corners are moved into the space, so a rotated
-                    // space can give a box that misses parts of the mesh.
-                    result.Encapsulate(matrix.MultiplyPoint(bounds.min));
-                    result.Encapsulate(matrix.MultiplyPoint(bounds.max));
+                    // All eight world corners are moved into the space, so a rotated space still
+                    // gets a box around the whole mesh.
+                    Vector3 min = bounds.min, max = bounds.max;
+                    for (int j = 0; j < 8; j++) {
+                        result.Encapsulate(matrix.MultiplyPoint(new Vector3((j & 1) == 0 ? min.x : max.x, (j & 2) == 0 ? min.y : max.y, (j & 4) == 0 ? min.z : max.z)));
+                    }
                 }
             }
         }
@@ -286,10 +288,8 @@ public static class Utils {
                         corners[4].Set(center.x, max.y, center.z);
                         corners[5].Set(center.x, center.y, max.z);
                     }
-                    // In the 6-point case corners 6 and 7 still hold older values, the zeros they
-                    // started with or an earlier overestimate mesh's corners, and they get
-                    // enclosed too.
-                    for (int j = 0; j < corners.Length; j++) {
+                    // The 6-point case sets only the first six corners.
+                    for (int j = 0; j < (overestimate ? 8 : 6); j++) {
                         finalBounds.Encapsulate(root.InverseTransformPoint(worldCur.TransformPoint(corners[j])));
                     }
                 }
@@ -324,7 +324,7 @@ public static class Utils {
                         corners[4].Set(center.x, max.y, center.z);
                         corners[5].Set(center.x, center.y, max.z);
                     }
-                    for (int j = 0; j < corners.Length; j++) {
+                    for (int j = 0; j < (overestimate ? 8 : 6); j++) {
                         finalBounds.Encapsulate(root.InverseTransformPoint(mesh.TransformPoint(corners[j])));
                     }
                 }

@@ -275,6 +275,31 @@ public class ModelTests : System.IDisposable
         Assert.Empty(errors);
     }
 
+    [Fact]
+    public void J30_BoundsHoldTheMeshesInARotatedSpaceAndNotTheirPivots()
+    {
+        // A 2-unit cube whose mesh sits 6 above its object, itself 10 below the root.
+        GameObject root = new GameObject("Root");
+        GameObject part = new GameObject("Part");
+        part.transform.SetParent(root.transform, false);
+        part.transform.localPosition = Vector3.down * 10;
+        Mesh mesh = new Mesh();
+        mesh.vertices = new[] { new Vector3(-1, 5, -1), new Vector3(1, 7, 1), new Vector3(1, 5, -1) };
+        mesh.triangles = new[] { 0, 1, 2 };
+        mesh.RecalculateBounds();
+        part.AddComponent<MeshFilter>().sharedMesh = mesh;
+        part.AddComponent<MeshRenderer>();
+        Bounds local = Utils.GetTransformBounds(root.transform);
+        Assert.Equal(-5f, local.min.y, 3);
+
+        // Seen from a space turned 45 degrees about y, the box spans the cube's diagonal both ways.
+        GameObject space = new GameObject("Space");
+        space.transform.rotation = Quaternion.Euler(0, 45, 0);
+        Bounds turned = Utils.GetTransformWorldBounds(root.transform, space.transform);
+        Assert.Equal(Mathf.Sqrt(8f), turned.size.x, 3);
+        Assert.Equal(Mathf.Sqrt(8f), turned.size.z, 3);
+    }
+
     // The Workshop station: a kinematic body with a trigger to place things in, an anchor they spin on, an upload
     // button (a value that a pressed button sets to 1).
     static Workshop BuildWorkshop(out PhysicalInputValue uploadButton)
