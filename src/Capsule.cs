@@ -44,7 +44,8 @@ public class Capsule : MonoBehaviour {
 		Vector3 xz = -contentBounds.center;
 		xz.y = 0.0f;
 
-		contentAnchor.localPosition += xz * ratio;
+		// x and z are set anew, so earlier content's offset does not add up.
+		contentAnchor.localPosition = new Vector3(0.0f, contentAnchor.localPosition.y, 0.0f) + xz * ratio;
 		contentAnchor.localScale = Vector3.one * ratio;
 
 		content.localPosition += new Vector3(0.0f, -contentBounds.min.y, 0.0f);

@@ -56,7 +56,7 @@ public class MeshText : MonoBehaviour
     
 	public void UpdateMesh()
     {
-        var font = MeshFonts.GetFont(fontMesh, fontLineHeight, updateFont);
+        var font = fontMesh ? MeshFonts.GetFont(fontMesh, fontLineHeight, updateFont) : null;
 		// A forced font reload rebuilds every text, since they share the cached font. The flag is
 		// cleared first so the nested calls don't reload it again.
 		if (updateFont) {

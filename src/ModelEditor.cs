@@ -247,7 +247,7 @@ public class ModelEditor : MonoBehaviour {
         bounds = Utils.GetTransformWorldBounds(modelRoot, modelOrigin);
         // Inverse of SetModelOrigin's formula, so the control matches where the model currently
         // sits; a model whose extents.y is zero gives a division by zero here.
-        originPos.Set(0.5f - ((bounds.center.y - modelRoot.localPosition.y) / bounds.extents.y) * 2f);
+        originPos.Set(0.5f - (bounds.center.y / bounds.extents.y) / 2f);
 
         // remove the prop while keeping the visible transform structure
         Destroy(modelRoot.GetComponent<Spawnable>());
@@ -335,9 +335,10 @@ public class ModelEditor : MonoBehaviour {
     public void RefreshMeshes() {
 
         // Requires a loaded model; modelRoot must be set before this is called.
-        if(models.ContainsKey(modelRoot.name)) {
+        // modelRoot is a clone; modelOrigin carries the loaded model's own name.
+        if(models.ContainsKey(modelOrigin.name)) {
 
-            Transform modelRef = models[modelRoot.name];
+            Transform modelRef = models[modelOrigin.name];
             MeshFilter[] filters = modelRoot.GetComponentsInChildren<MeshFilter>();
             List<MeshFilter> referenceFilters = new List<MeshFilter>(modelRef.GetComponentsInChildren<MeshFilter>());
             foreach(MeshFilter filter in filters) {
@@ -433,13 +434,13 @@ public class ModelEditor : MonoBehaviour {
                         combinedTriangles.Add(currentIndex + i);
                     }
 
-                    // Colour and UV lists are appended only when present, so if some meshes lack
-                    // them these lists fall out of step with the vertex list.
-                    combinedColors.AddRange(mesh.colors);
-                    combinedUV1.AddRange(mesh.uv);
-                    combinedUV2.AddRange(mesh.uv2);
-                    combinedUV3.AddRange(mesh.uv3);
-                    combinedUV4.AddRange(mesh.uv4);
+                    // Colour and UV lists are kept in step with the vertex list once any mesh has
+                    // them: meshes without them get white and zero.
+                    AddInStep(combinedColors, mesh.colors, currentIndex, verts.Length, Color.white);
+                    AddInStep(combinedUV1, mesh.uv, currentIndex, verts.Length, Vector2.zero);
+                    AddInStep(combinedUV2, mesh.uv2, currentIndex, verts.Length, Vector2.zero);
+                    AddInStep(combinedUV3, mesh.uv3, currentIndex, verts.Length, Vector2.zero);
+                    AddInStep(combinedUV4, mesh.uv4, currentIndex, verts.Length, Vector2.zero);
                 }
             }
 
@@ -457,6 +458,14 @@ public class ModelEditor : MonoBehaviour {
         return transformDict;
     }
 
+    // Appends a mesh's values, whose vertices start at start, to list; a mesh without them adds count
+    // fills, as do the meshes before start once a later one has them. A list no mesh fills stays empty.
+    static void AddInStep<T>(List<T> list, T[] values, int start, int count, T fill) {
+        if(values.Length == 0 && list.Count == 0) { return; }
+        while(list.Count < start) { list.Add(fill); }
+        for(int i = 0; i < count; i++) { list.Add(values.Length > 0 ? values[i] : fill); }
+    }
+
     public void Export() {
 
         string exportPath = SaveManager.GetUserDirPath(workshopDir + modelName + workshopExtension);
@@ -471,8 +480,9 @@ public class ModelEditor : MonoBehaviour {
         thumbCamera.transform.LookAt(b.center, thumbCamera.transform.parent.up);
 
         // capture thumbnail
+        thumbCamera.Render();
         RenderTexture.active = thumbTarget;
-        // Reads what thumbCamera last rendered into thumbTarget; the active render texture is
+        // Reads what thumbCamera just rendered into thumbTarget; the active render texture is
         // reset right after.
         thumb.ReadPixels(new Rect(0, 0, thumbWidth, thumbHeight), 0, 0);
         RenderTexture.active = null;

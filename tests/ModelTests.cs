@@ -63,9 +63,9 @@ public class ModelTests : System.IDisposable
     }
 
     // The editor with the cube from the models folder set up on it, as when its capsule is dropped into it.
-    static ModelEditor EditorWithCube()
+    static ModelEditor EditorWithCube(string obj = CubeObj)
     {
-        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), CubeObj);
+        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), obj);
         ModelEditor editor = BuildEditor();
         PlayerLoop.RunFrames(2);
         editor.capsuleShelf.GetComponentInChildren<Capsule>().transform.position = editor.transform.position + Vector3.up * 5;
@@ -103,6 +103,12 @@ public class ModelTests : System.IDisposable
         Assert.Equal(36, cube.content.GetComponentInChildren<MeshFilter>().sharedMesh.triangles.Length);
         Assert.Equal(3, tri.content.GetComponentInChildren<MeshFilter>().sharedMesh.triangles.Length);
         Assert.Equal(LayerMask.NameToLayer("Toolbox"), cube.content.GetComponentInChildren<MeshFilter>().gameObject.layer);
+
+        // Setting the same content again fits it as before.
+        Vector3 anchor = tri.contentAnchor.localPosition;
+        Assert.NotEqual(0f, anchor.x);
+        tri.SetContent(tri.content);
+        Near(anchor, tri.contentAnchor.localPosition);
     }
 
     // A binary FBX node { name, properties, child nodes... }, properties int, long, double, string, double[] or int[];
@@ -276,6 +282,46 @@ public class ModelTests : System.IDisposable
     }
 
     [Fact]
+    public void J30_AModelOffItsPivotStaysPutRefreshesAndExportsWithPartsLackingColours()
+    {
+        // A cube from y = -1 to 3: the origin control reads where it sits, a quarter up, and it does not move.
+        ModelEditor editor = EditorWithCube(CubeObj.Replace("v -1 1 ", "v -1 3 ").Replace("v 1 1 ", "v 1 3 "));
+        Transform root = editor.buildPlatform.GetChild(0).GetChild(0);
+        Assert.Equal(0.25f, editor.originPos.value, 3);
+        Assert.Equal(0f, root.localPosition.y, 3);
+
+        // Meshes changed in the editor are set back from the loaded model.
+        Mesh mesh = root.GetComponentInChildren<MeshFilter>().mesh;
+        Vector3[] verts = mesh.vertices;
+        mesh.vertices = new Vector3[verts.Length];
+        editor.RefreshMeshes();
+        Assert.Equal(verts, root.GetComponentInChildren<MeshFilter>().mesh.vertices);
+
+        // Ten coloured triangles join the cube, which has no colours: the merged export keeps colours per vertex.
+        for (int i = 0; i < 10; i++)
+        {
+            Mesh tri = new Mesh();
+            tri.vertices = new[] { Vector3.zero, Vector3.right, Vector3.up };
+            tri.colors = new[] { Color.red, Color.red, Color.red };
+            tri.triangles = new[] { 0, 1, 2 };
+            tri.RecalculateNormals();
+            GameObject part = new GameObject("Part");
+            part.transform.SetParent(root, false);
+            part.AddComponent<MeshFilter>().sharedMesh = tri;
+            part.AddComponent<MeshRenderer>();
+        }
+        List<string> errors = CatchErrors();
+        editor.Export();
+        Assert.Empty(errors);
+        string file;
+        Mesh merged = Inventory.instance.GetSpawnable(WaitForData(SaveManager.GetUserDirPath(ModelEditor.workshopDir), ModelEditor.workshopMarker, "name", out file).Get<string>("name")).GetComponentInChildren<MeshFilter>(true).sharedMesh;
+        Color[] colors = merged.colors;
+        Assert.Equal(merged.vertexCount, colors.Length);
+        Assert.Equal(Color.white, colors[0]);
+        Assert.Equal(Color.red, colors[colors.Length - 1]);
+    }
+
+    [Fact]
     public void J30_BoundsHoldTheMeshesInARotatedSpaceAndNotTheirPivots()
     {
         // A 2-unit cube whose mesh sits 6 above its object, itself 10 below the root.
@@ -434,5 +480,10 @@ public class ModelTests : System.IDisposable
 
         // The inventory's page labels show their section's name.
         Assert.Equal("Tables", Inventory.instance.GetPageGroup("Tables").label.text);
+
+        // A text with no font mesh yet builds nothing.
+        MeshText blank = new GameObject("Blank").AddComponent<MeshText>();
+        blank.SetText("A");
+        Assert.Null(blank.GetComponent<MeshFilter>().sharedMesh);
     }
 }
