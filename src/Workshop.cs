@@ -134,6 +134,8 @@ public class Workshop : MonoBehaviour
 		{
 			ItemCreatedCallResult.Dispose();
 			ItemUpdateCallResult.Dispose();
+			MetaDataRequestCallResult.Dispose();
+			ItemInstalledCallback.Dispose();
 		}
 	}
 	public void Upload() // called via button press
@@ -159,6 +161,14 @@ public class Workshop : MonoBehaviour
 	}
 	void OnMetaData(SteamUGCQueryCompleted_t result, bool ioFailure) // called on response from metadata request
 	{
+		if (ioFailure)
+		{
+			// The query failed: no item is made, and the held item is let go so it can be tried again.
+			SteamUGC.ReleaseQueryUGCRequest(result.m_handle);
+			if (particles) { particles.Stop(); }
+			Destroy(joint);
+			return;
+		}
 		// Metadata stores the bare file name, compared against each returned item.
 		string fileName = activePath.Substring(activePath.LastIndexOf("/") + 1);
 
@@ -171,6 +181,7 @@ public class Workshop : MonoBehaviour
 				SteamUGC.GetQueryUGCMetadata(result.m_handle, i, out metaData, (uint)1024);
 				if (metaData == fileName)
 				{
+					SteamUGC.ReleaseQueryUGCRequest(result.m_handle);
 					UpdateItem(pDetails.m_nPublishedFileId);
 					return;
 				}
@@ -178,6 +189,7 @@ public class Workshop : MonoBehaviour
 		}
 
 		// No match found: a new entry is made.
+		SteamUGC.ReleaseQueryUGCRequest(result.m_handle);
 		CreateItem();
 	}
 	void CreateItem() // make new workshop entry
@@ -192,6 +204,12 @@ public class Workshop : MonoBehaviour
 			// Title, tags and metadata are set only on first upload so user edits on later updates
 			// survive.
 			UpdateItem(result.m_nPublishedFileId, true);
+		}
+		else
+		{
+			// Nothing was made: the held item is let go so it can be tried again.
+			if (particles) { particles.Stop(); }
+			Destroy(joint);
 		}
 	}
 	void UpdateItem(PublishedFileId_t id, bool initialize = false)

@@ -310,6 +310,14 @@ namespace Steamworks
             return true;
         }
 
+        public static bool ReleaseQueryUGCRequest(UGCQueryHandle_t handle)
+        {
+            lock (gate)
+            {
+                return queries.Remove(handle.m_UGCQueryHandle);
+            }
+        }
+
         // Every item in the folder counts as subscribed.
         public static uint GetNumSubscribedItems()
         {
