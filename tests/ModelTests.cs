@@ -63,9 +63,9 @@ public class ModelTests : System.IDisposable
     }
 
     // The editor with the cube from the models folder set up on it, as when its capsule is dropped into it.
-    static ModelEditor EditorWithCube()
+    static ModelEditor EditorWithCube(string obj = CubeObj)
     {
-        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), CubeObj);
+        File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), obj);
         ModelEditor editor = BuildEditor();
         PlayerLoop.RunFrames(2);
         editor.capsuleShelf.GetComponentInChildren<Capsule>().transform.position = editor.transform.position + Vector3.up * 5;
@@ -103,6 +103,102 @@ public class ModelTests : System.IDisposable
         Assert.Equal(36, cube.content.GetComponentInChildren<MeshFilter>().sharedMesh.triangles.Length);
         Assert.Equal(3, tri.content.GetComponentInChildren<MeshFilter>().sharedMesh.triangles.Length);
         Assert.Equal(LayerMask.NameToLayer("Toolbox"), cube.content.GetComponentInChildren<MeshFilter>().gameObject.layer);
+
+        // Setting the same content again fits it as before.
+        Vector3 anchor = tri.contentAnchor.localPosition;
+        Assert.NotEqual(0f, anchor.x);
+        tri.SetContent(tri.content);
+        Near(anchor, tri.contentAnchor.localPosition);
+    }
+
+    // A binary FBX node { name, properties, child nodes... }, properties int, long, double, string, double[] or int[];
+    // from version 7500 on the header fields are 64 bit and the empty record ending a child list is 25 bytes.
+    static void WriteNode(BinaryWriter w, bool wide, object[] node)
+    {
+        long start = w.BaseStream.Position;
+        w.Write(new byte[wide ? 24 : 12]);
+        w.Write((byte)((string)node[0]).Length);
+        w.Write(System.Text.Encoding.ASCII.GetBytes((string)node[0]));
+        object[] props = (object[])node[1];
+        long propStart = w.BaseStream.Position;
+        foreach (object p in props)
+        {
+            if (p is int) { w.Write((byte)'I'); w.Write((int)p); }
+            else if (p is long) { w.Write((byte)'L'); w.Write((long)p); }
+            else if (p is double) { w.Write((byte)'D'); w.Write((double)p); }
+            else if (p is string) { byte[] b = System.Text.Encoding.UTF8.GetBytes((string)p); w.Write((byte)'S'); w.Write(b.Length); w.Write(b); }
+            else if (p is double[]) { double[] a = (double[])p; w.Write((byte)'d'); w.Write(a.Length); w.Write(0); w.Write(a.Length * 8); foreach (double d in a) w.Write(d); }
+            else { int[] a = (int[])p; w.Write((byte)'i'); w.Write(a.Length); w.Write(0); w.Write(a.Length * 4); foreach (int i in a) w.Write(i); }
+        }
+        long propEnd = w.BaseStream.Position;
+        for (int i = 2; i < node.Length; i++) WriteNode(w, wide, (object[])node[i]);
+        if (node.Length > 2) w.Write(new byte[wide ? 25 : 13]);
+        long end = w.BaseStream.Position;
+        w.BaseStream.Position = start;
+        if (wide) { w.Write(end); w.Write((long)props.Length); w.Write(propEnd - propStart); }
+        else { w.Write((uint)end); w.Write((uint)props.Length); w.Write((uint)(propEnd - propStart)); }
+        w.BaseStream.Position = end;
+    }
+
+    static object[] N(string name, object[] props, params object[] children)
+    {
+        List<object> node = new List<object> { name, props };
+        node.AddRange(children);
+        return node.ToArray();
+    }
+
+    // A binary FBX of the given version holding one triangle named name, its model moved to (1, 2, 3) by a
+    // property list that starts with another property.
+    static byte[] BinFbx(int version, string name)
+    {
+        MemoryStream ms = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(ms);
+        w.Write(System.Text.Encoding.ASCII.GetBytes("Kaydara FBX Binary  \0\x1a\0"));
+        w.Write(version);
+        object[] none = new object[0];
+        WriteNode(w, version >= 7500, N("Creator", new object[] { "test" }));
+        WriteNode(w, version >= 7500, N("Objects", none,
+            N("Geometry", new object[] { 10L, name + "\0\x01Geometry", "Mesh" },
+                N("Vertices", new object[] { new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 } }),
+                N("PolygonVertexIndex", new object[] { new[] { 0, 1, -3 } }),
+                N("LayerElementNormal", new object[] { 0 }, N("Version", new object[] { 101 }), N("Name", new object[] { "" }),
+                    N("MappingInformationType", new object[] { "ByPolygonVertex" }), N("ReferenceInformationType", new object[] { "Direct" }),
+                    N("Normals", new object[] { new double[] { 0, 0, 1, 0, 0, 1, 0, 0, 1 } }))),
+            N("Model", new object[] { 20L, name + "\0\x01Model", "Mesh" }, N("Version", new object[] { 232 }),
+                N("Properties70", none,
+                    N("P", new object[] { "RotationActive", "bool", "", "", 1 }),
+                    N("P", new object[] { "Lcl Translation", "Lcl Translation", "", "A", 1.0, 2.0, 3.0 })))));
+        WriteNode(w, version >= 7500, N("Connections", none,
+            N("C", new object[] { "OO", 10L, 20L }), N("C", new object[] { "OO", 20L, 0L })));
+        w.Write(new byte[version >= 7500 ? 25 : 13]);
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public void J29_FbxFilesLoadInEitherBinaryHeaderWidthWithUnicodeNamesAndInAnyLocale()
+    {
+        string path = SaveManager.GetUserDirPath(ModelEditor.modelDir + "Tri.fbx");
+        foreach (int version in new[] { 7400, 7500 })
+        {
+            File.WriteAllBytes(path, BinFbx(version, "Zug\u00e9"));
+            Transform tri = FBXLoader.Load(path).GetChild(0);
+            Assert.Equal("Zug\u00e9", tri.name);
+            Assert.Equal(new Vector3(1, 2, 3), tri.localPosition);
+            Assert.Equal(3, tri.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+        }
+
+        // An ASCII file read where the decimal separator is a comma.
+        System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            File.WriteAllText(path, TriFbx.Replace("A+\",1,1,1", "A+\",1.5,1.5,1.5"));
+            Assert.Equal(Vector3.one * 1.5f, FBXLoader.Load(path).GetChild(0).localScale);
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+        }
     }
 
     // Logs errors and exceptions into a list while the test runs.
@@ -183,6 +279,71 @@ public class ModelTests : System.IDisposable
         Assert.Equal(36, mesh.sharedMesh.triangles.Length);
         Assert.Equal(1f, mesh.sharedMesh.bounds.size.y * mesh.transform.lossyScale.y, 3);
         Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void J30_AModelOffItsPivotStaysPutRefreshesAndExportsWithPartsLackingColours()
+    {
+        // A cube from y = -1 to 3: the origin control reads where it sits, a quarter up, and it does not move.
+        ModelEditor editor = EditorWithCube(CubeObj.Replace("v -1 1 ", "v -1 3 ").Replace("v 1 1 ", "v 1 3 "));
+        Transform root = editor.buildPlatform.GetChild(0).GetChild(0);
+        Assert.Equal(0.25f, editor.originPos.value, 3);
+        Assert.Equal(0f, root.localPosition.y, 3);
+
+        // Meshes changed in the editor are set back from the loaded model.
+        Mesh mesh = root.GetComponentInChildren<MeshFilter>().mesh;
+        Vector3[] verts = mesh.vertices;
+        mesh.vertices = new Vector3[verts.Length];
+        editor.RefreshMeshes();
+        Assert.Equal(verts, root.GetComponentInChildren<MeshFilter>().mesh.vertices);
+
+        // Ten coloured triangles join the cube, which has no colours: the merged export keeps colours per vertex.
+        for (int i = 0; i < 10; i++)
+        {
+            Mesh tri = new Mesh();
+            tri.vertices = new[] { Vector3.zero, Vector3.right, Vector3.up };
+            tri.colors = new[] { Color.red, Color.red, Color.red };
+            tri.triangles = new[] { 0, 1, 2 };
+            tri.RecalculateNormals();
+            GameObject part = new GameObject("Part");
+            part.transform.SetParent(root, false);
+            part.AddComponent<MeshFilter>().sharedMesh = tri;
+            part.AddComponent<MeshRenderer>();
+        }
+        List<string> errors = CatchErrors();
+        editor.Export();
+        Assert.Empty(errors);
+        string file;
+        Mesh merged = Inventory.instance.GetSpawnable(WaitForData(SaveManager.GetUserDirPath(ModelEditor.workshopDir), ModelEditor.workshopMarker, "name", out file).Get<string>("name")).GetComponentInChildren<MeshFilter>(true).sharedMesh;
+        Color[] colors = merged.colors;
+        Assert.Equal(merged.vertexCount, colors.Length);
+        Assert.Equal(Color.white, colors[0]);
+        Assert.Equal(Color.red, colors[colors.Length - 1]);
+    }
+
+    [Fact]
+    public void J30_BoundsHoldTheMeshesInARotatedSpaceAndNotTheirPivots()
+    {
+        // A 2-unit cube whose mesh sits 6 above its object, itself 10 below the root.
+        GameObject root = new GameObject("Root");
+        GameObject part = new GameObject("Part");
+        part.transform.SetParent(root.transform, false);
+        part.transform.localPosition = Vector3.down * 10;
+        Mesh mesh = new Mesh();
+        mesh.vertices = new[] { new Vector3(-1, 5, -1), new Vector3(1, 7, 1), new Vector3(1, 5, -1) };
+        mesh.triangles = new[] { 0, 1, 2 };
+        mesh.RecalculateBounds();
+        part.AddComponent<MeshFilter>().sharedMesh = mesh;
+        part.AddComponent<MeshRenderer>();
+        Bounds local = Utils.GetTransformBounds(root.transform);
+        Assert.Equal(-5f, local.min.y, 3);
+
+        // Seen from a space turned 45 degrees about y, the box spans the cube's diagonal both ways.
+        GameObject space = new GameObject("Space");
+        space.transform.rotation = Quaternion.Euler(0, 45, 0);
+        Bounds turned = Utils.GetTransformWorldBounds(root.transform, space.transform);
+        Assert.Equal(Mathf.Sqrt(8f), turned.size.x, 3);
+        Assert.Equal(Mathf.Sqrt(8f), turned.size.z, 3);
     }
 
     // The Workshop station: a kinematic body with a trigger to place things in, an anchor they spin on, an upload
@@ -319,5 +480,10 @@ public class ModelTests : System.IDisposable
 
         // The inventory's page labels show their section's name.
         Assert.Equal("Tables", Inventory.instance.GetPageGroup("Tables").label.text);
+
+        // A text with no font mesh yet builds nothing.
+        MeshText blank = new GameObject("Blank").AddComponent<MeshText>();
+        blank.SetText("A");
+        Assert.Null(blank.GetComponent<MeshFilter>().sharedMesh);
     }
 }
