@@ -154,7 +154,11 @@ public class InventoryPageGroup : MonoBehaviour {
 
 	public void RemovePage(InventoryPage page) {
 		pages.Remove(page);
+		foreach (List<InventoryPage> group in groups.Values) {
+			group.Remove(page);
+		}
 		page.transform.parent = null;
+		pageValue.UpdateStepCount(pages.Count);
 	}
 
 	public void RemoveEmptyPages() {
@@ -162,6 +166,9 @@ public class InventoryPageGroup : MonoBehaviour {
 			InventoryPage page = pages[i];
 			if (page.spawners.Count == 0) {
 				pages.RemoveAt(i);
+				foreach (List<InventoryPage> group in groups.Values) {
+					group.Remove(page);
+				}
 				// Destroyed immediately so that pages.Count and the step count agree before the
 				// value is finalized.
 				DestroyImmediate(page.gameObject);

@@ -220,6 +220,37 @@ public class BuildingTests
         }
     }
 
+    // J2: the model on the workshop drawer's second page, saved again smaller, moves to the first page and the
+    // emptied page goes; the next model gets a page of its own.
+    [Fact]
+    public void WorkshopDrawerDropsAnEmptiedPageAndMakesANewOneForTheNextModel()
+    {
+        string[] files = { WriteWorkshopModel("PlateA", new Vector3(12, 2, 12)), WriteWorkshopModel("PlateB", new Vector3(12, 2, 12)), null };
+        try
+        {
+            LoadMain();
+            InventoryPageGroup workshop = Inventory.instance.GetComponentsInChildren<InventoryPageGroup>().Last();
+            string moved = workshop.GetComponentsInChildren<InventoryPage>(true)[1].GetComponentInChildren<Spawner>(true).spawnable.spawnableName;
+            File.Delete(files.First(f => f.Contains(moved)));
+            files[2] = WriteWorkshopModel("PlateC", new Vector3(24, 2, 24));
+            foreach (string file in new[] { WriteWorkshopModel(moved, new Vector3(4, 2, 4)), files[2] })
+            {
+                Inventory.instance.AddWorkshopItem(SaveDictionary.ReadFromFile(file, ModelEditor.workshopMarker, true), ModelEditor.workshopDir, file != files[2]);
+                PlayerLoop.RunFrames(1);
+            }
+            InventoryPage[] pages = workshop.GetComponentsInChildren<InventoryPage>(true);
+            Assert.Equal(new[] { 2, 1 }, pages.Select(p => p.GetComponentsInChildren<Spawner>(true).Length));
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            foreach (string file in files)
+            {
+                File.Delete(file);
+            }
+        }
+    }
+
     [Fact]
     public void HandTakesALivePieceFromTheSpawner()
     {
