@@ -278,7 +278,7 @@ using UnityEngine;
                 }
                 for (int i = 0; i < newVerts.Length; i++)
                 {
-                    colors[meshIndex.vertStart + i] = newColors[i];
+                    colors[meshIndex.vertStart + i] = newColors.Length == newVerts.Length ? newColors[i] : Color.white;
                     uv2[meshIndex.vertStart + i] = newUv2[i];
                     uv3[meshIndex.vertStart + i] = newUv3[i];
                     uv4[meshIndex.vertStart + i] = newUv4[i];

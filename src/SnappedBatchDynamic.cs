@@ -122,10 +122,11 @@ public class SnappedBatchDynamic : SnappedBatch
 
                 // The new bone starts at the source's pose and lives under the batch.
                 bones[boneCount] = new GameObject(newRenderer.name).transform;
+                bones[boneCount].parent = transform;
                 bones[boneCount].position = newRenderer.transform.position;
                 bones[boneCount].rotation = newRenderer.transform.rotation;
+                // Set under the batch, as LateUpdate sets it each frame.
                 bones[boneCount].localScale = newRenderer.transform.localScale;
-                bones[boneCount].parent = transform;
 
                 // Maps batch-space vertices into the bone's space. Because the bone starts at the
                 // source's pose, the part draws exactly where it was baked until the source moves.
@@ -219,7 +220,7 @@ public class SnappedBatchDynamic : SnappedBatch
             }
             for (int i = 0; i < newVerts.Length; i++)
             {
-                colors[meshIndex.vertStart + i] = newColors[i];
+                colors[meshIndex.vertStart + i] = newColors.Length == newVerts.Length ? newColors[i] : Color.white;
                 uv2[meshIndex.vertStart + i] = newUv2[i];
                 uv3[meshIndex.vertStart + i] = newUv3[i];
                 uv4[meshIndex.vertStart + i] = newUv4[i];

@@ -549,6 +549,9 @@ public class BuildingTests
             // Repainting a piece recolours its part of the batch.
             Airbrush.PaintMesh(parts[0], new Vector2(0.25f, 0), Color.red, 0, 0, 0, 0);
             Assert.All(batch.colors.Take(8), c => Assert.Equal(Color.red, c));
+            // An unpainted part, with no colours, is updated white.
+            Assert.True(batch.UpdateRenderer(parts[1]));
+            Assert.All(batch.colors.Skip(8).Take(8), c => Assert.Equal(Color.white, c));
 
             // A piece taken off leaves the batch and shows again.
             Grab(hand, b.transform.position);
@@ -559,6 +562,32 @@ public class BuildingTests
             PreferenceManager.instance.ToggleBatching(0);
             Assert.False(batch.GetComponent<MeshRenderer>().enabled);
             Assert.All(a.GetComponentsInChildren<MeshRenderer>(), r => Assert.True(r.enabled));
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            PreferenceManager.instance.ToggleBatching(0);
+        }
+    }
+
+    // A car under batching draws its parts through a skinned batch, a bone per part, each where its part is; an
+    // unpainted part, with no colours, is updated white.
+    [Fact]
+    public void CarPartsAreBatchedWhereTheyAreWhileBatchingIsOn()
+    {
+        LoadMain();
+        PreferenceManager.instance.ToggleBatching(1);
+        try
+        {
+            Railcar car = Object.Instantiate(Resources.Load<Railcar>(Prefabs.CarPath), new Vector3(0, 40, 0), Quaternion.identity);
+            car.transform.localScale = Vector3.one * 2;
+            PlayerLoop.RunFrames(3);
+            SnappedBatchDynamic batch = car.GetComponentInChildren<SnappedBatchDynamic>();
+            MeshRenderer body = batch.renderers[0];
+            Vector3 corner = body.transform.TransformPoint(body.GetComponent<MeshFilter>().sharedMesh.vertices[0]);
+            Assert.InRange(Vector3.Distance(corner, batch.bones[0].localToWorldMatrix.MultiplyPoint(batch.bindPoses[0].MultiplyPoint(batch.verts[0]))), 0, 0.001f);
+            Assert.True(batch.UpdateRenderer(body));
+            Assert.Equal(Color.white, batch.colors[0]);
             Assert.Empty(errors);
         }
         finally
