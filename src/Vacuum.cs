@@ -45,8 +45,8 @@ public class Vacuum : MonoBehaviour {
         float initDis = Vector3.Distance(nozzle.position, body.position);
         var dis = initDis;
         // The loop stops at 5 units, so bodies this close are destroyed without being pulled at
-        // all.
-        while (dis > 5f) {
+        // all, or once the body is gone.
+        while (body && dis > 5f) {
             if (body) {
                 var p0 = body.position;
                 p2 = nozzle.position;

@@ -378,6 +378,11 @@ public class BuildingTests
         Assert.Equal(1, vacuum.powerSync.value.value);
         Press(hand, Touchpad, false, 3);
         Assert.Equal(0, vacuum.powerSync.value.value);
+        // A pull whose piece is gone meanwhile ends.
+        System.Collections.IEnumerator pull = vacuum.VacuumUp(far.body);
+        Assert.True(pull.MoveNext());
+        Object.DestroyImmediate(far.gameObject);
+        Assert.False(pull.MoveNext());
         Assert.Empty(errors);
     }
 
