@@ -141,11 +141,14 @@ public class Spawnable : MonoBehaviour
     public virtual void Start ()
     {
         instanceID = GetInstanceID ();
-        // initScale is captured only when body was not assigned beforehand, so a pre-set body
-        // leaves initScale as it was and the pop animations scale from that value.
+        // initScale is captured on the first Start only, so a later Start during a pop animation
+        // keeps the full scale that the animations scale from.
         if (!body)
         {
             body = GetComponent<Rigidbody> ();
+        }
+        if (initScale == Vector3.zero)
+        {
             initScale = transform.localScale;
         }
         if (!originCollider)
@@ -821,9 +824,9 @@ public class Spawnable : MonoBehaviour
                 Destroy (colliders[i]);
             }
 
-            // Unlike PopIn this direction is in world space while it is added to the local
-            // position.
-            Vector3 up = transform.parent? transform.up : -Vector3.up;
+            // As in PopIn, the piece's up is expressed in parent space, since it is added to the
+            // local position.
+            Vector3 up = transform.parent? transform.parent.InverseTransformDirection(transform.up) : -Vector3.up;
 
             ClearGrids ();
             float initTime = Time.time;

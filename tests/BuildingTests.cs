@@ -299,6 +299,21 @@ public class BuildingTests
         Assert.Empty(errors);
     }
 
+    // A piece whose body is set before its Start, as a grid sets it for a piece that touches it first, pops in to
+    // its own size.
+    [Fact]
+    public void PieceWithItsBodySetBeforeStartPopsInToItsSize()
+    {
+        LoadMain();
+        Spawnable piece = ((GameObject)Object.Instantiate(Resources.Load<GameObject>(Prefabs.TrackPath), new Vector3(0, 40, 0), Quaternion.identity)).GetComponent<Spawnable>();
+        piece.body = piece.GetComponent<Rigidbody>();
+        PlayerLoop.RunFrames(1);
+        piece.StartPopIn();
+        PlayerLoop.RunSeconds(1);
+        Assert.Equal(Vector3.one, piece.transform.localScale);
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void HeldPieceIsCopiedAndDeletedAndBinsRemoveLoosePieces()
     {
