@@ -83,7 +83,12 @@ public class Landbrush : MonoBehaviour {
 			}
             // Removes entries whose objects were destroyed since they were gathered.
             deformables.RemoveAll((DeformableTable d) => !d || !d.gameObject);
-            spawns.RemoveAll((Transform s) => !s || !s.gameObject);
+            for (int i = spawns.Count - 1; i >= 0; i--) {
+                if (!spawns[i] || !spawns[i].gameObject) {
+                    spawns.RemoveAt(i);
+                    spawnPoses.RemoveAt(i);
+                }
+            }
         }
 		else {
 			radiusVis.gameObject.SetActive(false);
