@@ -442,10 +442,15 @@ public class Airbrush : MonoBehaviour
         }
         try
         {
-            // A new mesh is built so the shared source asset is not modified.
-            Mesh mesh2 = new Mesh();
+            // The renderer's own copy of the mesh is painted (a new mesh for a skinned one), so the
+            // shared source asset is not modified and painting again reuses the copy.
+            Mesh mesh2 = mf ? mf.mesh : new Mesh();
             mesh2.vertices = mesh.vertices;
-            mesh2.triangles = mesh.triangles;
+            mesh2.subMeshCount = mesh.subMeshCount;
+            for (int s = 0; s < mesh.subMeshCount; s++)
+            {
+                mesh2.SetTriangles(mesh.GetTriangles(s), s);
+            }
             mesh2.normals = mesh.normals;
             mesh2.tangents = mesh.tangents;
             mesh2.uv = mesh.uv;
@@ -548,9 +553,13 @@ public class Airbrush : MonoBehaviour
         Vector2 uv2Trans2 = new Vector2(translucency, emission);
         try
         {
-            Mesh mesh2 = new Mesh();
+            Mesh mesh2 = mf ? mf.mesh : new Mesh();
             mesh2.vertices = mesh.vertices;
-            mesh2.triangles = mesh.triangles;
+            mesh2.subMeshCount = mesh.subMeshCount;
+            for (int s = 0; s < mesh.subMeshCount; s++)
+            {
+                mesh2.SetTriangles(mesh.GetTriangles(s), s);
+            }
             mesh2.normals = mesh.normals;
             mesh2.tangents = mesh.tangents;
             mesh2.uv = mesh.uv;

@@ -440,10 +440,24 @@ public class BuildingTests
         brush.blue.GetWatched().Set(1);
         Carry(hand, hand.palm.position + new Vector3(1.5f, 0, 0));
         PlayerLoop.RunFrame();
-        Press(hand, Touchpad, true, 3);
+        Press(hand, Touchpad, true, 1);
+        MeshFilter rails = piece.transform.Find("Rails").GetComponent<MeshFilter>();
+        Mesh painted = rails.sharedMesh;
+        Press(hand, Touchpad, true, 2);
         Press(hand, Touchpad, false);
         Assert.Equal(2, piece.paints.Count);
         Assert.All(Colors(piece, "Rails"), c => Assert.Equal(new Color(0, 0.5f, 1, 0), c));
+        // Each frame's paint goes into the rails' one copy of their mesh.
+        Assert.Same(painted, rails.sharedMesh);
+
+        // A part of two materials keeps both parts of its mesh when painted.
+        int[] tris = painted.triangles;
+        painted.subMeshCount = 2;
+        painted.SetTriangles(tris.Take(6).ToArray(), 0);
+        painted.SetTriangles(tris.Skip(6).ToArray(), 1);
+        Airbrush.PaintMesh(rails.GetComponent<MeshRenderer>(), new Vector2(0.5f, 0), new Color(0, 0.5f, 1, 0), 0, 0, 0, 0);
+        Assert.Equal(2, rails.sharedMesh.subMeshCount);
+        Assert.Equal(tris.Skip(6), rails.sharedMesh.GetTriangles(1));
 
         // The eyedropper takes the sleepers' colour back.
         Carry(hand, hand.palm.position - new Vector3(1.5f, 0, 0));

@@ -1,10 +1,12 @@
 // Stand-in for UnityEngine.Mesh (see README).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    // Holds the channels of one sub-mesh. Getters return copies; per-vertex channels must be empty or
-    // match the vertex count, as in Unity (a wrong size is logged and ignored).
+    // Holds the channels and the indices, whose sub-meshes are ranges in order. Getters return copies;
+    // per-vertex channels must be empty or match the vertex count, as in Unity (a wrong size is logged and
+    // ignored).
     public sealed class Mesh : Object
     {
         private Vector3[] verts = new Vector3[0];
@@ -18,6 +20,7 @@ namespace UnityEngine
         private BoneWeight[] weights = new BoneWeight[0];
         private Matrix4x4[] binds = new Matrix4x4[0];
         private int[] tris = new int[0];
+        private int[] subStarts = { 0 };
         private Bounds box;
 
         public int vertexCount
@@ -105,29 +108,85 @@ namespace UnityEngine
         }
 
         // Indices must come in threes and reference existing vertices; setting them recalculates the bounds.
+        // Getting them gives every sub-mesh's; setting them leaves one sub-mesh.
         public int[] triangles
         {
             get { return Copy(tris); }
             set
             {
                 int[] t = Copy(value);
-                if (t.Length % 3 != 0)
+                if (CheckIndices(t))
                 {
-                    Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
-                    return;
+                    tris = t;
+                    subStarts = new[] { 0 };
+                    RecalculateBounds();
                 }
-                foreach (int i in t)
+            }
+        }
+
+        // Fewer sub-meshes drop the indices of the rest; more add empty ones.
+        public int subMeshCount
+        {
+            get { return subStarts.Length; }
+            set
+            {
+                int n = Math.Max(1, value);
+                if (n < subStarts.Length)
                 {
-                    if (i < 0 || i >= verts.Length)
-                    {
-                        Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: "
-                            + t.Length + ", VertexCount: " + verts.Length);
-                        return;
-                    }
+                    Array.Resize(ref tris, subStarts[n]);
                 }
-                tris = t;
+                int old = subStarts.Length;
+                Array.Resize(ref subStarts, n);
+                for (int i = old; i < n; i++)
+                {
+                    subStarts[i] = tris.Length;
+                }
+            }
+        }
+
+        public int[] GetTriangles(int submesh)
+        {
+            int end = submesh + 1 < subStarts.Length ? subStarts[submesh + 1] : tris.Length;
+            int[] t = new int[end - subStarts[submesh]];
+            Array.Copy(tris, subStarts[submesh], t, 0, t.Length);
+            return t;
+        }
+
+        public void SetTriangles(int[] triangles, int submesh)
+        {
+            int[] t = Copy(triangles);
+            if (CheckIndices(t))
+            {
+                int grow = t.Length - GetTriangles(submesh).Length;
+                List<int> all = new List<int>(tris);
+                all.RemoveRange(subStarts[submesh], t.Length - grow);
+                all.InsertRange(subStarts[submesh], t);
+                for (int i = submesh + 1; i < subStarts.Length; i++)
+                {
+                    subStarts[i] += grow;
+                }
+                tris = all.ToArray();
                 RecalculateBounds();
             }
+        }
+
+        private bool CheckIndices(int[] t)
+        {
+            if (t.Length % 3 != 0)
+            {
+                Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
+                return false;
+            }
+            foreach (int i in t)
+            {
+                if (i < 0 || i >= verts.Length)
+                {
+                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: "
+                        + t.Length + ", VertexCount: " + verts.Length);
+                    return false;
+                }
+            }
+            return true;
         }
 
         public void Clear()
@@ -142,6 +201,7 @@ namespace UnityEngine
             uv3s = new Vector2[0];
             weights = new BoneWeight[0];
             tris = new int[0];
+            subStarts = new[] { 0 };
             box = new Bounds(Vector3.zero, Vector3.zero);
         }
 
@@ -202,6 +262,7 @@ namespace UnityEngine
             m.weights = Copy(weights);
             m.binds = Copy(binds);
             m.tris = Copy(tris);
+            m.subStarts = Copy(subStarts);
             return m;
         }
 
