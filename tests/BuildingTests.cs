@@ -220,6 +220,37 @@ public class BuildingTests
         }
     }
 
+    // J2: the model on the workshop drawer's second page, saved again smaller, moves to the first page and the
+    // emptied page goes; the next model gets a page of its own.
+    [Fact]
+    public void WorkshopDrawerDropsAnEmptiedPageAndMakesANewOneForTheNextModel()
+    {
+        string[] files = { WriteWorkshopModel("PlateA", new Vector3(12, 2, 12)), WriteWorkshopModel("PlateB", new Vector3(12, 2, 12)), null };
+        try
+        {
+            LoadMain();
+            InventoryPageGroup workshop = Inventory.instance.GetComponentsInChildren<InventoryPageGroup>().Last();
+            string moved = workshop.GetComponentsInChildren<InventoryPage>(true)[1].GetComponentInChildren<Spawner>(true).spawnable.spawnableName;
+            File.Delete(files.First(f => f.Contains(moved)));
+            files[2] = WriteWorkshopModel("PlateC", new Vector3(24, 2, 24));
+            foreach (string file in new[] { WriteWorkshopModel(moved, new Vector3(4, 2, 4)), files[2] })
+            {
+                Inventory.instance.AddWorkshopItem(SaveDictionary.ReadFromFile(file, ModelEditor.workshopMarker, true), ModelEditor.workshopDir, file != files[2]);
+                PlayerLoop.RunFrames(1);
+            }
+            InventoryPage[] pages = workshop.GetComponentsInChildren<InventoryPage>(true);
+            Assert.Equal(new[] { 2, 1 }, pages.Select(p => p.GetComponentsInChildren<Spawner>(true).Length));
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            foreach (string file in files)
+            {
+                File.Delete(file);
+            }
+        }
+    }
+
     [Fact]
     public void HandTakesALivePieceFromTheSpawner()
     {
@@ -265,6 +296,21 @@ public class BuildingTests
         Assert.NotSame(grid.transform, piece.transform.parent);
         PlayerLoop.RunFrames(2);
         Assert.Empty(grid.spawns);
+        Assert.Empty(errors);
+    }
+
+    // A piece whose body is set before its Start, as a grid sets it for a piece that touches it first, pops in to
+    // its own size.
+    [Fact]
+    public void PieceWithItsBodySetBeforeStartPopsInToItsSize()
+    {
+        LoadMain();
+        Spawnable piece = ((GameObject)Object.Instantiate(Resources.Load<GameObject>(Prefabs.TrackPath), new Vector3(0, 40, 0), Quaternion.identity)).GetComponent<Spawnable>();
+        piece.body = piece.GetComponent<Rigidbody>();
+        PlayerLoop.RunFrames(1);
+        piece.StartPopIn();
+        PlayerLoop.RunSeconds(1);
+        Assert.Equal(Vector3.one, piece.transform.localScale);
         Assert.Empty(errors);
     }
 
@@ -347,6 +393,11 @@ public class BuildingTests
         Assert.Equal(1, vacuum.powerSync.value.value);
         Press(hand, Touchpad, false, 3);
         Assert.Equal(0, vacuum.powerSync.value.value);
+        // A pull whose piece is gone meanwhile ends.
+        System.Collections.IEnumerator pull = vacuum.VacuumUp(far.body);
+        Assert.True(pull.MoveNext());
+        Object.DestroyImmediate(far.gameObject);
+        Assert.False(pull.MoveNext());
         Assert.Empty(errors);
     }
 
@@ -389,10 +440,24 @@ public class BuildingTests
         brush.blue.GetWatched().Set(1);
         Carry(hand, hand.palm.position + new Vector3(1.5f, 0, 0));
         PlayerLoop.RunFrame();
-        Press(hand, Touchpad, true, 3);
+        Press(hand, Touchpad, true, 1);
+        MeshFilter rails = piece.transform.Find("Rails").GetComponent<MeshFilter>();
+        Mesh painted = rails.sharedMesh;
+        Press(hand, Touchpad, true, 2);
         Press(hand, Touchpad, false);
         Assert.Equal(2, piece.paints.Count);
         Assert.All(Colors(piece, "Rails"), c => Assert.Equal(new Color(0, 0.5f, 1, 0), c));
+        // Each frame's paint goes into the rails' one copy of their mesh.
+        Assert.Same(painted, rails.sharedMesh);
+
+        // A part of two materials keeps both parts of its mesh when painted.
+        int[] tris = painted.triangles;
+        painted.subMeshCount = 2;
+        painted.SetTriangles(tris.Take(6).ToArray(), 0);
+        painted.SetTriangles(tris.Skip(6).ToArray(), 1);
+        Airbrush.PaintMesh(rails.GetComponent<MeshRenderer>(), new Vector2(0.5f, 0), new Color(0, 0.5f, 1, 0), 0, 0, 0, 0);
+        Assert.Equal(2, rails.sharedMesh.subMeshCount);
+        Assert.Equal(tris.Skip(6), rails.sharedMesh.GetTriangles(1));
 
         // The eyedropper takes the sleepers' colour back.
         Carry(hand, hand.palm.position - new Vector3(1.5f, 0, 0));
@@ -518,6 +583,9 @@ public class BuildingTests
             // Repainting a piece recolours its part of the batch.
             Airbrush.PaintMesh(parts[0], new Vector2(0.25f, 0), Color.red, 0, 0, 0, 0);
             Assert.All(batch.colors.Take(8), c => Assert.Equal(Color.red, c));
+            // An unpainted part, with no colours, is updated white.
+            Assert.True(batch.UpdateRenderer(parts[1]));
+            Assert.All(batch.colors.Skip(8).Take(8), c => Assert.Equal(Color.white, c));
 
             // A piece taken off leaves the batch and shows again.
             Grab(hand, b.transform.position);
@@ -528,6 +596,32 @@ public class BuildingTests
             PreferenceManager.instance.ToggleBatching(0);
             Assert.False(batch.GetComponent<MeshRenderer>().enabled);
             Assert.All(a.GetComponentsInChildren<MeshRenderer>(), r => Assert.True(r.enabled));
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            PreferenceManager.instance.ToggleBatching(0);
+        }
+    }
+
+    // A car under batching draws its parts through a skinned batch, a bone per part, each where its part is; an
+    // unpainted part, with no colours, is updated white.
+    [Fact]
+    public void CarPartsAreBatchedWhereTheyAreWhileBatchingIsOn()
+    {
+        LoadMain();
+        PreferenceManager.instance.ToggleBatching(1);
+        try
+        {
+            Railcar car = Object.Instantiate(Resources.Load<Railcar>(Prefabs.CarPath), new Vector3(0, 40, 0), Quaternion.identity);
+            car.transform.localScale = Vector3.one * 2;
+            PlayerLoop.RunFrames(3);
+            SnappedBatchDynamic batch = car.GetComponentInChildren<SnappedBatchDynamic>();
+            MeshRenderer body = batch.renderers[0];
+            Vector3 corner = body.transform.TransformPoint(body.GetComponent<MeshFilter>().sharedMesh.vertices[0]);
+            Assert.InRange(Vector3.Distance(corner, batch.bones[0].localToWorldMatrix.MultiplyPoint(batch.bindPoses[0].MultiplyPoint(batch.verts[0]))), 0, 0.001f);
+            Assert.True(batch.UpdateRenderer(body));
+            Assert.Equal(Color.white, batch.colors[0]);
             Assert.Empty(errors);
         }
         finally
