@@ -371,7 +371,7 @@ public class ModelEditor : MonoBehaviour {
         transformDict.Add("r", current.localRotation);
         transformDict.Add("s", current.localScale);
         Transform[] transforms = current.GetComponentsInChildren<Transform>();
-        // Small hierarchies are stored node by node; ten or more transforms, counting current
+        // Small hierarchies are stored node by node; more than ten transforms, counting current
         // itself, are merged into one mesh to keep the save flat.
         if(transforms.Length <= 10) {
 
