@@ -41,6 +41,20 @@ public class ToyTests : IDisposable
         return go;
     }
 
+    // A moth with its trigger, kinematic body, camera anchor and model, flying at 0.02 a step.
+    static GameObject NewMoth(Vector3 pos)
+    {
+        GameObject moth = new GameObject("Moth");
+        moth.transform.position = pos;
+        moth.AddComponent<SphereCollider>().isTrigger = true;
+        Prefabs.Body(moth, true);
+        Moth fly = moth.AddComponent<Moth>();
+        fly.cameraAnchor = Prefabs.Child(moth.transform, "CameraAnchor", Vector3.zero).transform;
+        fly.model = Prefabs.Child(moth.transform, "Model", Vector3.zero).transform;
+        fly.speed = 0.02f;
+        return moth;
+    }
+
     static void Hit(Component target, GameObject other, Vector3 relativeVelocity, Vector3 point, Vector3 normal)
     {
         Collider c = other.GetComponent<Collider>();
@@ -339,14 +353,7 @@ public class ToyTests : IDisposable
     public void J39_KeysAndMouseFlyMothStopsAtWallRidesMovingBodyRestsOnGrid()
     {
         GameObject table = Object.Instantiate(Resources.Load<GameObject>(Prefabs.TablePath));
-        GameObject moth = new GameObject("Moth");
-        moth.transform.position = new Vector3(0, 3, 0);
-        moth.AddComponent<SphereCollider>().isTrigger = true;
-        Prefabs.Body(moth, true);
-        Moth fly = moth.AddComponent<Moth>();
-        fly.cameraAnchor = Prefabs.Child(moth.transform, "CameraAnchor", Vector3.zero).transform;
-        fly.model = Prefabs.Child(moth.transform, "Model", Vector3.zero).transform;
-        fly.speed = 0.02f;
+        GameObject moth = NewMoth(new Vector3(0, 3, 0));
         GameObject wall = Body("Wall", new Vector3(0, 3, 12), new Vector3(2, 6, 2), true);
         Prefabs.Shape(wall, new Vector3(2, 6, 2), Vector3.zero);
         GameObject cart = Body("Cart", new Vector3(10, 3, 10.5f), new Vector3(2, 2, 2));
@@ -377,13 +384,7 @@ public class ToyTests : IDisposable
     [Fact]
     public void J39_MothFliesBeforeItHasEnteredAGrid()
     {
-        GameObject moth = new GameObject("Moth");
-        moth.AddComponent<SphereCollider>().isTrigger = true;
-        Prefabs.Body(moth, true);
-        Moth fly = moth.AddComponent<Moth>();
-        fly.cameraAnchor = Prefabs.Child(moth.transform, "CameraAnchor", Vector3.zero).transform;
-        fly.model = Prefabs.Child(moth.transform, "Model", Vector3.zero).transform;
-        fly.speed = 0.02f;
+        GameObject moth = NewMoth(Vector3.zero);
         Input.SetAxis("Vertical", 1);
         PlayerLoop.RunFrames(10);
         Assert.True(moth.transform.position.z > 0);
