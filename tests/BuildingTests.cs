@@ -1,4 +1,4 @@
-// The building jobs (J1-J7) in the start's main scene, with the right hand on the SteamVR stand-in's device 2.
+// The building jobs in the start's main scene, with the right hand on the SteamVR stand-in's device 2.
 // A joint is data only, so where the hand carries what it holds, the test moves the held object with it.
 using System.Collections.Generic;
 using System.IO;
@@ -82,7 +82,7 @@ public class BuildingTests
         Press(hand, Trigger, true);
     }
 
-    // J2: the hand grabs the inventory's display copy of the piece.
+    // The hand grabs the inventory's display copy of the piece.
     static Spawnable TakeFromInventory(Hand hand, string piece)
     {
         Spawner spawner = Object.FindObjectsOfType<Spawner>().First(s => s.spawnable.spawnableName == piece);
@@ -90,7 +90,7 @@ public class BuildingTests
         return hand.grabTarget.GetComponent<Spawnable>();
     }
 
-    // J3: a track piece let go over a grid, at a local position; it settles and snaps there.
+    // A track piece let go over a grid, at a local position; it settles and snaps there.
     static Spawnable PlaceTrack(WorldGrid grid, Vector3 local)
     {
         GameObject track = Resources.Load<GameObject>(Prefabs.TrackPath);
@@ -197,7 +197,7 @@ public class BuildingTests
         }
     }
 
-    // J2 (issue 19): the workshop drawer's pages have no name, so turning them by its page control leaves its label.
+    // The workshop drawer's pages have no name, so turning them by its page control leaves its label.
     [Fact]
     public void WorkshopDrawerKeepsItsLabelWhenItsPagesTurn()
     {
@@ -220,7 +220,7 @@ public class BuildingTests
         }
     }
 
-    // J2: the model on the workshop drawer's second page, saved again smaller, moves to the first page and the
+    // The model on the workshop drawer's second page, saved again smaller, moves to the first page and the
     // emptied page goes; the next model gets a page of its own.
     [Fact]
     public void WorkshopDrawerDropsAnEmptiedPageAndMakesANewOneForTheNextModel()

@@ -85,7 +85,7 @@ public class ModelTests : System.IDisposable
         "\t\tLayerElementNormal: 0 {\n\t\t\tNormals: 0,0,1,0,0,1,0,0,1\n\t\t}\n\t}\n}\n";
 
     [Fact]
-    public void J29_ObjAndFbxFilesLoadOntoTheModelShelf()
+    public void ObjAndFbxFilesLoadOntoTheModelShelf()
     {
         File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Cube.obj"), CubeObj);
         File.WriteAllText(SaveManager.GetUserDirPath(ModelEditor.modelDir + "Tri.fbx"), TriFbx);
@@ -175,7 +175,7 @@ public class ModelTests : System.IDisposable
     }
 
     [Fact]
-    public void J29_FbxFilesLoadInEitherBinaryHeaderWidthWithUnicodeNamesAndInAnyLocale()
+    public void FbxFilesLoadInEitherBinaryHeaderWidthWithUnicodeNamesAndInAnyLocale()
     {
         string path = SaveManager.GetUserDirPath(ModelEditor.modelDir + "Tri.fbx");
         foreach (int version in new[] { 7400, 7500 })
@@ -236,7 +236,7 @@ public class ModelTests : System.IDisposable
     }
 
     [Fact]
-    public void J30_CapsuleDroppedOnTheEditorIsFittedExportedAndBackInTheInventoryNextStart()
+    public void CapsuleDroppedOnTheEditorIsFittedExportedAndBackInTheInventoryNextStart()
     {
         // The capsule dropped into the editor: the model is set up on the platform at its imported size.
         ModelEditor editor = EditorWithCube();
@@ -282,7 +282,7 @@ public class ModelTests : System.IDisposable
     }
 
     [Fact]
-    public void J30_AModelOffItsPivotStaysPutRefreshesAndExportsWithPartsLackingColours()
+    public void AModelOffItsPivotStaysPutRefreshesAndExportsWithPartsLackingColours()
     {
         // A cube from y = -1 to 3: the origin control reads where it sits, a quarter up, and it does not move.
         ModelEditor editor = EditorWithCube(CubeObj.Replace("v -1 1 ", "v -1 3 ").Replace("v 1 1 ", "v 1 3 "));
@@ -322,7 +322,7 @@ public class ModelTests : System.IDisposable
     }
 
     [Fact]
-    public void J30_BoundsHoldTheMeshesInARotatedSpaceAndNotTheirPivots()
+    public void BoundsHoldTheMeshesInARotatedSpaceAndNotTheirPivots()
     {
         // A 2-unit cube whose mesh sits 6 above its object, itself 10 below the root.
         GameObject root = new GameObject("Root");
@@ -383,7 +383,7 @@ public class ModelTests : System.IDisposable
     }
 
     [Fact]
-    public void J31_ALayoutAndACustomPieceAreUploadedToTheWorkshopAndComeBackWhenInstalled()
+    public void ALayoutAndACustomPieceAreUploadedToTheWorkshopAndComeBackWhenInstalled()
     {
         string file;
         EditorWithCube().Export();
@@ -452,7 +452,7 @@ public class ModelTests : System.IDisposable
     }
 
     [Fact]
-    public void J32_MeshTextLaysOutItsTextFromTheFontMeshAndAgainWhenItChanges()
+    public void MeshTextLaysOutItsTextFromTheFontMeshAndAgainWhenItChanges()
     {
         // A controller tooltip whose text is in a two-glyph font.
         UnityEngine.XR.XRDevice.SetDevice("Vive MV", true, 90f);

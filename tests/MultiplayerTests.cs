@@ -133,7 +133,7 @@ public class MultiplayerTests : IDisposable
         return GameObject.Find("Lights").GetComponent<PhysicalInputSync>().value.value;
     }
 
-    // J33: the joining client gets the host's layout and scene values, pieces spawned, moved and removed on either
+    // The joining client gets the host's layout and scene values, pieces spawned, moved and removed on either
     // side follow on the other, and leaving ends the session.
     [Fact]
     public void HostAndJoinKeepTheLayoutInSync()
@@ -170,7 +170,7 @@ public class MultiplayerTests : IDisposable
         Assert.Empty((List<string>)client.Do(a => errors));
     }
 
-    // Issue 20: a client that placed a piece of its own before the join drops it and takes the host's layout with
+    // A client that placed a piece of its own before the join drops it and takes the host's layout with
     // its ids, so that a removal on the client removes the same piece on the host.
     [Fact]
     public void JoiningTakesTheHostsLayoutForTheClientsOwn()
@@ -188,7 +188,7 @@ public class MultiplayerTests : IDisposable
         Assert.Empty((List<string>)client.Do(a => errors));
     }
 
-    // J34: each player's head and hands reach the other as an avatar with a name tag, which rides the train its
+    // Each player's head and hands reach the other as an avatar with a name tag, which rides the train its
     // player rides and goes when its player leaves.
     [Fact]
     public void RemotePlayersShowHeadHandsNameAndRide()
@@ -206,7 +206,7 @@ public class MultiplayerTests : IDisposable
         Assert.Equal("Guest", avatar().GetComponentInChildren<MeshText>().text);
         Assert.Equal("Host", client.Do(a => Object.FindObjectsOfType<RemotePlayer>().First(p => p != MultiplayerManager.GetLocalPlayer()).GetComponentInChildren<MeshText>().text));
 
-        // Issue 31: a tag that is hidden while its player's name changes shows the new name once it is back.
+        // A tag that is hidden while its player's name changes shows the new name once it is back.
         MeshText tag = avatar().GetComponentInChildren<MeshText>();
         tag.gameObject.SetActive(false);
         client.Do(a => MultiplayerManager.GetLocalPlayer().playerName = "Guest 2");
@@ -224,7 +224,7 @@ public class MultiplayerTests : IDisposable
         Assert.Empty((List<string>)client.Do(a => errors));
     }
 
-    // J35: the client slides its light switch by hand and the host's switch follows; a change on the host goes back.
+    // The client slides its light switch by hand and the host's switch follows; a change on the host goes back.
     [Fact]
     public void ControlValuesReachTheOtherSide()
     {

@@ -5,7 +5,7 @@ using UnityEngine;
 using Valve.VR;
 using Xunit;
 
-// The player's jobs (J23-J28) through the main scene's camera rig: the hands are driven by the SteamVR
+// The player's jobs through the main scene's camera rig: the hands are driven by the SteamVR
 // stand-in's devices (right hand = device 2, left hand = device 1); the rig is scaled 20.
 public class PlayerTests
 {
@@ -84,7 +84,7 @@ public class PlayerTests
         void Towards(Collider collider) { calls.Add("Towards " + collider.name); }
     }
 
-    // J23: the trigger grabs the nearest grabbable body in the palm, touchpad and menu use it, letting go throws it.
+    // The trigger grabs the nearest grabbable body in the palm, touchpad and menu use it, letting go throws it.
     [Fact]
     public void HandGrabsUsesAndThrowsTheBodyInItsPalm()
     {
@@ -123,7 +123,7 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
-    // J23: a static grabbable (the toolbox) stays put until the touchpad unlocks it, then follows the hand;
+    // A static grabbable (the toolbox) stays put until the touchpad unlocks it, then follows the hand;
     // a LerpToParent part eases back home once let go; a LocalConstraint keeps its offset within its limits.
     [Fact]
     public void HeldAndReleasedPartsKeepTheirPlace()
@@ -167,7 +167,7 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
-    // J23 (issue 33): a drawer let go while the hand pulls it stays where the hand left it.
+    // A drawer let go while the hand pulls it stays where the hand left it.
     [Fact]
     public void DrawerStaysWhereItIsLetGo()
     {
@@ -188,7 +188,7 @@ public class PlayerTests
         Assert.Equal(2, drawer.transform.localPosition.z, 3);
     }
 
-    // J23 (issue 33): with oncePerFrame, a direction sensor tells its target once when a body's two colliders
+    // With oncePerFrame, a direction sensor tells its target once when a body's two colliders
     // leave it in one frame.
     [Fact]
     public void DirectionSensorTellsItsTargetOncePerFrame()
@@ -214,7 +214,7 @@ public class PlayerTests
         Assert.Single(receiver.calls);
     }
 
-    // J23 (issue 19): a LocalConstraint with signed rotation limits keeps a turn inside them and stops one past them.
+    // A LocalConstraint with signed rotation limits keeps a turn inside them and stops one past them.
     [Fact]
     public void LocalConstraintKeepsTurnsWithinSignedLimits()
     {
@@ -233,7 +233,7 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
-    // J24: a hand turns a lever; its shared value ticks per step, a lock key holds it, and letting go snaps it to a
+    // A hand turns a lever; its shared value ticks per step, a lock key holds it, and letting go snaps it to a
     // step; the value's watcher (a light control) follows.
     [Fact]
     public void LeverTurnsASteppedSharedValue()
@@ -293,7 +293,7 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
-    // J24 (issue 6): a func trigger beside a lever on a synced value calls its receiver's methods on real changes.
+    // A func trigger beside a lever on a synced value calls its receiver's methods on real changes.
     [Fact]
     public void FuncTriggerCallsItsReceiverOnChanges()
     {
@@ -320,7 +320,7 @@ public class PlayerTests
         Assert.Equal(new[] { "Changed 0.5", "Changed 1", "On", "Changed 0.25", "Off" }, receiver.calls);
     }
 
-    // J24: the hand's poke presses a button; its value turns the pages of a pagenator and fires a spawner, and a
+    // The hand's poke presses a button; its value turns the pages of a pagenator and fires a spawner, and a
     // removed page is destroyed.
     [Fact]
     public void PokedButtonTurnsPagesAndSpawns()
@@ -393,7 +393,7 @@ public class PlayerTests
         Assert.Equal(new[] { false, false, false, true }, pages.Select(p => p.gameObject.activeSelf));
     }
 
-    // J25: touchpad held aims the teleport arc at the table, its release moves the rig there; grip drags the world,
+    // Touchpad held aims the teleport arc at the table, its release moves the rig there; grip drags the world,
     // two grips scale and then turn it through the rig's values; the overview anchor takes the rig.
     [Fact]
     public void TeleportDragScaleAndTurnTheView()
@@ -448,7 +448,7 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
-    // J25 (issue 33): without a build scale input, two grips still scale the world through the rig's own scale.
+    // Without a build scale input, two grips still scale the world through the rig's own scale.
     [Fact]
     public void TwoGripsScaleTheViewWithoutAScaleInput()
     {
@@ -470,7 +470,7 @@ public class PlayerTests
         Assert.True(rig.buildScale.x < 10, "scale " + rig.buildScale);
     }
 
-    // J26: menu with an empty hand summons the toolbox a hand's length away (kept hidden when behind the view); menu
+    // Menu with an empty hand summons the toolbox a hand's length away (kept hidden when behind the view); menu
     // while pointing at a locomotive summons the train panel for it; riding minimizes and hides them.
     [Fact]
     public void MenuSummonsToolboxAndTrainPanel()
@@ -512,7 +512,7 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
-    // J26 (issue 33): menu pressed behind the view starts the toolbox popping out; held on while the hand turns into
+    // Menu pressed behind the view starts the toolbox popping out; held on while the hand turns into
     // view, it turns the toolbox back, which stays shown at full size.
     [Fact]
     public void ToolboxSummonedWhilePoppingOutStaysShown()
@@ -531,7 +531,7 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
-    // J27: an active hint sends a guide sprite toward its target when out of view and leads its tooltip (with the
+    // An active hint sends a guide sprite toward its target when out of view and leads its tooltip (with the
     // Vive text) there; grabbing the target completes it: the next hint turns on, and both are saved in the prefs.
     [Fact]
     public void HintCompletesOnGrabAndHandsOver()
@@ -576,7 +576,7 @@ public class PlayerTests
         UnityEngine.XR.XRDevice.SetDevice("", false, 0);
     }
 
-    // J27 (issue 19): a hint with activateTriggers on a piece completes when the hand activates the piece (touchpad
+    // A hint with activateTriggers on a piece completes when the hand activates the piece (touchpad
     // while pointing at it); the piece's own Activate runs once, so the rig rides it.
     [Fact]
     public void HintCompletesWhenItsPieceIsActivated()
@@ -600,7 +600,7 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
-    // J27 (issue 33): hints turned off in the preferences take a showing tooltip away with them.
+    // Hints turned off in the preferences take a showing tooltip away with them.
     [Fact]
     public void HintsTurnedOffHideTheirTooltip()
     {
@@ -620,7 +620,7 @@ public class PlayerTests
         Assert.Empty(errors);
     }
 
-    // J28: the Vive wand input is the hands' source: it reads its tracked device's buttons and pose and sends the
+    // The Vive wand input is the hands' source: it reads its tracked device's buttons and pose and sends the
     // hand's haptic pulses to it.
     [Fact]
     public void ViveWandReadsItsTrackedDevice()
@@ -640,7 +640,7 @@ public class PlayerTests
         Assert.False(GetHand(false).gripDown);
     }
 
-    // J28 (issue 19): a controller instantiated from another is wholly active before its hand wakes: the hand's
+    // A controller instantiated from another is wholly active before its hand wakes: the hand's
     // Awake finds its palm's trigger, and the copy highlights the body in its palm like the original.
     [Fact]
     public void InstantiatedControllerWakesItsHandWithItsChildrenActive()

@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// The saving jobs (J8-J15) in the start's main scene: snapshots, autosave, the polaroid wall, start layout, undo,
+// The saving jobs in the start's main scene: snapshots, autosave, the polaroid wall, start layout, undo,
 // preferences, stats and scene switches.
 public class SavingTests : IDisposable
 {
@@ -193,7 +193,7 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // J8: the handheld camera, held, snaps the table on the touchpad.
+    // The handheld camera, held, snaps the table on the touchpad.
     [Fact]
     public void SnapshotWritesImageWithLayoutAndPolaroid()
     {
@@ -226,7 +226,7 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // J9: the repeating autosave, restored (pieces and scene values) when the scene loads again.
+    // The repeating autosave, restored (pieces and scene values) when the scene loads again.
     [Fact]
     public void AutosaveRestoredWhenSceneLoadsAgain()
     {
@@ -261,7 +261,7 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // J12: a piece moved on the grid goes back where it was when the hand pokes the toolbox's undo button.
+    // A piece moved on the grid goes back where it was when the hand pokes the toolbox's undo button.
     [Fact]
     public void UndoButtonPutsMovedPieceBack()
     {
@@ -292,7 +292,7 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // J13: preferences act when changed, are written to prefs.cfg, and a new PreferenceManager reads them back.
+    // Preferences act when changed, are written to prefs.cfg, and a new PreferenceManager reads them back.
     [Fact]
     public void PreferencesActAndAreRestoredOnRestart()
     {
@@ -330,7 +330,7 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // J14: copying a held piece (touchpad) counts a spawn, mirrored to Steam and written to stats.lmf a second later.
+    // Copying a held piece (touchpad) counts a spawn, mirrored to Steam and written to stats.lmf a second later.
     [Fact]
     public void SpawnCountedWrittenAndMirroredToSteam()
     {
@@ -375,7 +375,7 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // J15: the hand enters a scene loader's trigger: the layout is autosaved, the screen fades out, the other scene
+    // The hand enters a scene loader's trigger: the layout is autosaved, the screen fades out, the other scene
     // loads and the loading flag clears; the kept objects survive, the scene's pieces do not.
     [Fact]
     public void SceneLoaderFadesToOtherSceneKeepingKeptObjects()
@@ -411,7 +411,7 @@ public class SavingTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // J10: saves in the folder become polaroids at start; the page control pages them; a held polaroid dropped into
+    // Saves in the folder become polaroids at start; the page control pages them; a held polaroid dropped into
     // the wall's trigger clears the table and loads its layout; one held with the grip is deleted with its file.
     [Fact]
     public void PolaroidWallPagesLoadsAndDeletesSaves()
@@ -504,7 +504,7 @@ public class SavingTests : IDisposable
         Assert.Equal(1, Object.FindObjectOfType<SaveManager>().saveAnchor.childCount);
     }
 
-    // J11: a StartLayoutLoader loads a layout from an image in its folder and rides along on a snapped rideable of it.
+    // A StartLayoutLoader loads a layout from an image in its folder and rides along on a snapped rideable of it.
     [Fact]
     public void StartLayoutLoadsAndRidesOnItsRideable()
     {

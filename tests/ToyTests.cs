@@ -6,7 +6,7 @@ using Xunit;
 using Object = UnityEngine.Object;
 using Button = SteamVR_Controller.ButtonMask;
 
-// The toys (J36-J42), set up as the game's scene holds them and run through the player loop. Collisions come as
+// The toys, set up as the game's scene holds them and run through the player loop. Collisions come as
 // the host sends them (OnCollisionEnter to the object).
 public class ToyTests : IDisposable
 {
@@ -112,7 +112,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J38_StruckMatchLightsFireSpreadsBurnsOutExplosiveNeedsHardHit()
+    public void StruckMatchLightsFireSpreadsBurnsOutExplosiveNeedsHardHit()
     {
         Fire prefab = FirePrefab(1);
         GameObject match = Body("Match", Vector3.zero, new Vector3(0.2f, 0.2f, 0.2f));
@@ -155,7 +155,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J38_HeldExtinguisherFoamSticksAndPutsFireOutWaterLiftsAndDouses()
+    public void HeldExtinguisherFoamSticksAndPutsFireOutWaterLiftsAndDouses()
     {
         Fire prefab = FirePrefab(0);
         GameObject foam = Resources.CreatePrefab("Foam");
@@ -222,7 +222,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J37_FiredShellsDetonateOnFuseOrHardImpactCasingsCleanedUp()
+    public void FiredShellsDetonateOnFuseOrHardImpactCasingsCleanedUp()
     {
         PhysicalInputSync triggerA = new GameObject("TriggerA").AddComponent<PhysicalInputSync>();
         PhysicalInputSync triggerB = new GameObject("TriggerB").AddComponent<PhysicalInputSync>();
@@ -259,7 +259,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J36_HeldBatDentsAndSlicesPinataResetButtonHangsANewOne()
+    public void HeldBatDentsAndSlicesPinataResetButtonHangsANewOne()
     {
         GameObject text = Resources.CreatePrefab("DamageText");
         text.AddComponent<TextMesh>();
@@ -350,7 +350,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J39_KeysAndMouseFlyMothStopsAtWallRidesMovingBodyRestsOnGrid()
+    public void KeysAndMouseFlyMothStopsAtWallRidesMovingBodyRestsOnGrid()
     {
         GameObject table = Object.Instantiate(Resources.Load<GameObject>(Prefabs.TablePath));
         GameObject moth = NewMoth(new Vector3(0, 3, 0));
@@ -382,7 +382,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J39_MothFliesBeforeItHasEnteredAGrid()
+    public void MothFliesBeforeItHasEnteredAGrid()
     {
         GameObject moth = NewMoth(Vector3.zero);
         Input.SetAxis("Vertical", 1);
@@ -392,7 +392,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J40_HeldPlanetSpinsWithHandCoastsAndPullsBodiesInItsField()
+    public void HeldPlanetSpinsWithHandCoastsAndPullsBodiesInItsField()
     {
         Hand hand = RightHand();
         GameObject planet = new GameObject("Planet");
@@ -434,7 +434,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J40_PlanetHeldNearlyStillCoastsOnARealRotation()
+    public void PlanetHeldNearlyStillCoastsOnARealRotation()
     {
         Hand hand = RightHand();
         GameObject planet = new GameObject("Planet");
@@ -471,7 +471,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J41_BoomboxPlaysTapeInTurnControlsActOtherChannelPressesMediaKeys()
+    public void BoomboxPlaysTapeInTurnControlsActOtherChannelPressesMediaKeys()
     {
         GameObject boombox = Body("BoomBox", Vector3.zero, new Vector3(4, 2, 1), true);
         AudioSource speaker = boombox.AddComponent<AudioSource>();
@@ -551,7 +551,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J42_SetUpToysJoinSpringSagTurnAimDimAndEaseBack()
+    public void SetUpToysJoinSpringSagTurnAimDimAndEaseBack()
     {
         Transform set = Resources.CreatePrefab("ToySet").transform;
         PhysicsChain chain = Prefabs.Child(set, "Chain", Vector3.zero).AddComponent<PhysicsChain>();
@@ -625,7 +625,7 @@ public class ToyTests : IDisposable
     }
 
     [Fact]
-    public void J42_ResetterReturnsStraysAndResetsOnLoadSpotlightBrightnessInLayout()
+    public void ResetterReturnsStraysAndResetsOnLoadSpotlightBrightnessInLayout()
     {
         GameObject spotTemplate = Resources.CreatePrefab("Toys/Spotlight");
         Prefabs.Body(spotTemplate, true);

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// The train jobs (J16-J22) in the main scene, with track laid on its table.
+// The train jobs in the main scene, with track laid on its table.
 public class TrainTests : System.IDisposable
 {
     // Leaves no scene and no pressed buttons behind for the tests that follow.
