@@ -179,9 +179,7 @@ public class SaveDictionaryStringsOnly {
 	public static bool Valid(string data) {
 		int open=0;
 		int closed=0;
-		char c;
-		foreach (char c2 in data) {
-			c = c2;
+		foreach (char c in data) {
 			if (c == '{') {
 				open++;
 			} else if (c == '}') {
@@ -551,9 +549,7 @@ public class SaveDictionary : IEnumerable<KeyValuePair<string, object>> {
 	public static bool Valid(string data) {
 		int open=0;
 		int closed=0;
-		char c;
-		foreach (char c2 in data) {
-			c = c2;
+		foreach (char c in data) {
 			if (c == '{') {
 				open++;
 			} else if (c == '}') {
