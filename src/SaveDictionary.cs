@@ -108,11 +108,11 @@ public class SaveDictionaryStringsOnly {
             object o = val;
             if (typeof(T) == typeof(int))
             {
-                o = Int32.Parse((string)val);
+                o = Int32.Parse(val);
             }
             else if (typeof(T) == typeof(float))
             {
-                o = float.Parse((string)val);
+                o = float.Parse(val);
             }
             else if (typeof(T) == typeof(bool))
             {
