@@ -492,15 +492,15 @@ public class SaveDictionary : IEnumerable<KeyValuePair<string, object>> {
         }
 		// ToArray still works on a closed MemoryStream.
 		stream.Close();
-		byte[] bitsBytes = stream.ToArray();
+		byte[] pairsBytes = stream.ToArray();
 
 		MemoryStream wrapper = new MemoryStream();
-		BinaryWriter ebw = new BinaryWriter(wrapper);
-		ebw.Write(BinaryFormat.GetTypeBytes<SaveDictionary>());
+		BinaryWriter writer = new BinaryWriter(wrapper);
+		writer.Write(BinaryFormat.GetTypeBytes<SaveDictionary>());
 		// BitConverter writes the 4-byte length in the machine's byte order.
-		ebw.Write(BitConverter.GetBytes(bitsBytes.Length));
-		ebw.Write(bitsBytes);
-		ebw.Close();
+		writer.Write(BitConverter.GetBytes(pairsBytes.Length));
+		writer.Write(pairsBytes);
+		writer.Close();
 
 		return wrapper.ToArray();
 	}
