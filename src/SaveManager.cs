@@ -469,7 +469,7 @@ public class SaveManager : MonoBehaviour
 	public SaveDictionary SerializeLayout()
 	{
 		SaveDictionary layout = new SaveDictionary();
-        SaveDictionary SaveLayouts = new SaveDictionary();
+        SaveDictionary customSaves = new SaveDictionary();
         WorldSpawnable[] worldSpawnables = FindObjectsOfType<WorldSpawnable>();
 
 		foreach (WorldSpawnable worldSpawnable in worldSpawnables)
@@ -481,15 +481,15 @@ public class SaveManager : MonoBehaviour
                 spawnableLayout.Remove("cs");
                 foreach (string key in customSaveDict.Keys)
                 {
-                    if (!SaveLayouts.ContainsKey(key))
+                    if (!customSaves.ContainsKey(key))
                     {
-                        SaveLayouts.Add(key, customSaveDict.Get<SaveDictionary>(key));
+                        customSaves.Add(key, customSaveDict.Get<SaveDictionary>(key));
                     }
                 }
             }
             layout.Add(spawnableLayout);
         }
-		return new SaveDictionary() { {"v", saveVersion}, {"l", layout}, {"cs", SaveLayouts} };
+		return new SaveDictionary() { {"v", saveVersion}, {"l", layout}, {"cs", customSaves} };
     }
 
 	public void SaveLayout(string saveName)
