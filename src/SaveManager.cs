@@ -597,8 +597,8 @@ public class SaveManager : MonoBehaviour
 							{
 								// Restores that single piece from the older layout, then pops the
 								// newest state.
-								Spawnable collider = g.spawns[spawnIndex];
-								collider.FromPropDict(originalSpawn);
+								Spawnable spawn = g.spawns[spawnIndex];
+								spawn.FromPropDict(originalSpawn);
 								break;
 							}
 						}
