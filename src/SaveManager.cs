@@ -915,7 +915,6 @@ public class SaveManager : MonoBehaviour
 
 	public static string[] ParseStringList(string list, string delim = ";")
 	{
-		string[] dataList = list.Split(new string[] { delim }, StringSplitOptions.RemoveEmptyEntries);
-		return dataList;
+		return list.Split(new string[] { delim }, StringSplitOptions.RemoveEmptyEntries);
 	}
 }
