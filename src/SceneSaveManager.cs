@@ -62,7 +62,7 @@ public class SceneSaveManager : MonoBehaviour
                 string key = sync.name;
                 if (syncData.ContainsKey(key))
                 {
-                    float value = (float)syncData.Get<float>(key);
+                    float value = syncData.Get<float>(key);
                     sync.value.Set(value);
                     sync.value.FinalizeValue();
                 }
