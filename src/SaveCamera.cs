@@ -38,7 +38,7 @@ public class SaveCamera : MonoBehaviour {
 	void Update() {
 		var fixedJoint = GetComponent<FixedJoint>();
 		// Held through a FixedJoint means open; the camera renders only while held.
-		if (!!fixedJoint) {	// lid is open
+		if (fixedJoint) {	// lid is open
 			saveCamera.enabled = true;
 
 			// update open state
