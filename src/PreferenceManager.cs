@@ -58,9 +58,9 @@ public class PreferenceManager : PhysicalInput
                 {
                     // The stored value goes in before the manager registers as an input, so
                     // loading it does not call back and save again.
-                    float val = preferences.Get<float>(syncName);
+                    float storedValue = preferences.Get<float>(syncName);
 
-                    sync.value.Set(val);
+                    sync.value.Set(storedValue);
                 }
 
                 sync.value.AddInput(this);
