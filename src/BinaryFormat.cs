@@ -66,14 +66,14 @@ public class BinaryFormat {
 
     public static object Deserialize(BinaryReader br) {
         //Get Type
-        var type = br.ReadByte();
+        var typeIndex = br.ReadByte();
 
         //Get byte length
         var byteLength = br.ReadInt32();
 
         // The type byte is a position in this list, so entries must only ever be appended.
         // Inserting or reordering entries changes the meaning of existing saved data.
-        var helper = serializables[type];
+        var helper = serializables[typeIndex];
 
         return helper.deserialize(br, byteLength);
     }
