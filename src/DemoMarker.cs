@@ -6,7 +6,7 @@ public class DemoMarker : MonoBehaviour {
 	public bool setIsDemo = false;
 
 	/// <summary>
-	/// Runs in Awake so the flag is set before DisableDemo objects check it in Start.
+	/// Runs in Awake so the flag is set before DemoDisabler objects check it in Start.
 	/// </summary>
 	private void Awake() {
 		Utils.DontDestroyOnLoad(gameObject);
