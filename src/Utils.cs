@@ -374,11 +374,11 @@ public static class Utils {
     public static Vector3 EvaluateBezierCurve(Vector3 start, Vector3 control0, Vector3 control1, Vector3 end, float time) {
         //z(t) = (1-t)^3*P0 + 3(1-t)^2*t*P1 + 3(1-t)t^2*P2 + t^3*P3
         float a = 1f - time;
-        float a2 = Mathf.Pow(a, 3);
+        float aCubed = Mathf.Pow(a, 3);
         float b = 3f * a * a * time;
         float c = 3f * a * time * time;
         float d = Mathf.Pow(time, 3);
-        return a2 * start + b * control0 + c * control1 + d * end;
+        return aCubed * start + b * control0 + c * control1 + d * end;
     }
 
     // http://answers.unity.com/answers/1245098/view.html
