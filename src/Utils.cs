@@ -303,7 +303,7 @@ public static class Utils {
             SkinnedMeshRenderer renderer = renderers[i];
             if (renderer.sharedMesh) {
                 if (excludeFilters == null || !excludeRenders.Contains(renderer)) {
-                    Transform mesh = renderer.transform;
+                    Transform meshTransform = renderer.transform;
                     Bounds bounds = renderer.sharedMesh.bounds;
                     center = bounds.center;
                     min = bounds.min;
@@ -327,7 +327,7 @@ public static class Utils {
                         corners[5].Set(center.x, center.y, max.z);
                     }
                     for (int j = 0; j < (overestimate ? 8 : 6); j++) {
-                        finalBounds.Encapsulate(root.InverseTransformPoint(mesh.TransformPoint(corners[j])));
+                        finalBounds.Encapsulate(root.InverseTransformPoint(meshTransform.TransformPoint(corners[j])));
                     }
                 }
             }
