@@ -397,14 +397,14 @@ public static class Utils {
     public static Vector3 ComputerBezierNormal(Vector3 a, Vector3 b, Vector3 c, Vector3 d, float t, Vector3 up) {
         Vector3 tan = ComputeBezierTangent(a, b, c, d, t);
         // If up is parallel to the tangent, the cross product is zero and the result falls apart.
-        Vector3 herm = Vector3.Cross(up, tan).normalized;
-        return Vector3.Cross(tan, herm);
+        Vector3 binormal = Vector3.Cross(up, tan).normalized;
+        return Vector3.Cross(tan, binormal);
     }
 
     public static Quaternion ComputerBezierOrientation(Vector3 a, Vector3 b, Vector3 c, Vector3 d, float t, Vector3 up) {
         Vector3 tan = ComputeBezierTangent(a, b, c, d, t);
-        Vector3 herm = Vector3.Cross(up, tan).normalized;
-        return Quaternion.LookRotation(tan, Vector3.Cross(tan, herm));
+        Vector3 binormal = Vector3.Cross(up, tan).normalized;
+        return Quaternion.LookRotation(tan, Vector3.Cross(tan, binormal));
     }
 
     public static void DontDestroyOnLoad(Transform target) {
