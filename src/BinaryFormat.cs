@@ -262,9 +262,9 @@ public class BinaryFormat {
             deserialize: (br, size) => {
                 var uBytes = new byte[size];
                 br.Read(uBytes, 0, size);
-                var b = new float[size/4];
-                Buffer.BlockCopy(uBytes, 0, b, 0, uBytes.Length);
-                return new Vector2(b[0],b[1]);
+                var floats = new float[size/4];
+                Buffer.BlockCopy(uBytes, 0, floats, 0, uBytes.Length);
+                return new Vector2(floats[0],floats[1]);
             }
         ),
 
@@ -278,9 +278,9 @@ public class BinaryFormat {
             deserialize: (br, size) => {
                 var uBytes = new byte[size];
                 br.Read(uBytes, 0, size);
-                var b = new float[size/4];
-                Buffer.BlockCopy(uBytes, 0, b, 0, uBytes.Length);
-                return new Vector3(b[0],b[1],b[2]);
+                var floats = new float[size/4];
+                Buffer.BlockCopy(uBytes, 0, floats, 0, uBytes.Length);
+                return new Vector3(floats[0],floats[1],floats[2]);
             }
         ),
 
@@ -296,9 +296,9 @@ public class BinaryFormat {
             deserialize: (br, size) => {
                 var uBytes = new byte[size];
                 br.Read(uBytes, 0, size);
-                var b = new float[size/4];
-                Buffer.BlockCopy(uBytes, 0, b, 0, uBytes.Length);
-                return new Color(b[0],b[1],b[2]);
+                var floats = new float[size/4];
+                Buffer.BlockCopy(uBytes, 0, floats, 0, uBytes.Length);
+                return new Color(floats[0],floats[1],floats[2]);
             }
         ),
 
@@ -312,9 +312,9 @@ public class BinaryFormat {
             deserialize: (br, size) => {
                 var uBytes = new byte[size];
                 br.Read(uBytes, 0, size);
-                var b = new float[size/4];
-                Buffer.BlockCopy(uBytes, 0, b, 0, uBytes.Length);
-                return new Quaternion(b[0],b[1],b[2],b[3]);
+                var floats = new float[size/4];
+                Buffer.BlockCopy(uBytes, 0, floats, 0, uBytes.Length);
+                return new Quaternion(floats[0],floats[1],floats[2],floats[3]);
             }
         ),
 
@@ -346,13 +346,13 @@ public class BinaryFormat {
             deserialize: (br, size) => {
                 var uBytes = new byte[size];
                 br.Read(uBytes, 0, size);
-                var b = new float[size/4];
-                Buffer.BlockCopy(uBytes, 0, b, 0, uBytes.Length);
-                var v = new Vector2[b.Length/2];
-                // The loop advances j by the component count on each pass. It assumes b.Length is
+                var floats = new float[size/4];
+                Buffer.BlockCopy(uBytes, 0, floats, 0, uBytes.Length);
+                var v = new Vector2[floats.Length/2];
+                // The loop advances j by the component count on each pass. It assumes floats.Length is
                 // a whole multiple of that count, or the last read goes past the end of the array.
-                for(int i = 0, j = 0; j < b.Length;) {
-                    v[i] = new Vector2(b[j++],b[j++]);
+                for(int i = 0, j = 0; j < floats.Length;) {
+                    v[i] = new Vector2(floats[j++],floats[j++]);
                     i++;
                 }
                 return v;
@@ -369,11 +369,11 @@ public class BinaryFormat {
             deserialize: (br, size) => {
                 var uBytes = new byte[size];
                 br.Read(uBytes, 0, size);
-                var b = new float[size/4];
-                Buffer.BlockCopy(uBytes, 0, b, 0, uBytes.Length);
-                var v = new Vector3[b.Length/3];
-                for(int i = 0, j = 0; j < b.Length;) {
-                    v[i] = new Vector3(b[j++],b[j++],b[j++]);
+                var floats = new float[size/4];
+                Buffer.BlockCopy(uBytes, 0, floats, 0, uBytes.Length);
+                var v = new Vector3[floats.Length/3];
+                for(int i = 0, j = 0; j < floats.Length;) {
+                    v[i] = new Vector3(floats[j++],floats[j++],floats[j++]);
                     i++;
                 }
                 return v;
@@ -390,13 +390,13 @@ public class BinaryFormat {
             deserialize: (br, size) => {
                 var uBytes = new byte[size];
                 br.Read(uBytes, 0, size);
-                var b = new float[size/4];
-                Buffer.BlockCopy(uBytes, 0, b, 0, uBytes.Length);
+                var floats = new float[size/4];
+                Buffer.BlockCopy(uBytes, 0, floats, 0, uBytes.Length);
                 // Color arrays use three floats per element, which matches the rgb-only
                 // single-Color layout.
-                var v = new Color[b.Length/3];
-                for(int i = 0, j = 0; j < b.Length;) {
-                    v[i] = new Color(b[j++],b[j++],b[j++]);
+                var v = new Color[floats.Length/3];
+                for(int i = 0, j = 0; j < floats.Length;) {
+                    v[i] = new Color(floats[j++],floats[j++],floats[j++]);
                     i++;
                 }
                 return v;
@@ -413,11 +413,11 @@ public class BinaryFormat {
             deserialize: (br, size) => {
                 var uBytes = new byte[size];
                 br.Read(uBytes, 0, size);
-                var b = new float[size/4];
-                Buffer.BlockCopy(uBytes, 0, b, 0, uBytes.Length);
-                var v = new Quaternion[b.Length/4];
-                for(int i = 0, j = 0; j < b.Length;) {
-                    v[i] = new Quaternion(b[j++],b[j++],b[j++],b[j++]);
+                var floats = new float[size/4];
+                Buffer.BlockCopy(uBytes, 0, floats, 0, uBytes.Length);
+                var v = new Quaternion[floats.Length/4];
+                for(int i = 0, j = 0; j < floats.Length;) {
+                    v[i] = new Quaternion(floats[j++],floats[j++],floats[j++],floats[j++]);
                     i++;
                 }
                 return v;
