@@ -52,10 +52,10 @@ public class InventoryPageGroup : MonoBehaviour {
 
 		// The smallest side is limited by the page depth and the largest by the page width, e.g.
 		// sides 2, 10 and 40 on a 5x5 grid of 5-unit cells give sizeRatio 1.6 and scale 0.625.
-		float min1 = Mathf.Min(width, height, depth);
-		float max1 = Mathf.Max(width, height, depth);
-        float depthRatio = min1 / pagePrefab.pageMaxDepth;
-        float sizeRatio = max1 / (pagePrefab.cellSize * pagePrefab.columns);
+		float minSide = Mathf.Min(width, height, depth);
+		float maxSide = Mathf.Max(width, height, depth);
+        float depthRatio = minSide / pagePrefab.pageMaxDepth;
+        float sizeRatio = maxSide / (pagePrefab.cellSize * pagePrefab.columns);
         float scale = 1f / Mathf.Max(1, depthRatio, sizeRatio);
 
         width = Mathf.RoundToInt(width * scale);
