@@ -127,9 +127,9 @@ public class InventoryPage : MonoBehaviour {
 	/// </summary>
 	public bool RemoveSpawner(string spawnName) {
 		if (spawners.ContainsKey(spawnName)) {
-			Spawner spawnable = spawners[spawnName];
+			Spawner spawner = spawners[spawnName];
 			spawners.Remove(spawnName);
-			Destroy(spawnable.gameObject);
+			Destroy(spawner.gameObject);
 			List<CellMarker> markers = spawnMarkers[spawnName];
 			spawnMarkers.Remove(spawnName);
 
