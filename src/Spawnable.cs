@@ -450,13 +450,13 @@ public class Spawnable : MonoBehaviour
         }
         body.isKinematic = true;
 
-        foreach (MeshCollider mesh in concaveColliders)
+        foreach (MeshCollider meshCollider in concaveColliders)
         {
-            if (mesh.enabled)
+            if (meshCollider.enabled)
             {
                 // Non-convex mesh colliders are only allowed on kinematic bodies, so concave
                 // shapes are restored only after the body is made kinematic.
-                mesh.convex = false;
+                meshCollider.convex = false;
             }
         }
 
@@ -471,13 +471,13 @@ public class Spawnable : MonoBehaviour
     {
         if (snap)
         {
-            foreach (MeshCollider mesh in concaveColliders)
+            foreach (MeshCollider meshCollider in concaveColliders)
             {
-                if (mesh && mesh.enabled)
+                if (meshCollider && meshCollider.enabled)
                 {
                     // Switched back to convex before the body becomes dynamic, because a dynamic
                     // body cannot use a concave mesh collider.
-                    mesh.convex = true;
+                    meshCollider.convex = true;
                 }
             }
 
@@ -583,15 +583,15 @@ public class Spawnable : MonoBehaviour
         string name = ObjectName (go);
         for (int i = 0; i < newPaints.Count; i++)
         {
-            Paint oldPaint = newPaints[i];
-            Paint paint = paints.Find (p => p.name == name && p.u == oldPaint.u);
+            Paint newPaint = newPaints[i];
+            Paint paint = paints.Find (p => p.name == name && p.u == newPaint.u);
             if (!paint)
             {
-                paints.Add (oldPaint);
+                paints.Add (newPaint);
             }
             else
             {
-                paint.Update (oldPaint);
+                paint.Update (newPaint);
             }
             if (grid)
             {
