@@ -242,8 +242,8 @@ public class Airbrush : MonoBehaviour
                             // equals a stored uv2 value exactly and can be matched later.
                             for (int k=0; k<3; k++) {
                                 int ti2 = triangles[j + k];
-                                Vector3 pickScale = r.transform.TransformPoint(vertices[ti2]) - hitPos;
-                                float magnitude = pickScale.magnitude;
+                                Vector3 offset = r.transform.TransformPoint(vertices[ti2]) - hitPos;
+                                float magnitude = offset.magnitude;
                                 if (magnitude < closestUVDist) {
                                     closestUVDist = magnitude;
                                     uv0 = uvs[ti2];
