@@ -122,13 +122,13 @@ public class DeformableTable : Table {
 				// radius gives 1 - 0.25 = 0.75.
 				float effect = 1 - Mathf.Pow(dist.magnitude / radius, falloff);
 				
-				float dir = Mathf.Round(deformFilter.transform.InverseTransformDirection(deformOffset).z * effect / vertSnapDis) * vertSnapDis;
+				float height = Mathf.Round(deformFilter.transform.InverseTransformDirection(deformOffset).z * effect / vertSnapDis) * vertSnapDis;
 				
 				// Height never drops below minVertHeight, so editable vertices keep their place in
 				// the editable set.
-				dir = Mathf.Max(minVertHeight, v.z + dir);
+				height = Mathf.Max(minVertHeight, v.z + height);
 				
-				Vector3 changedVert = new Vector3(v.x, v.y, dir);
+				Vector3 changedVert = new Vector3(v.x, v.y, height);
 				if (changedVerts[i] != changedVert) {
 					changedVerts[i] = changedVert;
 					changed = true;
