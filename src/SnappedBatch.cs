@@ -96,11 +96,11 @@ using UnityEngine;
             {
                 renderer.enabled = false;
             }
-            foreach (var newRenderer in renderers)
+            foreach (var original in renderers)
             {
-                if (newRenderer)
+                if (original)
                 {
-                    newRenderer.enabled = true;
+                    original.enabled = true;
                 }
             }
         }
@@ -111,11 +111,11 @@ using UnityEngine;
             {
                 renderer.enabled = true;
             }
-            foreach (var newRenderer in renderers)
+            foreach (var original in renderers)
             {
-                if (newRenderer)
+                if (original)
                 {
-                    newRenderer.enabled = false;
+                    original.enabled = false;
                 }
             }
         }
@@ -299,13 +299,13 @@ using UnityEngine;
         }
 
         //Remove renderer from batch, shifts the list around a bit
-        public virtual bool RemoveRenderer(MeshRenderer newRenderer)
+        public virtual bool RemoveRenderer(MeshRenderer original)
         {
-            int renderIndex = renderers.IndexOf(newRenderer);
+            int renderIndex = renderers.IndexOf(original);
 
             if (renderIndex > -1)
             {
-                newRenderer.enabled = true;
+                original.enabled = true;
 
                 MeshIndices meshIndex = meshIndices[renderIndex];
 

@@ -54,11 +54,11 @@ public class SnappedBatchDynamic : SnappedBatch
         {
             renderer.enabled = false;
         }
-        foreach (var newRenderer in renderers)
+        foreach (var original in renderers)
         {
-            if (newRenderer)
+            if (original)
             {
-                newRenderer.enabled = true;
+                original.enabled = true;
             }
         }
     }
@@ -70,11 +70,11 @@ public class SnappedBatchDynamic : SnappedBatch
         {
             renderer.enabled = true;
         }
-        foreach (var newRenderer in renderers)
+        foreach (var original in renderers)
         {
-            if (newRenderer)
+            if (original)
             {
-                newRenderer.enabled = false;
+                original.enabled = false;
             }
         }
     }
@@ -236,12 +236,12 @@ public class SnappedBatchDynamic : SnappedBatch
         return false;
     }
     //Remove a renderer from batch
-    public override bool RemoveRenderer(MeshRenderer newRenderer)
+    public override bool RemoveRenderer(MeshRenderer original)
     {
-        int renderIndex = renderers.IndexOf(newRenderer);
+        int renderIndex = renderers.IndexOf(original);
         if (renderIndex > -1)
         {
-            newRenderer.enabled = true;
+            original.enabled = true;
 
             MeshIndices meshIndex = meshIndices[renderIndex];
 
