@@ -76,22 +76,22 @@ public class Vacuum : MonoBehaviour {
         RaycastHit[] hits = Physics.SphereCastAll(nozzle.position, radius, nozzle.forward, range);
         for  (int i = 0; i < hits.Length; i++) {
             var hit = hits[i];
-            var s = hit.collider.GetComponentInParent<Spawnable>();
-            if (s && !(s is WorldSpawnable) && !spawns.Contains(s)) {
-                if (s.body) {
-                    if ((s.snap && !s.snapped) || modeValue.value == 1) {
-                        s.UnSnap();
-                        s.body.detectCollisions = false;
-                        s.snap = false;
-                        var particles = s.GetComponentsInChildren<ParticleSystem>();
+            var spawn = hit.collider.GetComponentInParent<Spawnable>();
+            if (spawn && !(spawn is WorldSpawnable) && !spawns.Contains(spawn)) {
+                if (spawn.body) {
+                    if ((spawn.snap && !spawn.snapped) || modeValue.value == 1) {
+                        spawn.UnSnap();
+                        spawn.body.detectCollisions = false;
+                        spawn.snap = false;
+                        var particles = spawn.GetComponentsInChildren<ParticleSystem>();
                         for (int j = 0; j < particles.Length; j++) {
                             Destroy(particles[j]);
                         }
                     }
                 }
-                if (s.body && !s.snapped) {
-                    spawns.Add(s);
-                    StartCoroutine(VacuumUp(s.body));
+                if (spawn.body && !spawn.snapped) {
+                    spawns.Add(spawn);
+                    StartCoroutine(VacuumUp(spawn.body));
                 }
             }
         }
@@ -107,8 +107,8 @@ public class Vacuum : MonoBehaviour {
     }
 
     public void OnTriggerEnter(Collider collider) {
-        var s = collider.GetComponentInParent<Spawnable>();
-        if (s && !s.snapped && !(s is WorldSpawnable)) {
+        var spawn = collider.GetComponentInParent<Spawnable>();
+        if (spawn && !spawn.snapped && !(spawn is WorldSpawnable)) {
         }
     }
 }
