@@ -11,13 +11,13 @@ public class PhysicalPlacementChecker : PhysicalInput
 		Rigidbody attachedRigidbody = collider.attachedRigidbody;
 		// Needs a rigidbody with the tag sitting exactly on this transform's position; float
 		// equality means it must be snapped in place.
-		if ((bool)attachedRigidbody && attachedRigidbody.tag == triggerTag && attachedRigidbody.transform.position == base.transform.position)
+		if (attachedRigidbody && attachedRigidbody.tag == triggerTag && attachedRigidbody.transform.position == transform.position)
 		{
 			// Remembers the collider, so only its exit clears the value.
 			triggerer = collider;
 			Hand hand = collider.GetComponentInParent<Hand>();
 			value = 1f;
-			if ((bool)hand)
+			if (hand)
 			{
 				Tick(hand);
 			}
@@ -32,7 +32,7 @@ public class PhysicalPlacementChecker : PhysicalInput
 			Hand hand = collider.GetComponentInParent<Hand>();
 			// Placement counts as removed as soon as that collider leaves.
 			value = 0f;
-			if ((bool)hand)
+			if (hand)
 			{
 				Tick(hand);
 			}

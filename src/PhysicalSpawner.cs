@@ -14,7 +14,7 @@ public class PhysicalSpawner : PhysicalInput
 	public override void SyncView(bool finalized = false)
 	{
         base.SyncView(finalized);
-        if ((bool)spawnable)
+        if (spawnable)
 		{
 			// Spawns on reaching 1; without fullAuto, value must drop below 1 to re-arm.
 			if (value == 1f)
@@ -25,8 +25,8 @@ public class PhysicalSpawner : PhysicalInput
 					// The copy keeps the prefab name without the "(Clone)" suffix.
 					GameObject spawned = Instantiate(spawnable);
 					spawned.name = spawnable.name;
-					spawned.transform.position = base.transform.position;
-					spawned.transform.rotation = base.transform.rotation;
+					spawned.transform.position = transform.position;
+					spawned.transform.rotation = transform.rotation;
 				}
 			}
 			else
