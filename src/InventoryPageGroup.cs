@@ -99,9 +99,9 @@ public class InventoryPageGroup : MonoBehaviour {
 		Vector3 newMax = Vector3.Max(min, max);
 
 		// Rounds each side up to whole cells, at least one, e.g. width 7 with cellSize 5 gives 10.
-		int maxWidth = Mathf.Max(1, Mathf.CeilToInt((float)width / (float)pagePrefab.cellSize)) * pagePrefab.cellSize;
-		int maxHeight = Mathf.Max(1, Mathf.CeilToInt((float)height / (float)pagePrefab.cellSize)) * pagePrefab.cellSize;
-		int maxDepth = Mathf.Max(1, Mathf.CeilToInt((float)depth / (float)pagePrefab.cellSize)) * pagePrefab.cellSize;
+		int maxWidth = Mathf.Max(1, Mathf.CeilToInt((float)width / pagePrefab.cellSize)) * pagePrefab.cellSize;
+		int maxHeight = Mathf.Max(1, Mathf.CeilToInt((float)height / pagePrefab.cellSize)) * pagePrefab.cellSize;
+		int maxDepth = Mathf.Max(1, Mathf.CeilToInt((float)depth / pagePrefab.cellSize)) * pagePrefab.cellSize;
 
 		if (!groups.ContainsKey(groupName)) {
 			groups.Add(groupName, new List<InventoryPage>());
