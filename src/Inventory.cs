@@ -210,7 +210,7 @@ public class Inventory : MonoBehaviour {
 			Component[] components = inventoryItem.GetComponentsInChildren(typeof(Component));
 			
 			foreach (Component c in components) {
-				if (c is Rigidbody && (Rigidbody)c != rb) {
+				if (c is Rigidbody && c != rb) {
 					Destroy(c);
 				}
 				else if (c is Collider || c is Renderer) {
