@@ -170,7 +170,7 @@ public class Inventory : MonoBehaviour {
 					if (success && Directory.Exists(folderPath)) {
 						string[] files = Directory.GetFiles(folderPath);
 						foreach (string file in files) {
-							if (file.Contains(("Model"))) {
+							if (file.Contains("Model")) {
 								LoadWorkshopSubscription(file, subPages);
 							}
 						}
