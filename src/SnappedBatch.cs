@@ -309,8 +309,8 @@ using UnityEngine;
 
                 MeshIndices meshIndex = meshIndices[renderIndex];
 
-                int sourceTriStart = meshIndex.triStart + meshIndex.triCount;
-                int tempTriCount = triCount - sourceTriStart;
+                int sourceStart = meshIndex.triStart + meshIndex.triCount;
+                int tempTriCount = triCount - sourceStart;
 
                 // Runs over the larger of the moved and removed counts. Slots vacated at the tail
                 // are then zeroed whether or not later data was copied over them.
@@ -321,8 +321,8 @@ using UnityEngine;
                     {
                         // Vertices move down by the removed vertCount, so the moved indices must
                         // drop by the same amount.
-                        tris[meshIndex.triStart + i] = tris[sourceTriStart + i] - meshIndex.vertCount;
-                        tris[sourceTriStart + i] = 0;
+                        tris[meshIndex.triStart + i] = tris[sourceStart + i] - meshIndex.vertCount;
+                        tris[sourceStart + i] = 0;
                     }
                     else
                     {
@@ -334,15 +334,15 @@ using UnityEngine;
 
                 // The variable is reused as the start of the vertex block that follows the removed
                 // range.
-                sourceTriStart = meshIndex.vertStart + meshIndex.vertCount;
+                sourceStart = meshIndex.vertStart + meshIndex.vertCount;
 
 
                 // Stale vertices past the new vertCount are left in place; no live index refers to
                 // them.
-                for (int i = 0; i < vertCount - sourceTriStart; i++)
+                for (int i = 0; i < vertCount - sourceStart; i++)
                 {
                     int newIndex = meshIndex.vertStart + i;
-                    int oldIndex = sourceTriStart + i;
+                    int oldIndex = sourceStart + i;
 
                     verts[newIndex] = verts[oldIndex]; 
                     norms[newIndex] = norms[oldIndex]; 

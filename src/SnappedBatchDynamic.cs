@@ -245,16 +245,16 @@ public class SnappedBatchDynamic : SnappedBatch
 
             MeshIndices meshIndex = meshIndices[renderIndex];
 
-            int sourceTriStart = meshIndex.triStart + meshIndex.triCount;
-            int tempTriCount = triCount - sourceTriStart;
+            int sourceStart = meshIndex.triStart + meshIndex.triCount;
+            int tempTriCount = triCount - sourceStart;
 
             for (int i = 0, max = Mathf.Max(tempTriCount, meshIndex.triCount); i < max; i++)
             {
 
                 if (i < tempTriCount)
                 {
-                    tris[meshIndex.triStart + i] = tris[sourceTriStart + i] - meshIndex.vertCount;
-                    tris[sourceTriStart + i] = 0;
+                    tris[meshIndex.triStart + i] = tris[sourceStart + i] - meshIndex.vertCount;
+                    tris[sourceStart + i] = 0;
                 }
                 else
                 {
@@ -264,13 +264,13 @@ public class SnappedBatchDynamic : SnappedBatch
 
             triCount -= meshIndex.triCount;
 
-            sourceTriStart = meshIndex.vertStart + meshIndex.vertCount;
+            sourceStart = meshIndex.vertStart + meshIndex.vertCount;
 
 
-            for (int i = 0; i < vertCount - sourceTriStart; i++)
+            for (int i = 0; i < vertCount - sourceStart; i++)
             {
                 int newIndex = meshIndex.vertStart + i;
-                int oldIndex = sourceTriStart + i;
+                int oldIndex = sourceStart + i;
 
                 verts[newIndex] = verts[oldIndex]; 
                 norms[newIndex] = norms[oldIndex]; 
@@ -289,12 +289,12 @@ public class SnappedBatchDynamic : SnappedBatch
 
             Destroy(bones[meshIndex.boneStart].gameObject);
 
-            sourceTriStart = meshIndex.boneStart + 1;
+            sourceStart = meshIndex.boneStart + 1;
 
-            for (int i = 0; i < boneCount - sourceTriStart; i++)
+            for (int i = 0; i < boneCount - sourceStart; i++)
             {
                 int newIndex = meshIndex.boneStart + i;
-                int oldIndex = sourceTriStart + i;
+                int oldIndex = sourceStart + i;
 
                 bones[newIndex] = bones[oldIndex];
                 bindPoses[newIndex] = bindPoses[oldIndex];
