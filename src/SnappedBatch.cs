@@ -310,14 +310,14 @@ using UnityEngine;
                 MeshIndices meshIndex = meshIndices[renderIndex];
 
                 int sourceStart = meshIndex.triStart + meshIndex.triCount;
-                int tempTriCount = triCount - sourceStart;
+                int movedTriCount = triCount - sourceStart;
 
                 // Runs over the larger of the moved and removed counts. Slots vacated at the tail
                 // are then zeroed whether or not later data was copied over them.
-                for (int i = 0, max = Mathf.Max(tempTriCount, meshIndex.triCount); i < max; i++)
+                for (int i = 0, max = Mathf.Max(movedTriCount, meshIndex.triCount); i < max; i++)
                 {
 
-                    if (i < tempTriCount)
+                    if (i < movedTriCount)
                     {
                         // Vertices move down by the removed vertCount, so the moved indices must
                         // drop by the same amount.

@@ -246,12 +246,12 @@ public class SnappedBatchDynamic : SnappedBatch
             MeshIndices meshIndex = meshIndices[renderIndex];
 
             int sourceStart = meshIndex.triStart + meshIndex.triCount;
-            int tempTriCount = triCount - sourceStart;
+            int movedTriCount = triCount - sourceStart;
 
-            for (int i = 0, max = Mathf.Max(tempTriCount, meshIndex.triCount); i < max; i++)
+            for (int i = 0, max = Mathf.Max(movedTriCount, meshIndex.triCount); i < max; i++)
             {
 
-                if (i < tempTriCount)
+                if (i < movedTriCount)
                 {
                     tris[meshIndex.triStart + i] = tris[sourceStart + i] - meshIndex.vertCount;
                     tris[sourceStart + i] = 0;
