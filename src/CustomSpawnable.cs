@@ -21,16 +21,16 @@ public class CustomSpawnable : Spawnable {
 			MeshFilter mf = current.GetComponent<MeshFilter>();
 			// mesh returns an instance copy owned by this object.
 			Mesh mesh = mf.mesh;
-			SaveDictionary m = new SaveDictionary(true);
-			m.Add("verts", Utils.FlattenVectorArray(mesh.vertices));
-			m.Add("norms", Utils.FlattenVectorArray(mesh.normals));
-			m.Add("tris", mesh.triangles);
-			m.Add("colors", Utils.FlattenVectorArray(mesh.colors));
-			m.Add("uv1", Utils.FlattenVectorArray(mesh.uv));
-			m.Add("uv2", Utils.FlattenVectorArray(mesh.uv2));
-			m.Add("uv3", Utils.FlattenVectorArray(mesh.uv3));
-			m.Add("uv4", Utils.FlattenVectorArray(mesh.uv4));
-			dict.Add("mesh", m);
+			SaveDictionary meshData = new SaveDictionary(true);
+			meshData.Add("verts", Utils.FlattenVectorArray(mesh.vertices));
+			meshData.Add("norms", Utils.FlattenVectorArray(mesh.normals));
+			meshData.Add("tris", mesh.triangles);
+			meshData.Add("colors", Utils.FlattenVectorArray(mesh.colors));
+			meshData.Add("uv1", Utils.FlattenVectorArray(mesh.uv));
+			meshData.Add("uv2", Utils.FlattenVectorArray(mesh.uv2));
+			meshData.Add("uv3", Utils.FlattenVectorArray(mesh.uv3));
+			meshData.Add("uv4", Utils.FlattenVectorArray(mesh.uv4));
+			dict.Add("mesh", meshData);
 		}
 
 		SaveDictionary children = new SaveDictionary(false);
@@ -84,21 +84,21 @@ public class CustomSpawnable : Spawnable {
 		trans.localRotation = data.Get<Quaternion>("r");
 		trans.localScale = data.Get<Vector3>("s");
 
-		SaveDictionary m = data.Get<SaveDictionary>("mesh");
-		if(m) {
+		SaveDictionary meshData = data.Get<SaveDictionary>("mesh");
+		if(meshData) {
 			MeshRenderer mr = child.AddComponent<MeshRenderer>();
 			MeshFilter mf = child.AddComponent<MeshFilter>();
 			Mesh mesh = new Mesh();
 			mf.sharedMesh = mesh;
 
-			Vector3[] verts = SplitVector3List(m.Get<float[]>("verts"));
-			Vector3[] norms = SplitVector3List(m.Get<float[]>("norms"));
-			int[] tris = m.Get<int[]>("tris");
-			Color[] cols = SplitColorList(m.Get<float[]>("colors"));
-			Vector2[] uv1 = SplitVector2List(m.Get<float[]>("uv1"));
-			Vector2[] uv2 = SplitVector2List(m.Get<float[]>("uv2"));
-			Vector2[] uv3 = SplitVector2List(m.Get<float[]>("uv3"));
-			Vector2[] uv4 = SplitVector2List(m.Get<float[]>("uv4"));
+			Vector3[] verts = SplitVector3List(meshData.Get<float[]>("verts"));
+			Vector3[] norms = SplitVector3List(meshData.Get<float[]>("norms"));
+			int[] tris = meshData.Get<int[]>("tris");
+			Color[] cols = SplitColorList(meshData.Get<float[]>("colors"));
+			Vector2[] uv1 = SplitVector2List(meshData.Get<float[]>("uv1"));
+			Vector2[] uv2 = SplitVector2List(meshData.Get<float[]>("uv2"));
+			Vector2[] uv3 = SplitVector2List(meshData.Get<float[]>("uv3"));
+			Vector2[] uv4 = SplitVector2List(meshData.Get<float[]>("uv4"));
 			
 			// Triangles are assigned last so that their indices are checked against the vertex
 			// count just set.
@@ -124,9 +124,9 @@ public class CustomSpawnable : Spawnable {
 			mc.convex = true;
 		}
 
-		SaveDictionary c = data.Get<SaveDictionary>("children");
-		for(int i = 0; i < c.Count; i++) {
-			DeserializeTransform(c.Get<SaveDictionary>(i), trans);
+		SaveDictionary children = data.Get<SaveDictionary>("children");
+		for(int i = 0; i < children.Count; i++) {
+			DeserializeTransform(children.Get<SaveDictionary>(i), trans);
 		}
 	}
 
