@@ -170,7 +170,7 @@ public class Inventory : MonoBehaviour {
 					if (success && Directory.Exists(folderPath)) {
 						string[] files = Directory.GetFiles(folderPath);
 						foreach (string file in files) {
-							if (file.Contains(("Model"))) {
+							if (file.Contains("Model")) {
 								LoadWorkshopSubscription(file, subPages);
 							}
 						}
@@ -210,7 +210,7 @@ public class Inventory : MonoBehaviour {
 			Component[] components = inventoryItem.GetComponentsInChildren(typeof(Component));
 			
 			foreach (Component c in components) {
-				if (c is Rigidbody && (Rigidbody)c != rb) {
+				if (c is Rigidbody && c != rb) {
 					Destroy(c);
 				}
 				else if (c is Collider || c is Renderer) {

@@ -52,10 +52,10 @@ public class InventoryPageGroup : MonoBehaviour {
 
 		// The smallest side is limited by the page depth and the largest by the page width, e.g.
 		// sides 2, 10 and 40 on a 5x5 grid of 5-unit cells give sizeRatio 1.6 and scale 0.625.
-		float min1 = Mathf.Min(width, height, depth);
-		float max1 = Mathf.Max(width, height, depth);
-        float depthRatio = min1 / pagePrefab.pageMaxDepth;
-        float sizeRatio = max1 / (pagePrefab.cellSize * pagePrefab.columns);
+		float minSide = Mathf.Min(width, height, depth);
+		float maxSide = Mathf.Max(width, height, depth);
+        float depthRatio = minSide / pagePrefab.pageMaxDepth;
+        float sizeRatio = maxSide / (pagePrefab.cellSize * pagePrefab.columns);
         float scale = 1f / Mathf.Max(1, depthRatio, sizeRatio);
 
         width = Mathf.RoundToInt(width * scale);
@@ -99,9 +99,9 @@ public class InventoryPageGroup : MonoBehaviour {
 		Vector3 newMax = Vector3.Max(min, max);
 
 		// Rounds each side up to whole cells, at least one, e.g. width 7 with cellSize 5 gives 10.
-		int maxWidth = Mathf.Max(1, Mathf.CeilToInt((float)width / (float)pagePrefab.cellSize)) * pagePrefab.cellSize;
-		int maxHeight = Mathf.Max(1, Mathf.CeilToInt((float)height / (float)pagePrefab.cellSize)) * pagePrefab.cellSize;
-		int maxDepth = Mathf.Max(1, Mathf.CeilToInt((float)depth / (float)pagePrefab.cellSize)) * pagePrefab.cellSize;
+		int maxWidth = Mathf.Max(1, Mathf.CeilToInt((float)width / pagePrefab.cellSize)) * pagePrefab.cellSize;
+		int maxHeight = Mathf.Max(1, Mathf.CeilToInt((float)height / pagePrefab.cellSize)) * pagePrefab.cellSize;
+		int maxDepth = Mathf.Max(1, Mathf.CeilToInt((float)depth / pagePrefab.cellSize)) * pagePrefab.cellSize;
 
 		if (!groups.ContainsKey(groupName)) {
 			groups.Add(groupName, new List<InventoryPage>());
