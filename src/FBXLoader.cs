@@ -15,9 +15,9 @@ public class FBXLoader {
 			using (FileStream fs = new FileStream(path, FileMode.Open)) {
 				using (BinaryReader br = new BinaryReader(fs)) {
 					// if binary type you can read the first 21 bytes
-					string readFBXFile = new string(br.ReadChars(21));
+					string header = new string(br.ReadChars(21));
 					fs.Position = 0;
-					if (readFBXFile.Contains("Kaydara FBX Binary")) {// read bin
+					if (header.Contains("Kaydara FBX Binary")) {// read bin
 						return LoadBin(br, fileName, mat);
 					} else {// read ascii
 						using (StreamReader sr = new StreamReader(fs)) {
@@ -91,7 +91,7 @@ public class FBXLoader {
 				// vertices
 				string[] verts = reVerts.Match(m).Groups[1].Value.Split(',');
 				List<Vector3> vertices = new List<Vector3>();
-				List<Vector3> normals = new List<Vector3>();
+				List<Vector3> polyVerts = new List<Vector3>();
 				for (int j = 0; j < verts.Length; j += 3) {
 					vertices.Add(new Vector3(float.Parse(verts[j], CultureInfo.InvariantCulture), float.Parse(verts[j + 2], CultureInfo.InvariantCulture), float.Parse(verts[j + 1], CultureInfo.InvariantCulture)));
 				}
@@ -107,8 +107,8 @@ public class FBXLoader {
 					int p = int.Parse(poly[j]);
 					bool endingPoly = (p < 0) ? true : false;
 					p = (endingPoly) ? -p - 1 : p;
-					normals.Add(vertices[p]);
-					polysByIndex.Add(normals.Count - 1);
+					polyVerts.Add(vertices[p]);
+					polysByIndex.Add(polyVerts.Count - 1);
 					if (endingPoly) {
 						polylinesList.Add(polysByIndex);
 						polysByIndex = new List<int>();
@@ -132,7 +132,7 @@ public class FBXLoader {
 
 				// vertex colors
 				MatchCollection col = reColors.Matches(m);
-				List<Color> colors32 = new List<Color>();
+				List<Color> colors = new List<Color>();
 				if (col.Count > 0) {
 					string[] clrs = col[0].Groups[1].Value.Split(',');
 					string[] indx = col[1].Groups[2].Value.Split(',');
@@ -142,7 +142,7 @@ public class FBXLoader {
 					}
 					for (int j = 0; j < indx.Length; j++) {
 						int idx = int.Parse(indx[j]);
-						colors32.Add(clrsList[idx]);
+						colors.Add(clrsList[idx]);
 					}
 				}
 
@@ -165,9 +165,9 @@ public class FBXLoader {
 				}
 
 				//assign
-				mesh.vertices = normals.ToArray();
+				mesh.vertices = polyVerts.ToArray();
 				mesh.normals = normalsList.ToArray();
-				mesh.colors = colors32.ToArray();
+				mesh.colors = colors.ToArray();
 				if (sets.Count > 0) {
 					mesh.uv = sets[0].ToArray();
 				}
@@ -269,7 +269,7 @@ public class FBXLoader {
 						GameObject go = modelsByID[modelID];
 						Transform t = go.transform;
 						// contains lcl translation, rotation, and scaling
-						SaveDictionary transform = null;
+						SaveDictionary translation = null;
 						SaveDictionary rot = null;
 						SaveDictionary scl = null;
 						// get transforms
@@ -280,7 +280,7 @@ public class FBXLoader {
 								for (int j = 0; j < trans.Count; j++) {
 									SaveDictionary prop = trans.Get<SaveDictionary>(j).Get<SaveDictionary>("props");
 									string pName = prop.Get<string>(0);
-									transform = (pName == "Lcl Translation") ? prop : transform;
+									translation = (pName == "Lcl Translation") ? prop : translation;
 									rot = (pName == "Lcl Rotation") ? prop : rot;
 									scl = (pName == "Lcl Scaling") ? prop : scl;
 								}
@@ -290,8 +290,8 @@ public class FBXLoader {
 						}
 						// assigning position/rotation/scale data
 						float ypos;
-						if (transform && transform.Get<string>(0) == "Lcl Translation") {
-							Vector3 p = new Vector3((float)transform.Get<double>(4), (float)transform.Get<double>(5), (float)transform.Get<double>(6));
+						if (translation && translation.Get<string>(0) == "Lcl Translation") {
+							Vector3 p = new Vector3((float)translation.Get<double>(4), (float)translation.Get<double>(5), (float)translation.Get<double>(6));
 							if (blender) {
 								ypos = p.y;
 								p.y = p.z;
@@ -363,7 +363,7 @@ public class FBXLoader {
 								List<Vector3> vertices = new List<Vector3>();
 								List<Vector3> normals = new List<Vector3>();
 								// vertex colors
-								List<Color> colors32 = new List<Color>();
+								List<Color> colors = new List<Color>();
 								SaveDictionary colorNode = null;
 								Color[] baseColor = null;
 								int[] colorIndices = null;
@@ -420,7 +420,7 @@ public class FBXLoader {
 									// color
 									if (baseColor != null) {
 										Color clr = (colorIndices != null) ? baseColor[colorIndices[count]] : baseColor[count];
-										colors32.Add(clr);
+										colors.Add(clr);
 										if (baseUVs.Count == 1) {
 											// store colors in the uv2 map
 											// multipling color componets by different values then adding there values to make a unique float for the xycoordinate [0].x only uses 6 digits to store float info
@@ -447,7 +447,7 @@ public class FBXLoader {
 											// assign
 											mesh.vertices = vertices.ToArray();
 											mesh.normals = normals.ToArray();
-											mesh.colors = colors32.ToArray();
+											mesh.colors = colors.ToArray();
 											if (sets.Count > 0) {
 												mesh.uv = sets[0].ToArray();
 											}
@@ -478,7 +478,7 @@ public class FBXLoader {
 											polys.Clear();
 											vertices.Clear();
 											normals.Clear();
-											colors32.Clear();
+											colors.Clear();
 											for (int k = 0; k < sets.Count; k++) { sets[k].Clear(); }
 											uv2dLineColor = null;
 										} // end if too many verts
@@ -501,7 +501,7 @@ public class FBXLoader {
 									// assign
 									mesh.vertices = vertices.ToArray();
 									mesh.normals = normals.ToArray();
-									mesh.colors = colors32.ToArray();
+									mesh.colors = colors.ToArray();
 									if (sets.Count > 0) {
 										mesh.uv = sets[0].ToArray();
 									}
@@ -654,12 +654,12 @@ public class FBXLoader {
 		}
 
 		// RECURSIVE CHILD NODES---------------------
-		SaveDictionary childs = new SaveDictionary(false);
-		node.Add("children", childs);
-		int currPos;
+		SaveDictionary children = new SaveDictionary(false);
+		node.Add("children", children);
+		int remaining;
 		int nullLen = wide ? 25 : 13; // size of the empty node record that ends a child list
-		while ((currPos = (int)(endPointer - br.BaseStream.Position)) > 0) {
-			if (currPos == nullLen) {
+		while ((remaining = (int)(endPointer - br.BaseStream.Position)) > 0) {
+			if (remaining == nullLen) {
 				string eofBlock = System.BitConverter.ToString(br.ReadBytes(nullLen));
 				string emptyNodeBlock = System.BitConverter.ToString(new byte[nullLen]);// 00 00 00...
 				if (eofBlock == emptyNodeBlock) {
@@ -671,7 +671,7 @@ public class FBXLoader {
 
 			SaveDictionary child = ReadNode(br, wide, padding + "----");
 			if (child) {
-				childs.Add(child);
+				children.Add(child);
 			}
 		}
 
