@@ -67,7 +67,7 @@ public class MeshText : MonoBehaviour
 			}
 		}
         if (font != null) {
-            int triStart = 0;
+            int baseVertex = 0;
             var tris = new List<int>();
             var verts = new List<Vector3>();
             var norms = new List<Vector3>();
@@ -87,12 +87,12 @@ public class MeshText : MonoBehaviour
             var strings = new List<MeshFontString>();
             for (int i = 0; i < lines.Length; ++i)
             {
-                var L = lines[i];
+                var line = lines[i];
                 var str = new MeshFontString();
                 strings.Add(str);
-                for (int j = 0; j < L.Length; ++j)
+                for (int j = 0; j < line.Length; ++j)
                 {
-                    str.Add(font.Get(L[j]), characterSpacing, spaceWidth);
+                    str.Add(font.Get(line[j]), characterSpacing, spaceWidth);
                 }
             }
             var rot = Quaternion.Euler(characterRotation);
@@ -112,12 +112,12 @@ public class MeshText : MonoBehaviour
                     if (ch != null)
                     {
                         // Glyphs are centred, so half the width goes before and half after.
-                        var cw = ch.width * 0.5f * characterSpacing;
-                        offset.x += cw;
+                        var halfWidth = ch.width * 0.5f * characterSpacing;
+                        offset.x += halfWidth;
                         for (int k = 0; k < ch.tris.Count; ++k) {
                             // Character indices are local, so they are offset by the vertex count
                             // before this glyph.
-                            tris.Add(triStart + ch.tris[k]);
+                            tris.Add(baseVertex + ch.tris[k]);
                         }
                         for (int k = 0; k < ch.verts.Count; ++k) {
                             if (radial) {
@@ -140,8 +140,8 @@ public class MeshText : MonoBehaviour
                             uv3.Add(matUV);
                             uv4.Add(lightUV);
                         }
-                        triStart = verts.Count;
-                        offset.x += cw;
+                        baseVertex = verts.Count;
+                        offset.x += halfWidth;
                     }
                     else
                     {
