@@ -342,7 +342,7 @@ public class ModelEditor : MonoBehaviour {
             MeshFilter[] filters = modelRoot.GetComponentsInChildren<MeshFilter>();
             List<MeshFilter> referenceFilters = new List<MeshFilter>(modelRef.GetComponentsInChildren<MeshFilter>());
             foreach(MeshFilter filter in filters) {
-                Mesh sourceMesh = filter.mesh;
+                Mesh targetMesh = filter.mesh;
 
                 // Meshes are matched by object name; filters with no same-named reference keep
                 // their geometry.
@@ -350,14 +350,14 @@ public class ModelEditor : MonoBehaviour {
                 if(referenceFilter) {
                     Mesh refMesh = referenceFilter.mesh;
 
-                    sourceMesh.vertices = refMesh.vertices;
-                    sourceMesh.normals = refMesh.normals;
-                    sourceMesh.colors = refMesh.colors;
-                    sourceMesh.uv = refMesh.uv;
-                    sourceMesh.uv2 = refMesh.uv2;
-                    sourceMesh.uv3 = refMesh.uv3;
-                    sourceMesh.uv4 = refMesh.uv4;
-                    sourceMesh.triangles = refMesh.triangles;
+                    targetMesh.vertices = refMesh.vertices;
+                    targetMesh.normals = refMesh.normals;
+                    targetMesh.colors = refMesh.colors;
+                    targetMesh.uv = refMesh.uv;
+                    targetMesh.uv2 = refMesh.uv2;
+                    targetMesh.uv3 = refMesh.uv3;
+                    targetMesh.uv4 = refMesh.uv4;
+                    targetMesh.triangles = refMesh.triangles;
                 }
             }
         }
@@ -496,9 +496,9 @@ public class ModelEditor : MonoBehaviour {
         spawnData.Add("useGrid", exportSnap == 1f);
         spawnData.Add("scenery", true);
 
-        SaveDictionary models = new SaveDictionary(false);
-        models.Add(SerializeTransform(modelOrigin));
-        spawnData.Add("models", models);
+        SaveDictionary modelDicts = new SaveDictionary(false);
+        modelDicts.Add(SerializeTransform(modelOrigin));
+        spawnData.Add("models", modelDicts);
 
         if(Inventory.instance) {
             Inventory.instance.AddWorkshopItem(spawnData, workshopDir, true);
