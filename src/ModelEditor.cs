@@ -138,7 +138,7 @@ public class ModelEditor : MonoBehaviour {
             string type = Path.GetExtension(name);
             if(loaders.ContainsKey(type)) {
 
-                Capsule item = (Capsule)Instantiate(modelCapsulePrefab);
+                Capsule item = Instantiate(modelCapsulePrefab);
                 item.path = files[i].FullName;
                 item.transform.parent = capsuleShelf;
                 item.transform.localPosition = new Vector3(start + (spacing * count), 0f, 0f);
@@ -232,7 +232,7 @@ public class ModelEditor : MonoBehaviour {
         modelOrigin.localPosition = Vector3.zero;
         modelOrigin.name = modelRef.name;
 
-        modelRoot = (Transform)Instantiate(modelRef);
+        modelRoot = Instantiate(modelRef);
         modelRoot.parent = modelOrigin;
         modelRoot.localPosition = Vector3.zero;
         modelRoot.localRotation = Quaternion.identity;
