@@ -241,8 +241,7 @@ public class ModelEditor : MonoBehaviour {
         float max = Mathf.Max(bounds.size.x, bounds.size.y, bounds.size.z);
         // Inverse of SetModelScale, so the new model keeps its imported size: a largest side of 2
         // with maxModelSize 4 sets 0.5.
-        float s = max / maxModelSize;
-        modelScale.Set(s);
+        modelScale.Set(max / maxModelSize);
 
         bounds = Utils.GetTransformWorldBounds(modelRoot, modelOrigin);
         // Inverse of SetModelOrigin's formula, so the control matches where the model currently
