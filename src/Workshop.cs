@@ -178,7 +178,7 @@ public class Workshop : MonoBehaviour
 			if (SteamUGC.GetQueryUGCResult(result.m_handle, i, out pDetails))
 			{
 				string metaData;
-				SteamUGC.GetQueryUGCMetadata(result.m_handle, i, out metaData, (uint)1024);
+				SteamUGC.GetQueryUGCMetadata(result.m_handle, i, out metaData, 1024);
 				if (metaData == fileName)
 				{
 					SteamUGC.ReleaseQueryUGCRequest(result.m_handle);
@@ -262,7 +262,7 @@ public class Workshop : MonoBehaviour
 			ulong size;
 			string folder;
 			uint timestamp;
-			if (SteamUGC.GetItemInstallInfo(callback.m_nPublishedFileId, out size, out folder, (uint)1024, out timestamp))
+			if (SteamUGC.GetItemInstallInfo(callback.m_nPublishedFileId, out size, out folder, 1024, out timestamp))
 			{
 				if (Directory.Exists(folder))
 				{
