@@ -150,8 +150,8 @@ public class Workshop : MonoBehaviour
 				// file is updated rather than duplicated.
 				UGCQueryHandle_t queryHandle = SteamUGC.CreateQueryUserUGCRequest(SteamUser.GetSteamID().GetAccountID(), EUserUGCList.k_EUserUGCList_Published, EUGCMatchingUGCType.k_EUGCMatchingUGCType_Items, EUserUGCListSortOrder.k_EUserUGCListSortOrder_CreationOrderAsc, appID, appID, 1);
 				SteamUGC.SetReturnMetadata(queryHandle, true);
-				SteamAPICall_t api = SteamUGC.SendQueryUGCRequest(queryHandle);
-				MetaDataRequestCallResult.Set(api);
+				SteamAPICall_t queryCall = SteamUGC.SendQueryUGCRequest(queryHandle);
+				MetaDataRequestCallResult.Set(queryCall);
 
 				if (particles) { particles.Play(); }
 				if (uploadSound) { OneShotAudio.PlayOnTarget(uploadSound, transform, 1, 1f); }
@@ -174,15 +174,15 @@ public class Workshop : MonoBehaviour
 
 		for (uint i = 0; i < result.m_unNumResultsReturned; i++)
 		{
-			SteamUGCDetails_t pDetails;
-			if (SteamUGC.GetQueryUGCResult(result.m_handle, i, out pDetails))
+			SteamUGCDetails_t details;
+			if (SteamUGC.GetQueryUGCResult(result.m_handle, i, out details))
 			{
 				string metaData;
 				SteamUGC.GetQueryUGCMetadata(result.m_handle, i, out metaData, 1024);
 				if (metaData == fileName)
 				{
 					SteamUGC.ReleaseQueryUGCRequest(result.m_handle);
-					UpdateItem(pDetails.m_nPublishedFileId);
+					UpdateItem(details.m_nPublishedFileId);
 					return;
 				}
 			}
