@@ -12,12 +12,12 @@ public class MeshIndices
     public int vertCount = 0;
     public int boneStart = 0;
 
-    public MeshIndices(int ts, int tc, int vs, int vc, int bs = 0)
+    public MeshIndices(int triStart, int triCount, int vertStart, int vertCount, int boneStart = 0)
     {
-        this.triStart = ts;
-        this.triCount = tc;
-        this.vertStart = vs;
-        this.vertCount = vc;
-        this.boneStart = bs;
+        this.triStart = triStart;
+        this.triCount = triCount;
+        this.vertStart = vertStart;
+        this.vertCount = vertCount;
+        this.boneStart = boneStart;
     }
 }
