@@ -138,7 +138,7 @@ public class ModelEditor : MonoBehaviour {
             string type = Path.GetExtension(name);
             if(loaders.ContainsKey(type)) {
 
-                Capsule item = (Capsule)Instantiate(modelCapsulePrefab);
+                Capsule item = Instantiate(modelCapsulePrefab);
                 item.path = files[i].FullName;
                 item.transform.parent = capsuleShelf;
                 item.transform.localPosition = new Vector3(start + (spacing * count), 0f, 0f);
@@ -232,7 +232,7 @@ public class ModelEditor : MonoBehaviour {
         modelOrigin.localPosition = Vector3.zero;
         modelOrigin.name = modelRef.name;
 
-        modelRoot = (Transform)Instantiate(modelRef);
+        modelRoot = Instantiate(modelRef);
         modelRoot.parent = modelOrigin;
         modelRoot.localPosition = Vector3.zero;
         modelRoot.localRotation = Quaternion.identity;
@@ -241,8 +241,7 @@ public class ModelEditor : MonoBehaviour {
         float max = Mathf.Max(bounds.size.x, bounds.size.y, bounds.size.z);
         // Inverse of SetModelScale, so the new model keeps its imported size: a largest side of 2
         // with maxModelSize 4 sets 0.5.
-        float s = max / maxModelSize;
-        modelScale.Set(s);
+        modelScale.Set(max / maxModelSize);
 
         bounds = Utils.GetTransformWorldBounds(modelRoot, modelOrigin);
         // Inverse of SetModelOrigin's formula, so the control matches where the model currently
@@ -342,7 +341,7 @@ public class ModelEditor : MonoBehaviour {
             MeshFilter[] filters = modelRoot.GetComponentsInChildren<MeshFilter>();
             List<MeshFilter> referenceFilters = new List<MeshFilter>(modelRef.GetComponentsInChildren<MeshFilter>());
             foreach(MeshFilter filter in filters) {
-                Mesh sourceMesh = filter.mesh;
+                Mesh targetMesh = filter.mesh;
 
                 // Meshes are matched by object name; filters with no same-named reference keep
                 // their geometry.
@@ -350,14 +349,14 @@ public class ModelEditor : MonoBehaviour {
                 if(referenceFilter) {
                     Mesh refMesh = referenceFilter.mesh;
 
-                    sourceMesh.vertices = refMesh.vertices;
-                    sourceMesh.normals = refMesh.normals;
-                    sourceMesh.colors = refMesh.colors;
-                    sourceMesh.uv = refMesh.uv;
-                    sourceMesh.uv2 = refMesh.uv2;
-                    sourceMesh.uv3 = refMesh.uv3;
-                    sourceMesh.uv4 = refMesh.uv4;
-                    sourceMesh.triangles = refMesh.triangles;
+                    targetMesh.vertices = refMesh.vertices;
+                    targetMesh.normals = refMesh.normals;
+                    targetMesh.colors = refMesh.colors;
+                    targetMesh.uv = refMesh.uv;
+                    targetMesh.uv2 = refMesh.uv2;
+                    targetMesh.uv3 = refMesh.uv3;
+                    targetMesh.uv4 = refMesh.uv4;
+                    targetMesh.triangles = refMesh.triangles;
                 }
             }
         }
@@ -496,9 +495,9 @@ public class ModelEditor : MonoBehaviour {
         spawnData.Add("useGrid", exportSnap == 1f);
         spawnData.Add("scenery", true);
 
-        SaveDictionary models = new SaveDictionary(false);
-        models.Add(SerializeTransform(modelOrigin));
-        spawnData.Add("models", models);
+        SaveDictionary modelDicts = new SaveDictionary(false);
+        modelDicts.Add(SerializeTransform(modelOrigin));
+        spawnData.Add("models", modelDicts);
 
         if(Inventory.instance) {
             Inventory.instance.AddWorkshopItem(spawnData, workshopDir, true);
