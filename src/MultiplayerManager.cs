@@ -524,10 +524,10 @@ public class MultiplayerManager : MonoBehaviour
             SaveDictionary oldSpawnWrapper = new SaveDictionary(false);
 
             // Loop our new spawns and add them to the SaveDictionary
-            foreach(int index in newSpawns)
+            foreach(int instanceId in newSpawns)
             {
-                int netId = instanceToNetwork[index];
-                Spawnable spawn = spawns[index];
+                int netId = instanceToNetwork[instanceId];
+                Spawnable spawn = spawns[instanceId];
 
                 newSpawnWrapper.Add(PrepareSpawnData(spawn, netId));
             }
@@ -820,11 +820,11 @@ public class MultiplayerManager : MonoBehaviour
 
             if (networkToInstance.ContainsKey(netId))
             {
-                int instance = networkToInstance[netId];
+                int instanceId = networkToInstance[netId];
 
-                if (!ownedSpawns.Contains(instance))
+                if (!ownedSpawns.Contains(instanceId))
                 {
-                    Spawnable spawn = spawns[instance];
+                    Spawnable spawn = spawns[instanceId];
 
                     if (spawn.enabled && spawn.snapped)
                     {
