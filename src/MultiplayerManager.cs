@@ -691,12 +691,12 @@ public class MultiplayerManager : MonoBehaviour
     {
         if (syncData.ContainsKey("new"))
         {
-            SaveDictionary arr = syncData.Get<SaveDictionary>("new");
+            SaveDictionary newSpawnWrapper = syncData.Get<SaveDictionary>("new");
 
             // First do new spawns
-            for (int i = 0; i < arr.Count; i++)
+            for (int i = 0; i < newSpawnWrapper.Count; i++)
             {
-                SaveDictionary spawnDict = arr.Get<SaveDictionary>(i);
+                SaveDictionary spawnDict = newSpawnWrapper.Get<SaveDictionary>(i);
 
                 int netId = spawnDict.Get<int>("ni");
 
@@ -732,11 +732,11 @@ public class MultiplayerManager : MonoBehaviour
         // Then updated ones
         if (syncData.ContainsKey("update"))
         {
-            SaveDictionary arr = syncData.Get<SaveDictionary>("update");
+            SaveDictionary updateWrapper = syncData.Get<SaveDictionary>("update");
 
-            for (int i = 0; i < arr.Count; i++)
+            for (int i = 0; i < updateWrapper.Count; i++)
             {
-                SaveDictionary spawnDict = arr.Get<SaveDictionary>(i);
+                SaveDictionary spawnDict = updateWrapper.Get<SaveDictionary>(i);
 
                 int netId = spawnDict.Get<int>("ni");
 
@@ -755,11 +755,11 @@ public class MultiplayerManager : MonoBehaviour
         // Then deletions
         if (syncData.ContainsKey("old"))
         {
-            SaveDictionary arr = syncData.Get<SaveDictionary>("old");
+            SaveDictionary oldSpawnWrapper = syncData.Get<SaveDictionary>("old");
 
-            for (int i = 0; i < arr.Count; i++)
+            for (int i = 0; i < oldSpawnWrapper.Count; i++)
             {
-                int netId = arr.Get<int>(i);
+                int netId = oldSpawnWrapper.Get<int>(i);
 
                 if (networkToInstance.ContainsKey(netId))
                 {
