@@ -30,13 +30,13 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
         if (IsConnected()) {
             // The sender's host flag travels with the payload so receivers can tell host data from
             // client data.
-            UpdateMessage msgCopy = new UpdateMessage(isHost, msg);
+            UpdateMessage update = new UpdateMessage(isHost, msg);
 
             if (isHost) {
                 // The host broadcasts to every connection, its own local client included.
-                return NetworkServer.SendByChannelToAll((short)msgType, msgCopy, channelId);
+                return NetworkServer.SendByChannelToAll((short)msgType, update, channelId);
             } else if (client != null) {
-                return client.SendByChannel((short)msgType, msgCopy, channelId);
+                return client.SendByChannel((short)msgType, update, channelId);
             }
         }
         return false;
@@ -44,9 +44,9 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
 
     public bool SendMessageToClient(byte[] msg, MultiplayerManager.MsgTypes msgType, NetworkPlayer player) {
         if (IsConnected()) {
-            UpdateMessage msgCopy = new UpdateMessage(isHost, msg);
+            UpdateMessage update = new UpdateMessage(isHost, msg);
             // The send reports no result, so only a send while connected counts as delivered.
-            NetworkServer.SendToClient((int)player.clientId, (short)msgType, msgCopy);
+            NetworkServer.SendToClient((int)player.clientId, (short)msgType, update);
             return true;
         }
         return false;
@@ -74,9 +74,9 @@ public class NetworkManagerUnity : NetworkManager, INetworkManager {
 
         // Players are keyed by connection id; a reconnect with the same id replaces the earlier
         // entry.
-        NetworkPlayer p = new NetworkPlayer((ulong)conn.connectionId, this);
-        players[conn.connectionId] = p;
-        MultiplayerManager.instance.OnLocalConnectedToServer(p);
+        NetworkPlayer player = new NetworkPlayer((ulong)conn.connectionId, this);
+        players[conn.connectionId] = player;
+        MultiplayerManager.instance.OnLocalConnectedToServer(player);
     }
 
     public override void OnStopClient() {
