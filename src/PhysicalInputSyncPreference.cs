@@ -17,7 +17,7 @@ public class PhysicalInputSyncPreference : MonoBehaviour
         // Looks up a sync among PreferenceManager's children by object name; the first match wins,
         // and when none matches the inputs stay unbound.
         PhysicalInputSync physicalInputSync = new List<PhysicalInputSync>(PreferenceManager.instance.GetComponentsInChildren<PhysicalInputSync>()).Find((PhysicalInputSync s) => s.name == prefName);
-        if ((bool)physicalInputSync)
+        if (physicalInputSync)
         {
             foreach (PhysicalInput input in inputs)
             {
