@@ -17,10 +17,10 @@ public class PhysicalInputSync : MonoBehaviour
         {
             // Every PhysicalInput on each listed object watches the shared value, not only the
             // referenced component.
-            PhysicalInput[] components = input.gameObject.GetComponents<PhysicalInput>();
-            foreach (PhysicalInput component in components)
+            PhysicalInput[] objectInputs = input.gameObject.GetComponents<PhysicalInput>();
+            foreach (PhysicalInput objectInput in objectInputs)
             {
-                component.Watch(value);
+                objectInput.Watch(value);
             }
         }
     }

@@ -22,10 +22,10 @@ public class PhysicalInputSyncPreference : MonoBehaviour
             foreach (PhysicalInput input in inputs)
             {
                 // All PhysicalInput components on each object watch the preference value.
-                PhysicalInput[] components = input.gameObject.GetComponents<PhysicalInput>();
-                foreach (PhysicalInput component in components)
+                PhysicalInput[] objectInputs = input.gameObject.GetComponents<PhysicalInput>();
+                foreach (PhysicalInput objectInput in objectInputs)
                 {
-                    component.Watch(physicalInputSync.value);
+                    objectInput.Watch(physicalInputSync.value);
                 }
             }
         }
