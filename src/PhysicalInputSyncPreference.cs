@@ -17,15 +17,15 @@ public class PhysicalInputSyncPreference : MonoBehaviour
         // Looks up a sync among PreferenceManager's children by object name; the first match wins,
         // and when none matches the inputs stay unbound.
         PhysicalInputSync physicalInputSync = new List<PhysicalInputSync>(PreferenceManager.instance.GetComponentsInChildren<PhysicalInputSync>()).Find((PhysicalInputSync s) => s.name == prefName);
-        if ((bool)physicalInputSync)
+        if (physicalInputSync)
         {
             foreach (PhysicalInput input in inputs)
             {
                 // All PhysicalInput components on each object watch the preference value.
-                PhysicalInput[] components = input.gameObject.GetComponents<PhysicalInput>();
-                foreach (PhysicalInput component in components)
+                PhysicalInput[] objectInputs = input.gameObject.GetComponents<PhysicalInput>();
+                foreach (PhysicalInput objectInput in objectInputs)
                 {
-                    component.Watch(physicalInputSync.value);
+                    objectInput.Watch(physicalInputSync.value);
                 }
             }
         }
