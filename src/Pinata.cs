@@ -18,11 +18,11 @@ public class Pinata : MonoBehaviour
 
 	public Rigidbody body;
 
-	private int[] initTris;
+	private int[] meshTris;
 
-	private Vector3[] initNorms;
+	private Vector3[] meshNorms;
 
-	private Vector3[] initVerts;
+	private Vector3[] meshVerts;
 
 	private float spawnTime;
 
@@ -50,8 +50,8 @@ public class Pinata : MonoBehaviour
 	{
 		spawnTime = Time.time;
 		mesh = GetComponent<MeshFilter>().mesh;
-		initTris = mesh.triangles;
-		initVerts = mesh.vertices;
+		meshTris = mesh.triangles;
+		meshVerts = mesh.vertices;
 		meshCollider = GetComponent<MeshCollider>();
 		body = GetComponent<Rigidbody>();
 		// Mass and centre are recomputed for this mesh, since sliced pieces rerun Start.
@@ -61,7 +61,7 @@ public class Pinata : MonoBehaviour
 		{
 			// With cutSize 0 it is a quarter of the vertex count, e.g. 400 verts give 100; smaller
 			// halves cancel a slice.
-			cutSize = Mathf.RoundToInt((float)initVerts.Length * cutPercent);
+			cutSize = Mathf.RoundToInt((float)meshVerts.Length * cutPercent);
 		}
 	}
 
@@ -101,8 +101,8 @@ public class Pinata : MonoBehaviour
 	private void Slice(Vector3 slicePos, Vector3 sliceNorm)
 	{
 		// Reads the current mesh, so each slice cuts what earlier slices left.
-		initTris = mesh.triangles;
-		initVerts = mesh.vertices;
+		meshTris = mesh.triangles;
+		meshVerts = mesh.vertices;
 		Vector2[] uv = mesh.uv;
 		System.Collections.Generic.List<int> upperTris = new System.Collections.Generic.List<int>();
 		System.Collections.Generic.List<Vector3> upperVerts = new System.Collections.Generic.List<Vector3>();
@@ -110,7 +110,7 @@ public class Pinata : MonoBehaviour
 		System.Collections.Generic.List<int> lowerTris = new System.Collections.Generic.List<int>();
 		System.Collections.Generic.List<Vector3> lowerVerts = new System.Collections.Generic.List<Vector3>();
 		System.Collections.Generic.List<Vector2> lowerUvs = new System.Collections.Generic.List<Vector2>();
-		for (int i = 0; i < initTris.Length; i += 3)
+		for (int i = 0; i < meshTris.Length; i += 3)
 		{
 			System.Collections.Generic.List<Vector3> polyUpperVerts = new System.Collections.Generic.List<Vector3>();
 			System.Collections.Generic.List<Vector2> polyUpperUvs = new System.Collections.Generic.List<Vector2>();
@@ -118,12 +118,12 @@ public class Pinata : MonoBehaviour
 			System.Collections.Generic.List<Vector2> polyLowerUvs = new System.Collections.Generic.List<Vector2>();
 			for (int j = 0; j < 3; j++)
 			{
-				int index = initTris[i + j];
-				int nextIndex = initTris[i + (j + 1) % 3];
-				Vector3 vertex = initVerts[index];
+				int index = meshTris[i + j];
+				int nextIndex = meshTris[i + (j + 1) % 3];
+				Vector3 vertex = meshVerts[index];
 				// The plane test runs in world space while stored verts stay local.
 				Vector3 p = base.transform.TransformPoint(vertex);
-				Vector3 p2 = base.transform.TransformPoint(initVerts[nextIndex]);
+				Vector3 p2 = base.transform.TransformPoint(meshVerts[nextIndex]);
 				Vector2 vertexUv = uv[index];
 				bool above = AbovePlane(p, slicePos, sliceNorm);
 				if (above)
@@ -248,16 +248,16 @@ public class Pinata : MonoBehaviour
 		// Each vertex moves along its normal by a random amount within plus or minus
 		// damage*speed*crumpleSize.
 		amount *= crumpleSize;
-		initVerts = mesh.vertices;
-		initNorms = mesh.normals;
-		for (int i = 0; i < initVerts.Length; i++)
+		meshVerts = mesh.vertices;
+		meshNorms = mesh.normals;
+		for (int i = 0; i < meshVerts.Length; i++)
 		{
-			Vector3 vertex = initVerts[i];
-			Vector3 normal = initNorms[i];
+			Vector3 vertex = meshVerts[i];
+			Vector3 normal = meshNorms[i];
 			vertex += normal * Random.Range(0f - amount, amount);
-			initVerts[i] = vertex;
+			meshVerts[i] = vertex;
 		}
-		mesh.vertices = initVerts;
+		mesh.vertices = meshVerts;
 	}
 
 	private void OnCollisionEnter(Collision collision)
