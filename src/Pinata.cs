@@ -122,10 +122,10 @@ public class Pinata : MonoBehaviour
 				int nextIndex = meshTris[i + (j + 1) % 3];
 				Vector3 vertex = meshVerts[index];
 				// The plane test runs in world space while stored verts stay local.
-				Vector3 p = base.transform.TransformPoint(vertex);
-				Vector3 p2 = base.transform.TransformPoint(meshVerts[nextIndex]);
+				Vector3 worldPoint = base.transform.TransformPoint(vertex);
+				Vector3 nextWorldPoint = base.transform.TransformPoint(meshVerts[nextIndex]);
 				Vector2 vertexUv = uv[index];
-				bool above = AbovePlane(p, slicePos, sliceNorm);
+				bool above = AbovePlane(worldPoint, slicePos, sliceNorm);
 				if (above)
 				{
 					polyUpperVerts.Add(vertex);
@@ -138,12 +138,12 @@ public class Pinata : MonoBehaviour
 				}
 				// Each edge crossing the plane adds its point to both halves, so both sides close
 				// along the cut.
-				Vector3 intersection = SegmentIntersectPlaneAt(p, p2, slicePos, sliceNorm);
+				Vector3 intersection = SegmentIntersectPlaneAt(worldPoint, nextWorldPoint, slicePos, sliceNorm);
 				if (intersection.y > float.NegativeInfinity)
 				{
 					// Position along the edge interpolates the UV, e.g. one third gives a UV one
 					// third toward the next vertex.
-					float t = (intersection - p).magnitude / (p2 - p).magnitude;
+					float t = (intersection - worldPoint).magnitude / (nextWorldPoint - worldPoint).magnitude;
 					Vector2 nextUv = uv[nextIndex];
 					Vector2 intersectionUv = Vector2.Lerp(vertexUv, nextUv, t);
 					intersection = base.transform.InverseTransformPoint(intersection);
