@@ -61,7 +61,7 @@ public class Pinata : MonoBehaviour
 		{
 			// With cutSize 0 it is a quarter of the vertex count, e.g. 400 verts give 100; smaller
 			// halves cancel a slice.
-			cutSize = Mathf.RoundToInt((float)meshVerts.Length * cutPercent);
+			cutSize = Mathf.RoundToInt(meshVerts.Length * cutPercent);
 		}
 	}
 
@@ -263,7 +263,7 @@ public class Pinata : MonoBehaviour
 	private void OnCollisionEnter(Collision collision)
 	{
 		MeleeWeapon weapon = collision.collider.GetComponentInParent<MeleeWeapon>();
-		if ((bool)weapon)
+		if (weapon)
 		{
 			// Damage is negative, so adding it lowers health, which floors at 0.
 			float damage = (0f - weapon.damage) * weapon.speed;

@@ -49,7 +49,7 @@ public class PinataResetButton : MonoBehaviour
 				stick.rotation = stickRot;
 				GameObject newPinata = Object.Instantiate(pinata);
 				ConfigurableJoint joint = newPinata.GetComponent<ConfigurableJoint>();
-				if ((bool)joint)
+				if (joint)
 				{
 					// The fresh copy is jointed to the anchor so it hangs as before.
 					joint.connectedBody = pinataAnchor;
