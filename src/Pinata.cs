@@ -254,7 +254,7 @@ public class Pinata : MonoBehaviour
 		{
 			Vector3 vertex = meshVerts[i];
 			Vector3 normal = meshNorms[i];
-			vertex += normal * Random.Range(0f - amount, amount);
+			vertex += normal * Random.Range(-amount, amount);
 			meshVerts[i] = vertex;
 		}
 		mesh.vertices = meshVerts;
@@ -266,7 +266,7 @@ public class Pinata : MonoBehaviour
 		if (weapon)
 		{
 			// Damage is negative, so adding it lowers health, which floors at 0.
-			float damage = (0f - weapon.damage) * weapon.speed;
+			float damage = -weapon.damage * weapon.speed;
 			health = Mathf.Max(0f, health + damage);
 			int roundedDamage = Mathf.RoundToInt(damage);
 			if (roundedDamage < 0)
