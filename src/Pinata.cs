@@ -122,8 +122,8 @@ public class Pinata : MonoBehaviour
 				int nextIndex = meshTris[i + (j + 1) % 3];
 				Vector3 vertex = meshVerts[index];
 				// The plane test runs in world space while stored verts stay local.
-				Vector3 worldPoint = base.transform.TransformPoint(vertex);
-				Vector3 nextWorldPoint = base.transform.TransformPoint(meshVerts[nextIndex]);
+				Vector3 worldPoint = transform.TransformPoint(vertex);
+				Vector3 nextWorldPoint = transform.TransformPoint(meshVerts[nextIndex]);
 				Vector2 vertexUv = uv[index];
 				bool above = AbovePlane(worldPoint, slicePos, sliceNorm);
 				if (above)
@@ -146,7 +146,7 @@ public class Pinata : MonoBehaviour
 					float t = (intersection - worldPoint).magnitude / (nextWorldPoint - worldPoint).magnitude;
 					Vector2 nextUv = uv[nextIndex];
 					Vector2 intersectionUv = Vector2.Lerp(vertexUv, nextUv, t);
-					intersection = base.transform.InverseTransformPoint(intersection);
+					intersection = transform.InverseTransformPoint(intersection);
 					polyUpperVerts.Add(intersection);
 					polyLowerVerts.Add(intersection);
 					polyUpperUvs.Add(intersectionUv);
@@ -195,7 +195,7 @@ public class Pinata : MonoBehaviour
 		while (candyCount > 0)
 		{
 			Transform candy = Object.Instantiate(candies[candyCount % candies.Length]);
-			candy.position = base.transform.position;
+			candy.position = transform.position;
 			candy.rotation = Random.rotation;
 			candyCount--;
 		}
@@ -223,7 +223,7 @@ public class Pinata : MonoBehaviour
 		{
 			// Joints anchored below the plane go from this upper half, and those above from the
 			// lower copy.
-			Vector3 anchorPoint = base.transform.TransformPoint(joint.anchor);
+			Vector3 anchorPoint = transform.TransformPoint(joint.anchor);
 			if (!AbovePlane(anchorPoint, slicePos, sliceNorm))
 			{
 				Object.Destroy(joint);
@@ -273,7 +273,7 @@ public class Pinata : MonoBehaviour
 			{
 				DamageText text = Object.Instantiate(damageText);
 				text.SetText(roundedDamage);
-				text.transform.position = base.transform.position + Vector3.up * damageTextOffset;
+				text.transform.position = transform.position + Vector3.up * damageTextOffset;
 			}
 			float age = Time.time - spawnTime;
 			// Speed must exceed sliceSpeed*(0.25+0.75*health); with health 100 and sliceSpeed 5
@@ -300,7 +300,7 @@ public class Pinata : MonoBehaviour
 		// An empty array plays nothing.
 		if (clips.Length != 0)
 		{
-			OneShotAudio.PlayOnTarget(clips[Random.Range(0, clips.Length)], base.transform);
+			OneShotAudio.PlayOnTarget(clips[Random.Range(0, clips.Length)], transform);
 		}
 	}
 }
