@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Pinata : MonoBehaviour
@@ -104,18 +105,18 @@ public class Pinata : MonoBehaviour
 		meshTris = mesh.triangles;
 		meshVerts = mesh.vertices;
 		Vector2[] uv = mesh.uv;
-		System.Collections.Generic.List<int> upperTris = new System.Collections.Generic.List<int>();
-		System.Collections.Generic.List<Vector3> upperVerts = new System.Collections.Generic.List<Vector3>();
-		System.Collections.Generic.List<Vector2> upperUvs = new System.Collections.Generic.List<Vector2>();
-		System.Collections.Generic.List<int> lowerTris = new System.Collections.Generic.List<int>();
-		System.Collections.Generic.List<Vector3> lowerVerts = new System.Collections.Generic.List<Vector3>();
-		System.Collections.Generic.List<Vector2> lowerUvs = new System.Collections.Generic.List<Vector2>();
+		List<int> upperTris = new List<int>();
+		List<Vector3> upperVerts = new List<Vector3>();
+		List<Vector2> upperUvs = new List<Vector2>();
+		List<int> lowerTris = new List<int>();
+		List<Vector3> lowerVerts = new List<Vector3>();
+		List<Vector2> lowerUvs = new List<Vector2>();
 		for (int i = 0; i < meshTris.Length; i += 3)
 		{
-			System.Collections.Generic.List<Vector3> polyUpperVerts = new System.Collections.Generic.List<Vector3>();
-			System.Collections.Generic.List<Vector2> polyUpperUvs = new System.Collections.Generic.List<Vector2>();
-			System.Collections.Generic.List<Vector3> polyLowerVerts = new System.Collections.Generic.List<Vector3>();
-			System.Collections.Generic.List<Vector2> polyLowerUvs = new System.Collections.Generic.List<Vector2>();
+			List<Vector3> polyUpperVerts = new List<Vector3>();
+			List<Vector2> polyUpperUvs = new List<Vector2>();
+			List<Vector3> polyLowerVerts = new List<Vector3>();
+			List<Vector2> polyLowerUvs = new List<Vector2>();
 			for (int j = 0; j < 3; j++)
 			{
 				int index = meshTris[i + j];
