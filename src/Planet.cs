@@ -17,10 +17,10 @@ public class Planet : MonoBehaviour
     private Quaternion startRot = Quaternion.identity;
     private Vector3 startDir;
 
-    private float rotSpeed;
+    private float spinSpeed;
 
     private Vector3 oldDir = Vector3.zero;
-    private Vector3 rotAxis = Vector3.zero;
+    private Vector3 spinAxis = Vector3.zero;
 
     void Start()
     {
@@ -60,8 +60,8 @@ public class Planet : MonoBehaviour
                 rotation = dirDiff * startRot;
                 // Dot can round a hair past 1 when directions match, so it is clamped for Acos;
                 // oldDir starts at zero, so the first value is 90 degrees.
-                rotSpeed = Mathf.Acos(Mathf.Clamp(Vector3.Dot(oldDir, newDir), -1f, 1f)) * Mathf.Rad2Deg;
-                rotAxis = Vector3.Cross(oldDir, newDir);
+                spinSpeed = Mathf.Acos(Mathf.Clamp(Vector3.Dot(oldDir, newDir), -1f, 1f)) * Mathf.Rad2Deg;
+                spinAxis = Vector3.Cross(oldDir, newDir);
 
                 oldDir = newDir;
 
@@ -81,11 +81,11 @@ public class Planet : MonoBehaviour
             // The last drag step keeps spinning and fades by angularDrag each step, on top of the
             // steady rotationSpeed spin; the next press starts over from where it coasted.
             jointSet = false;
-            Quaternion spinRot = Quaternion.AngleAxis(rotSpeed, rotAxis);
+            Quaternion spinRot = Quaternion.AngleAxis(spinSpeed, spinAxis);
             Quaternion rotSpeedRot = Quaternion.AngleAxis(rotationSpeed, rotationAxis);
 
             rotation = spinRot * rotSpeedRot * rotation;
-            rotSpeed *= 1f - body.angularDrag * Time.deltaTime;
+            spinSpeed *= 1f - body.angularDrag * Time.deltaTime;
         }
 
         transform.localRotation = rotation;
