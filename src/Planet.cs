@@ -90,12 +90,12 @@ public class Planet : MonoBehaviour
 
         transform.localRotation = rotation;
 
-        foreach (Rigidbody body in bodies)
+        foreach (Rigidbody pulled in bodies)
         {
             // The pull has a fixed size, gravity, whatever the distance, and AddForce's default
             // mode means heavier bodies speed up less.
-            Vector3 delta = (transform.position - body.position).normalized * gravity;
-            body.AddForce(delta);
+            Vector3 delta = (transform.position - pulled.position).normalized * gravity;
+            pulled.AddForce(delta);
         }
     }
 
