@@ -183,17 +183,17 @@ public class Moth : MonoBehaviour
                 Vector3[] verts = sharedMesh.vertices;
                 int[] tris = sharedMesh.triangles;
                 Vector2[] uvs = sharedMesh.uv2;
-                Transform transform = renderer.transform;
-                scale.x = 1 / transform.localScale.x;
-                scale.y = 1 / transform.localScale.y;
-                scale.z = 1 / transform.localScale.z;
+                Transform rendererTransform = renderer.transform;
+                scale.x = 1 / rendererTransform.localScale.x;
+                scale.y = 1 / rendererTransform.localScale.y;
+                scale.z = 1 / rendererTransform.localScale.z;
                 ray.origin = origin;
                 ray.direction = dir;
                 for (int i = 0; i < tris.Length; i += 3)
                 {
-                    v0 = transform.TransformPoint(verts[tris[i]]);
-                    v1 = transform.TransformPoint(verts[tris[i + 1]]);
-                    v2 = transform.TransformPoint(verts[tris[i + 2]]);
+                    v0 = rendererTransform.TransformPoint(verts[tris[i]]);
+                    v1 = rendererTransform.TransformPoint(verts[tris[i + 1]]);
+                    v2 = rendererTransform.TransformPoint(verts[tris[i + 2]]);
                     plane.Set3Points(v0, v1, v2);
                     float enter = float.PositiveInfinity;
                     if (plane.Raycast(ray, out enter))
