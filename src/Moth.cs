@@ -17,7 +17,7 @@ public class Moth : MonoBehaviour
 
     public float drag = 0.1f;
 
-    private Vector3 rot = new Vector3();
+    private Vector3 lookAngles = new Vector3();
 
     private Vector3 velocity = new Vector3();
     private List<Collider> collisions = new List<Collider>();
@@ -35,9 +35,9 @@ public class Moth : MonoBehaviour
     {
         // Eases out any tilt the moth inherited from its parent.
         transform.localRotation = Quaternion.Slerp(transform.localRotation, Quaternion.identity, turnLerp);
-        rot.x -= Input.GetAxis("Mouse Y");
-        rot.y += Input.GetAxis("Mouse X");
-        cameraAnchor.localEulerAngles = rot;
+        lookAngles.x -= Input.GetAxis("Mouse Y");
+        lookAngles.y += Input.GetAxis("Mouse X");
+        cameraAnchor.localEulerAngles = lookAngles;
 
         Vector3 flattenedVelocity = Vector3.zero;
         flattenedVelocity += cameraAnchor.forward * Input.GetAxis("Vertical");
