@@ -18,24 +18,24 @@ public class SoftBody : MonoBehaviour
     void Start()
     {
         bodies = GetComponentsInChildren<Rigidbody>();
-        Rigidbody rA = null;
-        Rigidbody rB = null;
-        SpringJoint sJ = null;
+        Rigidbody bodyA = null;
+        Rigidbody bodyB = null;
+        SpringJoint joint = null;
 
         for (int i = 0; i < bodies.Length; i++)
         {
-            rA = bodies[i];
+            bodyA = bodies[i];
             for (int j = i + 1; j < bodies.Length; j++)
             {
-                rB = bodies[j];
+                bodyB = bodies[j];
                 // The joint lives on the lower-index body of each pair.
-                sJ = rA.gameObject.AddComponent<SpringJoint>();
-                springs.Add(sJ);
-                sJ.connectedBody = rB;
-                sJ.spring = strength;
-                sJ.damper = damping;
-                sJ.minDistance = minDis;
-                sJ.maxDistance = maxDis;
+                joint = bodyA.gameObject.AddComponent<SpringJoint>();
+                springs.Add(joint);
+                joint.connectedBody = bodyB;
+                joint.spring = strength;
+                joint.damper = damping;
+                joint.minDistance = minDis;
+                joint.maxDistance = maxDis;
             }
         }
     }
@@ -46,14 +46,14 @@ public class SoftBody : MonoBehaviour
     /// </summary>
     void OnValidate()
     {
-        SpringJoint sJ = null;
+        SpringJoint joint = null;
         for (int i = 0; i < springs.Count; i++)
         {
-            sJ = springs[i];
-            sJ.spring = strength;
-            sJ.damper = damping;
-            sJ.minDistance = minDis;
-            sJ.maxDistance = maxDis;
+            joint = springs[i];
+            joint.spring = strength;
+            joint.damper = damping;
+            joint.minDistance = minDis;
+            joint.maxDistance = maxDis;
         }
     }
 }
