@@ -124,9 +124,9 @@ public class BoomBox : MonoBehaviour {
     }
 
     private MusicTape GetTape() {
-        MusicTape t = null;
+        MusicTape tape = null;
         if(tapeSlot.socketable)
-            t = tapeSlot.socketable.GetComponent<MusicTape>();
-        return t;
+            tape = tapeSlot.socketable.GetComponent<MusicTape>();
+        return tape;
     }
 }

@@ -52,10 +52,10 @@ public class Fire : MonoBehaviour
 
     private void OnTriggerStay(Collider collider)
     {
-        Flammable flam = collider.GetComponentInParent<Flammable>();
-        if (flam)
+        Flammable flammable = collider.GetComponentInParent<Flammable>();
+        if (flammable)
         {
-            flam.Heat(temp, collider.ClosestPointOnBounds(transform.position));
+            flammable.Heat(temp, collider.ClosestPointOnBounds(transform.position));
         }
     }
 }

@@ -8,8 +8,8 @@ public class MatchHead : Flammable
     /// </summary>
     void OnCollisionEnter(Collision collision)
     {
-        var c = collision.contacts[0];
-        var projV = Vector3.ProjectOnPlane(collision.relativeVelocity, c.normal);
-        Heat(projV.magnitude, c.point);
+        var contact = collision.contacts[0];
+        var slideVelocity = Vector3.ProjectOnPlane(collision.relativeVelocity, contact.normal);
+        Heat(slideVelocity.magnitude, contact.point);
     }
 }

@@ -34,10 +34,10 @@ public class Water : MonoBehaviour {
             // World space keeps the waves in line between tiles; local makes every tile wave the
             // same.
             var pos = local ? baseVerts[i] : transform.TransformPoint(baseVerts[i]);
-            var px = Mathf.Sin(pos.x);
-            var pz = Mathf.Sin(pos.z);
+            var sinX = Mathf.Sin(pos.x);
+            var sinZ = Mathf.Sin(pos.z);
             // Each vertex moves along its original normal within plus or minus waveHeight.
-            modVerts[i] = baseVerts[i] + (baseNorms[i] * Mathf.Sin(Time.time * frequency + px * waveLength) * Mathf.Cos((px + pz) * waveLength) * waveHeight);
+            modVerts[i] = baseVerts[i] + (baseNorms[i] * Mathf.Sin(Time.time * frequency + sinX * waveLength) * Mathf.Cos((sinX + sinZ) * waveLength) * waveHeight);
         }
         mesh.vertices = modVerts;
         mesh.RecalculateNormals();
