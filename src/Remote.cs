@@ -29,8 +29,7 @@ public class Remote : MonoBehaviour {
 	/// </summary>
 	void Update() {
 		if (laser) {
-			float length = 0;
-			laser.localScale = new Vector3(laser.localScale.x, laser.localScale.y, length);
+			laser.localScale = new Vector3(laser.localScale.x, laser.localScale.y, 0);
 		}
 		if (hitMarker) {
 			// Parking the marker far below the world hides it without disabling it.
