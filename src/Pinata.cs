@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Pinata : MonoBehaviour
@@ -18,11 +19,11 @@ public class Pinata : MonoBehaviour
 
 	public Rigidbody body;
 
-	private int[] initTris;
+	private int[] meshTris;
 
-	private Vector3[] initNorms;
+	private Vector3[] meshNorms;
 
-	private Vector3[] initVerts;
+	private Vector3[] meshVerts;
 
 	private float spawnTime;
 
@@ -50,8 +51,8 @@ public class Pinata : MonoBehaviour
 	{
 		spawnTime = Time.time;
 		mesh = GetComponent<MeshFilter>().mesh;
-		initTris = mesh.triangles;
-		initVerts = mesh.vertices;
+		meshTris = mesh.triangles;
+		meshVerts = mesh.vertices;
 		meshCollider = GetComponent<MeshCollider>();
 		body = GetComponent<Rigidbody>();
 		// Mass and centre are recomputed for this mesh, since sliced pieces rerun Start.
@@ -61,7 +62,7 @@ public class Pinata : MonoBehaviour
 		{
 			// With cutSize 0 it is a quarter of the vertex count, e.g. 400 verts give 100; smaller
 			// halves cancel a slice.
-			cutSize = Mathf.RoundToInt((float)initVerts.Length * cutPercent);
+			cutSize = Mathf.RoundToInt(meshVerts.Length * cutPercent);
 		}
 	}
 
@@ -101,31 +102,31 @@ public class Pinata : MonoBehaviour
 	private void Slice(Vector3 slicePos, Vector3 sliceNorm)
 	{
 		// Reads the current mesh, so each slice cuts what earlier slices left.
-		initTris = mesh.triangles;
-		initVerts = mesh.vertices;
+		meshTris = mesh.triangles;
+		meshVerts = mesh.vertices;
 		Vector2[] uv = mesh.uv;
-		System.Collections.Generic.List<int> upperTris = new System.Collections.Generic.List<int>();
-		System.Collections.Generic.List<Vector3> upperVerts = new System.Collections.Generic.List<Vector3>();
-		System.Collections.Generic.List<Vector2> upperUvs = new System.Collections.Generic.List<Vector2>();
-		System.Collections.Generic.List<int> lowerTris = new System.Collections.Generic.List<int>();
-		System.Collections.Generic.List<Vector3> lowerVerts = new System.Collections.Generic.List<Vector3>();
-		System.Collections.Generic.List<Vector2> lowerUvs = new System.Collections.Generic.List<Vector2>();
-		for (int i = 0; i < initTris.Length; i += 3)
+		List<int> upperTris = new List<int>();
+		List<Vector3> upperVerts = new List<Vector3>();
+		List<Vector2> upperUvs = new List<Vector2>();
+		List<int> lowerTris = new List<int>();
+		List<Vector3> lowerVerts = new List<Vector3>();
+		List<Vector2> lowerUvs = new List<Vector2>();
+		for (int i = 0; i < meshTris.Length; i += 3)
 		{
-			System.Collections.Generic.List<Vector3> polyUpperVerts = new System.Collections.Generic.List<Vector3>();
-			System.Collections.Generic.List<Vector2> polyUpperUvs = new System.Collections.Generic.List<Vector2>();
-			System.Collections.Generic.List<Vector3> polyLowerVerts = new System.Collections.Generic.List<Vector3>();
-			System.Collections.Generic.List<Vector2> polyLowerUvs = new System.Collections.Generic.List<Vector2>();
+			List<Vector3> polyUpperVerts = new List<Vector3>();
+			List<Vector2> polyUpperUvs = new List<Vector2>();
+			List<Vector3> polyLowerVerts = new List<Vector3>();
+			List<Vector2> polyLowerUvs = new List<Vector2>();
 			for (int j = 0; j < 3; j++)
 			{
-				int index = initTris[i + j];
-				int nextIndex = initTris[i + (j + 1) % 3];
-				Vector3 vertex = initVerts[index];
+				int index = meshTris[i + j];
+				int nextIndex = meshTris[i + (j + 1) % 3];
+				Vector3 vertex = meshVerts[index];
 				// The plane test runs in world space while stored verts stay local.
-				Vector3 p = base.transform.TransformPoint(vertex);
-				Vector3 p2 = base.transform.TransformPoint(initVerts[nextIndex]);
+				Vector3 worldPoint = transform.TransformPoint(vertex);
+				Vector3 nextWorldPoint = transform.TransformPoint(meshVerts[nextIndex]);
 				Vector2 vertexUv = uv[index];
-				bool above = AbovePlane(p, slicePos, sliceNorm);
+				bool above = AbovePlane(worldPoint, slicePos, sliceNorm);
 				if (above)
 				{
 					polyUpperVerts.Add(vertex);
@@ -138,15 +139,15 @@ public class Pinata : MonoBehaviour
 				}
 				// Each edge crossing the plane adds its point to both halves, so both sides close
 				// along the cut.
-				Vector3 intersection = SegmentIntersectPlaneAt(p, p2, slicePos, sliceNorm);
+				Vector3 intersection = SegmentIntersectPlaneAt(worldPoint, nextWorldPoint, slicePos, sliceNorm);
 				if (intersection.y > float.NegativeInfinity)
 				{
 					// Position along the edge interpolates the UV, e.g. one third gives a UV one
 					// third toward the next vertex.
-					float t = (intersection - p).magnitude / (p2 - p).magnitude;
+					float t = (intersection - worldPoint).magnitude / (nextWorldPoint - worldPoint).magnitude;
 					Vector2 nextUv = uv[nextIndex];
 					Vector2 intersectionUv = Vector2.Lerp(vertexUv, nextUv, t);
-					intersection = base.transform.InverseTransformPoint(intersection);
+					intersection = transform.InverseTransformPoint(intersection);
 					polyUpperVerts.Add(intersection);
 					polyLowerVerts.Add(intersection);
 					polyUpperUvs.Add(intersectionUv);
@@ -195,7 +196,7 @@ public class Pinata : MonoBehaviour
 		while (candyCount > 0)
 		{
 			Transform candy = Object.Instantiate(candies[candyCount % candies.Length]);
-			candy.position = base.transform.position;
+			candy.position = transform.position;
 			candy.rotation = Random.rotation;
 			candyCount--;
 		}
@@ -223,7 +224,7 @@ public class Pinata : MonoBehaviour
 		{
 			// Joints anchored below the plane go from this upper half, and those above from the
 			// lower copy.
-			Vector3 anchorPoint = base.transform.TransformPoint(joint.anchor);
+			Vector3 anchorPoint = transform.TransformPoint(joint.anchor);
 			if (!AbovePlane(anchorPoint, slicePos, sliceNorm))
 			{
 				Object.Destroy(joint);
@@ -248,32 +249,32 @@ public class Pinata : MonoBehaviour
 		// Each vertex moves along its normal by a random amount within plus or minus
 		// damage*speed*crumpleSize.
 		amount *= crumpleSize;
-		initVerts = mesh.vertices;
-		initNorms = mesh.normals;
-		for (int i = 0; i < initVerts.Length; i++)
+		meshVerts = mesh.vertices;
+		meshNorms = mesh.normals;
+		for (int i = 0; i < meshVerts.Length; i++)
 		{
-			Vector3 vertex = initVerts[i];
-			Vector3 normal = initNorms[i];
-			vertex += normal * Random.Range(0f - amount, amount);
-			initVerts[i] = vertex;
+			Vector3 vertex = meshVerts[i];
+			Vector3 normal = meshNorms[i];
+			vertex += normal * Random.Range(-amount, amount);
+			meshVerts[i] = vertex;
 		}
-		mesh.vertices = initVerts;
+		mesh.vertices = meshVerts;
 	}
 
 	private void OnCollisionEnter(Collision collision)
 	{
 		MeleeWeapon weapon = collision.collider.GetComponentInParent<MeleeWeapon>();
-		if ((bool)weapon)
+		if (weapon)
 		{
 			// Damage is negative, so adding it lowers health, which floors at 0.
-			float damage = (0f - weapon.damage) * weapon.speed;
+			float damage = -weapon.damage * weapon.speed;
 			health = Mathf.Max(0f, health + damage);
 			int roundedDamage = Mathf.RoundToInt(damage);
 			if (roundedDamage < 0)
 			{
 				DamageText text = Object.Instantiate(damageText);
 				text.SetText(roundedDamage);
-				text.transform.position = base.transform.position + Vector3.up * damageTextOffset;
+				text.transform.position = transform.position + Vector3.up * damageTextOffset;
 			}
 			float age = Time.time - spawnTime;
 			// Speed must exceed sliceSpeed*(0.25+0.75*health); with health 100 and sliceSpeed 5
@@ -300,7 +301,7 @@ public class Pinata : MonoBehaviour
 		// An empty array plays nothing.
 		if (clips.Length != 0)
 		{
-			OneShotAudio.PlayOnTarget(clips[Random.Range(0, clips.Length)], base.transform);
+			OneShotAudio.PlayOnTarget(clips[Random.Range(0, clips.Length)], transform);
 		}
 	}
 }
