@@ -45,13 +45,13 @@ class LucidDreamController : MonoBehaviour {
 
 	void LateUpdate()
 	{
-		// Buttons are in byte 18, not 19 as the name says.
-		byte b19 = state[18];
-		click = (b19 & 1) > 0;
-		app = (b19 & 4) > 0;
-		home = (b19 & 2) > 0;
-		volUp = (b19 & 16) > 0;
-		volDown = (b19 & 8) > 0;
+		// Buttons are in byte 18.
+		byte buttons = state[18];
+		click = (buttons & 1) > 0;
+		app = (buttons & 4) > 0;
+		home = (buttons & 2) > 0;
+		volUp = (buttons & 16) > 0;
+		volDown = (buttons & 8) > 0;
 		time = ((state[0] & 0xff) << 1) | ((state[1] & 0x88) >> 7);
 		sequence = (state[1] & 0x7c) >> 2;
 		int u;
