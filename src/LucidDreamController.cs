@@ -103,13 +103,13 @@ class LucidDreamController : MonoBehaviour {
 
 		// The orientation triple is treated as an axis-angle vector whose length is the angle in
 		// radians.
-		Vector3 angVel = new Vector3(-oriX, -oriY, oriZ);
+		Vector3 axisAngle = new Vector3(-oriX, -oriY, oriZ);
 		Quaternion rot = Quaternion.identity;
-		float sqrMagnitude = angVel.sqrMagnitude;
+		float sqrMagnitude = axisAngle.sqrMagnitude;
 		if (sqrMagnitude > 0)
 		{
-			float num = Mathf.Sqrt(sqrMagnitude);
-			rot = Quaternion.AngleAxis(num * Mathf.Rad2Deg, angVel);
+			float angle = Mathf.Sqrt(sqrMagnitude);
+			rot = Quaternion.AngleAxis(angle * Mathf.Rad2Deg, axisAngle);
 		}
 		rot.eulerAngles += rotationOffset;
 		if (worldSpace)
