@@ -58,23 +58,23 @@ class LucidDreamController : MonoBehaviour {
 		u = (((state[1] & 3) << 11) | ((state[2] & 0xff) << 3) | ((state[3] & 0xe0) >> 5));
 		// Fields are 13 bits; shifting left 19 then arithmetic right 19 sign-extends them. 0x1FFF
 		// becomes -1.
-		oriX = ((int)(u << 19) >> 19) * ORI_MULT;
+		oriX = ((u << 19) >> 19) * ORI_MULT;
 		u = (((state[3] & 0x1f) << 8) | ((state[4] & 0xff)));
-		oriY = ((int)(u << 19) >> 19) * ORI_MULT;
+		oriY = ((u << 19) >> 19) * ORI_MULT;
 		u = (((state[5] & 0xff) << 5) | ((state[6] & 0xf8) >> 3));
-		oriZ = ((int)(u << 19) >> 19) * ORI_MULT;
+		oriZ = ((u << 19) >> 19) * ORI_MULT;
 		u = (((state[6] & 0x07) << 10) | ((state[7] & 0xff) << 2) | ((state[8] & 0xc0) >> 6));
-		accX = ((int)(u << 19) >> 19) * ACC_MULT;
+		accX = ((u << 19) >> 19) * ACC_MULT;
 		u = (((state[8] & 0x3f) << 7) | ((state[9] & 0xfe) >> 1));
-		accY = ((int)(u << 19) >> 19) * ACC_MULT;
+		accY = ((u << 19) >> 19) * ACC_MULT;
 		u = (((state[9] & 0x1) << 12) | ((state[10] & 0xff) << 4) | ((state[11] & 0xf0) >> 4));
-		accZ = ((int)(u << 19) >> 19) * ACC_MULT;
+		accZ = ((u << 19) >> 19) * ACC_MULT;
 		u = (((state[11] & 0xf) << 9) | ((state[12] & 0xff) << 1) | ((state[13] & 0x80) >> 7));
-		gyroX = ((int)(u << 19) >> 19) * GYRO_MULT;
+		gyroX = ((u << 19) >> 19) * GYRO_MULT;
 		u = (((state[13] & 0x7f) << 6) | ((state[14] & 0xfc) >> 2));
-		gyroY = ((int)(u << 19) >> 19) * GYRO_MULT;
+		gyroY = ((u << 19) >> 19) * GYRO_MULT;
 		u = (((state[14] & 3) << 11) | ((state[15] & 0xff) << 3) | ((state[16] & 0xe0) >> 5));
-		gyroZ = ((int)(u << 19) >> 19) * GYRO_MULT;
+		gyroZ = ((u << 19) >> 19) * GYRO_MULT;
 		// Touch fields are 8 bits, so 255 maps to 1.0.
 		touchX = (((state[16] & 0x1f) << 3) | ((state[17] & 0xe0) >> 5)) / 255.0f;
 		touchY = (((state[17] & 0x1f) << 3) | ((state[18] & 0xe0) >> 5)) / 255.0f;
