@@ -93,11 +93,11 @@ public class PhysicalInput : MonoBehaviour {
 
 		// With steps set on the watched value, one tick per step: a 0..90 range with 3 steps ticks
 		// every 30 units. Zero or negative steps fall back to tickDelta.
-		float val = (!overrideStepTicks && watchedValue != null && watchedValue.steps > 0)
+		float tickStep = (!overrideStepTicks && watchedValue != null && watchedValue.steps > 0)
 			? length / watchedValue.steps
 			: tickDelta;
 
-		if (Mathf.Abs(newValue - oldTickValue) >= val) {
+		if (Mathf.Abs(newValue - oldTickValue) >= tickStep) {
 			Tick(hand, duration);
 			oldTickValue = newValue;
 		}
