@@ -12,9 +12,9 @@ public class PhysicalInputRailSlider : PhysicalInputAxisSlider {
 	}
 
 	void Start() {
-		Vector3 localPos = (useParentsSpace ? useParentsSpace.parent.TransformPoint(targetPos) : this.transform.parent.TransformPoint(targetPos));
+		Vector3 targetWorldPos = (useParentsSpace ? useParentsSpace.parent.TransformPoint(targetPos) : this.transform.parent.TransformPoint(targetPos));
 		// Axis runs from the handle's start to targetPos, so value 1 puts the handle on the
 		// target.
-		axis = handle.parent.InverseTransformPoint(localPos) - handle.localPosition;
+		axis = handle.parent.InverseTransformPoint(targetWorldPos) - handle.localPosition;
 	}
 }
