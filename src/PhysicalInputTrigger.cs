@@ -19,7 +19,7 @@ public class PhysicalInputTrigger : PhysicalInput
 				value = 0f;
 			}
 			// Tick needs a hand; StartSimulate runs even when the collider has none.
-			if ((bool)hand)
+			if (hand)
 			{
 				Tick(hand);
 			}

@@ -25,7 +25,7 @@ public class PhysicalInputUsable : MonoBehaviour
     {
         // Flips on each call, and the state flips even when no secondary is assigned.
         secondaryState = !secondaryState;
-        if ((bool)secondary)
+        if (secondary)
         {
             secondary.value.Set(secondaryState ? 1f : 0f);
         }
@@ -37,7 +37,7 @@ public class PhysicalInputUsable : MonoBehaviour
         if (primaryState != primaryStateCur)
         {
             primaryState = primaryStateCur;
-            if ((bool)primary)
+            if (primary)
             {
                 primary.value.Set(primaryState ? 1f : 0f);
             }

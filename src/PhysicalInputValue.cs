@@ -49,7 +49,7 @@ public class PhysicalInputValue
 	/// Locked while key's value differs from the unlock value, which is 0, or 1 with invertKey;
 	/// with no key it is never locked.
 	/// </summary>
-	public bool locked => (bool)key && !(key.value == (invertKey ? 1 : 0));
+	public bool locked => key && !(key.value == (invertKey ? 1 : 0));
 
 	public PhysicalInputValue(float newValue = 0f, int newSteps = 0)
 	{
@@ -77,7 +77,7 @@ public class PhysicalInputValue
 	{
 		foreach (PhysicalInput input in inputs)
 		{
-			if ((bool)input)
+			if (input)
 			{
 				input.SyncView(finalized);
 			}
