@@ -29,7 +29,7 @@ public class PhysicalInputValue
 	/// <summary>
 	/// With steps 0 or unset the size is 0; the snapping code then divides by zero.
 	/// </summary>
-	private float stepSize => (steps <= 0) ? 0f : (1f / (float)steps);
+	private float stepSize => (steps <= 0) ? 0f : (1f / steps);
 
 	public string name
 	{
@@ -106,7 +106,7 @@ public class PhysicalInputValue
 		{
 			step = Mathf.RoundToInt(value / stepSize);
 			// Snaps to the grid, e.g. value 0.6 with stepSize 0.25 gives step 2 and value 0.5.
-			value = (float)step * Mathf.Min(1f, stepSize);
+			value = step * Mathf.Min(1f, stepSize);
 		}
 		SyncInputs(finalized: true);
 	}
@@ -122,7 +122,7 @@ public class PhysicalInputValue
 		{
             // floor snaps down, e.g. 0.49 goes to 0.25 instead of 0.5.
             step = floor ? Mathf.FloorToInt(value / stepSize) : Mathf.RoundToInt(value / stepSize);
-            float targetValue = (float)step * Mathf.Min(1f, stepSize);
+            float targetValue = step * Mathf.Min(1f, stepSize);
 			// Eases toward the target each frame by lerpSpeed, syncing unfinalized until within
 			// 0.0001, then finalizes.
 			while (Mathf.Abs(targetValue - value) > 0.0001f)
@@ -142,7 +142,7 @@ public class PhysicalInputValue
 		if (steps >= 0)
 		{
 			step = Mathf.RoundToInt(newValue / stepSize);
-			targetValue = (float)step * Mathf.Min(1f, stepSize);
+			targetValue = step * Mathf.Min(1f, stepSize);
 		}
 		float t = 0f;
 		while (Mathf.Abs(targetValue - value) > 0.0001f)

@@ -84,7 +84,7 @@ public class Rope : MonoBehaviour {
 					// Spans overlap at shared endpoints: each writes resolution + 2 points, and
 					// the last point is rewritten by the next span.
 					int pos = i * (resolution + 1) + j;
-					renderer.SetPosition(pos, Utils.EvaluateBezierCurve(v0, v1n, v2, (float)j / (float)(resTesselation - 1)));
+					renderer.SetPosition(pos, Utils.EvaluateBezierCurve(v0, v1n, v2, (float)j / (resTesselation - 1)));
 				}
 			}
 		}
