@@ -386,7 +386,7 @@ public class Hand : MonoBehaviour
                 int throughLayerMask = LayerMask.GetMask("Tunnel");
                 int postThroughLayerMask = LayerMask.GetMask("Tunnel", "TunnelDefault");
                 Rideable teleportTarget = null;
-                Vector3 temp = Vector3.zero;
+                Vector3 arcPoint = Vector3.zero;
                 Vector3 oldPoint = Vector3.zero;
                 // The loop stops as soon as a segment hits something, so the last arc point is the
                 // hit position.
@@ -394,10 +394,10 @@ public class Hand : MonoBehaviour
                 {
                     float ratio = (float)i / teleportArcPosCount;
                     float time = (Time.time + ratio) * teleportArcWiggleSpeed;
-                    temp = Utils.EvaluateBezierCurve(pointA, pointCB, pointC, ratio);
+                    arcPoint = Utils.EvaluateBezierCurve(pointA, pointCB, pointC, ratio);
                     if (i > 0)
                     {
-                        var d = temp - oldPoint;
+                        var d = arcPoint - oldPoint;
                         var dir = d.normalized;
                         // Every Tunnel trigger crossed toggles throughTunnel, so entering and then
                         // leaving a tunnel returns to the normal mask. While inside, only the
@@ -413,13 +413,13 @@ public class Hand : MonoBehaviour
                         if (Physics.Raycast(oldPoint, dir, out hitInfo, d.magnitude, throughTunnel ? postThroughLayerMask : layerMask))
                         {
                             teleporting = true;
-                            temp = hitInfo.point;
+                            arcPoint = hitInfo.point;
                         }
                     }
 
-                    arcPositions.Add(transform.InverseTransformPoint(temp));
+                    arcPositions.Add(transform.InverseTransformPoint(arcPoint));
 
-                    oldPoint = temp;
+                    oldPoint = arcPoint;
                 }
 
                 Vector3 setBuildScale = cameraRig.buildScale;
