@@ -397,12 +397,12 @@ public class Hand : MonoBehaviour
                     arcPoint = Utils.EvaluateBezierCurve(pointA, pointCB, pointC, ratio);
                     if (i > 0)
                     {
-                        var d = arcPoint - oldPoint;
-                        var dir = d.normalized;
+                        var segment = arcPoint - oldPoint;
+                        var dir = segment.normalized;
                         // Every Tunnel trigger crossed toggles throughTunnel, so entering and then
                         // leaving a tunnel returns to the normal mask. While inside, only the
                         // Tunnel and TunnelDefault layers can stop the arc.
-                        if (Physics.Raycast(oldPoint, dir, out hitInfo, d.magnitude, throughLayerMask, QueryTriggerInteraction.Collide) && hitInfo.collider.isTrigger)
+                        if (Physics.Raycast(oldPoint, dir, out hitInfo, segment.magnitude, throughLayerMask, QueryTriggerInteraction.Collide) && hitInfo.collider.isTrigger)
                         {
                             var tunnel = hitInfo.collider.GetComponentInParent<Tunnel>();
                             if (tunnel)
@@ -410,7 +410,7 @@ public class Hand : MonoBehaviour
                                 throughTunnel = !throughTunnel;
                             }
                         }
-                        if (Physics.Raycast(oldPoint, dir, out hitInfo, d.magnitude, throughTunnel ? postThroughLayerMask : layerMask))
+                        if (Physics.Raycast(oldPoint, dir, out hitInfo, segment.magnitude, throughTunnel ? postThroughLayerMask : layerMask))
                         {
                             teleporting = true;
                             arcPoint = hitInfo.point;
