@@ -422,8 +422,8 @@ public class Hand : MonoBehaviour
                     oldPoint = arcPoint;
                 }
 
-                Vector3 setBuildScale = cameraRig.buildScale;
-                Quaternion setViewRot = cameraRig.viewRot;
+                Vector3 markerScale = cameraRig.buildScale;
+                Quaternion markerRot = cameraRig.viewRot;
 
                 if (teleporting)
                 {
@@ -454,16 +454,16 @@ public class Hand : MonoBehaviour
                         {
                             this.teleporting = false;
                         }
-                        setViewRot = Quaternion.LookRotation(Vector3.ProjectOnPlane(Camera.main.transform.forward, spawnable.rideAnchor.up), spawnable.rideAnchor.up);
+                        markerRot = Quaternion.LookRotation(Vector3.ProjectOnPlane(Camera.main.transform.forward, spawnable.rideAnchor.up), spawnable.rideAnchor.up);
                         // The marker scale is divided by rideMarkerHeight, which defaults to 1, so
                         // the marker mesh shows the rig's view height at the destination.
-                        setBuildScale = Vector3.Scale(cameraRig.rideScale, spawnable.rideAnchor.localScale) * cameraRig.viewHeight / rideMarkerHeight;
+                        markerScale = Vector3.Scale(cameraRig.rideScale, spawnable.rideAnchor.localScale) * cameraRig.viewHeight / rideMarkerHeight;
                     }
                     else if (!rideable && onPlane)
                     {
                         this.teleporting = true;
                         this.teleportTarget = null;
-                        setBuildScale *= cameraRig.viewHeight / rideMarkerHeight;
+                        markerScale *= cameraRig.viewHeight / rideMarkerHeight;
                     }
                     else
                     {
@@ -485,8 +485,8 @@ public class Hand : MonoBehaviour
                     }
 
                     rideMarker.position = teleportPos;
-                    rideMarker.rotation = setViewRot;
-                    rideMarker.localScale = setBuildScale;
+                    rideMarker.rotation = markerRot;
+                    rideMarker.localScale = markerScale;
                 }
             }
             else if (teleporting)
