@@ -802,23 +802,23 @@ public class Hand : MonoBehaviour
 
     public virtual void Grab(GameObject go, Collider collider = null)
     {
-        var b = go.GetComponent<Rigidbody>();
+        var targetBody = go.GetComponent<Rigidbody>();
 
-        var h = GetComponentInParent<Rideable>();
-        if (h && go == h.gameObject)
+        var rideable = GetComponentInParent<Rideable>();
+        if (rideable && go == rideable.gameObject)
         {
             return;
         }
 
         var table = go.GetComponent<Table>();
-        if (h && table)
+        if (rideable && table)
         {
             return;
         }
 
         // A stale FixedJoint left on a non-kinematic target is removed first, so only this hand's
         // new joint holds the object.
-        if (!b.isKinematic)
+        if (!targetBody.isKinematic)
         {
             var oldJoint = go.GetComponent<FixedJoint>();
             if (oldJoint && oldJoint != joint)
@@ -874,7 +874,7 @@ public class Hand : MonoBehaviour
         if (joint)
         {
             var go = joint.gameObject;
-            var b = go.GetComponent<Rigidbody>();
+            var heldBody = go.GetComponent<Rigidbody>();
             grabTarget = null;
 
             var origin = input.origin ? input.origin : input.transform.parent;
@@ -882,11 +882,11 @@ public class Hand : MonoBehaviour
             {
                 // The thrown velocity is converted from tracking space into world space, so the
                 // throw follows a moved or rotated rig.
-                b.velocity = origin.TransformVector(input.velocity);
+                heldBody.velocity = origin.TransformVector(input.velocity);
             }
             else
             {
-                b.velocity = input.velocity;
+                heldBody.velocity = input.velocity;
             }
             
             var spawnable = go.GetComponent<Spawnable>();
