@@ -754,9 +754,8 @@ public class Hand : MonoBehaviour
     {
         if (highlightMaterial)
         {
-            var r = body;
-            var isSpawnable = r.GetComponent<Spawnable>();
-            var isSpawner = r.GetComponent<Spawner>();
+            var isSpawnable = body.GetComponent<Spawnable>();
+            var isSpawner = body.GetComponent<Spawner>();
             var isGrabbable = collider ? collider.GetComponentInParent<Grabbable>() : null;
             GameObject go = null;
 
