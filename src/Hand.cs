@@ -754,22 +754,22 @@ public class Hand : MonoBehaviour
     {
         if (highlightMaterial)
         {
-            var isSpawnable = body.GetComponent<Spawnable>();
-            var isSpawner = body.GetComponent<Spawner>();
-            var isGrabbable = collider ? collider.GetComponentInParent<Grabbable>() : null;
+            var spawnable = body.GetComponent<Spawnable>();
+            var spawner = body.GetComponent<Spawner>();
+            var grabbable = collider ? collider.GetComponentInParent<Grabbable>() : null;
             GameObject go = null;
 
-            if (isSpawnable && isSpawnable.enabled)
+            if (spawnable && spawnable.enabled)
             {
-                go = isSpawnable.gameObject;
+                go = spawnable.gameObject;
             }
-            else if (isSpawner)
+            else if (spawner)
             {
-                go = isSpawner.gameObject;
+                go = spawner.gameObject;
             }
-            else if (isGrabbable)
+            else if (grabbable)
             {
-                go = isGrabbable.gameObject;
+                go = grabbable.gameObject;
             }
 
             if (go)
