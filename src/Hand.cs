@@ -46,7 +46,7 @@ public class Hand : MonoBehaviour
     private Remote remote;
     private TrainControlPanel controlPanel;
     private GameObject highlightedGameObject;
-    private Renderer[] hightlightedRenderers;
+    private Renderer[] highlightedRenderers;
     private HashSet<Rigidbody> bodies = new HashSet<Rigidbody>();
     private HashSet<Collider> colliders = new HashSet<Collider>();
 
@@ -778,7 +778,7 @@ public class Hand : MonoBehaviour
                 {
                     DehighlightHit();
                     highlightedGameObject = go;
-                    hightlightedRenderers = go.GetComponentsInChildren<Renderer>();
+                    highlightedRenderers = go.GetComponentsInChildren<Renderer>();
                 }
             }
             else
@@ -791,7 +791,7 @@ public class Hand : MonoBehaviour
     public void DehighlightHit()
     {
         highlightedGameObject = null;
-        hightlightedRenderers = null;
+        highlightedRenderers = null;
     }
 
     public void RenderHighlight(GameObject go)
