@@ -110,8 +110,8 @@ public class CameraRig : MonoBehaviour {
 			// more has been covered, so short hops still add up.
 			float distance = (anchor.position - anchorPos).magnitude;
 			if(distance >= 1f) {
-				int val = Mathf.RoundToInt(distance);
-				Stats.IncrementStat("metersRiddenCount", val);
+				int meters = Mathf.RoundToInt(distance);
+				Stats.IncrementStat("metersRiddenCount", meters);
 				anchorPos = anchor.position;
 			}
 		}
@@ -214,19 +214,19 @@ public class CameraRig : MonoBehaviour {
 					float angleDiff360 = (Mathf.Atan2(currentXZDiff.z, currentXZDiff.x) - Mathf.Atan2(startXZDiff.z, startXZDiff.x));
 					// Adding 1 before % 1 keeps the result in 0..1 when the angle change is
 					// negative; for example 0.1 minus 0.25 gives 0.85.
-					float val = (initRotValue + (angleDiff360 / (Mathf.PI * 2f)) + 1f) % 1f;
+					float rotValue = (initRotValue + (angleDiff360 / (Mathf.PI * 2f)) + 1f) % 1f;
 
 					if(anchor) {
 						if(rideRotationInput) {
-							rideRotationInput.GetWatched().Set(val);
+							rideRotationInput.GetWatched().Set(rotValue);
 						} else {
-							SetRideRotation(val);
+							SetRideRotation(rotValue);
 						}
 					} else {
 						if(roomRotationInput) {
-							roomRotationInput.GetWatched().Set(val);	
+							roomRotationInput.GetWatched().Set(rotValue);	
 						} else {
-							SetRotation(val);
+							SetRotation(rotValue);
 						}
 					}
 				}
