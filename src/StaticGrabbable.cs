@@ -111,8 +111,8 @@ public class StaticGrabbable : MonoBehaviour
 
 		if(joint)
 		{
-			Rigidbody hand = joint.connectedBody;
-			Hand handScript = hand.GetComponentInParent<Hand>();
+			Rigidbody handBody = joint.connectedBody;
+			Hand handScript = handBody.GetComponentInParent<Hand>();
 
 			if(enableSnapping && handScript.touchpadDown)
 			{
@@ -166,12 +166,12 @@ public class StaticGrabbable : MonoBehaviour
 
 				// The hand-relative pose is captured once per grab so the object keeps its grip
 				// offset while held.
-				offset = hand.transform.InverseTransformPoint(transform.position);
-				rotation = Quaternion.Inverse(hand.rotation) * transform.rotation;
+				offset = handBody.transform.InverseTransformPoint(transform.position);
+				rotation = Quaternion.Inverse(handBody.rotation) * transform.rotation;
 			}
 
-			Vector3 pos = hand.transform.TransformPoint(offset);
-			Quaternion rot = hand.rotation * rotation;
+			Vector3 pos = handBody.transform.TransformPoint(offset);
+			Quaternion rot = handBody.rotation * rotation;
 
 			ApplySnap(pos, rot);
 		}
