@@ -54,27 +54,27 @@ class LucidDreamController : MonoBehaviour {
 		volDown = (buttons & 8) > 0;
 		time = ((state[0] & 0xff) << 1) | ((state[1] & 0x88) >> 7);
 		sequence = (state[1] & 0x7c) >> 2;
-		int u;
-		u = (((state[1] & 3) << 11) | ((state[2] & 0xff) << 3) | ((state[3] & 0xe0) >> 5));
+		int raw;
+		raw = (((state[1] & 3) << 11) | ((state[2] & 0xff) << 3) | ((state[3] & 0xe0) >> 5));
 		// Fields are 13 bits; shifting left 19 then arithmetic right 19 sign-extends them. 0x1FFF
 		// becomes -1.
-		oriX = ((u << 19) >> 19) * ORI_MULT;
-		u = (((state[3] & 0x1f) << 8) | ((state[4] & 0xff)));
-		oriY = ((u << 19) >> 19) * ORI_MULT;
-		u = (((state[5] & 0xff) << 5) | ((state[6] & 0xf8) >> 3));
-		oriZ = ((u << 19) >> 19) * ORI_MULT;
-		u = (((state[6] & 0x07) << 10) | ((state[7] & 0xff) << 2) | ((state[8] & 0xc0) >> 6));
-		accX = ((u << 19) >> 19) * ACC_MULT;
-		u = (((state[8] & 0x3f) << 7) | ((state[9] & 0xfe) >> 1));
-		accY = ((u << 19) >> 19) * ACC_MULT;
-		u = (((state[9] & 0x1) << 12) | ((state[10] & 0xff) << 4) | ((state[11] & 0xf0) >> 4));
-		accZ = ((u << 19) >> 19) * ACC_MULT;
-		u = (((state[11] & 0xf) << 9) | ((state[12] & 0xff) << 1) | ((state[13] & 0x80) >> 7));
-		gyroX = ((u << 19) >> 19) * GYRO_MULT;
-		u = (((state[13] & 0x7f) << 6) | ((state[14] & 0xfc) >> 2));
-		gyroY = ((u << 19) >> 19) * GYRO_MULT;
-		u = (((state[14] & 3) << 11) | ((state[15] & 0xff) << 3) | ((state[16] & 0xe0) >> 5));
-		gyroZ = ((u << 19) >> 19) * GYRO_MULT;
+		oriX = ((raw << 19) >> 19) * ORI_MULT;
+		raw = (((state[3] & 0x1f) << 8) | ((state[4] & 0xff)));
+		oriY = ((raw << 19) >> 19) * ORI_MULT;
+		raw = (((state[5] & 0xff) << 5) | ((state[6] & 0xf8) >> 3));
+		oriZ = ((raw << 19) >> 19) * ORI_MULT;
+		raw = (((state[6] & 0x07) << 10) | ((state[7] & 0xff) << 2) | ((state[8] & 0xc0) >> 6));
+		accX = ((raw << 19) >> 19) * ACC_MULT;
+		raw = (((state[8] & 0x3f) << 7) | ((state[9] & 0xfe) >> 1));
+		accY = ((raw << 19) >> 19) * ACC_MULT;
+		raw = (((state[9] & 0x1) << 12) | ((state[10] & 0xff) << 4) | ((state[11] & 0xf0) >> 4));
+		accZ = ((raw << 19) >> 19) * ACC_MULT;
+		raw = (((state[11] & 0xf) << 9) | ((state[12] & 0xff) << 1) | ((state[13] & 0x80) >> 7));
+		gyroX = ((raw << 19) >> 19) * GYRO_MULT;
+		raw = (((state[13] & 0x7f) << 6) | ((state[14] & 0xfc) >> 2));
+		gyroY = ((raw << 19) >> 19) * GYRO_MULT;
+		raw = (((state[14] & 3) << 11) | ((state[15] & 0xff) << 3) | ((state[16] & 0xe0) >> 5));
+		gyroZ = ((raw << 19) >> 19) * GYRO_MULT;
 		// Touch fields are 8 bits, so 255 maps to 1.0.
 		touchX = (((state[16] & 0x1f) << 3) | ((state[17] & 0xe0) >> 5)) / 255.0f;
 		touchY = (((state[17] & 0x1f) << 3) | ((state[18] & 0xe0) >> 5)) / 255.0f;
