@@ -9,7 +9,7 @@ internal class DaydreamInput : SteamVRInput{
 	/// Cut points dividing a 0–1 axis into three equal bands.
 	/// </summary>
 	private const float third = 0.33333334f;
-	private const float third2 = 0.66666669f;
+	private const float twoThirds = 0.66666669f;
 
 
     List<List<TouchBtn>> btns;
