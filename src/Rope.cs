@@ -60,7 +60,7 @@ public class Rope : MonoBehaviour {
 			}
 			
 			Vector3 v0, v1, v2, v0v, v2v, v1n;
-			var n = transform.InverseTransformDirection(Vector3.up);
+			var localUp = transform.InverseTransformDirection(Vector3.up);
 
 			const int tesselation = 2;
 			int resTesselation = resolution + tesselation;
@@ -78,7 +78,7 @@ public class Rope : MonoBehaviour {
 
 				v1 = Vector3.Lerp(v0 + v0v, v2 + v2v, 0.5f);
 
-				v1n = v1 - n * slack / weightMuliplier;
+				v1n = v1 - localUp * slack / weightMuliplier;
 
 				for (int j = 0; j < resTesselation; j++) {
 					// Spans overlap at shared endpoints: each writes resolution + 2 points, and
