@@ -74,11 +74,11 @@ public class Rope : MonoBehaviour {
 
 				// Sag shrinks with the log of the span length, never below 1; e.g. 20 units gives
 				// about 3.
-				float weightMuliplier = Mathf.Max(1, Mathf.Log(Vector3.Distance(v0, v2)));
+				float weightMultiplier = Mathf.Max(1, Mathf.Log(Vector3.Distance(v0, v2)));
 
 				v1 = Vector3.Lerp(v0 + v0v, v2 + v2v, 0.5f);
 
-				v1n = v1 - localUp * slack / weightMuliplier;
+				v1n = v1 - localUp * slack / weightMultiplier;
 
 				for (int j = 0; j < resTesselation; j++) {
 					// Spans overlap at shared endpoints: each writes resolution + 2 points, and
