@@ -133,9 +133,9 @@ public class Hint : MonoBehaviour {
 	}
 
 	void Update() {
-		float dt = Time.unscaledTime - activateTime;
+		float elapsed = Time.unscaledTime - activateTime;
 		// Shutting down here also hides any hand animators and the tooltip this hint switched on.
-		if (!hintsEnabled || !active || (!alwaysOn && dt >= dismissAfter)) {
+		if (!hintsEnabled || !active || (!alwaysOn && elapsed >= dismissAfter)) {
 			DisableHandAnimators();
 			SetToolTipActive(false);
 			enabled = false;
