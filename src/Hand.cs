@@ -46,7 +46,7 @@ public class Hand : MonoBehaviour
     private Remote remote;
     private TrainControlPanel controlPanel;
     private GameObject highlightedGameObject;
-    private Renderer[] hightlightedRenderers;
+    private Renderer[] highlightedRenderers;
     private HashSet<Rigidbody> bodies = new HashSet<Rigidbody>();
     private HashSet<Collider> colliders = new HashSet<Collider>();
 
@@ -386,7 +386,7 @@ public class Hand : MonoBehaviour
                 int throughLayerMask = LayerMask.GetMask("Tunnel");
                 int postThroughLayerMask = LayerMask.GetMask("Tunnel", "TunnelDefault");
                 Rideable teleportTarget = null;
-                Vector3 temp = Vector3.zero;
+                Vector3 arcPoint = Vector3.zero;
                 Vector3 oldPoint = Vector3.zero;
                 // The loop stops as soon as a segment hits something, so the last arc point is the
                 // hit position.
@@ -394,15 +394,15 @@ public class Hand : MonoBehaviour
                 {
                     float ratio = (float)i / teleportArcPosCount;
                     float time = (Time.time + ratio) * teleportArcWiggleSpeed;
-                    temp = Utils.EvaluateBezierCurve(pointA, pointCB, pointC, ratio);
+                    arcPoint = Utils.EvaluateBezierCurve(pointA, pointCB, pointC, ratio);
                     if (i > 0)
                     {
-                        var d = temp - oldPoint;
-                        var dir = d.normalized;
+                        var segment = arcPoint - oldPoint;
+                        var dir = segment.normalized;
                         // Every Tunnel trigger crossed toggles throughTunnel, so entering and then
                         // leaving a tunnel returns to the normal mask. While inside, only the
                         // Tunnel and TunnelDefault layers can stop the arc.
-                        if (Physics.Raycast(oldPoint, dir, out hitInfo, d.magnitude, throughLayerMask, QueryTriggerInteraction.Collide) && hitInfo.collider.isTrigger)
+                        if (Physics.Raycast(oldPoint, dir, out hitInfo, segment.magnitude, throughLayerMask, QueryTriggerInteraction.Collide) && hitInfo.collider.isTrigger)
                         {
                             var tunnel = hitInfo.collider.GetComponentInParent<Tunnel>();
                             if (tunnel)
@@ -410,20 +410,20 @@ public class Hand : MonoBehaviour
                                 throughTunnel = !throughTunnel;
                             }
                         }
-                        if (Physics.Raycast(oldPoint, dir, out hitInfo, d.magnitude, throughTunnel ? postThroughLayerMask : layerMask))
+                        if (Physics.Raycast(oldPoint, dir, out hitInfo, segment.magnitude, throughTunnel ? postThroughLayerMask : layerMask))
                         {
                             teleporting = true;
-                            temp = hitInfo.point;
+                            arcPoint = hitInfo.point;
                         }
                     }
 
-                    arcPositions.Add(transform.InverseTransformPoint(temp));
+                    arcPositions.Add(transform.InverseTransformPoint(arcPoint));
 
-                    oldPoint = temp;
+                    oldPoint = arcPoint;
                 }
 
-                Vector3 setBuildScale = cameraRig.buildScale;
-                Quaternion setViewRot = cameraRig.viewRot;
+                Vector3 markerScale = cameraRig.buildScale;
+                Quaternion markerRot = cameraRig.viewRot;
 
                 if (teleporting)
                 {
@@ -454,16 +454,16 @@ public class Hand : MonoBehaviour
                         {
                             this.teleporting = false;
                         }
-                        setViewRot = Quaternion.LookRotation(Vector3.ProjectOnPlane(Camera.main.transform.forward, spawnable.rideAnchor.up), spawnable.rideAnchor.up);
+                        markerRot = Quaternion.LookRotation(Vector3.ProjectOnPlane(Camera.main.transform.forward, spawnable.rideAnchor.up), spawnable.rideAnchor.up);
                         // The marker scale is divided by rideMarkerHeight, which defaults to 1, so
                         // the marker mesh shows the rig's view height at the destination.
-                        setBuildScale = Vector3.Scale(cameraRig.rideScale, spawnable.rideAnchor.localScale) * cameraRig.viewHeight / rideMarkerHeight;
+                        markerScale = Vector3.Scale(cameraRig.rideScale, spawnable.rideAnchor.localScale) * cameraRig.viewHeight / rideMarkerHeight;
                     }
                     else if (!rideable && onPlane)
                     {
                         this.teleporting = true;
                         this.teleportTarget = null;
-                        setBuildScale *= cameraRig.viewHeight / rideMarkerHeight;
+                        markerScale *= cameraRig.viewHeight / rideMarkerHeight;
                     }
                     else
                     {
@@ -485,8 +485,8 @@ public class Hand : MonoBehaviour
                     }
 
                     rideMarker.position = teleportPos;
-                    rideMarker.rotation = setViewRot;
-                    rideMarker.localScale = setBuildScale;
+                    rideMarker.rotation = markerRot;
+                    rideMarker.localScale = markerScale;
                 }
             }
             else if (teleporting)
@@ -754,23 +754,22 @@ public class Hand : MonoBehaviour
     {
         if (highlightMaterial)
         {
-            var r = body;
-            var isSpawnable = r.GetComponent<Spawnable>();
-            var isSpawner = r.GetComponent<Spawner>();
-            var isGrabbable = collider ? collider.GetComponentInParent<Grabbable>() : null;
+            var spawnable = body.GetComponent<Spawnable>();
+            var spawner = body.GetComponent<Spawner>();
+            var grabbable = collider ? collider.GetComponentInParent<Grabbable>() : null;
             GameObject go = null;
 
-            if (isSpawnable && isSpawnable.enabled)
+            if (spawnable && spawnable.enabled)
             {
-                go = isSpawnable.gameObject;
+                go = spawnable.gameObject;
             }
-            else if (isSpawner)
+            else if (spawner)
             {
-                go = isSpawner.gameObject;
+                go = spawner.gameObject;
             }
-            else if (isGrabbable)
+            else if (grabbable)
             {
-                go = isGrabbable.gameObject;
+                go = grabbable.gameObject;
             }
 
             if (go)
@@ -779,7 +778,7 @@ public class Hand : MonoBehaviour
                 {
                     DehighlightHit();
                     highlightedGameObject = go;
-                    hightlightedRenderers = go.GetComponentsInChildren<Renderer>();
+                    highlightedRenderers = go.GetComponentsInChildren<Renderer>();
                 }
             }
             else
@@ -792,7 +791,7 @@ public class Hand : MonoBehaviour
     public void DehighlightHit()
     {
         highlightedGameObject = null;
-        hightlightedRenderers = null;
+        highlightedRenderers = null;
     }
 
     public void RenderHighlight(GameObject go)
@@ -802,23 +801,23 @@ public class Hand : MonoBehaviour
 
     public virtual void Grab(GameObject go, Collider collider = null)
     {
-        var b = go.GetComponent<Rigidbody>();
+        var targetBody = go.GetComponent<Rigidbody>();
 
-        var h = GetComponentInParent<Rideable>();
-        if (h && go == h.gameObject)
+        var rideable = GetComponentInParent<Rideable>();
+        if (rideable && go == rideable.gameObject)
         {
             return;
         }
 
         var table = go.GetComponent<Table>();
-        if (h && table)
+        if (rideable && table)
         {
             return;
         }
 
         // A stale FixedJoint left on a non-kinematic target is removed first, so only this hand's
         // new joint holds the object.
-        if (!b.isKinematic)
+        if (!targetBody.isKinematic)
         {
             var oldJoint = go.GetComponent<FixedJoint>();
             if (oldJoint && oldJoint != joint)
@@ -874,7 +873,7 @@ public class Hand : MonoBehaviour
         if (joint)
         {
             var go = joint.gameObject;
-            var b = go.GetComponent<Rigidbody>();
+            var heldBody = go.GetComponent<Rigidbody>();
             grabTarget = null;
 
             var origin = input.origin ? input.origin : input.transform.parent;
@@ -882,11 +881,11 @@ public class Hand : MonoBehaviour
             {
                 // The thrown velocity is converted from tracking space into world space, so the
                 // throw follows a moved or rotated rig.
-                b.velocity = origin.TransformVector(input.velocity);
+                heldBody.velocity = origin.TransformVector(input.velocity);
             }
             else
             {
-                b.velocity = input.velocity;
+                heldBody.velocity = input.velocity;
             }
             
             var spawnable = go.GetComponent<Spawnable>();

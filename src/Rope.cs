@@ -60,7 +60,7 @@ public class Rope : MonoBehaviour {
 			}
 			
 			Vector3 v0, v1, v2, v0v, v2v, v1n;
-			var n = transform.InverseTransformDirection(Vector3.up);
+			var localUp = transform.InverseTransformDirection(Vector3.up);
 
 			const int tesselation = 2;
 			int resTesselation = resolution + tesselation;
@@ -74,17 +74,17 @@ public class Rope : MonoBehaviour {
 
 				// Sag shrinks with the log of the span length, never below 1; e.g. 20 units gives
 				// about 3.
-				float weightMuliplier = Mathf.Max(1, Mathf.Log(Vector3.Distance(v0, v2)));
+				float weightMultiplier = Mathf.Max(1, Mathf.Log(Vector3.Distance(v0, v2)));
 
 				v1 = Vector3.Lerp(v0 + v0v, v2 + v2v, 0.5f);
 
-				v1n = v1 - n * slack / weightMuliplier;
+				v1n = v1 - localUp * slack / weightMultiplier;
 
 				for (int j = 0; j < resTesselation; j++) {
 					// Spans overlap at shared endpoints: each writes resolution + 2 points, and
 					// the last point is rewritten by the next span.
 					int pos = i * (resolution + 1) + j;
-					renderer.SetPosition(pos, Utils.EvaluateBezierCurve(v0, v1n, v2, (float)j / (float)(resTesselation - 1)));
+					renderer.SetPosition(pos, Utils.EvaluateBezierCurve(v0, v1n, v2, (float)j / (resTesselation - 1)));
 				}
 			}
 		}
