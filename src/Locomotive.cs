@@ -10,7 +10,7 @@ public class Locomotive : Railcar
     public PhysicalInputValue speed = new PhysicalInputValue(0.5f, 0);
     public float speedExponent = 3.0f;
     public float maxSpeed = 50.0f;
-    private float accelertationRate = 1.0f;
+    private float accelerationRate = 1.0f;
     public float wheelAcceleration = 1.0f;
     [Range(0, 1)]
     public float accelerationDecay = 0.99f; 
@@ -137,14 +137,14 @@ public class Locomotive : Railcar
             if (speedLimit > 0 && curSpeed < speedLimit)
             {
                 wheelAcceleration = Mathf.Clamp(
-                    wheelAcceleration + accelertationRate,
+                    wheelAcceleration + accelerationRate,
                     0, 1000
                 );
             }
             else if (speedLimit < 0 && curSpeed > speedLimit)
             {
                 wheelAcceleration = Mathf.Clamp(
-                    wheelAcceleration - accelertationRate,
+                    wheelAcceleration - accelerationRate,
                     -1000, 0
                 );
             }
@@ -204,14 +204,14 @@ public class Locomotive : Railcar
 
     public void OnCollisionEnter(Collision collision)
     {
-        var c = collision.contacts[0];
-		Collider ownCollider = c.thisCollider;
+        var contact = collision.contacts[0];
+		Collider ownCollider = contact.thisCollider;
 		// True when the touching collider is not on the rail-guide layer, so guide contacts never
 		// ignite or explode.
-		bool hitRailGuide = ownCollider.gameObject.layer != LayerMask.NameToLayer("Rail Guides");
-		if (hitRailGuide)
+		bool offRailGuide = ownCollider.gameObject.layer != LayerMask.NameToLayer("Rail Guides");
+		if (offRailGuide)
         {
-            var impulse = Vector3.Dot(collision.relativeVelocity, c.normal);
+            var impulse = Vector3.Dot(collision.relativeVelocity, contact.normal);
             // alignment near -1 means the hit came from below along the car's up axis, which is
             // excluded so landing on track doesn't count.
             var alignment = Vector3.Dot(collision.relativeVelocity.normalized, -transform.up);
@@ -300,11 +300,11 @@ public class Locomotive : Railcar
             if (name == "speed") {
               // A packet from the back coupling mirrors the throttle around 0.5, since that car
               // faces the other way.
-              var adjustedSpeed = from == frontCoupling ? value : 1.0f - value;
+              var throttle = from == frontCoupling ? value : 1.0f - value;
               // Skipping equal values keeps the speed trigger from re-broadcasting and echoing
               // along the train.
-              if (speed.value != adjustedSpeed) {
-                speed.Set(adjustedSpeed);
+              if (speed.value != throttle) {
+                speed.Set(throttle);
               }
             }
             if (name == "reverse") {
