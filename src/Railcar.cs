@@ -588,7 +588,7 @@ public class Railcar : Rideable
             float val = packet.value;
             // Packets from the back are mirrored with 1 - val, because the neighbour faces the
             // other way.
-            float nVal = (from == frontCoupling) ? val : 1f - val;
+            float localVal = (from == frontCoupling) ? val : 1f - val;
 
             if ((name == "brake") && (brakeForce.value != val))
             {
@@ -612,9 +612,9 @@ public class Railcar : Rideable
                 }
             }
 
-            if ((name == "steering") && (switchDir.value != nVal))
+            if ((name == "steering") && (switchDir.value != localVal))
             {
-                switchDir.Set(nVal);
+                switchDir.Set(localVal);
             }
 
             if ((name == "lights") && (lightsEnabled.value != val))
@@ -631,15 +631,15 @@ public class Railcar : Rideable
             {
                 // Values over 0 are left doors and shift back by 1; values at or below 0 are right
                 // doors; 1.25 opens the left doors to 0.25.
-                nVal = (from == frontCoupling) ? val : -val;
-                if (nVal > 0f)
+                localVal = (from == frontCoupling) ? val : -val;
+                if (localVal > 0f)
                 {
-                    val = nVal - 1f;
+                    val = localVal - 1f;
                     doorsOpenLeft.Set(val);
                 }
                 else
                 {
-                    val = -1f - nVal;
+                    val = -1f - localVal;
                     doorsOpenRight.Set(val);
                 }
             }
