@@ -743,7 +743,6 @@ public class Railcar : Rideable
         if (trucks)
         {
             TruckPivot[] pivots = GetComponentsInChildren<TruckPivot>();
-            Dictionary<string, TruckPivot> pivotDict = new Dictionary<string, TruckPivot>();
             foreach (TruckPivot pivot in pivots)
             {
                 Quaternion rot = trucks.Get<Quaternion>(pivot.name);
@@ -783,7 +782,6 @@ public class Railcar : Rideable
         if (trucks)
         {
             TruckPivot[] pivots = GetComponentsInChildren<TruckPivot>();
-            Dictionary<string, TruckPivot> pivotDict = new Dictionary<string, TruckPivot>();
             foreach (TruckPivot pivot in pivots)
             {
                 Quaternion rot = trucks.Get<Quaternion>(pivot.name);
