@@ -28,10 +28,10 @@ public class SignalBox : Spawnable
                 // The whole coupled train is tracked, so the other locomotives entering do not
                 // trigger the chain again.
                 List<Locomotive> linkedLocos = GetTrainLocos(loco);
-                foreach (Locomotive addedCoupled in linkedLocos)
+                foreach (Locomotive linkedLoco in linkedLocos)
                 {
-                    Debug.Log(addedCoupled);
-                    locos.Add(addedCoupled);
+                    Debug.Log(linkedLoco);
+                    locos.Add(linkedLoco);
                 }
 
                 // Sequence the blocks.
@@ -95,7 +95,7 @@ public class SignalBox : Spawnable
     public override SaveDictionary ToPropDict()
     {
         SaveDictionary dict = base.ToPropDict();
-        SaveDictionary bl = new SaveDictionary(false);
+        SaveDictionary blocks = new SaveDictionary(false);
 
         // The blocks are saved in chain order starting from the box socket. That order is how
         // FromPropDict rebuilds the chain.
@@ -104,8 +104,8 @@ public class SignalBox : Spawnable
             SignalBlock block = socket.socketable.GetComponent<SignalBlock>();
             while (block)
             {
-                SaveDictionary d = block.ToPropDict();
-                bl.Add(d);
+                SaveDictionary blockDict = block.ToPropDict();
+                blocks.Add(blockDict);
 
                 if (block.socket.socketable)
                     block = block.socket.socketable.GetComponent<SignalBlock>();
@@ -114,7 +114,7 @@ public class SignalBox : Spawnable
             }
         }
 
-        dict.Add("blocks", bl);
+        dict.Add("blocks", blocks);
         return dict;
     }
 
@@ -125,14 +125,14 @@ public class SignalBox : Spawnable
     public override void FromPropDict(SaveDictionary props)
     {
         base.FromPropDict(props);
-        SaveDictionary bl = props.Get<SaveDictionary>("blocks");
-        if (bl)
+        SaveDictionary blocks = props.Get<SaveDictionary>("blocks");
+        if (blocks)
         {
-            Socket s = socket;
-            for (int i = 0; i < bl.Count; i++)
+            Socket parentSocket = socket;
+            for (int i = 0; i < blocks.Count; i++)
             {
-                SaveDictionary d = bl.Get<SaveDictionary>(i);
-                Spawnable prefab = Inventory.instance.GetSpawnable(d.Get<string>("n"));
+                SaveDictionary blockDict = blocks.Get<SaveDictionary>(i);
+                Spawnable prefab = Inventory.instance.GetSpawnable(blockDict.Get<string>("n"));
                 if (prefab)
                 {
                     SignalBlock spawnee = (SignalBlock)Instantiate(prefab);
@@ -140,10 +140,10 @@ public class SignalBox : Spawnable
                     // Start is called by hand so the spawnee's socket exists before it is used as
                     // the next parent.
                     spawnee.Start();
-                    spawnee.FromPropDict(d);
-                    Socketable socket = spawnee.GetComponent<Socketable>();
-                    socket.SetSocket(s);
-                    s = spawnee.socket;
+                    spawnee.FromPropDict(blockDict);
+                    Socketable socketable = spawnee.GetComponent<Socketable>();
+                    socketable.SetSocket(parentSocket);
+                    parentSocket = spawnee.socket;
                 }
             }
         }
