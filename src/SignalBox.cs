@@ -37,7 +37,6 @@ public class SignalBox : Spawnable
                 // Sequence the blocks.
                 if (socket && socket.socketable)
                 {
-                    List<SignalBlock> sequence = new List<SignalBlock>();
                     SignalBlock block = socket.socketable.GetComponent<SignalBlock>();
                     // The block chain runs on this box for the locomotive that entered first.
                     if (block) StartCoroutine(block.Action(loco));
