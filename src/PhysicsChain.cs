@@ -11,7 +11,7 @@ public class PhysicsChain : MonoBehaviour
 
 	private SoftJointLimit limitXLow = default(SoftJointLimit);
 
-    private SoftJointLimit limitXHight = default(SoftJointLimit);
+    private SoftJointLimit limitXHigh = default(SoftJointLimit);
 
     private SoftJointLimit limitY = default(SoftJointLimit);
 
@@ -21,7 +21,7 @@ public class PhysicsChain : MonoBehaviour
 	{
 		// X angle is symmetric, so -limits.x to +limits.x; Y and Z take one limit each way.
 		limitXLow.limit = 0f - limits.x;
-		limitXHight.limit = limits.x;
+		limitXHigh.limit = limits.x;
 		limitY.limit = limits.y;
 		limitZ.limit = limits.z;
 		Rigidbody previous = null;
@@ -39,7 +39,7 @@ public class PhysicsChain : MonoBehaviour
 				configurableJoint.xMotion = configurableJoint.yMotion = configurableJoint.zMotion = ConfigurableJointMotion.Locked;
 				configurableJoint.angularXMotion = configurableJoint.angularYMotion = configurableJoint.angularZMotion = ConfigurableJointMotion.Limited;
 				configurableJoint.lowAngularXLimit = limitXLow;
-				configurableJoint.highAngularXLimit = limitXHight;
+				configurableJoint.highAngularXLimit = limitXHigh;
 				configurableJoint.angularYLimit = limitY;
 				configurableJoint.angularZLimit = limitZ;
 				configurableJoint.enablePreprocessing = false;
