@@ -29,7 +29,7 @@ public class PhysicsChain : MonoBehaviour
 		{
 			// Links are unparented so joints alone drive them, not the hierarchy.
 			link.transform.parent = null;
-			if ((bool)previous)
+			if (previous)
 			{
 				// Each link joints to the one before; the first link gets no joint and anchors the
 				// chain.
