@@ -88,9 +88,9 @@ public class RemoteControl : MonoBehaviour {
 			
 			// Held rather than its first frame, which a frame with no physics step would hide.
 			if (device.GetTouch(SteamVR_Controller.ButtonMask.Grip)) {
-				var t = hitInfo.transform.GetComponent<Locomotive>();
-				if (t) {
-					activeTrain = t;
+				var loco = hitInfo.transform.GetComponent<Locomotive>();
+				if (loco) {
+					activeTrain = loco;
 				}
 			}
 		}
