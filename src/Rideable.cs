@@ -64,8 +64,8 @@ public class Rideable : Spawnable {
 		}
 
 		// add bounding box for columbus operations
-		var hasCollider = new List<Collider>(rideAnchor.GetComponentsInChildren<Collider>()).Find(c => c.attachedRigidbody == body);
-		if (!hasCollider && !doNotOverrideRideBounds) {
+		var boundsCollider = new List<Collider>(rideAnchor.GetComponentsInChildren<Collider>()).Find(c => c.attachedRigidbody == body);
+		if (!boundsCollider && !doNotOverrideRideBounds) {
 			var bounds = Utils.GetTransformBounds(transform);
 
 			var anchoredBoundsCenter = rideAnchor.InverseTransformPoint(transform.TransformPoint(bounds.center));
@@ -96,11 +96,11 @@ public class Rideable : Spawnable {
 
 			var col = go.AddComponent<BoxCollider>();
 			col.size = new Vector3(1, 0, 1);
-			hasCollider = col;
+			boundsCollider = col;
 		}
-		if (hasCollider) {
+		if (boundsCollider) {
 			// Moved to the TrainControls layer whether the collider was found or created.
-			hasCollider.gameObject.layer = LayerMask.NameToLayer("TrainControls");
+			boundsCollider.gameObject.layer = LayerMask.NameToLayer("TrainControls");
 		}
 
 		lights = GetComponentsInChildren<ValveRealtimeLight>();
