@@ -30,18 +30,18 @@ public class SignalBlockSetDoors : SignalBlock
         duration = Mathf.Max(0.001f, duration);
         float t = 0;
 
-        float vm = loco.doorsOpen.value;
-        float vl = loco.doorsOpenLeft.value;
-        float vr = loco.doorsOpenRight.value;
+        float startMiddle = loco.doorsOpen.value;
+        float startLeft = loco.doorsOpenLeft.value;
+        float startRight = loco.doorsOpenRight.value;
 
         // t can pass 1 on the final frame, and SmoothStep clamps it, so the doors end exactly on
         // the targets.
         while (t < 1)
         {
             t += Time.deltaTime / duration;
-            loco.doorsOpen.Set(Mathf.SmoothStep(vm, (float)middle, t));
-            loco.doorsOpenLeft.Set(Mathf.SmoothStep(vl, (float)left, t));
-            loco.doorsOpenRight.Set(Mathf.SmoothStep(vr, (float)right, t));
+            loco.doorsOpen.Set(Mathf.SmoothStep(startMiddle, (float)middle, t));
+            loco.doorsOpenLeft.Set(Mathf.SmoothStep(startLeft, (float)left, t));
+            loco.doorsOpenRight.Set(Mathf.SmoothStep(startRight, (float)right, t));
             yield return null;
         }
 
