@@ -33,8 +33,8 @@ public class SignalBlockSetBell : SignalBlockSingle
         while (t < ringCount)
         {
             t = Mathf.Clamp(t + (Time.deltaTime / pullTime), 0, ringCount);
-            float v = (1 - Mathf.Cos(t * Mathf.PI * 2)) * 0.51f;
-            loco.bellValue.Set(v); ;
+            float pull = (1 - Mathf.Cos(t * Mathf.PI * 2)) * 0.51f;
+            loco.bellValue.Set(pull);
             yield return null;
         }
         loco.bellValue.Set(0);
