@@ -78,10 +78,10 @@ public class Socket : MonoBehaviour
         if (!socketable && collider.attachedRigidbody && collider.attachedRigidbody.detectCollisions)
         {
 
-            Socketable socketable = collider.GetComponentInParent<Socketable>();
-            if (socketable && socketable.type == type && !socketable.socket)
+            Socketable part = collider.GetComponentInParent<Socketable>();
+            if (part && part.type == type && !part.socket)
             {
-                socketable.SetSocket(this);
+                part.SetSocket(this);
             }
         }
     }
