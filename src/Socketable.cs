@@ -18,13 +18,13 @@ public class Socketable : MonoBehaviour
     /// </summary>
     int ejectCoolDown = 5;
     int ejectFrame = -5;
-    int layer;
+    int originalLayer;
     Socket oldSocket;
 
     protected virtual void Start()
     {
         body = GetComponent<Rigidbody>();
-        layer = gameObject.layer;
+        originalLayer = gameObject.layer;
     }
 
     //Lerp the socketable into place
@@ -143,7 +143,7 @@ public class Socketable : MonoBehaviour
             body.isKinematic = false;
             if (socket.setParent || socket.requireEject)
             {
-                gameObject.layer = layer;
+                gameObject.layer = originalLayer;
             }
             ejectFrame = Time.frameCount;
             oldSocket = socket;
