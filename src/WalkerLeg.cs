@@ -17,10 +17,10 @@ public class WalkerLeg : Wheel {
     public override void Simulate() {
         // Always reports contact, so the base logic treats legs as grounded.
         touchedRail = true;
-        var rot = cycleOffset + (leftLeg ? walker.cycleLeft : walker.cycleRight);
+        var phase = cycleOffset + (leftLeg ? walker.cycleLeft : walker.cycleRight);
         if (wheel) {
             // A cycle of 0..1 is one full turn, e.g. 0.25 is 90 degrees about axis.
-            wheel.transform.localRotation = Quaternion.AngleAxis(rot * 360f, axis);
+            wheel.transform.localRotation = Quaternion.AngleAxis(phase * 360f, axis);
         }
     }
 }
