@@ -29,16 +29,16 @@ public class WheelPoweredCar : WheelPowered
                 {
                     // 1 only when wheel position and drive direction share a sign, else 0, so a
                     // single axle does the steering nudge.
-                    float dir = Mathf.Clamp01(Mathf.Sign(offsetDir * train.wheelAcceleration));
+                    float leadingAxle = Mathf.Clamp01(Mathf.Sign(offsetDir * train.wheelAcceleration));
                     // Clamped so speed beyond 1 does not enlarge the kick; the sign reverses the
                     // steer when backing.
-                    float dot = Mathf.Clamp(Vector3.Dot(rideableBody.transform.forward, rideableBody.velocity), -1, 1);
+                    float forwardSpeed = Mathf.Clamp(Vector3.Dot(rideableBody.transform.forward, rideableBody.velocity), -1, 1);
                     // Maps switchDir 0..1 to -1..1, choosing left or right at the turn.
-                    float sgn = (train.switchDir.value - 0.5f) * 2 * dot;
+                    float steer = (train.switchDir.value - 0.5f) * 2 * forwardSpeed;
 
                     // Velocity change of at most 0.5 per trigger step along the car's right axis.
-                    Vector3 modForce = parentBody.transform.right * sgn * dir * 0.5f;
-                    parentBody.AddForceAtPosition(modForce, transform.position, ForceMode.VelocityChange);
+                    Vector3 steerForce = parentBody.transform.right * steer * leadingAxle * 0.5f;
+                    parentBody.AddForceAtPosition(steerForce, transform.position, ForceMode.VelocityChange);
                 }
             }
         }
