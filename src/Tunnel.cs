@@ -6,7 +6,7 @@ public class Tunnel : MonoBehaviour {
     /// Shared across all tunnels: counts how many tunnel triggers each body overlaps, so
     /// overlapping tunnels don't restore layers early.
     /// </summary>
-    static Dictionary<Rigidbody, int> objects = new Dictionary<Rigidbody, int>();
+    static Dictionary<Rigidbody, int> overlapCounts = new Dictionary<Rigidbody, int>();
 
     // Start is called before the first frame update
     void Start() {
@@ -23,8 +23,8 @@ public class Tunnel : MonoBehaviour {
             var body = other.attachedRigidbody;
             // Kinematic bodies are left out because they aren't stepped by physics.
             if (body && !body.isKinematic) {
-                if (!objects.ContainsKey(body)) {
-                    objects.Add(body, 0);
+                if (!overlapCounts.ContainsKey(body)) {
+                    overlapCounts.Add(body, 0);
 
                     // Set any colliders on the body to not hit the map
                     var colliders = body.GetComponentsInChildren<Collider>();
@@ -37,7 +37,7 @@ public class Tunnel : MonoBehaviour {
                     }
                 }
 
-                objects[body]++;
+                overlapCounts[body]++;
             }
         }
     }
@@ -45,12 +45,12 @@ public class Tunnel : MonoBehaviour {
     private void OnTriggerExit(Collider other) {
         if (!other.isTrigger) {
             var body = other.attachedRigidbody;
-            if (body && !body.isKinematic && objects.ContainsKey(body)) {
-                objects[body]--;
+            if (body && !body.isKinematic && overlapCounts.ContainsKey(body)) {
+                overlapCounts[body]--;
                 // Layers come back only when the body has left every tunnel.
-                if (objects[body] == 0) {
+                if (overlapCounts[body] == 0) {
                     // Remove the object from the dictionary
-                    objects.Remove(body);
+                    overlapCounts.Remove(body);
 
                     var colliders = body.GetComponentsInChildren<Collider>();
                     foreach (var col in colliders) {
