@@ -14,7 +14,7 @@ public class Turntable : Rideable {
     const float stepAngle = 22.5f;
     const int stepCount = 9;
 
-    Spawnable spawn;
+    Spawnable spawnable;
     Powerable powerable;
     Rigidbody axleBody;
 
@@ -24,7 +24,7 @@ public class Turntable : Rideable {
     public override void Start() {
         base.Start();
 
-        spawn = GetComponentInParent<Spawnable>();
+        spawnable = GetComponentInParent<Spawnable>();
         powerable = GetComponent<Powerable>();
 
         axleBody = axle.GetComponent<Rigidbody>();
@@ -39,7 +39,7 @@ public class Turntable : Rideable {
     public void FixedUpdate() {
         // The axle only collides while the table is placed in the layout, so carrying it doesn't
         // push things.
-        if (spawn.snapped) { // Enable collisions when snapped
+        if (spawnable.snapped) { // Enable collisions when snapped
             if (!axleBody.detectCollisions) axleBody.detectCollisions = true;
         } else { // Disable collisions when picked up
             if (axleBody.detectCollisions) axleBody.detectCollisions = false;
