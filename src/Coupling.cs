@@ -137,9 +137,9 @@ public class Coupling : MonoBehaviour {
 		}
 	}
 
-	void OnTriggerEnter(Collider collider) {
+	void OnTriggerEnter(Collider other) {
 		if (!joint) {
-			Coupling otherCoupling = collider.GetComponentInParent<Coupling>();
+			Coupling otherCoupling = other.GetComponentInParent<Coupling>();
 			// Only powered cars from different railcars couple. The joint ends up on the other
 			// car's coupling, and this side keeps the same reference.
 			if (otherCoupling && otherCoupling.rideable != rideable && (rideable.powered && otherCoupling.rideable.powered)) {
